@@ -1,0 +1,57 @@
+using System;
+using MathNet.Numerics.LinearAlgebra;
+
+namespace PriraTo
+{
+    internal partial class Program
+    {
+        private static void processRandomNoiseTestData()
+        {
+            while (processDataThreadRunning)
+            {
+                if (circularBufferIn.Count != 0)
+                {
+                    dataIn = circularBufferIn.Dequeue();
+
+                    Matrix<float> timeSignalInMatrix =
+                        Matrix<float>.Build.Dense(deviceCapabilities.BufferSize, InputChannels.Count);
+                    int counterAct = 0;
+
+                    for (int i = 0; i < InputChannels.Count * deviceCapabilities.BufferSize; i++)
+                    {
+                        // Input blocks are interleaved by channel, so i % Count picks the channel
+                        // and i / Count the sample step; with 3 channels, i = 7 is channel 1, step
+                        // 2.
+                        int channelIndex = i % InputChannels.Count;
+                        int step = i / InputChannels.Count;
+
+                        // Scales the raw sample by the channel range over sensitivity per 1000;
+                        // with VMax 10 and Sensitivity 100, a raw 0.5 becomes 0.5 * 10 / 0.1 = 50.
+                        timeSignalIn[step, channelIndex] = dataIn[i] * InputChannels[channelIndex].VMax /
+                                                           (InputChannels[channelIndex].Sensitivity / 1000d);
+                        timeSignalInMatrix[step, channelIndex] = Convert.ToSingle(timeSignalIn[step, channelIndex]);
+                        // Only active channels go into timeSignalInFloat, still interleaved in
+                        // step order, so the WAV files hold active channels only.
+                        if (InputChannels[channelIndex].IsActive == true)
+                        {
+                            timeSignalInFloat[counterAct] = Convert.ToSingle(timeSignalIn[step, channelIndex]);
+                            counterAct++;
+                        }
+                    }
+
+                    // The two recording flags are independent; with both set, the same block is
+                    // written to both writers.
+                    if (recording)
+                    {
+                        _writerIn.WriteSamples(timeSignalInFloat, 0, timeSignalInFloat.Length);
+                    }
+
+                    if (randomNoiseTestSettings.Recording)
+                    {
+                        recordingWriterIn.WriteSamples(timeSignalInFloat, 0, timeSignalInFloat.Length);
+                    }
+                }
+            }
+        }
+    }
+}
