@@ -8,6 +8,11 @@ namespace Ipp.Wrapper
         ForwardDivideByN = 0x1,
         InverseDivideByN = 0x2,
         AlwaysDivideBySquareRootN = 0x4,
-        NoNormalization = 0x8
+        NoNormalization = 0x8,
+        Positive = ForwardDivideByN,
+        DivideByN = ForwardDivideByN,
+        ForwardOne = ForwardDivideByN,
+        StatisticalUnitaryScalePositiveExponent = InverseDivideByN,
+        ForwardNoNormalization_and_InvereNormalized = InverseDivideByN
     }
 }

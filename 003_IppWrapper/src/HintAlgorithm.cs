@@ -7,6 +7,11 @@ namespace Ipp.Wrapper
     {
         AlgHintNone = 0,
         AlgHintFast = 1,
-        AlgHintAccurate = 2
+        AlgHintAccurate = 2,
+        None = AlgHintNone,
+        Default = AlgHintNone,
+        Fast = AlgHintFast,
+        Fastest = AlgHintFast,
+        Accurate = AlgHintAccurate
     }
 }

@@ -6,6 +6,7 @@ namespace Ipp.Wrapper
     enum IIRFilterType
     {
         Butterworth = 0,
-        Chebyshev1 = 1
+        Chebyshev1 = 1,
+        Chebyshev = Chebyshev1
     }
 }

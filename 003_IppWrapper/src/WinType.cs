@@ -9,6 +9,14 @@ namespace Ipp.Wrapper
         WinBlackman = 1,
         WinHamming = 2,
         WinHann = 3,
-        WinRect = 4
+        WinRect = 4,
+        Bartlett = WinBartlett,
+        Blackman = WinBlackman,
+        Hamming = WinHamming,
+        Hann = WinHann,
+        ippWinBartlett = WinBartlett,
+        ippWinBlackman = WinBlackman,
+        ippWinHamming = WinHamming,
+        ippWinHann = WinHann
     }
 }

@@ -62,6 +62,22 @@ namespace SignalProcessing.Library
             m_pBuffer = IppWrapper.ippsMalloc_8u(pSizeBuffer);
         }
 
+        /// <summary>
+        /// Forward transform of x into y
+        /// </summary>
+        public unsafe void Forward(Ipp64fc[] x, Ipp64fc[] y)
+        {
+            fixed (Ipp64fc* px = x, py = y) IppWrapper.ippsFFTFwd_CToC_64fc(px, py, m_state, m_pBuffer);
+        }
+
+        /// <summary>
+        /// Inverse transform of x into y
+        /// </summary>
+        public unsafe void Inverse(Ipp64fc[] x, Ipp64fc[] y)
+        {
+            fixed (Ipp64fc* px = x, py = y) IppWrapper.ippsFFTInv_CToC_64fc(px, py, m_state, m_pBuffer);
+        }
+
         #region Private Members
 
         private int m_recordSize;

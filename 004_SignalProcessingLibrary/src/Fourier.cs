@@ -72,6 +72,22 @@ namespace SignalProcessing.Library
         }
 
 
+        /// <summary>
+        /// Inverse transform of the spectrum (bins 0..RecordSize/2, read in CCS layout) into real
+        /// samples.
+        /// </summary>
+        public unsafe void Inverse(System.Numerics.Complex[] spectrum, double[] time)
+        {
+            fixed (System.Numerics.Complex* s = spectrum)
+            fixed (double* t = time)
+            {
+                if (m_isFft)
+                    Ipp.Wrapper.IppWrapper.ippsFFTInv_CCSToR_64f((double*)s, t, m_fftState, m_pBuffer);
+                else
+                    Ipp.Wrapper.IppWrapper.ippsDFTInv_CCSToR_64f((double*)s, t, m_dftState, m_pBuffer);
+            }
+        }
+
         public void Dispose()
         {
             Dispose(true);

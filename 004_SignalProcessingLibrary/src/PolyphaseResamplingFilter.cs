@@ -232,7 +232,7 @@ namespace SignalProcessing.Library
 
             // The native state is unmanaged, so it is freed on both the Dispose and the finalizer
             // path.
-            Ipp.Wrapper.IppWrapper.ippsFree(m_state.State.ToPointer());
+            Ipp.Wrapper.IppWrapper.ippsFree((void*)m_state.State);
         }
 
         /// <summary>
