@@ -496,8 +496,8 @@ namespace PriraTo
             {
                 // General settings
                 equalizationSettings.AnalysisFFTSettings.SamplingFrequency = (int)deviceCapabilities.SampleRate;
-                equalizationSettings.AnalysisFFTSettings.ReferenceWeightingType = WeightingTypes.Linear;
-                equalizationSettings.AnalysisFFTSettings.ResponseWeightingType = WeightingTypes.Linear;
+                equalizationSettings.AnalysisFFTSettings.ReferenceWeightingType = WeightingTypes.Uniform;
+                equalizationSettings.AnalysisFFTSettings.ResponseWeightingType = WeightingTypes.Uniform;
                 equalizationSettings.AnalysisFFTSettings.Overlap = equalizationSettings.AnalysisFFTSettings.Overlap;
                 // The averaging time covers the whole concatenated file, so the averages span the
                 // full recording.

@@ -28,6 +28,30 @@ namespace PriraTo
         /// the inputs, trims settling time and device latencies, writes one interleaved file of
         /// outputs and inputs, then analyses it in the selected mode and saves the results.
         /// </summary>
+        /// <summary>
+        /// The console program's Random_Noise_Test: this test, run on the settings, device and
+        /// channels that the console loaded and checked.
+        /// </summary>
+        internal void RandomNoiseTest(RandomNoiseTestSettings settings, ApplicationSettings appSettings, DeviceCapabilities capabilities, string selectedDevice, string appDataPath,
+                                      List<InputChannel> inputs, List<OutputChannel> outputs, IDictionary<int, string> inputsActive, IDictionary<int, string> outputsActive,
+                                      string inputsActiveString, List<ActiveChannel> channels, List<CrossChannel> cross)
+        {
+            applicationSettings = appSettings;
+            deviceCapabilities = capabilities;
+            SelectedDevice = selectedDevice;
+            userAppDataPath = appDataPath;
+            InputChannels = inputs;
+            OutputChannels = outputs;
+            activeInputs = inputsActive;
+            activeOutputs = outputsActive;
+            activeInputsString = inputsActiveString;
+            activeChannels = channels;
+            crossChannels = cross;
+            randomNoiseTestSettings = settings;
+            recording = true;
+            RandomNoiseTest(settings);
+        }
+
         private void RandomNoiseTest(RandomNoiseTestSettings randomNoiseTestSettings)
         {
             RandomSettings randomSettingsOutput = new RandomSettings();
@@ -42,7 +66,7 @@ namespace PriraTo
             {
                 switch (OutputChannels[ch].SignalType)
                 {
-                    case GeneratorSignalType.Random:
+                    case GeneratorSignalType.White:
                     case GeneratorSignalType.Pink:
 
                         if (OutputChannels[ch].IsActive)
@@ -197,7 +221,7 @@ namespace PriraTo
 
             // The processing thread is started before playback, so the circular buffer is already
             // being drained when the first audio callbacks arrive.
-            processDataThread = new Thread(ProcessData);
+            processDataThread = new Thread(processRandomNoiseTestData);
             // timeSignalIn holds one buffer of every input channel. timeSignalInFloat holds one
             // interleaved buffer of the active inputs only.
             timeSignalIn = new double[deviceCapabilities.BufferSize, InputChannels.Count];
@@ -898,11 +922,11 @@ namespace PriraTo
                     {
                         // A channel listed as a response in crossChannels is measured against its
                         // own reference. Other inputs fall back to the first active output.
-                        if (crossChannels.Find(x => x.RespId == activeChannels[i].ChannelId) != null)
+                        if (crossChannels.Find(x => x.RespId == activeChannels[i].Id) != null)
                         {
-                            string response = crossChannels.Find(x => x.RespId == activeChannels[i].ChannelId).RespChannelName;
+                            string response = crossChannels.Find(x => x.RespId == activeChannels[i].Id).RespChannelName;
 
-                            string reference = crossChannels.Find(x => x.RespId == activeChannels[i].ChannelId).RefChannelName;
+                            string reference = crossChannels.Find(x => x.RespId == activeChannels[i].Id).RefChannelName;
 
                             ActiveChannel respChannel = activeChannels.Find(x => x.ChannelName == response);
 
@@ -1602,7 +1626,7 @@ namespace PriraTo
 
                     for (int ch = 0; ch < OutputChannels.Count; ch++)
                     {
-                        if (OutputChannels[ch].IsActive && (OutputChannels[ch].SignalType == GeneratorSignalType.Random || OutputChannels[ch].SignalType == GeneratorSignalType.Pink))
+                        if (OutputChannels[ch].IsActive && (OutputChannels[ch].SignalType == GeneratorSignalType.White || OutputChannels[ch].SignalType == GeneratorSignalType.Pink))
                         {
                             autoSpectrums[overallCount] = new AutoSpectrumData(OutputChannels[ch].Name, frequencyOUT.ToArray());
 
@@ -2890,7 +2914,7 @@ namespace PriraTo
 
                     for (int ch = 0; ch < OutputChannels.Count; ch++)
                     {
-                        if (OutputChannels[ch].IsActive && (OutputChannels[ch].SignalType == GeneratorSignalType.Random || OutputChannels[ch].SignalType == GeneratorSignalType.Pink))
+                        if (OutputChannels[ch].IsActive && (OutputChannels[ch].SignalType == GeneratorSignalType.White || OutputChannels[ch].SignalType == GeneratorSignalType.Pink))
                         {
                             autoSpectrums[overallCount] = new AutoSpectrumData(OutputChannels[ch].Name, frequencyOUT.ToArray());
 
@@ -5085,7 +5109,7 @@ namespace PriraTo
                     // channel is labelled " - L", meaning unweighted.
                     switch (randomNoiseTestSettings.AnalysisCPBSynthesisSettings.AcousticWeightingType)
                     {
-                        case AcousticWeightingTypes.None:
+                        case AcousticWeightingTypes.Linear:
                             weighting = " - L";
                             break;
 
@@ -5112,7 +5136,7 @@ namespace PriraTo
 
                     for (int ch = 0; ch < OutputChannels.Count; ch++)
                     {
-                        if (OutputChannels[ch].IsActive && (OutputChannels[ch].SignalType == GeneratorSignalType.Random || OutputChannels[ch].SignalType == GeneratorSignalType.Pink))
+                        if (OutputChannels[ch].IsActive && (OutputChannels[ch].SignalType == GeneratorSignalType.White || OutputChannels[ch].SignalType == GeneratorSignalType.Pink))
                         {
                             autoSpectrums[overallCount] = new AutoSpectrumData(OutputChannels[ch].Name, frequencyOUT.ToArray());
 
@@ -5147,7 +5171,7 @@ namespace PriraTo
                         }
                     }
 
-                    if (randomNoiseTestSettings.AnalysisCPBSynthesisSettings.AcousticWeightingType == AcousticWeightingTypes.None)
+                    if (randomNoiseTestSettings.AnalysisCPBSynthesisSettings.AcousticWeightingType == AcousticWeightingTypes.Linear)
                     {
                         for (int ch = 0; ch < activeChannels.Count; ch++)
                         {
@@ -5391,7 +5415,7 @@ namespace PriraTo
 
                         switch (randomNoiseTestSettings.AnalysisCPBSettings.AcousticWeightingType)
                         {
-                            case AcousticWeightingTypes.None:
+                            case AcousticWeightingTypes.Linear:
                                 break;
 
 
@@ -5518,7 +5542,7 @@ namespace PriraTo
 
                     switch (randomNoiseTestSettings.AnalysisCPBSettings.AcousticWeightingType)
                     {
-                        case AcousticWeightingTypes.None:
+                        case AcousticWeightingTypes.Linear:
                             weighting = " - L";
                             break;
 
@@ -5545,7 +5569,7 @@ namespace PriraTo
 
                     for (int ch = 0; ch < OutputChannels.Count; ch++)
                     {
-                        if (OutputChannels[ch].IsActive && (OutputChannels[ch].SignalType == GeneratorSignalType.Random || OutputChannels[ch].SignalType == GeneratorSignalType.Pink))
+                        if (OutputChannels[ch].IsActive && (OutputChannels[ch].SignalType == GeneratorSignalType.White || OutputChannels[ch].SignalType == GeneratorSignalType.Pink))
                         {
                             autoSpectrums[overallCount] = new AutoSpectrumData(OutputChannels[ch].Name, frequencyOUT.ToArray());
 

@@ -9,7 +9,6 @@ using NAudio.Wave;
 using System.Numerics;
 using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.LinearAlgebra.Double;
-using static PriraTo.ProtocolUSBPacketDevice;
 
 namespace PriraTo
 {

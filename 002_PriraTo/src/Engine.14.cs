@@ -2,12 +2,9 @@ using System;
 using System.Linq;
 using NAudio.Wave;
 using Hdf5DotNetTools;
-using IppWrapper;
 using MathNet.Numerics.LinearAlgebra;
 
 using System.Windows.Forms;
-using PriraTo.Utils;
-using PriraTo.Processing;
 using static MathNet.Numerics.LinearAlgebra.Matrix<float>;
 
 namespace PriraTo

@@ -142,7 +142,7 @@ namespace PriraTo
             //*******************
             // Launch recording
             //*******************
-            processDataThread = new Thread(this.ProcessData);
+            processDataThread = new Thread(this.processWaveformStreaminTestData);
             // These buffers hold one device buffer. timeSignalIn has one column per input channel,
             // active or not. timeSignalInFloat holds only the active inputs, interleaved.
             timeSignalIn = new double[deviceCapabilities.BufferSize, InputChannels.Count];
@@ -548,10 +548,10 @@ namespace PriraTo
                 {
                     if (crossChannels != null)
                     {
-                        if (crossChannels.Find(x => x.RespName == activeChannels[i].ChannelName) != null)
+                        if (crossChannels.Find(x => x.RespChannelName == activeChannels[i].ChannelName) != null)
                         {
-                            respChannelName = crossChannels.Find(x => x.RespName == activeChannels[i].ChannelName).RespChannelName;
-                            refChannelName = crossChannels.Find(x => x.RespName == activeChannels[i].ChannelName).RefChannelName;
+                            respChannelName = crossChannels.Find(x => x.RespChannelName == activeChannels[i].ChannelName).RespChannelName;
+                            refChannelName = crossChannels.Find(x => x.RespChannelName == activeChannels[i].ChannelName).RefChannelName;
                             ActiveChannel respChannel = activeChannels.Find(x => x.ChannelName == respChannelName);
                             ActiveChannel refChannel = activeChannels.Find(x => x.ChannelName == refChannelName);
                             // Input against an output reference: the reference signal is that
@@ -1424,9 +1424,9 @@ namespace PriraTo
                         respName = activeChannels[i].ChannelName;
                         // A channel without a couple keeps only its own name. A channel with a
                         // couple is named "response - reference".
-                        if (crossChannels.Find(x => x.RespName == activeChannels[i].ChannelName) != null)
+                        if (crossChannels.Find(x => x.RespChannelName == activeChannels[i].ChannelName) != null)
                         {
-                            refName = crossChannels.Find(x => x.RespName == activeChannels[i].ChannelName).RefChannelName;
+                            refName = crossChannels.Find(x => x.RespChannelName == activeChannels[i].ChannelName).RefChannelName;
                         }
                         else
                         {
@@ -2996,7 +2996,7 @@ namespace PriraTo
                     {
                         // The weighting suffix goes only on labels of pressure inputs. Outputs and
                         // other units are always labelled " - L".
-                        case AcousticWeightingTypes.FLAT: weighting = " - L"; break;
+                        case AcousticWeightingTypes.Linear: weighting = " - L"; break;
                         case AcousticWeightingTypes.A: weighting = " - A weighted"; break;
                         case AcousticWeightingTypes.B: weighting = " - B weighted"; break;
                         case AcousticWeightingTypes.C: weighting = " - C weighted"; break;
@@ -3033,7 +3033,7 @@ namespace PriraTo
                     }
 
                     // Complete autospectra
-                    if (waveformStreamingTestSettings.AnalysisCPBSynthesisSettings.AcousticWeightingType == AcousticWeightingTypes.FLAT)
+                    if (waveformStreamingTestSettings.AnalysisCPBSynthesisSettings.AcousticWeightingType == AcousticWeightingTypes.Linear)
                     {
                         for (int i = 0; i < activeChannels.Count; ++i)
                         {
@@ -3229,7 +3229,7 @@ namespace PriraTo
                         Matrix<double> weightedBlock = inputBlock.Clone();
                         switch (waveformStreamingTestSettings.AnalysisCPBSettings.AcousticWeightingType)
                         {
-                            case AcousticWeightingTypes.FLAT:
+                            case AcousticWeightingTypes.Linear:
                                 break;
                             case AcousticWeightingTypes.A:
                                 // Columns hold the outputs first, so input column j maps to
@@ -3288,7 +3288,7 @@ namespace PriraTo
 
                     switch (waveformStreamingTestSettings.AnalysisCPBSettings.AcousticWeightingType)
                     {
-                        case AcousticWeightingTypes.FLAT:
+                        case AcousticWeightingTypes.Linear:
                             break;
                         case AcousticWeightingTypes.A:
                             // The weighting filter state is shared, so it is released after the
@@ -3323,7 +3323,7 @@ namespace PriraTo
                     weighting = "";
                     switch (waveformStreamingTestSettings.AnalysisCPBSettings.AcousticWeightingType)
                     {
-                        case AcousticWeightingTypes.FLAT: weighting = " - L"; break;
+                        case AcousticWeightingTypes.Linear: weighting = " - L"; break;
                         case AcousticWeightingTypes.A: weighting = " - A weighted"; break;
                         case AcousticWeightingTypes.B: weighting = " - B weighted"; break;
                         case AcousticWeightingTypes.C: weighting = " - C weighted"; break;

@@ -5,7 +5,6 @@ using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.IntegralTransforms;
 using MathNet.Numerics.LinearAlgebra.Double;
 using MathNet.Numerics.LinearAlgebra.Factorization;
-using UsbLibrary;
 using NAudio.Mixer;
 using Hdf5DotNetTools;
 

@@ -214,7 +214,7 @@ namespace PriraTo
             #region Prepare Execution Thread and Data
 
             // Thread
-            processDataThread = new Thread(ProcessData);
+            processDataThread = new Thread(processStepSineTestData);
 
             // Data
             timeSignalIn = new double[deviceCapabilities.BufferSize, InputChannels.Count];

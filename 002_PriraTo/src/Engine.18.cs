@@ -24,7 +24,6 @@ using MathNet.Numerics.LinearAlgebra.Solvers;
 using NAudio.CoreAudioApi.Interfaces;
 using NAudio.Midi;
 using NAudio.Mixer;
-using META;
 namespace PriraTo
 {
     public partial class Engine : IDisposable

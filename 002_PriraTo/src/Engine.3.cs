@@ -561,7 +561,7 @@ namespace PriraTo
             inputCalibrationSettings.AnalysisFFTSettings.AveragingType = SignalProcessing.Library.AveragingTypes.Linear;
             // Zero overlap means consecutive Hann blocks do not share samples.
             inputCalibrationSettings.AnalysisFFTSettings.Overlap = 0.0;
-            inputCalibrationSettings.AnalysisFFTSettings.ResponseWeightingType = SignalProcessing.Library.WeightingTypes.Hann;
+            inputCalibrationSettings.AnalysisFFTSettings.ResponseWeightingType = SignalProcessing.Library.WeightingTypes.Hanning;
             // Both averaging times follow the measurement duration, so averaging spans the whole
             // measurement.
             inputCalibrationSettings.AnalysisFFTSettings.AveragingTime = duration;
@@ -707,7 +707,7 @@ namespace PriraTo
             outputCalibrationSettings.AnalysisFFTSettings.BlockSize = fftblockSize;
             outputCalibrationSettings.AnalysisFFTSettings.AveragingType = SignalProcessing.Library.AveragingTypes.Linear;
             outputCalibrationSettings.AnalysisFFTSettings.Overlap = 0.0;
-            outputCalibrationSettings.AnalysisFFTSettings.ResponseWeightingType = SignalProcessing.Library.WeightingTypes.Hann;
+            outputCalibrationSettings.AnalysisFFTSettings.ResponseWeightingType = SignalProcessing.Library.WeightingTypes.Hanning;
             // Averaging covers the full duration, as in the input calibration.
             outputCalibrationSettings.AnalysisFFTSettings.AveragingTime = duration;
             outputCalibrationSettings.AnalysisFFTSettings.ExpAveragingTime = duration;
@@ -856,8 +856,8 @@ namespace PriraTo
             equalizationSettings.AnalysisFFTSettings.Overlap = overlap;
             // Rectangular windows on both reference and response, where the calibration settings
             // use Hann.
-            equalizationSettings.AnalysisFFTSettings.ReferenceWeightingType = SignalProcessing.Library.WeightingTypes.Rectangular;
-            equalizationSettings.AnalysisFFTSettings.ResponseWeightingType = SignalProcessing.Library.WeightingTypes.Rectangular;
+            equalizationSettings.AnalysisFFTSettings.ReferenceWeightingType = SignalProcessing.Library.WeightingTypes.Uniform;
+            equalizationSettings.AnalysisFFTSettings.ResponseWeightingType = SignalProcessing.Library.WeightingTypes.Uniform;
             equalizationSettings.AnalysisFFTSettings.AveragingTime = duration;
             // An FRF is computed with the H1 estimator, which needs a reference channel. That
             // reference is set on the next lines.

@@ -1,7 +1,4 @@
 using System;
-using Audio.Types;
-using Audio.Systems;
-using LanguageDictionaryClass;
 using System.IO;
 using System.Xml.Serialization;
 using System.Reflection;

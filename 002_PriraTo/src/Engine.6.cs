@@ -1,4 +1,3 @@
-using PriraTo.DAQ;
 using SignalProcessing.Library;
 using System;
 using System.IO;

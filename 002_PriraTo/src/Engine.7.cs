@@ -20,21 +20,17 @@ using MathNet.Numerics.LinearAlgebra.Complex;
 using MathNet.Numerics.IntegralTransforms;
 using MathNet.Numerics.Statistics;
 
-using IntegerFormats.Library;
 
 using NAudio;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 
-using SignalGenerator.Library;
 using SignalProcessing.Library;
-using SPLCalculator.Library;
 
 using LibUsbDotNet;
 using LibUsbDotNet.Info;
 using LibUsbDotNet.LibUsb;
 using LibUsbDotNet.Main;
-using hid;
 
 
 namespace PriraTo
@@ -1788,8 +1784,8 @@ namespace PriraTo
 
                             switch (randomNoiseTestSettings.AnalysisFFTSettings.AveragingType)
                             {
-                                case AveragingTypes.Fixed:
-                                case AveragingTypes.Continuous:
+                                case AveragingTypes.Linear:
+                                case AveragingTypes.MaxHold:
                                     OnFeedback("SETUP", "Averages = " + randomNoiseTestSettings.AnalysisFFTSettings.Averages);
                                     OnFeedback("SETUP", "Averaging Time = " + randomNoiseTestSettings.AnalysisFFTSettings.AveragingTime + " s");
                                     break;
@@ -1819,8 +1815,8 @@ namespace PriraTo
 
                             switch (randomNoiseTestSettings.AnalysisCPBSynthesisSettings.AveragingType)
                             {
-                                case AveragingTypes.Fixed:
-                                case AveragingTypes.Continuous:
+                                case AveragingTypes.Linear:
+                                case AveragingTypes.MaxHold:
                                     OnFeedback("SETUP", "Averages = " + randomNoiseTestSettings.AnalysisCPBSynthesisSettings.Averages);
                                     OnFeedback("SETUP", "Averaging Time = " + randomNoiseTestSettings.AnalysisCPBSynthesisSettings.AveragingTime + " s");
                                     break;
@@ -1845,7 +1841,7 @@ namespace PriraTo
 
                             switch (randomNoiseTestSettings.AnalysisCPBSettings.AveragingType)
                             {
-                                case AveragingTypes.Fixed:
+                                case AveragingTypes.Linear:
                                     OnFeedback("SETUP", "Averaging Time = " + randomNoiseTestSettings.AnalysisCPBSettings.AveragingTime + " s");
                                     break;
 
@@ -1933,7 +1929,7 @@ namespace PriraTo
                                                         // Only one cross channel is kept per response
                                                         // channel. A response already in crossChannels is
                                                         // not added twice.
-                                                        if (crossChannels.Find(cros => cros.RespChannelId == activeChannels[i].Id) == null)
+                                                        if (crossChannels.Find(cros => cros.RespId == activeChannels[i].Id) == null)
                                                         {
                                                             crossChannels.Add(new CrossChannel(activeChannels[i].Id, activeChannels[i].ChannelName, inchan.SensitivityUnit.Replace("mV/", ""), activeChannels.Find(act => act.ChannelName == inchan.ReferenceChannelName).Id, inchan.ReferenceChannelName, outchanRef.SensitivityUnit.Replace("/V", "")));
                                                         }
@@ -1943,7 +1939,7 @@ namespace PriraTo
                                                         // A reference that is an active input uses that
                                                         // input's unit without the "mV/" prefix.
                                                         InputChannel inchanRef = InputChannels.Find(ch => ch.Name == activeChannels.Find(act => act.ChannelName == inchan.ReferenceChannelName).ChannelName);
-                                                        if (crossChannels.Find(cros => cros.RespChannelId == activeChannels[i].Id) == null)
+                                                        if (crossChannels.Find(cros => cros.RespId == activeChannels[i].Id) == null)
                                                         {
                                                             crossChannels.Add(new CrossChannel(activeChannels[i].Id, activeChannels[i].ChannelName, inchan.SensitivityUnit.Replace("mV/", ""), activeChannels.Find(act => act.ChannelName == inchan.ReferenceChannelName).Id, inchan.ReferenceChannelName, inchanRef.SensitivityUnit.Replace("mV/", "")));
                                                         }
@@ -1963,7 +1959,7 @@ namespace PriraTo
                                                 {
                                                     if (activeChannels.Find(act => act.ChannelName == outchan.ReferenceChannelName).ChannelType == "output")
                                                     {
-                                                        if (crossChannels.Find(cros => cros.RespChannelId == activeChannels[i].Id) == null)
+                                                        if (crossChannels.Find(cros => cros.RespId == activeChannels[i].Id) == null)
                                                         {
                                                             OutputChannel outchanRef = OutputChannels.Find(ch => ch.Name == activeChannels.Find(act => act.ChannelName == outchan.ReferenceChannelName).ChannelName);
                                                             crossChannels.Add(new CrossChannel(activeChannels[i].Id, activeChannels[i].ChannelName, outchan.SensitivityUnit.Replace("/V", ""), activeChannels.Find(act => act.ChannelName == outchan.ReferenceChannelName).Id, outchan.ReferenceChannelName, outchanRef.SensitivityUnit.Replace("/V", "")));
@@ -2166,8 +2162,8 @@ namespace PriraTo
 
                             switch (sweptSineTestSettings.AnalysisFFTSettings.AveragingType)
                             {
-                                case AveragingTypes.Fixed:
-                                case AveragingTypes.Continuous:
+                                case AveragingTypes.Linear:
+                                case AveragingTypes.MaxHold:
                                     OnFeedback("SETUP", "Averages = " + sweptSineTestSettings.AnalysisFFTSettings.Averages);
                                     OnFeedback("SETUP", "Averaging Time = " + sweptSineTestSettings.AnalysisFFTSettings.AveragingTime + " s");
                                     break;
@@ -2196,8 +2192,8 @@ namespace PriraTo
                             OnFeedback("SETUP", "Averaging Type = " + sweptSineTestSettings.AnalysisCPBSynthesisSettings.AveragingType);
                             switch (sweptSineTestSettings.AnalysisCPBSynthesisSettings.AveragingType)
                             {
-                                case AveragingTypes.Fixed:
-                                case AveragingTypes.Continuous:
+                                case AveragingTypes.Linear:
+                                case AveragingTypes.MaxHold:
                                     OnFeedback("SETUP", "Averages = " + sweptSineTestSettings.AnalysisCPBSynthesisSettings.Averages);
                                     OnFeedback("SETUP", "Averaging Time = " + sweptSineTestSettings.AnalysisCPBSynthesisSettings.AveragingTime + " s");
                                     break;
@@ -2222,7 +2218,7 @@ namespace PriraTo
 
                             switch (sweptSineTestSettings.AnalysisCPBSettings.AveragingType)
                             {
-                                case AveragingTypes.Fixed:
+                                case AveragingTypes.Linear:
                                     OnFeedback("SETUP", "Averaging Time = " + sweptSineTestSettings.AnalysisCPBSettings.AveragingTime + " s");
                                     break;
 
@@ -2303,7 +2299,7 @@ namespace PriraTo
                                                     if (activeChannels.Find(act => act.ChannelName == inchan.ReferenceChannelName).ChannelType == "output")
                                                     {
                                                         OutputChannel outchanRef = OutputChannels.Find(ch => ch.Name == activeChannels.Find(act => act.ChannelName == inchan.ReferenceChannelName).ChannelName);
-                                                        if (crossChannels.Find(cros => cros.RespChannelId == activeChannels[i].Id) == null)
+                                                        if (crossChannels.Find(cros => cros.RespId == activeChannels[i].Id) == null)
                                                         {
                                                             crossChannels.Add(new CrossChannel(activeChannels[i].Id, activeChannels[i].ChannelName, inchan.SensitivityUnit.Replace("mV/", ""), activeChannels.Find(act => act.ChannelName == inchan.ReferenceChannelName).Id, inchan.ReferenceChannelName, outchanRef.SensitivityUnit.Replace("/V", "")));
                                                         }
@@ -2311,7 +2307,7 @@ namespace PriraTo
                                                     else
                                                     {
                                                         InputChannel inchanRef = InputChannels.Find(ch => ch.Name == activeChannels.Find(act => act.ChannelName == inchan.ReferenceChannelName).ChannelName);
-                                                        if (crossChannels.Find(cros => cros.RespChannelId == activeChannels[i].Id) == null)
+                                                        if (crossChannels.Find(cros => cros.RespId == activeChannels[i].Id) == null)
                                                         {
                                                             crossChannels.Add(new CrossChannel(activeChannels[i].Id, activeChannels[i].ChannelName, inchan.SensitivityUnit.Replace("mV/", ""), activeChannels.Find(act => act.ChannelName == inchan.ReferenceChannelName).Id, inchan.ReferenceChannelName, inchanRef.SensitivityUnit.Replace("mV/", "")));
                                                         }
@@ -2331,7 +2327,7 @@ namespace PriraTo
                                                 {
                                                     if (activeChannels.Find(act => act.ChannelName == outchan.ReferenceChannelName).ChannelType == "output")
                                                     {
-                                                        if (crossChannels.Find(cros => cros.RespChannelId == activeChannels[i].Id) == null)
+                                                        if (crossChannels.Find(cros => cros.RespId == activeChannels[i].Id) == null)
                                                         {
                                                             OutputChannel outchanRef = OutputChannels.Find(ch => ch.Name == activeChannels.Find(act => act.ChannelName == outchan.ReferenceChannelName).ChannelName);
                                                             crossChannels.Add(new CrossChannel(activeChannels[i].Id, activeChannels[i].ChannelName, outchan.SensitivityUnit.Replace("/V", ""), activeChannels.Find(act => act.ChannelName == outchan.ReferenceChannelName).Id, outchan.ReferenceChannelName, outchanRef.SensitivityUnit.Replace("/V", "")));
@@ -2582,8 +2578,8 @@ namespace PriraTo
 
                             switch (waveformStreamingTestSettings.AnalysisFFTSettings.AveragingType)
                             {
-                                case AveragingTypes.Fixed:
-                                case AveragingTypes.Continuous:
+                                case AveragingTypes.Linear:
+                                case AveragingTypes.MaxHold:
                                     OnFeedback("SETUP", "Averages = " + waveformStreamingTestSettings.AnalysisFFTSettings.Averages);
                                     OnFeedback("SETUP", "Averaging Time = " + waveformStreamingTestSettings.AnalysisFFTSettings.AveragingTime + " s");
                                     break;
@@ -2612,8 +2608,8 @@ namespace PriraTo
                             OnFeedback("SETUP", "Averaging Type = " + waveformStreamingTestSettings.AnalysisCPBSynthesisSettings.AveragingType);
                             switch (waveformStreamingTestSettings.AnalysisCPBSynthesisSettings.AveragingType)
                             {
-                                case AveragingTypes.Fixed:
-                                case AveragingTypes.Continuous:
+                                case AveragingTypes.Linear:
+                                case AveragingTypes.MaxHold:
                                     OnFeedback("SETUP", "Averages = " + waveformStreamingTestSettings.AnalysisCPBSynthesisSettings.Averages);
                                     OnFeedback("SETUP", "Averaging Time = " + waveformStreamingTestSettings.AnalysisCPBSynthesisSettings.AveragingTime + " s");
                                     break;
@@ -2637,7 +2633,7 @@ namespace PriraTo
                             OnFeedback("SETUP", "Averaging Type = " + waveformStreamingTestSettings.AnalysisCPBSettings.AveragingType);
                             switch (waveformStreamingTestSettings.AnalysisCPBSettings.AveragingType) 
                             {
-                                case AveragingTypes.Fixed:
+                                case AveragingTypes.Linear:
                                     OnFeedback("SETUP", "Averaging Time = " + waveformStreamingTestSettings.AnalysisCPBSettings.AveragingTime + " s");
                                     break;
 
@@ -2717,7 +2713,7 @@ namespace PriraTo
                                                     if (activeChannels.Find(act => act.ChannelName == inchan.ReferenceChannelName).ChannelType == "output")
                                                     {
                                                         OutputChannel outchanRef = OutputChannels.Find(ch => ch.Name == activeChannels.Find(act => act.ChannelName == inchan.ReferenceChannelName).ChannelName);
-                                                        if (crossChannels.Find(cros => cros.RespChannelId == activeChannels[i].Id) == null)
+                                                        if (crossChannels.Find(cros => cros.RespId == activeChannels[i].Id) == null)
                                                         {
                                                             crossChannels.Add(new CrossChannel(activeChannels[i].Id, activeChannels[i].ChannelName, inchan.SensitivityUnit.Replace("mV/", ""), activeChannels.Find(act => act.ChannelName == inchan.ReferenceChannelName).Id, inchan.ReferenceChannelName, outchanRef.SensitivityUnit.Replace("/V", "")));
                                                         }
@@ -2725,7 +2721,7 @@ namespace PriraTo
                                                     else
                                                     {
                                                         InputChannel inchanRef = InputChannels.Find(ch => ch.Name == activeChannels.Find(act => act.ChannelName == inchan.ReferenceChannelName).ChannelName);
-                                                        if (crossChannels.Find(cros => cros.RespChannelId == activeChannels[i].Id) == null)
+                                                        if (crossChannels.Find(cros => cros.RespId == activeChannels[i].Id) == null)
                                                         {
                                                             crossChannels.Add(new CrossChannel(activeChannels[i].Id, activeChannels[i].ChannelName, inchan.SensitivityUnit.Replace("mV/", ""), activeChannels.Find(act => act.ChannelName == inchan.ReferenceChannelName).Id, inchan.ReferenceChannelName, inchanRef.SensitivityUnit.Replace("mV/", "")));
                                                         }
@@ -2745,7 +2741,7 @@ namespace PriraTo
                                                 {
                                                     if (activeChannels.Find(act => act.ChannelName == outchan.ReferenceChannelName).ChannelType == "output")
                                                     {
-                                                        if (crossChannels.Find(cros => cros.RespChannelId == activeChannels[i].Id) == null)
+                                                        if (crossChannels.Find(cros => cros.RespId == activeChannels[i].Id) == null)
                                                         {
                                                             OutputChannel outchanRef = OutputChannels.Find(ch => ch.Name == activeChannels.Find(act => act.ChannelName == outchan.ReferenceChannelName).ChannelName);
                                                             crossChannels.Add(new CrossChannel(activeChannels[i].Id, activeChannels[i].ChannelName, outchan.SensitivityUnit.Replace("/V", ""), activeChannels.Find(act => act.ChannelName == outchan.ReferenceChannelName).Id, outchan.ReferenceChannelName, outchanRef.SensitivityUnit.Replace("/V", "")));
@@ -3027,7 +3023,7 @@ namespace PriraTo
                                                     if (activeChannels.Find(act => act.ChannelName == inchan.ReferenceChannelName).ChannelType == "output")
                                                     {
                                                         OutputChannel outchanRef = OutputChannels.Find(ch => ch.Name == activeChannels.Find(act => act.ChannelName == inchan.ReferenceChannelName).ChannelName);
-                                                        if (crossChannels.Find(cros => cros.RespChannelId == activeChannels[i].Id) == null)
+                                                        if (crossChannels.Find(cros => cros.RespId == activeChannels[i].Id) == null)
                                                         {
                                                             crossChannels.Add(new CrossChannel(activeChannels[i].Id, activeChannels[i].ChannelName, inchan.SensitivityUnit.Replace("mV/", ""), activeChannels.Find(act => act.ChannelName == inchan.ReferenceChannelName).Id, inchan.ReferenceChannelName, outchanRef.SensitivityUnit.Replace("/V", "")));
                                                         }
@@ -3035,7 +3031,7 @@ namespace PriraTo
                                                     else
                                                     {
                                                         InputChannel inchanRef = InputChannels.Find(ch => ch.Name == activeChannels.Find(act => act.ChannelName == inchan.ReferenceChannelName).ChannelName);
-                                                        if (crossChannels.Find(cros => cros.RespChannelId == activeChannels[i].Id) == null)
+                                                        if (crossChannels.Find(cros => cros.RespId == activeChannels[i].Id) == null)
                                                         {
                                                             crossChannels.Add(new CrossChannel(activeChannels[i].Id, activeChannels[i].ChannelName, inchan.SensitivityUnit.Replace("mV/", ""), activeChannels.Find(act => act.ChannelName == inchan.ReferenceChannelName).Id, inchan.ReferenceChannelName, inchanRef.SensitivityUnit.Replace("mV/", "")));
                                                         }
@@ -3055,7 +3051,7 @@ namespace PriraTo
                                                 {
                                                     if (activeChannels.Find(act => act.ChannelName == outchan.ReferenceChannelName).ChannelType == "output")
                                                     {
-                                                        if (crossChannels.Find(cros => cros.RespChannelId == activeChannels[i].Id) == null)
+                                                        if (crossChannels.Find(cros => cros.RespId == activeChannels[i].Id) == null)
                                                         {
                                                             OutputChannel outchanRef = OutputChannels.Find(ch => ch.Name == activeChannels.Find(act => act.ChannelName == outchan.ReferenceChannelName).ChannelName);
                                                             crossChannels.Add(new CrossChannel(activeChannels[i].Id, activeChannels[i].ChannelName, outchan.SensitivityUnit.Replace("/V", ""), activeChannels.Find(act => act.ChannelName == outchan.ReferenceChannelName).Id, outchan.ReferenceChannelName, outchanRef.SensitivityUnit.Replace("/V", "")));

@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Management;
-using NWM.MathLibraryWrapper;
 using NAudio.Wave;
 using NAudio.Wave.Asio;
 using System.Linq;
 using System.Security.AccessControl;
-using Contourlib;
-using Signal_Processing_Library;
 
 namespace PriraTo
 {

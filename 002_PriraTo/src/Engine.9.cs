@@ -58,7 +58,7 @@ namespace PriraTo
             // overlap, spread over the whole test duration. They are written over whatever the
             // caller passed in before being saved.
             outputCalibrationSettings.AnalysisFFTSettings.SamplingFrequency = (int)deviceCapabilities.SampleRate;
-            outputCalibrationSettings.AnalysisFFTSettings.ResponseWeightingType = WeightingTypes.Linear;
+            outputCalibrationSettings.AnalysisFFTSettings.ResponseWeightingType = WeightingTypes.Uniform;
             outputCalibrationSettings.AnalysisFFTSettings.AveragingType = AveragingTypes.Linear;
             outputCalibrationSettings.AnalysisFFTSettings.Overlap = 0;
             outputCalibrationSettings.AnalysisFFTSettings.AveragingTime = outputCalibrationSettings.Duration;

@@ -170,7 +170,7 @@ namespace PriraTo
             processDataThread = new Thread(delegate () {
                 // Incoming audio is handled on a separate thread so the ASIO callback only has to
                 // queue buffers.
-                DataArrivedProcessing();
+                processSweptSineTestData();
             });
             // The buffers are sized from the device buffer size. timeSignalIn covers every input
             // channel, while timeSignalInFloat holds interleaved samples for the active inputs
@@ -1410,7 +1410,7 @@ namespace PriraTo
                             signalWeightedMat[row, col] = interleavedSamples[k];
                         }
                         sweptsineFFTProcessing.Processing(signalWeightedMat);
-                        OnMultiSIMOFFTProcessingResultsUpdated(i, sweptSineTestSettings.AnalysisFFTSettings.Averages, (double)startSample / deviceCapabilities.SampleRate, 0, sweptsineFFTProcessing.TimeAxis.ToArray(), sweptsineFFTProcessing.FrequencyAxis.ToArray(), sweptsineFFTProcessing.TimeBlock.ToArray(), sweptsineFFTProcessing.AutoSpectrum.ToArray());
+                        OnMultiSIMOFFTProcessingResultsUpdated(i, sweptSineTestSettings.AnalysisFFTSettings.Averages, (double)startSample / deviceCapabilities.SampleRate, 0, sweptsineFFTProcessing.TimeAxis.ToArray(), sweptsineFFTProcessing.FrequencyAxis.ToArray(), sweptsineFFTProcessing.TimeBlock.ToArray(), sweptsineFFTProcessing.AutoSpectrum.ToArray(), null, null, null, null, null);
                     }
                     sweptsineFFTProcessing.ResultsUpdated -= new MultiSIMOFFTProcessing.ResultsUpdatedEventHandler(SweptsineFFTProcessing_ResultsUpdated);
 
@@ -2287,7 +2287,7 @@ namespace PriraTo
                                     // Amplitude and phase are worked out from the stored real and
                                     // imaginary parts.
                                     respStr += "," + phaseAssignedSpectrumDataArray[n].GetAmplitude(i).ToString();
-                                    respStr += "," + phaseAssignedSpectrumDataArray[n].GetPhase(i).ToString();
+                                    respStr += "," + phaseAssignedSpectrumDataArray[n].GetPhase(i, true).ToString();
                                 }
                                 writerResponse.WriteLine(respStr);
                             }
@@ -3652,7 +3652,7 @@ namespace PriraTo
                                         respStr += "," + crossSpectrumDataArray[n].Real[i].ToString();
                                         respStr += "," + crossSpectrumDataArray[n].Imaginary[i].ToString();
                                         respStr += "," + crossSpectrumDataArray[n].GetAmplitude(i).ToString();
-                                        respStr += "," + crossSpectrumDataArray[n].GetPhase(i).ToString();
+                                        respStr += "," + crossSpectrumDataArray[n].GetPhase(i, true).ToString();
                                     }
                                     writerResponse.WriteLine(respStr);
                                 }
@@ -3699,7 +3699,7 @@ namespace PriraTo
                                     respStr += "," + frfDataArray[n].Real[i].ToString();
                                     respStr += "," + frfDataArray[n].Imaginary[i].ToString();
                                     respStr += "," + frfDataArray[n].GetAmplitude(i).ToString();
-                                    respStr += "," + frfDataArray[n].GetPhase(i).ToString();
+                                    respStr += "," + frfDataArray[n].GetPhase(i, true).ToString();
                                 }
                                 writerResponse.WriteLine(respStr);
                             }
@@ -3849,19 +3849,19 @@ namespace PriraTo
                     string weight = "";
                     switch (sweptSineTestSettings.AnalysisCPBSynthesisSettings.AcousticWeightingType)
                     {
-                        case AcousticWeightingTypes.NoWeighting:
+                        case AcousticWeightingTypes.Linear:
                             weight = " - L";
                             break;
-                        case AcousticWeightingTypes.AWeighting:
+                        case AcousticWeightingTypes.A:
                             weight = " - A weighted";
                             break;
-                        case AcousticWeightingTypes.BWeighting:
+                        case AcousticWeightingTypes.B:
                             weight = " - B weighted";
                             break;
-                        case AcousticWeightingTypes.CWeighting:
+                        case AcousticWeightingTypes.C:
                             weight = " - C weighted";
                             break;
-                        case AcousticWeightingTypes.DWeighting:
+                        case AcousticWeightingTypes.D:
                             weight = " - D weighted";
                             break;
                     }
@@ -3897,7 +3897,7 @@ namespace PriraTo
                     }
                     // Weighted results are used only for Pa channels. All others always take the
                     // unweighted CPB spectrum.
-                    if (sweptSineTestSettings.AnalysisCPBSynthesisSettings.AcousticWeightingType == AcousticWeightingTypes.NoWeighting)
+                    if (sweptSineTestSettings.AnalysisCPBSynthesisSettings.AcousticWeightingType == AcousticWeightingTypes.Linear)
                     {
                         for (k = 0; k < activeChannels.Count; k++)
                         {
@@ -4082,12 +4082,12 @@ namespace PriraTo
                         Matrix<double> signalWeightedMatReduced = signalWeightedMat.Clone();
                         switch (sweptSineTestSettings.AnalysisCPBSettings.AcousticWeightingType)
                         {
-                            case AcousticWeightingTypes.NoWeighting:
+                            case AcousticWeightingTypes.Linear:
                                 //
                                 // Do nothing.
                                 //
                                 break;
-                            case AcousticWeightingTypes.AWeighting:
+                            case AcousticWeightingTypes.A:
                                 // Weighting starts after the output columns. InputChannels[j -
                                 // outputs] assumes the active inputs are the first entries of
                                 // InputChannels.
@@ -4103,7 +4103,7 @@ namespace PriraTo
                                     }
                                 }
                                 break;
-                            case AcousticWeightingTypes.BWeighting:
+                            case AcousticWeightingTypes.B:
                                 for (j = activeOutputs.Count; j < activeChannels.Count; j++)
                                 {
                                     if (InputChannels[j - activeOutputs.Count].SensitivityUnit.Contains("Pa"))
@@ -4113,7 +4113,7 @@ namespace PriraTo
                                     }
                                 }
                                 break;
-                            case AcousticWeightingTypes.CWeighting:
+                            case AcousticWeightingTypes.C:
                                 for (j = activeOutputs.Count; j < activeChannels.Count; j++)
                                 {
                                     if (InputChannels[j - activeOutputs.Count].SensitivityUnit.Contains("Pa"))
@@ -4123,7 +4123,7 @@ namespace PriraTo
                                     }
                                 }
                                 break;
-                            case AcousticWeightingTypes.DWeighting:
+                            case AcousticWeightingTypes.D:
                                 for (j = activeOutputs.Count; j < activeChannels.Count; j++)
                                 {
                                     if (InputChannels[j - activeOutputs.Count].SensitivityUnit.Contains("Pa"))
@@ -4143,21 +4143,21 @@ namespace PriraTo
                     // no leftover state.
                     switch (sweptSineTestSettings.AnalysisCPBSettings.AcousticWeightingType)
                     {
-                        case AcousticWeightingTypes.NoWeighting:
+                        case AcousticWeightingTypes.Linear:
                             //
                             // Do nothing.
                             //
                             break;
-                        case AcousticWeightingTypes.AWeighting:
+                        case AcousticWeightingTypes.A:
                             AcousticWeigthing.DisposeIIRAWeightingFilter();
                             break;
-                        case AcousticWeightingTypes.BWeighting:
+                        case AcousticWeightingTypes.B:
                             AcousticWeigthing.DisposeIIRBWeightingFilter();
                             break;
-                        case AcousticWeightingTypes.CWeighting:
+                        case AcousticWeightingTypes.C:
                             AcousticWeigthing.DisposeIIRCWeightingFilter();
                             break;
-                        case AcousticWeightingTypes.DWeighting:
+                        case AcousticWeightingTypes.D:
                             AcousticWeigthing.DisposeIIRDWeightingFilter();
                             break;
                     }
@@ -4177,19 +4177,19 @@ namespace PriraTo
                     weight = "";
                     switch (sweptSineTestSettings.AnalysisCPBSettings.AcousticWeightingType)
                     {
-                        case AcousticWeightingTypes.NoWeighting:
+                        case AcousticWeightingTypes.Linear:
                             weight = " - L";
                             break;
-                        case AcousticWeightingTypes.AWeighting:
+                        case AcousticWeightingTypes.A:
                             weight = " - A weighted";
                             break;
-                        case AcousticWeightingTypes.BWeighting:
+                        case AcousticWeightingTypes.B:
                             weight = " - B weighted";
                             break;
-                        case AcousticWeightingTypes.CWeighting:
+                        case AcousticWeightingTypes.C:
                             weight = " - C weighted";
                             break;
-                        case AcousticWeightingTypes.DWeighting:
+                        case AcousticWeightingTypes.D:
                             weight = " - D weighted";
                             break;
                     }

@@ -79,6 +79,16 @@ namespace PriraTo
             RefChannelUnit = refunit;
         }
 
+        /// <summary>
+        /// Active-channel index of the response: the one that StepSineTest looks cross channels up by.
+        /// </summary>
+        public int Number { get { return RespId; } }
+
+        /// <summary>
+        /// 1-based [response, reference] autospectrum columns, e.g. "[2, 3]".
+        /// </summary>
+        public string RefMatrixIndex { get { return "[" + (RespId + 1) + ", " + (RefId + 1) + "]"; } }
+
     }
     public class InputChannel
     {

@@ -119,7 +119,7 @@ namespace PriraTo
             // latencies of 10 ms and 12 ms add another 0.022 s.
             duration = duration + ((double)4 * deviceCapabilities.BufferSize / (double)deviceCapabilities.SampleRate) + ((double)deviceCapabilities.InputLatencyTime / (double)1000) + ((double)deviceCapabilities.OutputLatencyTime / (double)1000);
 
-            processDataThread = new Thread(processDataProcedure);
+            processDataThread = new Thread(processWaveformStreaminTestData);
             timeSignalIn = new double[deviceCapabilities.BufferSize, InputChannels.Count];
             timeSignalInFloat = new float[activeInputs.Count * deviceCapabilities.BufferSize];
             // The input buffer holds up to 1000 blocks for the processing thread to consume while
@@ -2612,19 +2612,19 @@ namespace PriraTo
                     // other channel is labelled " - L", meaning unweighted.
                     switch (waveformStreamingTestSettings.AnalysisCPBSynthesisSettings.AcousticWeightingType)
                     {
-                        case AcousticWeightingTypes.None:
+                        case AcousticWeightingTypes.Linear:
                             autoSpectrumName2 = " - L";
                             break;
-                        case AcousticWeightingTypes.AWeighted:
+                        case AcousticWeightingTypes.A:
                             autoSpectrumName2 = " - A weighted";
                             break;
-                        case AcousticWeightingTypes.BWeighted:
+                        case AcousticWeightingTypes.B:
                             autoSpectrumName2 = " - B weighted";
                             break;
-                        case AcousticWeightingTypes.CWeighted:
+                        case AcousticWeightingTypes.C:
                             autoSpectrumName2 = " - C weighted";
                             break;
-                        case AcousticWeightingTypes.DWeighted:
+                        case AcousticWeightingTypes.D:
                             autoSpectrumName2 = " - D weighted";
                             break;
                         default:
@@ -2657,7 +2657,7 @@ namespace PriraTo
 
                     // With a weighting selected, only pascal channels take the weighted spectrum.
                     // All other channels keep the linear one.
-                    if (waveformStreamingTestSettings.AnalysisCPBSynthesisSettings.AcousticWeightingType == AcousticWeightingTypes.None)
+                    if (waveformStreamingTestSettings.AnalysisCPBSynthesisSettings.AcousticWeightingType == AcousticWeightingTypes.Linear)
                         for (int a = 0; a < activeChannels.Count; ++a)
                             autoSpectrums[a].Amplitude = waveformstreamingCPBSynthesisProcessing.ResCPBAutoSpectrum.Column(a).ToArray();
                     else
@@ -2807,9 +2807,9 @@ namespace PriraTo
                         Matrix<double> A = inputMat.Clone();
                         switch (waveformStreamingTestSettings.AnalysisCPBSettings.AcousticWeightingType)
                         {
-                            case AcousticWeightingTypes.None:
+                            case AcousticWeightingTypes.Linear:
                                 break;
-                            case AcousticWeightingTypes.AWeighted:
+                            case AcousticWeightingTypes.A:
                                 // Weighting starts after the output columns, because outputs come
                                 // first in each frame. a - activeOutputs.Count is used as the
                                 // index into InputChannels.
@@ -2825,7 +2825,7 @@ namespace PriraTo
                                     }
                                 }
                                 break;
-                            case AcousticWeightingTypes.BWeighted:
+                            case AcousticWeightingTypes.B:
                                 for (int a = activeOutputs.Count; a < activeChannels.Count; ++a)
                                 {
                                     if (InputChannels[a - activeOutputs.Count].SensitivityUnit.Contains("Pa"))
@@ -2835,7 +2835,7 @@ namespace PriraTo
                                     }
                                 }
                                 break;
-                            case AcousticWeightingTypes.CWeighted:
+                            case AcousticWeightingTypes.C:
                                 for (int a = activeOutputs.Count; a < activeChannels.Count; ++a)
                                 {
                                     if (InputChannels[a - activeOutputs.Count].SensitivityUnit.Contains("Pa"))
@@ -2845,7 +2845,7 @@ namespace PriraTo
                                     }
                                 }
                                 break;
-                            case AcousticWeightingTypes.DWeighted:
+                            case AcousticWeightingTypes.D:
                                 for (int a = activeOutputs.Count; a < activeChannels.Count; ++a)
                                 {
                                     if (InputChannels[a - activeOutputs.Count].SensitivityUnit.Contains("Pa"))
@@ -2865,18 +2865,18 @@ namespace PriraTo
                     firstTime = true;
                     switch (waveformStreamingTestSettings.AnalysisCPBSettings.AcousticWeightingType)
                     {
-                        case AcousticWeightingTypes.AWeighted:
+                        case AcousticWeightingTypes.A:
                             // The weighting filter keeps its state between calls, so it is
                             // disposed here and the next run starts from a fresh filter.
                             AcousticWeigthing.DisposeIIRAWeightingFilter();
                             break;
-                        case AcousticWeightingTypes.BWeighted:
+                        case AcousticWeightingTypes.B:
                             AcousticWeigthing.DisposeIIRBWeightingFilter();
                             break;
-                        case AcousticWeightingTypes.CWeighted:
+                        case AcousticWeightingTypes.C:
                             AcousticWeigthing.DisposeIIRCWeightingFilter();
                             break;
-                        case AcousticWeightingTypes.DWeighted:
+                        case AcousticWeightingTypes.D:
                             AcousticWeigthing.DisposeIIRDWeightingFilter();
                             break;
                         default:
@@ -2893,19 +2893,19 @@ namespace PriraTo
                     autoSpectrumName2 = "";
                     switch (waveformStreamingTestSettings.AnalysisCPBSettings.AcousticWeightingType)
                     {
-                        case AcousticWeightingTypes.None:
+                        case AcousticWeightingTypes.Linear:
                             autoSpectrumName2 = " - L";
                             break;
-                        case AcousticWeightingTypes.AWeighted:
+                        case AcousticWeightingTypes.A:
                             autoSpectrumName2 = " - A weighted";
                             break;
-                        case AcousticWeightingTypes.BWeighted:
+                        case AcousticWeightingTypes.B:
                             autoSpectrumName2 = " - B weighted";
                             break;
-                        case AcousticWeightingTypes.CWeighted:
+                        case AcousticWeightingTypes.C:
                             autoSpectrumName2 = " - C weighted";
                             break;
-                        case AcousticWeightingTypes.DWeighted:
+                        case AcousticWeightingTypes.D:
                             autoSpectrumName2 = " - D weighted";
                             break;
                         default:

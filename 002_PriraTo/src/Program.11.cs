@@ -1,11 +1,8 @@
-using PriraTo.MusaEngine;
 using NAudio.Wave;
 using System;
 using MathNet.Numerics.LinearAlgebra;
 using System.Management;
 using System.Linq;
-using PriraTo.AmplifierDevices;
-using static PriraTo.AmplifierDevices.ASIO;
 using Convert = System.Convert;
 
 namespace PriraTo

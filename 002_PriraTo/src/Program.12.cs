@@ -227,7 +227,7 @@ namespace PriraTo
 
             // The processing thread consumes the recorded buffers from the circular buffer. It
             // must be running before playback starts so that no callback data is dropped.
-            processDataThread = new Thread(ProcessData);
+            processDataThread = new Thread(processStepSineTestData);
             // Sized to one device buffer per input channel, which matches the block handed over by
             // each audio callback.
             timeSignalIn = new double[deviceCapabilities.BufferSize, InputChannels.Count];
@@ -1534,7 +1534,7 @@ namespace PriraTo
             // prefix.
             var timeStamp = DateTime.Now;
 
-            var MixedData = new Program.MixedData();
+            var MixedData = new MixedData();
 
             if (stepSineTestSettings.DistortionAnalysisSettings.CalculateTHD)
             {
@@ -2138,7 +2138,7 @@ namespace PriraTo
                         switch (stepSineTestSettings.ResultFileFormatType)
                         {
                             case ResultFileFormatTypes.XML:
-                                var serializer = new XmlSerializer(typeof(Program.MixedData));
+                                var serializer = new XmlSerializer(typeof(MixedData));
                                 // The XML file name uses the current time rather than timeStamp,
                                 // so it can differ from the other file names by a second.
                                 using (var textWriter = new StreamWriter(dataFolder + "\\Step Sine Test - " + DateTime.Now.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + stepSineTestSettings.Filename + " - Results.xml", false))
@@ -2516,7 +2516,7 @@ namespace PriraTo
                         switch (stepSineTestSettings.ResultFileFormatType)
                         {
                             case ResultFileFormatTypes.XML:
-                                var serializer = new XmlSerializer(typeof(Program.MixedData));
+                                var serializer = new XmlSerializer(typeof(MixedData));
                                 using (var textWriter = new StreamWriter(dataFolder + "\\Step Sine Test - " + timeStamp.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + stepSineTestSettings.Filename + " - Results.xml", false))
                                 {
                                     serializer.Serialize(textWriter, MixedData);
@@ -2820,7 +2820,7 @@ namespace PriraTo
                                 }
                                 break;
 
-                            case SignalProcessing.Library.FRFEstimatorTypes.Multithread:
+                            case SignalProcessing.Library.FRFEstimatorTypes.H2:
                                 {
                                     var tuples = Partitioner.Create(0, crossChannels.Count);
 
@@ -3494,7 +3494,7 @@ namespace PriraTo
                         switch (stepSineTestSettings.ResultFileFormatType)
                         {
                             case ResultFileFormatTypes.XML:
-                                var serializer = new XmlSerializer(typeof(Program.MixedData));
+                                var serializer = new XmlSerializer(typeof(MixedData));
                                 using (var textWriter = new StreamWriter(dataFolder + "\\Step Sine Test - " + timeStamp.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + stepSineTestSettings.Filename + " - Results.xml", false))
                                 {
                                     serializer.Serialize(textWriter, MixedData);

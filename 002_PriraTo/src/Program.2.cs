@@ -1869,7 +1869,7 @@ namespace PriraTo
                                         // Linear and vector averaging print the block count and
                                         // the time. Exponential averaging uses its own Exp fields.
                                         case SignalProcessing.Library.AveragingTypes.Linear:
-                                        case SignalProcessing.Library.AveragingTypes.Vector:
+                                        case SignalProcessing.Library.AveragingTypes.MaxHold:
                                             {
                                                 Console.WriteLine("Averages = " + randomNoiseTestSettings.AnalysisFFTSettings.Averages);
                                                 Console.WriteLine("Averaging Time = " + randomNoiseTestSettings.AnalysisFFTSettings.AveragingTime + " s");
@@ -1901,7 +1901,7 @@ namespace PriraTo
                                     switch (randomNoiseTestSettings.AnalysisCPBSynthesisSettings.AveragingType)
                                     {
                                         case SignalProcessing.Library.AveragingTypes.Linear:
-                                        case SignalProcessing.Library.AveragingTypes.Vector:
+                                        case SignalProcessing.Library.AveragingTypes.MaxHold:
                                             {
                                                 Console.WriteLine("Averages = " + randomNoiseTestSettings.AnalysisCPBSynthesisSettings.Averages);
                                                 Console.WriteLine("Averaging Time = " + randomNoiseTestSettings.AnalysisCPBSynthesisSettings.AveragingTime + " s");
@@ -2021,7 +2021,7 @@ namespace PriraTo
                                                         OutputChannel outchan = OutputChannels.Find(x => x.Name == inchan.ReferenceChannelName);
                                                         // This prevents adding the same response/reference
                                                         // id pair twice.
-                                                        if (crossChannels.Find(x => (x.RespChannelId == activeChannels.Find(y => y.ChannelNumber == inchan.Number && y.ChannelType == "input").Id) && (x.RefChannelId == activeChannels.Find(y => y.ChannelName == inchan.ReferenceChannelName).Id)) == null)
+                                                        if (crossChannels.Find(x => (x.RespId == activeChannels.Find(y => y.ChannelNumber == inchan.Number && y.ChannelType == "input").Id) && (x.RefId == activeChannels.Find(y => y.ChannelName == inchan.ReferenceChannelName).Id)) == null)
                                                         {
                                                             crossChannels.Add(new CrossChannel(activeChannels[i].Id, activeChannels[i].ChannelName, inchan.SensitivityUnit.Replace("mV/", ""), activeChannels.Find(x => x.ChannelName == inchan.ReferenceChannelName).Id, inchan.ReferenceChannelName, outchan.SensitivityUnit.Replace("/V", "")));
                                                         }
@@ -2029,7 +2029,7 @@ namespace PriraTo
                                                     else
                                                     {
                                                         InputChannel inchan2 = InputChannels.Find(x => x.Name == inchan.ReferenceChannelName);
-                                                        if (crossChannels.Find(x => (x.RespChannelId == activeChannels.Find(y => y.ChannelNumber == inchan.Number && y.ChannelType == "input").Id) && (x.RefChannelId == activeChannels.Find(y => y.ChannelName == inchan.ReferenceChannelName).Id)) == null)
+                                                        if (crossChannels.Find(x => (x.RespId == activeChannels.Find(y => y.ChannelNumber == inchan.Number && y.ChannelType == "input").Id) && (x.RefId == activeChannels.Find(y => y.ChannelName == inchan.ReferenceChannelName).Id)) == null)
                                                         {
                                                             crossChannels.Add(new CrossChannel(activeChannels[i].Id, activeChannels[i].ChannelName, inchan.SensitivityUnit.Replace("mV/", ""), activeChannels.Find(x => x.ChannelName == inchan.ReferenceChannelName).Id, inchan.ReferenceChannelName, inchan2.SensitivityUnit.Replace("mV/", "")));
                                                         }
@@ -2049,7 +2049,7 @@ namespace PriraTo
                                                 {
                                                     if (activeChannels.Find(x => x.ChannelName == outchan.ReferenceChannelName).ChannelType == "output")
                                                     {
-                                                        if (crossChannels.Find(x => (x.RespChannelId == activeChannels.Find(y => y.ChannelNumber == outchan.Number && y.ChannelType == "output").Id) && (x.RefChannelId == activeChannels.Find(y => y.ChannelName == outchan.ReferenceChannelName).Id)) == null)
+                                                        if (crossChannels.Find(x => (x.RespId == activeChannels.Find(y => y.ChannelNumber == outchan.Number && y.ChannelType == "output").Id) && (x.RefId == activeChannels.Find(y => y.ChannelName == outchan.ReferenceChannelName).Id)) == null)
                                                         {
                                                             OutputChannel outchan2 = OutputChannels.Find(x => x.Name == outchan.ReferenceChannelName);
                                                             crossChannels.Add(new CrossChannel(activeChannels[i].Id, activeChannels[i].ChannelName, outchan.SensitivityUnit.Replace("/V", ""), activeChannels.Find(x => x.ChannelName == outchan.ReferenceChannelName).Id, outchan.ReferenceChannelName, outchan2.SensitivityUnit.Replace("/V", "")));
@@ -2264,7 +2264,7 @@ namespace PriraTo
                                     switch (sweptSineTestSettings.AnalysisFFTSettings.AveragingType)
                                     {
                                         case SignalProcessing.Library.AveragingTypes.Linear:
-                                        case SignalProcessing.Library.AveragingTypes.Vector:
+                                        case SignalProcessing.Library.AveragingTypes.MaxHold:
                                             {
                                                 Console.WriteLine("Averages = " + sweptSineTestSettings.AnalysisFFTSettings.Averages);
                                                 Console.WriteLine("Averaging Time = " + sweptSineTestSettings.AnalysisFFTSettings.AveragingTime + " s");
@@ -2296,7 +2296,7 @@ namespace PriraTo
                                     switch (sweptSineTestSettings.AnalysisCPBSynthesisSettings.AveragingType)
                                     {
                                         case SignalProcessing.Library.AveragingTypes.Linear:
-                                        case SignalProcessing.Library.AveragingTypes.Vector:
+                                        case SignalProcessing.Library.AveragingTypes.MaxHold:
                                             {
                                                 Console.WriteLine("Averages = " + sweptSineTestSettings.AnalysisCPBSynthesisSettings.Averages);
                                                 Console.WriteLine("Averaging Time = " + sweptSineTestSettings.AnalysisCPBSynthesisSettings.AveragingTime + " s");
@@ -2403,7 +2403,7 @@ namespace PriraTo
                                                     if (activeChannels.Find(x => x.ChannelName == inchan.ReferenceChannelName).ChannelType == "output")
                                                     {
                                                         OutputChannel outchan = OutputChannels.Find(x => x.Name == inchan.ReferenceChannelName);
-                                                        if (crossChannels.Find(x => (x.RespChannelId == activeChannels.Find(y => y.ChannelNumber == inchan.Number && y.ChannelType == "input").Id) && (x.RefChannelId == activeChannels.Find(y => y.ChannelName == inchan.ReferenceChannelName).Id)) == null)
+                                                        if (crossChannels.Find(x => (x.RespId == activeChannels.Find(y => y.ChannelNumber == inchan.Number && y.ChannelType == "input").Id) && (x.RefId == activeChannels.Find(y => y.ChannelName == inchan.ReferenceChannelName).Id)) == null)
                                                         {
                                                             crossChannels.Add(new CrossChannel(activeChannels[i].Id, activeChannels[i].ChannelName, inchan.SensitivityUnit.Replace("mV/", ""), activeChannels.Find(x => x.ChannelName == inchan.ReferenceChannelName).Id, inchan.ReferenceChannelName, outchan.SensitivityUnit.Replace("/V", "")));
                                                         }
@@ -2411,7 +2411,7 @@ namespace PriraTo
                                                     else
                                                     {
                                                         InputChannel inchan2 = InputChannels.Find(x => x.Name == inchan.ReferenceChannelName);
-                                                        if (crossChannels.Find(x => (x.RespChannelId == activeChannels.Find(y => y.ChannelNumber == inchan.Number && y.ChannelType == "input").Id) && (x.RefChannelId == activeChannels.Find(y => y.ChannelName == inchan.ReferenceChannelName).Id)) == null)
+                                                        if (crossChannels.Find(x => (x.RespId == activeChannels.Find(y => y.ChannelNumber == inchan.Number && y.ChannelType == "input").Id) && (x.RefId == activeChannels.Find(y => y.ChannelName == inchan.ReferenceChannelName).Id)) == null)
                                                         {
                                                             crossChannels.Add(new CrossChannel(activeChannels[i].Id, activeChannels[i].ChannelName, inchan.SensitivityUnit.Replace("mV/", ""), activeChannels.Find(x => x.ChannelName == inchan.ReferenceChannelName).Id, inchan.ReferenceChannelName, inchan2.SensitivityUnit.Replace("mV/", "")));
                                                         }
@@ -2431,7 +2431,7 @@ namespace PriraTo
                                                 {
                                                     if (activeChannels.Find(x => x.ChannelName == outchan.ReferenceChannelName).ChannelType == "output")
                                                     {
-                                                        if (crossChannels.Find(x => (x.RespChannelId == activeChannels.Find(y => y.ChannelNumber == outchan.Number && y.ChannelType == "output").Id) && (x.RefChannelId == activeChannels.Find(y => y.ChannelName == outchan.ReferenceChannelName).Id)) == null)
+                                                        if (crossChannels.Find(x => (x.RespId == activeChannels.Find(y => y.ChannelNumber == outchan.Number && y.ChannelType == "output").Id) && (x.RefId == activeChannels.Find(y => y.ChannelName == outchan.ReferenceChannelName).Id)) == null)
                                                         {
                                                             OutputChannel outchan2 = OutputChannels.Find(x => x.Name == outchan.ReferenceChannelName);
                                                             crossChannels.Add(new CrossChannel(activeChannels[i].Id, activeChannels[i].ChannelName, outchan.SensitivityUnit.Replace("/V", ""), activeChannels.Find(x => x.ChannelName == outchan.ReferenceChannelName).Id, outchan.ReferenceChannelName, outchan2.SensitivityUnit.Replace("/V", "")));
@@ -2709,7 +2709,7 @@ namespace PriraTo
                                     switch (waveformStreamingTestSettings.AnalysisFFTSettings.AveragingType)
                                     {
                                         case SignalProcessing.Library.AveragingTypes.Linear:
-                                        case SignalProcessing.Library.AveragingTypes.Vector:
+                                        case SignalProcessing.Library.AveragingTypes.MaxHold:
                                             {
                                                 Console.WriteLine("Averages = " + waveformStreamingTestSettings.AnalysisFFTSettings.Averages);
                                                 Console.WriteLine("Averaging Time = " + waveformStreamingTestSettings.AnalysisFFTSettings.AveragingTime + " s");
@@ -2741,7 +2741,7 @@ namespace PriraTo
                                     switch (waveformStreamingTestSettings.AnalysisCPBSynthesisSettings.AveragingType)
                                     {
                                         case SignalProcessing.Library.AveragingTypes.Linear:
-                                        case SignalProcessing.Library.AveragingTypes.Vector:
+                                        case SignalProcessing.Library.AveragingTypes.MaxHold:
                                             {
                                                 Console.WriteLine("Averages = " + waveformStreamingTestSettings.AnalysisCPBSynthesisSettings.Averages);
                                                 Console.WriteLine("Averaging Time = " + waveformStreamingTestSettings.AnalysisCPBSynthesisSettings.AveragingTime + " s");
@@ -2848,7 +2848,7 @@ namespace PriraTo
                                                     if (activeChannels.Find(x => x.ChannelName == inchan.ReferenceChannelName).ChannelType == "output")
                                                     {
                                                         OutputChannel outchan = OutputChannels.Find(x => x.Name == inchan.ReferenceChannelName);
-                                                        if (crossChannels.Find(x => (x.RespChannelId == activeChannels.Find(y => y.ChannelNumber == inchan.Number && y.ChannelType == "input").Id) && (x.RefChannelId == activeChannels.Find(y => y.ChannelName == inchan.ReferenceChannelName).Id)) == null)
+                                                        if (crossChannels.Find(x => (x.RespId == activeChannels.Find(y => y.ChannelNumber == inchan.Number && y.ChannelType == "input").Id) && (x.RefId == activeChannels.Find(y => y.ChannelName == inchan.ReferenceChannelName).Id)) == null)
                                                         {
                                                             crossChannels.Add(new CrossChannel(activeChannels[i].Id, activeChannels[i].ChannelName, inchan.SensitivityUnit.Replace("mV/", ""), activeChannels.Find(x => x.ChannelName == inchan.ReferenceChannelName).Id, inchan.ReferenceChannelName, outchan.SensitivityUnit.Replace("/V", "")));
                                                         }
@@ -2856,7 +2856,7 @@ namespace PriraTo
                                                     else
                                                     {
                                                         InputChannel inchan2 = InputChannels.Find(x => x.Name == inchan.ReferenceChannelName);
-                                                        if (crossChannels.Find(x => (x.RespChannelId == activeChannels.Find(y => y.ChannelNumber == inchan.Number && y.ChannelType == "input").Id) && (x.RefChannelId == activeChannels.Find(y => y.ChannelName == inchan.ReferenceChannelName).Id)) == null)
+                                                        if (crossChannels.Find(x => (x.RespId == activeChannels.Find(y => y.ChannelNumber == inchan.Number && y.ChannelType == "input").Id) && (x.RefId == activeChannels.Find(y => y.ChannelName == inchan.ReferenceChannelName).Id)) == null)
                                                         {
                                                             crossChannels.Add(new CrossChannel(activeChannels[i].Id, activeChannels[i].ChannelName, inchan.SensitivityUnit.Replace("mV/", ""), activeChannels.Find(x => x.ChannelName == inchan.ReferenceChannelName).Id, inchan.ReferenceChannelName, inchan2.SensitivityUnit.Replace("mV/", "")));
                                                         }
@@ -2876,7 +2876,7 @@ namespace PriraTo
                                                 {
                                                     if (activeChannels.Find(x => x.ChannelName == outchan.ReferenceChannelName).ChannelType == "output")
                                                     {
-                                                        if (crossChannels.Find(x => (x.RespChannelId == activeChannels.Find(y => y.ChannelNumber == outchan.Number && y.ChannelType == "output").Id) && (x.RefChannelId == activeChannels.Find(y => y.ChannelName == outchan.ReferenceChannelName).Id)) == null)
+                                                        if (crossChannels.Find(x => (x.RespId == activeChannels.Find(y => y.ChannelNumber == outchan.Number && y.ChannelType == "output").Id) && (x.RefId == activeChannels.Find(y => y.ChannelName == outchan.ReferenceChannelName).Id)) == null)
                                                         {
                                                             OutputChannel outchan2 = OutputChannels.Find(x => x.Name == outchan.ReferenceChannelName);
                                                             crossChannels.Add(new CrossChannel(activeChannels[i].Id, activeChannels[i].ChannelName, outchan.SensitivityUnit.Replace("/V", ""), activeChannels.Find(x => x.ChannelName == outchan.ReferenceChannelName).Id, outchan.ReferenceChannelName, outchan2.SensitivityUnit.Replace("/V", "")));
@@ -3168,7 +3168,7 @@ namespace PriraTo
                                                     if (activeChannels.Find(x => x.ChannelName == inchan.ReferenceChannelName).ChannelType == "output")
                                                     {
                                                         OutputChannel outchan = OutputChannels.Find(x => x.Name == inchan.ReferenceChannelName);
-                                                        if (crossChannels.Find(x => (x.RespChannelId == activeChannels.Find(y => y.ChannelNumber == inchan.Number && y.ChannelType == "input").Id) && (x.RefChannelId == activeChannels.Find(y => y.ChannelName == inchan.ReferenceChannelName).Id)) == null)
+                                                        if (crossChannels.Find(x => (x.RespId == activeChannels.Find(y => y.ChannelNumber == inchan.Number && y.ChannelType == "input").Id) && (x.RefId == activeChannels.Find(y => y.ChannelName == inchan.ReferenceChannelName).Id)) == null)
                                                         {
                                                             crossChannels.Add(new CrossChannel(activeChannels[i].Id, activeChannels[i].ChannelName, inchan.SensitivityUnit.Replace("mV/", ""), activeChannels.Find(x => x.ChannelName == inchan.ReferenceChannelName).Id, inchan.ReferenceChannelName, outchan.SensitivityUnit.Replace("/V", "")));
                                                         }
@@ -3176,7 +3176,7 @@ namespace PriraTo
                                                     else
                                                     {
                                                         InputChannel inchan2 = InputChannels.Find(x => x.Name == inchan.ReferenceChannelName);
-                                                        if (crossChannels.Find(x => (x.RespChannelId == activeChannels.Find(y => y.ChannelNumber == inchan.Number && y.ChannelType == "input").Id) && (x.RefChannelId == activeChannels.Find(y => y.ChannelName == inchan.ReferenceChannelName).Id)) == null)
+                                                        if (crossChannels.Find(x => (x.RespId == activeChannels.Find(y => y.ChannelNumber == inchan.Number && y.ChannelType == "input").Id) && (x.RefId == activeChannels.Find(y => y.ChannelName == inchan.ReferenceChannelName).Id)) == null)
                                                         {
                                                             crossChannels.Add(new CrossChannel(activeChannels[i].Id, activeChannels[i].ChannelName, inchan.SensitivityUnit.Replace("mV/", ""), activeChannels.Find(x => x.ChannelName == inchan.ReferenceChannelName).Id, inchan.ReferenceChannelName, inchan2.SensitivityUnit.Replace("mV/", "")));
                                                         }
@@ -3196,7 +3196,7 @@ namespace PriraTo
                                                 {
                                                     if (activeChannels.Find(x => x.ChannelName == outchan.ReferenceChannelName).ChannelType == "output")
                                                     {
-                                                        if (crossChannels.Find(x => (x.RespChannelId == activeChannels.Find(y => y.ChannelNumber == outchan.Number && y.ChannelType == "output").Id) && (x.RefChannelId == activeChannels.Find(y => y.ChannelName == outchan.ReferenceChannelName).Id)) == null)
+                                                        if (crossChannels.Find(x => (x.RespId == activeChannels.Find(y => y.ChannelNumber == outchan.Number && y.ChannelType == "output").Id) && (x.RefId == activeChannels.Find(y => y.ChannelName == outchan.ReferenceChannelName).Id)) == null)
                                                         {
                                                             OutputChannel outchan2 = OutputChannels.Find(x => x.Name == outchan.ReferenceChannelName);
                                                             crossChannels.Add(new CrossChannel(activeChannels[i].Id, activeChannels[i].ChannelName, outchan.SensitivityUnit.Replace("/V", ""), activeChannels.Find(x => x.ChannelName == outchan.ReferenceChannelName).Id, outchan.ReferenceChannelName, outchan2.SensitivityUnit.Replace("/V", "")));

@@ -13,7 +13,6 @@ using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.Providers;
 using NAudio.Wave;
 using SignalProcessing.Library;
-using SignalProcessing.Library.Filter;
 using Complex = System.Numerics.Complex;
 
 namespace PriraTo
@@ -29,7 +28,7 @@ namespace PriraTo
         private static bool InputChannelCalibration(CalibrationSettings calibrationSettings, int inchanidx, List<double> harmonicsTHD = null)
         {
             calibrationSettings.AnalysisFFTSettings.SamplingFrequency = (int)deviceCapabilities.SampleRate;
-            calibrationSettings.AnalysisFFTSettings.ResponseWeightingType = WeightingTypes.FlatTop;
+            calibrationSettings.AnalysisFFTSettings.ResponseWeightingType = WeightingTypes.Flattop;
             calibrationSettings.AnalysisFFTSettings.AveragingType = AveragingTypes.Linear;
             calibrationSettings.AnalysisFFTSettings.Overlap = 0;
             calibrationSettings.AnalysisFFTSettings.AveragingTime = calibrationSettings.Duration;
@@ -526,7 +525,7 @@ namespace PriraTo
 
             // Set settings
             outputCalibrationSettings.AnalysisFFTSettings.SamplingFrequency = (int)deviceCapabilities.SampleRate;
-            outputCalibrationSettings.AnalysisFFTSettings.ResponseWeightingType = WeightingTypes.FlatTop;
+            outputCalibrationSettings.AnalysisFFTSettings.ResponseWeightingType = WeightingTypes.Flattop;
             outputCalibrationSettings.AnalysisFFTSettings.AveragingType = AveragingTypes.Linear;
             outputCalibrationSettings.AnalysisFFTSettings.Overlap = 0;
             outputCalibrationSettings.AnalysisFFTSettings.AveragingTime = outputCalibrationSettings.Duration;

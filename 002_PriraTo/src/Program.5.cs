@@ -8,7 +8,6 @@ using System.IO;
 using System.Threading;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
-using Signals;
 using NAudio.Wave;
 using NAudio.CoreAudioApi;
 using LibUsbDotNet;
@@ -465,8 +464,8 @@ namespace PriraTo
                 {
                     // Define FFT parameters
                     equalizationSettings.AnalysisFFTSettings.SamplingFrequency = (int)deviceCapabilities.SampleRate;
-                    equalizationSettings.AnalysisFFTSettings.ReferenceWeightingType = SignalProcessing.Library.WeightingTypes.Exponential;
-                    equalizationSettings.AnalysisFFTSettings.ResponseWeightingType = SignalProcessing.Library.WeightingTypes.Exponential;
+                    equalizationSettings.AnalysisFFTSettings.ReferenceWeightingType = SignalProcessing.Library.WeightingTypes.Uniform;
+                    equalizationSettings.AnalysisFFTSettings.ResponseWeightingType = SignalProcessing.Library.WeightingTypes.Uniform;
                     equalizationSettings.AnalysisFFTSettings.Overlap = equalizationSettings.AnalysisFFTSettings.Overlap;
                     // The averaging time covers the whole file, so the number of averages follows
                     // from the file length, the block size and the overlap.

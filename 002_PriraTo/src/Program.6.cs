@@ -9,7 +9,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
-using PriraTo.Tools;
 using Hdf5DotNetTools;
 using HDF.PInvoke;
 using MathNet.Numerics;

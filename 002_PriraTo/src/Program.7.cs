@@ -5,6 +5,20 @@ namespace PriraTo
 {
     internal partial class Program
     {
+        /// <summary>
+        /// Random noise test: the Engine's test (Engine.12.cs), run on the console's settings and
+        /// channels, with its feedback printed.
+        /// </summary>
+        private static void RandomNoiseTest(RandomNoiseTestSettings settings)
+        {
+            using (Engine engine = new Engine(AppDomain.CurrentDomain.BaseDirectory))
+            {
+                engine.Feedback += (sender, e) => Console.WriteLine(e.Message);
+                engine.RandomNoiseTest(settings, applicationSettings, deviceCapabilities, SelectedDevice, userAppDataPath, InputChannels, OutputChannels,
+                                       activeInputs, activeOutputs, activeInputsString, activeChannels, crossChannels);
+            }
+        }
+
         private static void processRandomNoiseTestData()
         {
             while (processDataThreadRunning)

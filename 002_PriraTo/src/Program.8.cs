@@ -184,7 +184,7 @@ namespace PriraTo
             waveFileReaderGenAux = null;
 
             //Starting the thread process data
-            processDataThread = new Thread(new ThreadStart(ProcessData));
+            processDataThread = new Thread(new ThreadStart(processSweptSineTestData));
             // These buffers and the circular queue must exist before the processing thread starts,
             // because that thread reads them while audio arrives.
             timeSignalIn = new double[deviceCapabilities.BufferSize, InputChannels.Count];
@@ -4008,7 +4008,7 @@ namespace PriraTo
                     string filter = "";
                     switch (sweptSineTestSettings.AnalysisCPBSynthesisSettings.AcousticWeightingType)
                     {
-                        case AcousticWeightingTypes.None:
+                        case AcousticWeightingTypes.Linear:
                             filter = " - L";
                             break;
                         case AcousticWeightingTypes.A:
@@ -4061,7 +4061,7 @@ namespace PriraTo
 
                     switch (sweptSineTestSettings.AnalysisCPBSynthesisSettings.AcousticWeightingType)
                     {
-                        case AcousticWeightingTypes.None:
+                        case AcousticWeightingTypes.Linear:
                             for (int k = 0; k < activeChannels.Count; k++)
                             {
                                 sweptsineCPBSynthesisSpectra4[k].Amplitude = sweptsineCPBSynthesisProcessing.ResCPBAutoSpectrum.Column(k).ToArray();
@@ -4262,7 +4262,7 @@ namespace PriraTo
 
                         switch (sweptSineTestSettings.AnalysisCPBSettings.AcousticWeightingType)
                         {
-                            case AcousticWeightingTypes.None:
+                            case AcousticWeightingTypes.Linear:
                                 //nothing to do
                                 break;
                             case AcousticWeightingTypes.A:
@@ -4360,7 +4360,7 @@ namespace PriraTo
                     filter = "";
                     switch (sweptSineTestSettings.AnalysisCPBSettings.AcousticWeightingType)
                     {
-                        case AcousticWeightingTypes.None:
+                        case AcousticWeightingTypes.Linear:
                             filter = " - L";
                             break;
                         case AcousticWeightingTypes.A:

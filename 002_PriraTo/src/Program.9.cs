@@ -2,9 +2,6 @@ using System;
 using System.Linq;
 using LibUsbDotNet;
 using LibUsbDotNet.Main;
-using Numeric;
-using Device;
-using DeviceSetup;
 using MathNet.Numerics.LinearAlgebra; // import for matrix control
 using MathNet.Numerics.LinearAlgebra.Double; // import for matrix control
 using NAudio.Wave;

@@ -63,6 +63,8 @@ namespace PriraTo
         private static WaveFileWriter _writerIn; // wav audio file readers and writers
         private static WaveFileReader waveFileReaderGen = null;
         private static WaveFileWriter recordingWriterIn = null;
+        private static WaveFormat recordingWaveFormatIn;
+        private static string recordingFilenameIn;
         private static bool recording = false;
 
         // Variables for HDF5 input saving
