@@ -1,0 +1,56 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+// The programs share process-wide state (console, environment, the one stand-in device).
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PriraTo.Tests
+{
+    /// <summary>
+    /// Runs the built programs from the output folder under Mono with the device stand-ins of
+    /// stubs/, each test in a home folder of its own (settings in .config/PriraTo/PriraTo, data in
+    /// PriraTo).
+    /// </summary>
+    internal sealed class Home
+    {
+        public static readonly string Bin = Path.GetDirectoryName(new Uri(typeof(Home).Assembly.CodeBase).LocalPath);
+        public static readonly string Stubs = Path.GetFullPath(Path.Combine(Bin, "..", "stubs"));
+
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "prirato-tests", Guid.NewGuid().ToString("N"));
+        public readonly Dictionary<string, string> Env = new Dictionary<string, string>();
+
+        public Home() { Directory.CreateDirectory(Dir); }
+
+        public string Settings { get { return Path.Combine(Dir, ".config", "PriraTo", "PriraTo"); } }
+        public string Data { get { return Path.Combine(Dir, "PriraTo"); } }
+
+        /// <summary>The console program with its arguments; returns what it printed.</summary>
+        public string Console(params string[] args) { return Mono("PriraTo.exe", args); }
+
+        public string Mono(string exe, params string[] args)
+        {
+            var psi = new ProcessStartInfo("mono") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
+            psi.Arguments = Quote(Path.Combine(Bin, exe));
+            foreach (string a in args) psi.Arguments += " " + Quote(a);
+            psi.EnvironmentVariables["HOME"] = Dir;
+            psi.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Dir, ".config");
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Stubs, "registry");
+            psi.EnvironmentVariables["USB_DEVICES_ROOT"] = Path.Combine(Stubs, "usb");
+            foreach (var e in Env) psi.EnvironmentVariables[e.Key] = e.Value;
+            using (Process p = Process.Start(psi))
+            {
+                p.StandardInput.Close();
+                var err = p.StandardError.ReadToEndAsync();
+                string output = p.StandardOutput.ReadToEnd();
+                Assert.True(p.WaitForExit(300000), "timed out: " + psi.Arguments);
+                return output + err.Result;
+            }
+        }
+
+        private static string Quote(string s) { return "\"" + s.Replace("\"", "\\\"") + "\""; }
+    }
+}
