@@ -30,6 +30,18 @@ namespace PriraTo.Tests
         /// <summary>The console program with its arguments; returns what it printed.</summary>
         public string Console(params string[] args) { return Mono("PriraTo.exe", args); }
 
+        /// <summary>
+        /// Detect_Devices, then Select_Device with the index the console lists the stand-in under
+        /// (the driver list follows the registry folder's order on disk); returns that index.
+        /// </summary>
+        public int SelectDevice(bool overwriteChannels = true)
+        {
+            var match = System.Text.RegularExpressions.Regex.Match(Console("Detect_Devices"), @"Index (\d+): 3670-A-082");
+            Assert.True(match.Success, "the stand-in device is not listed");
+            Console("Select_Device", match.Groups[1].Value, overwriteChannels ? "true" : "false");
+            return int.Parse(match.Groups[1].Value);
+        }
+
         public string Mono(string exe, params string[] args)
         {
             var psi = new ProcessStartInfo("mono") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
