@@ -43,7 +43,13 @@ namespace HDF.PInvoke
         public const uint ACC_TRUNC = 0x0002;
 
         [DllImport(Lib.Name, EntryPoint = "H5Fcreate")]
-        public static extern long create(string filename, uint flags, long create_plist = H5P.DEFAULT, long access_plist = H5P.DEFAULT);
+        private static extern long Create(string filename, uint flags, long create_plist, long access_plist);
+        // The code joins paths with '\', a separator on Windows; libhdf5 here takes it literally
+        // (MONO_IOMAP maps it only for managed file calls).
+        public static long create(string filename, uint flags, long create_plist = H5P.DEFAULT, long access_plist = H5P.DEFAULT)
+        {
+            return Create(filename.Replace('\\', '/'), flags, create_plist, access_plist);
+        }
         [DllImport(Lib.Name, EntryPoint = "H5Fclose")] public static extern int close(long file_id);
     }
 
