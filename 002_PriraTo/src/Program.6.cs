@@ -406,7 +406,7 @@ namespace PriraTo
                 }
 
                 var fi = new FileInfo(strFile);
-                Export.MatlabBinaryMatrix(timedata, fi.Name.Replace(".mat", ""), strFile.Replace("_temp.wav", ".mat"), false);
+                Export.MatlabBinaryMatrix(timedata, fi.Name.Replace("_temp.wav", ""), strFile.Replace("_temp.wav", ".mat"), false);
 
                 fileIn.Close();
                 fileIn.Dispose();
