@@ -798,9 +798,7 @@ namespace PriraTo
                         {
 
                             string response = crossChannels.Find(x => x.RespChannelName == activeChannels[a].ChannelName).RespChannelName;
-                            // The reference is found by looking for this channel as a reference,
-                            // not as a response.
-                            string reference = crossChannels.Find(x => x.RefChannelName == activeChannels[a].ChannelName).RefChannelName;
+                            string reference = crossChannels.Find(x => x.RespChannelName == activeChannels[a].ChannelName).RefChannelName;
 
                             ActiveChannel respChannel = activeChannels.Find(x => x.ChannelName == response);
                             ActiveChannel refChannel = activeChannels.Find(x => x.ChannelName == reference);

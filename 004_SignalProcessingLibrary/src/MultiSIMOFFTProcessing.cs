@@ -518,9 +518,9 @@ namespace SignalProcessing.Library
                                             for (int j = range.Item1; j < range.Item2; j++)
                                             {
                                                 // H2 for couple j takes the averaged autospectrum of
-                                                // the reference channel (Item2) and column j of the
+                                                // the response channel (Item1) and column j of the
                                                 // averaged reference cross-spectrum.
-                                                Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item2), ReferenceCrossSpectrum.Column(j)));
+                                                Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item1), ReferenceCrossSpectrum.Column(j)));
                                             }
                                         });
 
@@ -804,7 +804,7 @@ namespace SignalProcessing.Library
                                         {
                                             for (int j = range.Item1; j < range.Item2; j++)
                                             {
-                                                Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item2), ReferenceCrossSpectrum.Column(j)));
+                                                Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item1), ReferenceCrossSpectrum.Column(j)));
                                             }
                                         });
 
@@ -1058,7 +1058,7 @@ namespace SignalProcessing.Library
                                         {
                                             for (int j = range.Item1; j < range.Item2; j++)
                                             {
-                                                Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item2), ReferenceCrossSpectrum.Column(j)));
+                                                Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item1), ReferenceCrossSpectrum.Column(j)));
                                             }
                                         });
 
@@ -1367,10 +1367,10 @@ namespace SignalProcessing.Library
                                                 {
                                                     for (int j = range.Item1; j < range.Item2; j++)
                                                     {
-                                                        // H2 inputs for couple j: the reference channel's
+                                                        // H2 inputs for couple j: the response channel's
                                                         // autospectrum and the averaged reference
                                                         // cross-spectrum column j.
-                                                        Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item2), ReferenceCrossSpectrum.Column(j)));
+                                                        Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item1), ReferenceCrossSpectrum.Column(j)));
                                                     }
                                                 });
 
@@ -1620,7 +1620,7 @@ namespace SignalProcessing.Library
                                                 {
                                                     for (int j = range.Item1; j < range.Item2; j++)
                                                     {
-                                                        Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item2), ReferenceCrossSpectrum.Column(j)));
+                                                        Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item1), ReferenceCrossSpectrum.Column(j)));
                                                     }
                                                 });
 
@@ -1862,7 +1862,7 @@ namespace SignalProcessing.Library
                                                 {
                                                     for (int j = range.Item1; j < range.Item2; j++)
                                                     {
-                                                        Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item2), ReferenceCrossSpectrum.Column(j)));
+                                                        Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item1), ReferenceCrossSpectrum.Column(j)));
                                                     }
                                                 });
 
@@ -2147,7 +2147,7 @@ namespace SignalProcessing.Library
                                                 {
                                                     for (int j = range.Item1; j < range.Item2; j++)
                                                     {
-                                                        Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item2), ReferenceCrossSpectrum.Column(j)));
+                                                        Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item1), ReferenceCrossSpectrum.Column(j)));
                                                     }
                                                 });
 
@@ -2386,7 +2386,7 @@ namespace SignalProcessing.Library
                                                 {
                                                     for (int j = range.Item1; j < range.Item2; j++)
                                                     {
-                                                        Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item2), ReferenceCrossSpectrum.Column(j)));
+                                                        Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item1), ReferenceCrossSpectrum.Column(j)));
                                                     }
                                                 });
 
@@ -2619,7 +2619,7 @@ namespace SignalProcessing.Library
                                                 {
                                                     for (int j = range.Item1; j < range.Item2; j++)
                                                     {
-                                                        Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item2), ReferenceCrossSpectrum.Column(j)));
+                                                        Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item1), ReferenceCrossSpectrum.Column(j)));
                                                     }
                                                 });
 
