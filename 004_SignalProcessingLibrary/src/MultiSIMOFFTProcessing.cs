@@ -593,7 +593,7 @@ namespace SignalProcessing.Library
                                         // Response channels that belong to a couple also receive
                                         // cross-spectral data chosen through their first matching
                                         // couple, via the two-argument overload.
-                                        ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(_settings.RespRefCouples[index_ref].Item2)));
+                                        ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(index_ref)));
                                     }
                                     else
                                     {
@@ -860,7 +860,7 @@ namespace SignalProcessing.Library
                                     {
                                         // Same first-matching-couple choice as in the Linear
                                         // branch; only the averages feeding it differ.
-                                        ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(_settings.RespRefCouples[index_ref].Item2)));
+                                        ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(index_ref)));
                                     }
                                     else
                                     {
@@ -1108,7 +1108,7 @@ namespace SignalProcessing.Library
 
                                     if (is_in_couples)
                                     {
-                                        ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(_settings.RespRefCouples[index_ref].Item2)));
+                                        ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(index_ref)));
                                     }
                                     else
                                     {
@@ -1426,7 +1426,7 @@ namespace SignalProcessing.Library
 
                                             if (is_in_couples)
                                             {
-                                                ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(_settings.RespRefCouples[index_ref].Item2)));
+                                                ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(index_ref)));
                                             }
                                             else
                                             {
@@ -1671,7 +1671,7 @@ namespace SignalProcessing.Library
 
                                             if (is_in_couples)
                                             {
-                                                ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(_settings.RespRefCouples[index_ref].Item2)));
+                                                ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(index_ref)));
                                             }
                                             else
                                             {
@@ -1909,7 +1909,7 @@ namespace SignalProcessing.Library
 
                                             if (is_in_couples)
                                             {
-                                                ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(_settings.RespRefCouples[index_ref].Item2)));
+                                                ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(index_ref)));
                                             }
                                             else
                                             {
@@ -2196,7 +2196,7 @@ namespace SignalProcessing.Library
 
                                             if (is_in_couples)
                                             {
-                                                ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(_settings.RespRefCouples[index_ref].Item2)));
+                                                ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(index_ref)));
                                             }
                                             else
                                             {
@@ -2433,7 +2433,7 @@ namespace SignalProcessing.Library
 
                                             if (is_in_couples)
                                             {
-                                                ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(_settings.RespRefCouples[index_ref].Item2)));
+                                                ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(index_ref)));
                                             }
                                             else
                                             {
@@ -2665,7 +2665,7 @@ namespace SignalProcessing.Library
 
                                             if (is_in_couples)
                                             {
-                                                ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(_settings.RespRefCouples[index_ref].Item2)));
+                                                ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(index_ref)));
                                             }
                                             else
                                             {

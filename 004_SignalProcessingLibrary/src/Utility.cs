@@ -1,5 +1,5 @@
 /*
- * Phase-assigned spectrum: the RMS magnitude of each bin taken from the autospectrum, with the
+ * Phase-assigned spectrum: the power magnitude of each bin taken from the autospectrum, with the
  * phase of the cross-spectrum (or FRF) against the reference channel, or zero phase without one.
  */
 using MathNet.Numerics.LinearAlgebra;
@@ -12,12 +12,12 @@ namespace SignalProcessing.Library
     {
         public static Vector<Complex> CalculatePhaseAssignedSpectrum(Vector<double> autoSpectrum)
         {
-            return Vector<Complex>.Build.Dense(autoSpectrum.Count, i => new Complex(Math.Sqrt(autoSpectrum[i]), 0));
+            return Vector<Complex>.Build.Dense(autoSpectrum.Count, i => new Complex(autoSpectrum[i], 0));
         }
 
         public static Vector<Complex> CalculatePhaseAssignedSpectrum(Vector<double> autoSpectrum, Vector<Complex> crossSpectrum)
         {
-            return Vector<Complex>.Build.Dense(autoSpectrum.Count, i => Complex.FromPolarCoordinates(Math.Sqrt(autoSpectrum[i]), crossSpectrum[i].Phase));
+            return Vector<Complex>.Build.Dense(autoSpectrum.Count, i => Complex.FromPolarCoordinates(autoSpectrum[i], crossSpectrum[i].Phase));
         }
     }
 }
