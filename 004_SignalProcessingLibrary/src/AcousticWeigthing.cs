@@ -1,17 +1,46 @@
 using MathNet.Numerics.LinearAlgebra;
+using System.Collections.Generic;
 
 namespace SignalProcessing.Library
 {
     internal static class AcousticWeigthing
     {      
         /// <summary>
-        /// Each weighting keeps a single shared filter for the whole process, so only one stream
-        /// per weighting can be in progress at a time.
+        /// The filter of the channel being weighted. Each weighting keeps one filter per channel
+        /// (ChannelFilter), so only one stream per weighting can be in progress at a time.
         /// </summary>
         internal static IIRFilter iirAWeightingFilter = null;
         internal static IIRFilter iirBWeightingFilter = null;
         internal static IIRFilter iirCWeightingFilter = null;
         internal static IIRFilter iirDWeightingFilter = null;
+
+        private static readonly Dictionary<AcousticWeightingTypes, List<IIRFilter>> channelFilters = new Dictionary<AcousticWeightingTypes, List<IIRFilter>>();
+        private static readonly Dictionary<AcousticWeightingTypes, int> nextChannel = new Dictionary<AcousticWeightingTypes, int>();
+
+        /// <summary>
+        /// One filter state per (weighting, channel). Callers weight their channels one at a time,
+        /// in the same order in every block: each call of the first block (firstblock true) makes
+        /// the next channel's filter, and later calls take the channels' filters in turn. A first
+        /// block after later blocks starts a new stream.
+        /// </summary>
+        private static IIRFilter ChannelFilter(AcousticWeightingTypes type, bool firstblock, int fs)
+        {
+            if (firstblock)
+            {
+                if (!nextChannel.ContainsKey(type) || nextChannel[type] >= 0) DisposeChannelFilters(type);
+                nextChannel[type] = -1;
+                channelFilters[type].Add(IIRFilter.CreateFilter(AcousticWeightingFilterCoefficients.GetFilterStructure(type, fs)));
+                return channelFilters[type][channelFilters[type].Count - 1];
+            }
+            nextChannel[type] = (nextChannel[type] + 1) % channelFilters[type].Count;
+            return channelFilters[type][nextChannel[type]];
+        }
+
+        private static void DisposeChannelFilters(AcousticWeightingTypes type)
+        {
+            if (channelFilters.ContainsKey(type)) foreach (IIRFilter filter in channelFilters[type]) filter.Dispose();
+            channelFilters[type] = new List<IIRFilter>();
+        }
 
         /// <summary>
         /// Applies A-weighting to one block of a stream. Pass firstblock as true for the first
@@ -26,9 +55,8 @@ namespace SignalProcessing.Library
             double[] timeVector = new double[dataSize];
 
             // Passing firstblock as false before any first block has run, or after the Dispose
-            // method for this weighting, leaves the field null and the Filter call throws.
-            if (firstblock)
-                iirAWeightingFilter = IIRFilter.CreateFilter(AcousticWeightingFilterCoefficients.GetFilterStructure(AcousticWeightingTypes.A, fs));
+            // method for this weighting, throws.
+            iirAWeightingFilter = ChannelFilter(AcousticWeightingTypes.A, firstblock, fs);
             iirAWeightingFilter.Filter(time.ToArray(), timeVector, dataSize);
 
             return Vector<double>.Build.Dense(timeVector);
@@ -43,8 +71,7 @@ namespace SignalProcessing.Library
             int dataSize = time.Length;
             double[] timeVector = new double[dataSize];
 
-            if (firstblock)
-                iirAWeightingFilter = IIRFilter.CreateFilter(AcousticWeightingFilterCoefficients.GetFilterStructure(AcousticWeightingTypes.A, fs));
+            iirAWeightingFilter = ChannelFilter(AcousticWeightingTypes.A, firstblock, fs);
             iirAWeightingFilter.Filter(time, timeVector, dataSize);
 
             return timeVector;
@@ -57,11 +84,8 @@ namespace SignalProcessing.Library
         public static Matrix<double> AWeighting(Matrix<double> time, bool firstblock, int fs)
         {
             Matrix<double> Amatrix = Matrix<double>.Build.Dense(time.RowCount, time.ColumnCount);
-            if (firstblock)
-                iirAWeightingFilter = IIRFilter.CreateFilter(AcousticWeightingFilterCoefficients.GetFilterStructure(AcousticWeightingTypes.A, fs));
 
-            // All columns run through the same filter object in order, so whatever state it holds
-            // after one column is where the next column starts.
+            // Each column is a channel with a filter state of its own.
             for (int col = 0; col < time.ColumnCount; col++)
             {
 
@@ -70,6 +94,7 @@ namespace SignalProcessing.Library
                 int dataSize = time.RowCount;
                 double[] timeVector = new double[dataSize];
 
+                iirAWeightingFilter = ChannelFilter(AcousticWeightingTypes.A, firstblock, fs);
                 iirAWeightingFilter.Filter(time.Column(col).ToArray(), timeVector, dataSize);
 
                 Amatrix.SetColumn(col, timeVector);
@@ -96,8 +121,7 @@ namespace SignalProcessing.Library
             int dataSize = time.Count;
             double[] timeVector = new double[dataSize];
 
-            if (firstblock)
-                iirBWeightingFilter = IIRFilter.CreateFilter(AcousticWeightingFilterCoefficients.GetFilterStructure(AcousticWeightingTypes.B, fs));
+            iirBWeightingFilter = ChannelFilter(AcousticWeightingTypes.B, firstblock, fs);
             iirBWeightingFilter.Filter(time.ToArray(), timeVector, dataSize);
 
             return Vector<double>.Build.Dense(timeVector);
@@ -106,8 +130,6 @@ namespace SignalProcessing.Library
         public static Matrix<double> BWeighting(Matrix<double> time, bool firstblock, int fs)
         {
             Matrix<double> Amatrix = Matrix<double>.Build.Dense(time.RowCount, time.ColumnCount);
-            if (firstblock)
-                iirBWeightingFilter = IIRFilter.CreateFilter(AcousticWeightingFilterCoefficients.GetFilterStructure(AcousticWeightingTypes.B, fs));
 
             for (int col = 0; col < time.ColumnCount; col++)
             {
@@ -115,6 +137,7 @@ namespace SignalProcessing.Library
                 int dataSize = time.RowCount;
                 double[] timeVector = new double[dataSize];
 
+                iirBWeightingFilter = ChannelFilter(AcousticWeightingTypes.B, firstblock, fs);
                 iirBWeightingFilter.Filter(time.Column(col).ToArray(), timeVector, dataSize);
 
                 Amatrix.SetColumn(col, timeVector);
@@ -127,8 +150,7 @@ namespace SignalProcessing.Library
             int dataSize = time.Length;
             double[] timeVector = new double[dataSize];
 
-            if (firstblock)
-                iirBWeightingFilter = IIRFilter.CreateFilter(AcousticWeightingFilterCoefficients.GetFilterStructure(AcousticWeightingTypes.B, fs));
+            iirBWeightingFilter = ChannelFilter(AcousticWeightingTypes.B, firstblock, fs);
             iirBWeightingFilter.Filter(time, timeVector, dataSize);
 
             return timeVector;
@@ -151,8 +173,7 @@ namespace SignalProcessing.Library
             int dataSize = time.Count;
             double[] timeVector = new double[dataSize];
 
-            if (firstblock)
-                iirCWeightingFilter = IIRFilter.CreateFilter(AcousticWeightingFilterCoefficients.GetFilterStructure(AcousticWeightingTypes.C, fs));
+            iirCWeightingFilter = ChannelFilter(AcousticWeightingTypes.C, firstblock, fs);
             iirCWeightingFilter.Filter(time.ToArray(), timeVector, dataSize);
 
             return Vector<double>.Build.Dense(timeVector);
@@ -161,8 +182,6 @@ namespace SignalProcessing.Library
         public static Matrix<double> CWeighting(Matrix<double> time, bool firstblock, int fs)
         {
             Matrix<double> Amatrix = Matrix<double>.Build.Dense(time.RowCount, time.ColumnCount);
-            if (firstblock)
-                iirCWeightingFilter = IIRFilter.CreateFilter(AcousticWeightingFilterCoefficients.GetFilterStructure(AcousticWeightingTypes.C, fs));
 
             for (int col = 0; col < time.ColumnCount; col++)
             {
@@ -170,6 +189,7 @@ namespace SignalProcessing.Library
                 int dataSize = time.RowCount;
                 double[] timeVector = new double[dataSize];
 
+                iirCWeightingFilter = ChannelFilter(AcousticWeightingTypes.C, firstblock, fs);
                 iirCWeightingFilter.Filter(time.Column(col).ToArray(), timeVector, dataSize);
 
                 Amatrix.SetColumn(col, timeVector);
@@ -182,8 +202,7 @@ namespace SignalProcessing.Library
             int dataSize = time.Length;
             double[] timeVector = new double[dataSize];
 
-            if (firstblock)
-                iirCWeightingFilter = IIRFilter.CreateFilter(AcousticWeightingFilterCoefficients.GetFilterStructure(AcousticWeightingTypes.C, fs));
+            iirCWeightingFilter = ChannelFilter(AcousticWeightingTypes.C, firstblock, fs);
             iirCWeightingFilter.Filter(time, timeVector, dataSize);
 
             return timeVector;
@@ -204,8 +223,7 @@ namespace SignalProcessing.Library
             int dataSize = time.Count;
             double[] timeVector = new double[dataSize];
 
-            if (firstblock)
-                iirDWeightingFilter = IIRFilter.CreateFilter(AcousticWeightingFilterCoefficients.GetFilterStructure(AcousticWeightingTypes.D, fs));
+            iirDWeightingFilter = ChannelFilter(AcousticWeightingTypes.D, firstblock, fs);
             iirDWeightingFilter.Filter(time.ToArray(), timeVector, dataSize);
 
             return Vector<double>.Build.Dense(timeVector);
@@ -214,8 +232,6 @@ namespace SignalProcessing.Library
         public static Matrix<double> DWeighting(Matrix<double> time, bool firstblock, int fs)
         {
             Matrix<double> Amatrix = Matrix<double>.Build.Dense(time.RowCount, time.ColumnCount);
-            if (firstblock)
-                iirDWeightingFilter = IIRFilter.CreateFilter(AcousticWeightingFilterCoefficients.GetFilterStructure(AcousticWeightingTypes.D, fs));
 
             for (int col = 0; col < time.ColumnCount; col++)
             {
@@ -223,6 +239,7 @@ namespace SignalProcessing.Library
                 int dataSize = time.RowCount;
                 double[] timeVector = new double[dataSize];
 
+                iirDWeightingFilter = ChannelFilter(AcousticWeightingTypes.D, firstblock, fs);
                 iirDWeightingFilter.Filter(time.Column(col).ToArray(), timeVector, dataSize);
 
                 Amatrix.SetColumn(col, timeVector);
@@ -235,8 +252,7 @@ namespace SignalProcessing.Library
             int dataSize = time.Length;
             double[] timeVector = new double[dataSize];
 
-            if (firstblock)
-                iirDWeightingFilter = IIRFilter.CreateFilter(AcousticWeightingFilterCoefficients.GetFilterStructure(AcousticWeightingTypes.D, fs));
+            iirDWeightingFilter = ChannelFilter(AcousticWeightingTypes.D, firstblock, fs);
             iirDWeightingFilter.Filter(time, timeVector, dataSize);
 
             return timeVector;
@@ -259,6 +275,7 @@ namespace SignalProcessing.Library
                 iirAWeightingFilter.Dispose();
                 iirAWeightingFilter = null;
             }
+            DisposeChannelFilters(AcousticWeightingTypes.A);
         }
 
         /// <summary>
@@ -271,6 +288,7 @@ namespace SignalProcessing.Library
                 iirBWeightingFilter.Dispose();
                 iirBWeightingFilter = null;
             }
+            DisposeChannelFilters(AcousticWeightingTypes.B);
         }
 
         /// <summary>
@@ -283,6 +301,7 @@ namespace SignalProcessing.Library
                 iirCWeightingFilter.Dispose();
                 iirCWeightingFilter = null;
             }
+            DisposeChannelFilters(AcousticWeightingTypes.C);
         }
 
         /// <summary>
@@ -295,6 +314,7 @@ namespace SignalProcessing.Library
                 iirDWeightingFilter.Dispose();
                 iirDWeightingFilter = null;
             }
+            DisposeChannelFilters(AcousticWeightingTypes.D);
         }
     }
 }
