@@ -42,8 +42,15 @@ namespace HDF.PInvoke
     {
         public const uint ACC_TRUNC = 0x0002;
 
-        [DllImport(Lib.Name, EntryPoint = "H5Fcreate")]
-        public static extern long create(string filename, uint flags, long create_plist = H5P.DEFAULT, long access_plist = H5P.DEFAULT);
+        /// <summary>
+        /// The code joins paths with '\', which Mono's MONO_IOMAP maps for managed file calls only:
+        /// the native library is given the path with the platform's separator.
+        /// </summary>
+        public static long create(string filename, uint flags, long create_plist = H5P.DEFAULT, long access_plist = H5P.DEFAULT)
+        {
+            return H5Fcreate(filename.Replace('\\', System.IO.Path.DirectorySeparatorChar), flags, create_plist, access_plist);
+        }
+        [DllImport(Lib.Name)] private static extern long H5Fcreate(string filename, uint flags, long create_plist, long access_plist);
         [DllImport(Lib.Name, EntryPoint = "H5Fclose")] public static extern int close(long file_id);
     }
 
