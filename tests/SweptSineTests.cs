@@ -209,6 +209,8 @@ namespace PriraTo.Tests
             Run(home);
             Dictionary<string, double[]> mat = Mat(Result(home, "CPB Synthesis Spectra.mat"));
             double[] f = mat["frequency"], generator = mat["data_Generator_1"], input = mat["data_Input_Channel_1"];
+            Assert.Equal(40000, f.Last());   // the top band wholly below 48 kHz
+            Assert.All(input, v => Assert.False(double.IsNaN(v)));
             for (int i = 0; i < f.Length; i++)
                 if (f[i] >= 1000 && f[i] <= 16000)
                 {

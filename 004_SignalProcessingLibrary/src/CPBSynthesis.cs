@@ -231,9 +231,9 @@ namespace SignalProcessing.Library
                         int i_1_min = NMath.Max(CPBAxis.BandwidthToIndex((_minimumLinesCriterion - 1) * FrequencyResolution, 1),
                                                 CPBAxis.FrequencyToIndexRoundingUp(0, 1));
                         _lowerBandIndex = i_1_min;
-                        // Rounding down keeps the top band wholly at or below the Nyquist
-                        // frequency.
-                        _upperBandIndex = CPBAxis.FrequencyToIndexRoundingDown(_maxFrequency, 1);
+                        // The band below the one that holds the Nyquist frequency is the top band
+                        // wholly at or below it.
+                        _upperBandIndex = CPBAxis.FrequencyToIndexRoundingUp(_maxFrequency, 1) - 1;
 
                         _lowerBandFrequency = CPBAxis.LowerBandEdgeFrequency(LowerBandIndex, 1);
                         _upperBandFrequency = CPBAxis.UpperBandEdgeFrequency(UpperBandIndex, 1);
@@ -244,7 +244,7 @@ namespace SignalProcessing.Library
                         int i_3_min = NMath.Max(CPBAxis.BandwidthToIndex((_minimumLinesCriterion - 1) * FrequencyResolution, 3),
                                                 CPBAxis.FrequencyToIndexRoundingUp(0, 3));
                         _lowerBandIndex = i_3_min;
-                        _upperBandIndex = CPBAxis.FrequencyToIndexRoundingDown(_maxFrequency, 3);
+                        _upperBandIndex = CPBAxis.FrequencyToIndexRoundingUp(_maxFrequency, 3) - 1;
 
                         _lowerBandFrequency = CPBAxis.LowerBandEdgeFrequency(LowerBandIndex, 3);
                         _upperBandFrequency = CPBAxis.UpperBandEdgeFrequency(UpperBandIndex, 3);
@@ -255,7 +255,7 @@ namespace SignalProcessing.Library
                         int i_6_min = NMath.Max(CPBAxis.BandwidthToIndex((_minimumLinesCriterion - 1) * FrequencyResolution, 6),
                                                 CPBAxis.FrequencyToIndexRoundingUp(0, 6));
                         _lowerBandIndex = i_6_min;
-                        _upperBandIndex = CPBAxis.FrequencyToIndexRoundingDown(_maxFrequency, 6);
+                        _upperBandIndex = CPBAxis.FrequencyToIndexRoundingUp(_maxFrequency, 6) - 1;
 
                         _lowerBandFrequency = CPBAxis.LowerBandEdgeFrequency(LowerBandIndex, 6);
                         _upperBandFrequency = CPBAxis.UpperBandEdgeFrequency(UpperBandIndex, 6);
@@ -266,7 +266,7 @@ namespace SignalProcessing.Library
                         int i_12_min = NMath.Max(CPBAxis.BandwidthToIndex((_minimumLinesCriterion - 1) * FrequencyResolution, 12),
                                                  CPBAxis.FrequencyToIndexRoundingUp(0, 12));
                         _lowerBandIndex = i_12_min;
-                        _upperBandIndex = CPBAxis.FrequencyToIndexRoundingDown(_maxFrequency, 12);
+                        _upperBandIndex = CPBAxis.FrequencyToIndexRoundingUp(_maxFrequency, 12) - 1;
 
                         _lowerBandFrequency = CPBAxis.LowerBandEdgeFrequency(LowerBandIndex, 12);
                         _upperBandFrequency = CPBAxis.UpperBandEdgeFrequency(UpperBandIndex, 12);
@@ -300,7 +300,7 @@ namespace SignalProcessing.Library
                                                 CPBAxis.FrequencyToIndexRoundingUp(0, 1));
                         _lowerBandIndex = i_1_min;
 
-                        _upperBandIndex = CPBAxis.FrequencyToIndexRoundingDown(_maxFrequency, 1);
+                        _upperBandIndex = CPBAxis.FrequencyToIndexRoundingUp(_maxFrequency, 1) - 1;
 
                         _lowerBandFrequency = CPBAxis.LowerBandEdgeFrequency(LowerBandIndex, 1);
                         _upperBandFrequency = CPBAxis.UpperBandEdgeFrequency(UpperBandIndex, 1);
@@ -312,7 +312,7 @@ namespace SignalProcessing.Library
                                                 CPBAxis.FrequencyToIndexRoundingUp(0, 3));
                         _lowerBandIndex = i_3_min;
 
-                        _upperBandIndex = CPBAxis.FrequencyToIndexRoundingDown(_maxFrequency, 3);
+                        _upperBandIndex = CPBAxis.FrequencyToIndexRoundingUp(_maxFrequency, 3) - 1;
 
                         _lowerBandFrequency = CPBAxis.LowerBandEdgeFrequency(LowerBandIndex, 3);
                         _upperBandFrequency = CPBAxis.UpperBandEdgeFrequency(UpperBandIndex, 3);
@@ -324,7 +324,7 @@ namespace SignalProcessing.Library
                                                 CPBAxis.FrequencyToIndexRoundingUp(0, 6));
                         _lowerBandIndex = i_6_min;
 
-                        _upperBandIndex = CPBAxis.FrequencyToIndexRoundingDown(_maxFrequency, 6);
+                        _upperBandIndex = CPBAxis.FrequencyToIndexRoundingUp(_maxFrequency, 6) - 1;
 
                         _lowerBandFrequency = CPBAxis.LowerBandEdgeFrequency(LowerBandIndex, 6);
                         _upperBandFrequency = CPBAxis.UpperBandEdgeFrequency(UpperBandIndex, 6);
@@ -336,7 +336,7 @@ namespace SignalProcessing.Library
                                                  CPBAxis.FrequencyToIndexRoundingUp(0, 12));
                         _lowerBandIndex = i_12_min;
 
-                        _upperBandIndex = CPBAxis.FrequencyToIndexRoundingDown(_maxFrequency, 12);
+                        _upperBandIndex = CPBAxis.FrequencyToIndexRoundingUp(_maxFrequency, 12) - 1;
 
                         _lowerBandFrequency = CPBAxis.LowerBandEdgeFrequency(LowerBandIndex, 12);
                         _upperBandFrequency = CPBAxis.UpperBandEdgeFrequency(UpperBandIndex, 12);
