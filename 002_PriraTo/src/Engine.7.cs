@@ -59,6 +59,7 @@ namespace PriraTo
             DirectoryInfo dirInfo = Directory.GetParent(userAppDataPath);
             string versionFolder = userAppDataPath;
             userAppDataPath = dirInfo.FullName;
+            Directory.CreateDirectory(userAppDataPath);
             dirInfo = new DirectoryInfo(versionFolder);
             if (dirInfo.Exists)
                 dirInfo.Delete(true);
@@ -213,9 +214,9 @@ namespace PriraTo
                 }
             }
 
-            // An empty list triggers detection even when the command is Detect_Devices, which then
-            // detects a second time in its own case.
-            if (Devices.Count == 0)
+            // An empty list triggers detection, except for Detect_Devices, which detects in its
+            // own case.
+            if (Devices.Count == 0 && arguments.Split(new char[] { ' ' })[0] != "Detect_Devices")
             {
                 OnFeedback("INFO", "No device detected. A \"Detect_Devices\" command will be automatically executed.");
                 if (!Detect_Devices())
@@ -239,7 +240,7 @@ namespace PriraTo
             }
 
             // Reading the currently selected device
-            if (Devices.Count > 0)
+            if (Devices.Count > 0 || arguments.Split(new char[] { ' ' })[0] == "Detect_Devices")
             {
                 // The first device flagged Selected wins.
                 if (Devices.Find(x => x.Selected == true) != null)
@@ -250,9 +251,9 @@ namespace PriraTo
                 }
                 else
                 {
-                    // Select_Device may run with no device selected yet. Every other command needs
-                    // a selection.
-                    if (arguments.Split(new char[] { ' ' })[0] != "Select_Device")
+                    // Select_Device and Detect_Devices may run with no device selected yet. Every
+                    // other command needs a selection.
+                    if (arguments.Split(new char[] { ' ' })[0] != "Select_Device" && arguments.Split(new char[] { ' ' })[0] != "Detect_Devices")
                     {
                         OnFeedback("ERROR", "No device selected. Please run a \"Select_Device\" command.");
                         return;
@@ -727,7 +728,8 @@ namespace PriraTo
                             {
                                 if (Select_Device(deviceIndex))
                                 {
-                                    // deviceIndex is a 1-based position in Devices.
+                                    // deviceIndex is a 1-based position in Devices. Only this device stays selected.
+                                    Devices.ForEach(x => x.Selected = false);
                                     Devices[deviceIndex - 1].Selected = true;
 
                                     OnFeedback("INFO", "Selected device:");

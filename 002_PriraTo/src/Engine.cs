@@ -697,7 +697,8 @@ namespace PriraTo
                 {
                     // deviceIndex is 1-based. A value of 0, a negative value or one past the end
                     // lands in the catch below as an unknown index, not as an exception to the
-                    // caller.
+                    // caller. Only this device stays selected.
+                    Devices.ForEach(x => x.Selected = false);
                     Devices[deviceIndex - 1].Selected = true;
                 }
                 catch
