@@ -196,7 +196,9 @@ namespace PriraTo
 
             Process process = new Process();
 
-            process.StartInfo.FileName = installDir + @"\EA Engine Force Sample Rate.exe";
+            // Joined with the platform separator: Mono takes the program's folder (where NAudio is
+            // looked for) from the path as given, and '\' is no separator there.
+            process.StartInfo.FileName = Path.Combine(installDir, "EA Engine Force Sample Rate.exe");
           
             process.StartInfo.Arguments = "\"" + userAppDataPath + "\"";
             process.StartInfo.UseShellExecute = false;

@@ -923,6 +923,9 @@ namespace PriraTo
 
 
 
+                // The 001 program writes Selected Device Capabilities.xml for the selected device.
+                this.SelectedDevice = SelectedDevice.ASIODriverName;
+                ForceSampleRate(installDir);
                 return SelectedDevice;
             }
             else
