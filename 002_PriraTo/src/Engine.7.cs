@@ -357,6 +357,7 @@ namespace PriraTo
             }
 
             // Load calibration settings for all commands but "detect_devices" and "Select_Device"
+            // A corrupt settings file stops every command but Select_Device and Reset_Settings, which rewrites it.
             calibrationSettings = new CalibrationSettings();
             if (File.Exists(userAppDataPath + "\\Calibration Settings.xml"))
             {
@@ -370,7 +371,7 @@ namespace PriraTo
                 }
                 catch
                 {
-                    if (arguments.Split(new char[] { ' ' })[0] != "Select_Device")
+                    if (arguments.Split(new char[] { ' ' })[0] != "Select_Device" && arguments.Split(new char[] { ' ' })[0] != "Reset_Settings")
                     {
                         OnFeedback("ERROR", "Calibration Settings.xml is corrupted. Please run a \"Select_Device\" command.");
                         return;
@@ -392,7 +393,7 @@ namespace PriraTo
                 }
                 catch
                 {
-                    if (arguments.Split(new char[] { ' ' })[0] != "Select_Device")
+                    if (arguments.Split(new char[] { ' ' })[0] != "Select_Device" && arguments.Split(new char[] { ' ' })[0] != "Reset_Settings")
                     {
                         OnFeedback("ERROR", "Output Calibration Settings.xml is corrupted. Please run a \"Select_Device\" command.");
                         return;
@@ -414,7 +415,7 @@ namespace PriraTo
                 }
                 catch
                 {
-                    if (arguments.Split(new char[] { ' ' })[0] != "Select_Device")
+                    if (arguments.Split(new char[] { ' ' })[0] != "Select_Device" && arguments.Split(new char[] { ' ' })[0] != "Reset_Settings")
                     {
                         OnFeedback("ERROR", "Equalization Settings.xml is corrupted. Please run a \"Select_Device\" command.");
                         return;
@@ -436,7 +437,7 @@ namespace PriraTo
                 }
                 catch
                 {
-                    if (arguments.Split(new char[] { ' ' })[0] != "Select_Device")
+                    if (arguments.Split(new char[] { ' ' })[0] != "Select_Device" && arguments.Split(new char[] { ' ' })[0] != "Reset_Settings")
                     {
                         OnFeedback("ERROR", "Time Data Recording Settings.xml is corrupted. Please run a \"Select_Device\" command.");
                         return;
@@ -458,7 +459,7 @@ namespace PriraTo
                 }
                 catch
                 {
-                    if (arguments.Split(new char[] { ' ' })[0] != "Select_Device")
+                    if (arguments.Split(new char[] { ' ' })[0] != "Select_Device" && arguments.Split(new char[] { ' ' })[0] != "Reset_Settings")
                     {
                         OnFeedback("ERROR", "Random Noise Test Settings.xml is corrupted. Please run a \"Select_Device\" command.");
                         return;
@@ -480,7 +481,7 @@ namespace PriraTo
                 }
                 catch
                 {
-                    if (arguments.Split(new char[] { ' ' })[0] != "Select_Device")
+                    if (arguments.Split(new char[] { ' ' })[0] != "Select_Device" && arguments.Split(new char[] { ' ' })[0] != "Reset_Settings")
                     {
                         OnFeedback("ERROR", "Waveform Streaming Test Settings.xml is corrupted. Please run a \"Select_Device\" command.");
                         return;
@@ -502,7 +503,7 @@ namespace PriraTo
                 }
                 catch
                 {
-                    if (arguments.Split(new char[] { ' ' })[0] != "Select_Device")
+                    if (arguments.Split(new char[] { ' ' })[0] != "Select_Device" && arguments.Split(new char[] { ' ' })[0] != "Reset_Settings")
                     {
                         OnFeedback("ERROR", "Swept Sine Test Settings.xml is corrupted. Please run a \"Select_Device\" command.");
                         return;
@@ -524,7 +525,7 @@ namespace PriraTo
                 }
                 catch
                 {
-                    if (arguments.Split(new char[] { ' ' })[0] != "Select_Device")
+                    if (arguments.Split(new char[] { ' ' })[0] != "Select_Device" && arguments.Split(new char[] { ' ' })[0] != "Reset_Settings")
                     {
                         OnFeedback("ERROR", "Step Sine Test Settings.xml is corrupted. Please run a \"Select_Device\" command.");
                         return;
