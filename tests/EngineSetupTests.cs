@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -8,6 +9,17 @@ namespace PriraTo.Tests
     /// <summary>Engine.Execute as started by the example program (bin/EngineExample.exe).</summary>
     public class EngineSetupTests
     {
+        /// <summary>A copy of stubs/registry with a second driver of each prefix ("BKSV Second", "OBLAVEL Second").</summary>
+        internal static string CopyRegistry()
+        {
+            // By shell: under MONO_IOMAP "BKSV Second" and "bksv second" are one name here.
+            string dir = Path.Combine(Path.GetTempPath(), "prirato-tests", "registry-" + Guid.NewGuid().ToString("N"));
+            string script = "cp -a $0 $1 && cd $1/LocalMachine/software/asio && for d in bksv:BKSV oblavel:OBLAVEL; do"
+                + " cp -r \"${d%:*} loopback\" \"${d%:*} second\" && ln -s \"${d%:*} second\" \"${d#*:} Second\"; done";
+            using (var p = System.Diagnostics.Process.Start("sh", "-c '" + script + "' " + Home.Stubs + "/registry " + dir)) { p.WaitForExit(); Assert.Equal(0, p.ExitCode); }
+            return dir;
+        }
+
         private static string Run(Home h, params string[] args) { return h.Mono("EngineExample.exe", args); }
 
         /// <summary>Execute's Detect_Devices, then Select_Device of each listed 3670-A-082 in turn; returns the last index.</summary>

@@ -341,6 +341,7 @@ namespace PriraTo
             // are always overwritten.
             stepSineTestSettings.MeasurementModeType = measurementmode;
             stepSineTestSettings.Filename = destinationfilename;
+            stepSineTestSettings.SettlingTime = settlingtime;
             stepSineTestSettings.MeasureAndRemoveExtraLatency = measureandremoveextralatency;
             stepSineTestSettings.ResultFileFormatType = resultfileformattype;
             stepSineTestSettings.ApplyEqualization = applyEQ;
