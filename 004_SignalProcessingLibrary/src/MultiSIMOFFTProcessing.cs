@@ -518,9 +518,9 @@ namespace SignalProcessing.Library
                                             for (int j = range.Item1; j < range.Item2; j++)
                                             {
                                                 // H2 for couple j takes the averaged autospectrum of
-                                                // the reference channel (Item2) and column j of the
+                                                // the response channel (Item1) and column j of the
                                                 // averaged reference cross-spectrum.
-                                                Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item2), ReferenceCrossSpectrum.Column(j)));
+                                                Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item1), ReferenceCrossSpectrum.Column(j)));
                                             }
                                         });
 
@@ -593,7 +593,7 @@ namespace SignalProcessing.Library
                                         // Response channels that belong to a couple also receive
                                         // cross-spectral data chosen through their first matching
                                         // couple, via the two-argument overload.
-                                        ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(_settings.RespRefCouples[index_ref].Item2)));
+                                        ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(index_ref)));
                                     }
                                     else
                                     {
@@ -804,7 +804,7 @@ namespace SignalProcessing.Library
                                         {
                                             for (int j = range.Item1; j < range.Item2; j++)
                                             {
-                                                Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item2), ReferenceCrossSpectrum.Column(j)));
+                                                Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item1), ReferenceCrossSpectrum.Column(j)));
                                             }
                                         });
 
@@ -860,7 +860,7 @@ namespace SignalProcessing.Library
                                     {
                                         // Same first-matching-couple choice as in the Linear
                                         // branch; only the averages feeding it differ.
-                                        ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(_settings.RespRefCouples[index_ref].Item2)));
+                                        ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(index_ref)));
                                     }
                                     else
                                     {
@@ -1058,7 +1058,7 @@ namespace SignalProcessing.Library
                                         {
                                             for (int j = range.Item1; j < range.Item2; j++)
                                             {
-                                                Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item2), ReferenceCrossSpectrum.Column(j)));
+                                                Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item1), ReferenceCrossSpectrum.Column(j)));
                                             }
                                         });
 
@@ -1108,7 +1108,7 @@ namespace SignalProcessing.Library
 
                                     if (is_in_couples)
                                     {
-                                        ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(_settings.RespRefCouples[index_ref].Item2)));
+                                        ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(index_ref)));
                                     }
                                     else
                                     {
@@ -1367,10 +1367,10 @@ namespace SignalProcessing.Library
                                                 {
                                                     for (int j = range.Item1; j < range.Item2; j++)
                                                     {
-                                                        // H2 inputs for couple j: the reference channel's
+                                                        // H2 inputs for couple j: the response channel's
                                                         // autospectrum and the averaged reference
                                                         // cross-spectrum column j.
-                                                        Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item2), ReferenceCrossSpectrum.Column(j)));
+                                                        Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item1), ReferenceCrossSpectrum.Column(j)));
                                                     }
                                                 });
 
@@ -1426,7 +1426,7 @@ namespace SignalProcessing.Library
 
                                             if (is_in_couples)
                                             {
-                                                ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(_settings.RespRefCouples[index_ref].Item2)));
+                                                ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(index_ref)));
                                             }
                                             else
                                             {
@@ -1620,7 +1620,7 @@ namespace SignalProcessing.Library
                                                 {
                                                     for (int j = range.Item1; j < range.Item2; j++)
                                                     {
-                                                        Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item2), ReferenceCrossSpectrum.Column(j)));
+                                                        Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item1), ReferenceCrossSpectrum.Column(j)));
                                                     }
                                                 });
 
@@ -1671,7 +1671,7 @@ namespace SignalProcessing.Library
 
                                             if (is_in_couples)
                                             {
-                                                ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(_settings.RespRefCouples[index_ref].Item2)));
+                                                ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(index_ref)));
                                             }
                                             else
                                             {
@@ -1862,7 +1862,7 @@ namespace SignalProcessing.Library
                                                 {
                                                     for (int j = range.Item1; j < range.Item2; j++)
                                                     {
-                                                        Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item2), ReferenceCrossSpectrum.Column(j)));
+                                                        Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item1), ReferenceCrossSpectrum.Column(j)));
                                                     }
                                                 });
 
@@ -1909,7 +1909,7 @@ namespace SignalProcessing.Library
 
                                             if (is_in_couples)
                                             {
-                                                ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(_settings.RespRefCouples[index_ref].Item2)));
+                                                ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(index_ref)));
                                             }
                                             else
                                             {
@@ -2147,7 +2147,7 @@ namespace SignalProcessing.Library
                                                 {
                                                     for (int j = range.Item1; j < range.Item2; j++)
                                                     {
-                                                        Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item2), ReferenceCrossSpectrum.Column(j)));
+                                                        Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item1), ReferenceCrossSpectrum.Column(j)));
                                                     }
                                                 });
 
@@ -2196,7 +2196,7 @@ namespace SignalProcessing.Library
 
                                             if (is_in_couples)
                                             {
-                                                ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(_settings.RespRefCouples[index_ref].Item2)));
+                                                ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(index_ref)));
                                             }
                                             else
                                             {
@@ -2386,7 +2386,7 @@ namespace SignalProcessing.Library
                                                 {
                                                     for (int j = range.Item1; j < range.Item2; j++)
                                                     {
-                                                        Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item2), ReferenceCrossSpectrum.Column(j)));
+                                                        Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item1), ReferenceCrossSpectrum.Column(j)));
                                                     }
                                                 });
 
@@ -2433,7 +2433,7 @@ namespace SignalProcessing.Library
 
                                             if (is_in_couples)
                                             {
-                                                ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(_settings.RespRefCouples[index_ref].Item2)));
+                                                ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(index_ref)));
                                             }
                                             else
                                             {
@@ -2619,7 +2619,7 @@ namespace SignalProcessing.Library
                                                 {
                                                     for (int j = range.Item1; j < range.Item2; j++)
                                                     {
-                                                        Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item2), ReferenceCrossSpectrum.Column(j)));
+                                                        Frf.SetColumn(j, FRF.Calculate_H2(AutoSpectrum.Column(_settings.RespRefCouples[j].Item1), ReferenceCrossSpectrum.Column(j)));
                                                     }
                                                 });
 
@@ -2665,7 +2665,7 @@ namespace SignalProcessing.Library
 
                                             if (is_in_couples)
                                             {
-                                                ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(_settings.RespRefCouples[index_ref].Item2)));
+                                                ResponsePhaseAssignedSpectrum.SetColumn(respList[i], Utility.CalculatePhaseAssignedSpectrum(AutoSpectrum.Column(respList[i]), ResponseCrossSpectrum.Column(index_ref)));
                                             }
                                             else
                                             {
