@@ -24,17 +24,12 @@ namespace PriraTo
         #region Measurements
 
         /// <summary>
-        /// Runs the whole test in one pass: validates the noise outputs, plays them while recording
-        /// the inputs, trims settling time and device latencies, writes one interleaved file of
-        /// outputs and inputs, then analyses it in the selected mode and saves the results.
-        /// </summary>
-        /// <summary>
         /// The console program's Random_Noise_Test: this test, run on the settings, device and
         /// channels that the console loaded and checked.
         /// </summary>
         internal void RandomNoiseTest(RandomNoiseTestSettings settings, ApplicationSettings appSettings, DeviceCapabilities capabilities, string selectedDevice, string appDataPath,
                                       List<InputChannel> inputs, List<OutputChannel> outputs, IDictionary<int, string> inputsActive, IDictionary<int, string> outputsActive,
-                                      string inputsActiveString, List<ActiveChannel> channels, List<CrossChannel> cross)
+                                      string inputsActiveString, List<ActiveChannel> channels, List<CrossChannel> cross, EqualizationSettings eqSettings)
         {
             applicationSettings = appSettings;
             deviceCapabilities = capabilities;
@@ -47,11 +42,17 @@ namespace PriraTo
             activeInputsString = inputsActiveString;
             activeChannels = channels;
             crossChannels = cross;
+            equalizationSettings = eqSettings;
             randomNoiseTestSettings = settings;
             recording = true;
             RandomNoiseTest(settings);
         }
 
+        /// <summary>
+        /// Runs the whole test in one pass: validates the noise outputs, plays them while recording
+        /// the inputs, trims settling time and device latencies, writes one interleaved file of
+        /// outputs and inputs, then analyses it in the selected mode and saves the results.
+        /// </summary>
         private void RandomNoiseTest(RandomNoiseTestSettings randomNoiseTestSettings)
         {
             RandomSettings randomSettingsOutput = new RandomSettings();
@@ -829,7 +830,7 @@ namespace PriraTo
                     FileInfo file = new FileInfo(fileData);
 
                     // MATLAB binary format
-                    Export.MatlabBinaryMatrix(inputSignals, file.Name.Replace(".mat", ""), fileData.Replace("_temp.wav", ".mat"), false);
+                    Export.MatlabBinaryMatrix(inputSignals, file.Name.Replace("_temp.wav", ""), fileData.Replace("_temp.wav", ".mat"), false);
 
                     dataReader.Close();
                     dataReader.Dispose();
@@ -5086,7 +5087,7 @@ namespace PriraTo
                         OnCPBSynthesisProcessingResultsUpdated(av, randomNoiseTestSettings.AnalysisCPBSynthesisSettings.Averages, offset / deviceCapabilities.SampleRate, 0,
                                                                randomnoiseCPBSynthesisProcessing.TimeAxis.ToArray(), randomnoiseCPBSynthesisProcessing.CPBFrequencyAxis.ToArray(), randomnoiseCPBSynthesisProcessing.TimeBlock.ToArray(),
                                                                randomnoiseCPBSynthesisProcessing.ResAutoSpectrum.ToArray(), randomnoiseCPBSynthesisProcessing.ResWeightedAutoSpectrum.ToArray(),
-                                                               randomnoiseCPBSynthesisProcessing.ResCPBAutoSpectrum.ToArray(), randomnoiseCPBSynthesisProcessing.ResWeightedCPBAutoSpectrum.ToArray());
+                                                               randomnoiseCPBSynthesisProcessing.ResCPBAutoSpectrum.ToArray(), randomnoiseCPBSynthesisProcessing.ResWeightedCPBAutoSpectrum?.ToArray());
                     }
 
                     randomnoiseCPBSynthesisProcessing.ResultsUpdated -= RandomnoiseCPBSynthesisProcessing_ResultsUpdated;

@@ -13,9 +13,17 @@ namespace PriraTo
         {
             using (Engine engine = new Engine(AppDomain.CurrentDomain.BaseDirectory))
             {
-                engine.Feedback += (sender, e) => Console.WriteLine(e.Message);
+                // Progress is written over one line ("\r"); the next message starts a new line.
+                bool progress = false;
+                engine.Feedback += (sender, e) => { Console.WriteLine((progress ? Environment.NewLine : "") + e.Message); progress = false; };
+                engine.TimeUpdated += (sender, e) => { Console.Write("\r" + e.CurrentMessage + e.CurrentTime.ToString("0.00")); progress = true; };
+                engine.AverageUpdated += (sender, e) => { Console.Write("\rCurrent average: " + e.CurrentAverage + " / " + e.TotalAverages); progress = true; };
                 engine.RandomNoiseTest(settings, applicationSettings, deviceCapabilities, SelectedDevice, userAppDataPath, InputChannels, OutputChannels,
-                                       activeInputs, activeOutputs, activeInputsString, activeChannels, crossChannels);
+                                       activeInputs, activeOutputs, activeInputsString, activeChannels, crossChannels, equalizationSettings);
+                if (progress)
+                {
+                    Console.WriteLine();
+                }
             }
         }
 
