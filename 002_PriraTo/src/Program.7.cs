@@ -7,7 +7,7 @@ namespace PriraTo
     {
         /// <summary>
         /// Random noise test: the Engine's test (Engine.12.cs), run on the console's settings and
-        /// channels, with its feedback printed.
+        /// channels, with its feedback and progress printed.
         /// </summary>
         private static void RandomNoiseTest(RandomNoiseTestSettings settings)
         {
