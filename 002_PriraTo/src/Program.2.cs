@@ -796,8 +796,8 @@ namespace PriraTo
                         {
                             if (SelectDevice(DevNum) == true)
                             {
-                                // Only the new device is flagged here. Clearing any previously
-                                // selected device's flag is left to SelectDevice.
+                                // The previous device's flag is cleared, so only the new device is flagged.
+                                Devices.ForEach(x => x.Selected = false);
                                 Devices[DevNum - 1].Selected = true;
                                 Console.WriteLine("Selected device:");
                                 Console.WriteLine("Index " + Devices[DevNum - 1].Index + ": " + Devices[DevNum - 1].Name);

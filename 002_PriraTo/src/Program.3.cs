@@ -86,7 +86,7 @@ namespace PriraTo
                 }
                 SelectedDeviceIndex = index - 1;
                 // An index outside Devices throws here, which the catch turns into DAQError.
-                SelectedDevice = Devices[index - 1].Name.ToString();
+                SelectedDevice = Devices[index - 1].ASIODriverName;
                 //set Input chaannel names according to selected Device
                 InputChannels = new List<InputChannel>();
                 // There is one entry per driver channel, numbered from 1.
@@ -213,10 +213,8 @@ namespace PriraTo
                                 generatorResult[i].result = userAppDataPath + "\\Working Data\\" + "Pink noise - Output channel " + (i+1).ToString() + ".wav";
                             break;
                         case GeneratorSignalType.Sine:
-                            // The settling time is added to the stored duration and never taken
-                            // off again. Each call makes the fixed sine longer by one settling
-                            // time, unlike the other signal types, which pass SettlingTime to the
-                            // generator separately.
+                            // The settling time is added to the stored duration for the generator
+                            // and taken off again below, like the level.
                             OutputChannels[i].FixedSine.Duration = OutputChannels[i].FixedSine.Duration + applicationSettings.SettlingTime;
                             OutputChannels[i].FixedSine.Level = OutputChannels[i].FixedSine.Level / (double)OutputChannels[i].Sensitivity;
                             if (applyEQ)
@@ -228,6 +226,7 @@ namespace PriraTo
                                 generatorResult[i] = GeneratorHelper.CreateFixedSineSignal(OutputChannels[i].VMax, OutputChannels[i].FixedSine, equalizationSettings, dataFolder, "", userAppDataPath + "\\Working Data\\" + "Fixed Sine - Output channel " + (i + 1).ToString() + ".wav", ((int)deviceCapabilities.SampleRate));
                             }
                             OutputChannels[i].FixedSine.Level = OutputChannels[i].FixedSine.Level * (double)OutputChannels[i].Sensitivity;
+                            OutputChannels[i].FixedSine.Duration = OutputChannels[i].FixedSine.Duration - applicationSettings.SettlingTime;
                             waveFileReaderGen = new WaveFileReader(userAppDataPath + "\\Working Data\\" + "Fixed Sine - Output channel " + (i + 1).ToString() + ".wav");
                             waveProviderGen[i] = waveFileReaderGen;
 
