@@ -416,7 +416,7 @@ namespace PriraTo
 
                         if (calibrationSettings.CalculateTHD)
                         {
-                            Export.MatlabBinaryArray(frequencies.ToArray(), "frequency", foldPath + @"\Input Channel Calibration - " + now.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + asds[0].Name + " - THD Calculation.mat", false);
+                            Export.MatlabBinaryArray(mixedData.THDDatas[0].Frequencies, "frequency", foldPath + @"\Input Channel Calibration - " + now.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + asds[0].Name + " - THD Calculation.mat", false);
                             for (int i = 0; i < mixedData.THDDatas.Length; i++)
                                 Export.MatlabBinaryArray(mixedData.THDDatas[i].Amplitude, "data_" + mixedData.THDDatas[i].Name.Replace(" ", "_"), foldPath + @"\Input Channel Calibration - " + now.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + asds[0].Name + " - THD Calculation.mat", true);
                         }
