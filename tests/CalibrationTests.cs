@@ -93,6 +93,9 @@ namespace PriraTo.Tests
             Assert.Contains("<Name>Input Channel 1</Name>", File.ReadAllText(Directory.GetFiles(home.Data, "*.xml")[0]));
             string csv = File.ReadAllText(Directory.GetFiles(home.Data, "*THD Calculation.csv")[0]);
             Assert.Contains("Harmonic 1 Autospectrum - Power [V^2]", csv);
+            // The saved spectrum is rescaled to the new sensitivity: the reference level (2 V rms) at 1 kHz.
+            double peak = File.ReadAllLines(Directory.GetFiles(home.Data, "*Spectra.csv")[0]).Skip(5).Max(l => double.Parse(l.Split(',')[1], CultureInfo.InvariantCulture));
+            Assert.InRange(peak, 4 * 0.98, 4 * 1.02);
             Assert.Equal(new[] { "frequency 2049", "data_Input_Channel_1 2049" }, MatRecords(Directory.GetFiles(home.Data, "*Spectra.mat")[0]));
             Assert.Equal("frequency 1", MatRecords(Directory.GetFiles(home.Data, "*THD Calculation.mat")[0])[0]);
         }
