@@ -862,7 +862,8 @@ namespace PriraTo
                             complex[i] = new Complex(fRFData.Real[i], fRFData.Imaginary[i]);
                         }
                         Export.MatlabBinaryArray(fRFData.Frequencies, "frequency", applicationSettings.DataFolder + "\\Output Channel Equalization - " + result.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + fRFData.Name + " - Equalization FRF.mat", false);
-                        Export.MatlabBinaryArray(complex, "data_" + fRFData.Name.Replace(" ", "_"), applicationSettings.DataFolder + "\\Output Channel Equalization - " + result.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + fRFData.Name + " - Equalization FRF.mat", true);
+                        Export.MatlabBinaryArray(complex.Real(), "real", applicationSettings.DataFolder + "\\Output Channel Equalization - " + result.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + fRFData.Name + " - Equalization FRF.mat", true);
+                        Export.MatlabBinaryArray(complex.Imaginary(), "imag", applicationSettings.DataFolder + "\\Output Channel Equalization - " + result.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + fRFData.Name + " - Equalization FRF.mat", true);
                         if (!verify) this.OutputChannels[ouchanidx - 1].EQFile = "Output Channel Equalization - " + result.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + fRFData.Name + " - Equalization FRF.mat";
                         break;
                 }
@@ -1232,7 +1233,8 @@ namespace PriraTo
                             complex[i] = new Complex(fRFData.Real[i], fRFData.Imaginary[i]);
                         }
                         Export.MatlabBinaryArray(fRFData.Frequencies, "frequency", applicationSettings.DataFolder + "\\Output Channel Equalization - " + result.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + fRFData.Name + " - Equalization FRF.mat", false);
-                        Export.MatlabBinaryArray(complex, "data_" + fRFData.Name.Replace(" ", "_"), applicationSettings.DataFolder + "\\Output Channel Equalization - " + result.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + fRFData.Name + " - Equalization FRF.mat", true);
+                        Export.MatlabBinaryArray(complex.Real(), "real", applicationSettings.DataFolder + "\\Output Channel Equalization - " + result.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + fRFData.Name + " - Equalization FRF.mat", true);
+                        Export.MatlabBinaryArray(complex.Imaginary(), "imag", applicationSettings.DataFolder + "\\Output Channel Equalization - " + result.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + fRFData.Name + " - Equalization FRF.mat", true);
                         if (!verify) this.OutputChannels[ouchanidx - 1].EQFile = "Output Channel Equalization - " + result.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + fRFData.Name + " - Equalization FRF.mat";
                         break;
                 }

@@ -242,12 +242,9 @@ namespace PriraTo
 
                             // Set back the sensitivity 
                             OutputChannels[i].Random.Level = OutputChannels[i].Random.Level * OutputChannels[i].Sensitivity;
-                            // The file is opened as "Pink Noise", but the path put in the result
-                            // below spells it "Pink noise". The two differ only in case, which
-                            // Windows file names ignore.
                             waveFileReaderGen = new WaveFileReader(userAppDataPath + "\\Working Data\\Pink Noise - Output channel " + (i + 1).ToString() + ".wav");
                             waveProviderGen[i] = waveFileReaderGen;
-                            if (results[i].succeed) results[i].result = userAppDataPath + "\\Working Data\\Pink noise - Output channel " + (i + 1).ToString() + ".wav";
+                            if (results[i].succeed) results[i].result = userAppDataPath + "\\Working Data\\Pink Noise - Output channel " + (i + 1).ToString() + ".wav";
                             break;
                         case GeneratorSignalType.Sine:
                             // The settling time is added to the stored duration itself and is not

@@ -286,6 +286,7 @@ namespace PriraTo
                         data.Frequencies = Import.MatlabBinaryArray("frequency", path + "\\" + eqFile).ToArray();
                         data.Real = Import.MatlabBinaryArray("real", path + "\\" + eqFile).ToArray();
                         data.Imaginary = Import.MatlabBinaryArray("imag", path + "\\" + eqFile).ToArray();
+                        data.Size = data.Frequencies.Length;
                     }
 
                     // A descending file is flipped so frequencies ascend. Later code reads the
@@ -583,6 +584,7 @@ namespace PriraTo
                         data.Frequencies = Import.MatlabBinaryArray("frequency", path + "\\" + eqFile).ToArray();
                         data.Real = Import.MatlabBinaryArray("real", path + "\\" + eqFile).ToArray();
                         data.Imaginary = Import.MatlabBinaryArray("imag", path + "\\" + eqFile).ToArray();
+                        data.Size = data.Frequencies.Length;
                     }
 
                     if (data.Frequencies[1] - data.Frequencies[0] < 0)
@@ -783,6 +785,7 @@ namespace PriraTo
                         data.Frequencies = Import.MatlabBinaryArray("frequency", path + "\\" + eqFile).ToArray();
                         data.Real = Import.MatlabBinaryArray("real", path + "\\" + eqFile).ToArray();
                         data.Imaginary = Import.MatlabBinaryArray("imag", path + "\\" + eqFile).ToArray();
+                        data.Size = data.Frequencies.Length;
                     }
 
                     if (data.Frequencies[1] - data.Frequencies[0] < 0)
@@ -1184,6 +1187,7 @@ namespace PriraTo
                         data.Frequencies = Import.MatlabBinaryArray("frequency", path + "\\" + eqFile).ToArray();
                         data.Real = Import.MatlabBinaryArray("real", path + "\\" + eqFile).ToArray();
                         data.Imaginary = Import.MatlabBinaryArray("imag", path + "\\" + eqFile).ToArray();
+                        data.Size = data.Frequencies.Length;
                     }
 
                     if (data.Frequencies[1] - data.Frequencies[0] < 0)
@@ -1590,6 +1594,7 @@ namespace PriraTo
                         data.Frequencies = Import.MatlabBinaryArray("frequency", path + "\\" + eqFile).ToArray();
                         data.Real = Import.MatlabBinaryArray("real", path + "\\" + eqFile).ToArray();
                         data.Imaginary = Import.MatlabBinaryArray("imag", path + "\\" + eqFile).ToArray();
+                        data.Size = data.Frequencies.Length;
                     }
 
                     if (data.Frequencies[1] - data.Frequencies[0] < 0)

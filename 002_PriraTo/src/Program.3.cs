@@ -210,7 +210,7 @@ namespace PriraTo
                             waveProviderGen[i] = waveFileReaderGen;
 
                             if (generatorResult[i].succeed)
-                                generatorResult[i].result = userAppDataPath + "\\Working Data\\" + "Pink noise - Output channel " + (i+1).ToString() + ".wav";
+                                generatorResult[i].result = userAppDataPath + "\\Working Data\\" + "Pink Noise - Output channel " + (i+1).ToString() + ".wav";
                             break;
                         case GeneratorSignalType.Sine:
                             // The settling time is added to the stored duration and never taken

@@ -850,9 +850,10 @@ namespace PriraTo
                             }
 
                             Export.MatlabBinaryArray(eqFRF.Frequencies, "frequency", folder + "\\Output Channel Equalization - " + now.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + eqFRF.Name + " - Equalization FRF.mat",false);
-                            // The FRF is exported as complex values built from the scaled real and
-                            // imaginary parts.
-                            Export.MatlabBinaryArray(tmpFRF, "data_" + eqFRF.Name.Replace(" ", "_"), folder + "\\Output Channel Equalization - " + now.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + eqFRF.Name + " - Equalization FRF.mat", true);
+                            // The FRF is exported as the scaled real and imaginary parts, the
+                            // "real" and "imag" variables the generators read back.
+                            Export.MatlabBinaryArray(tmpFRF.Real(), "real", folder + "\\Output Channel Equalization - " + now.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + eqFRF.Name + " - Equalization FRF.mat", true);
+                            Export.MatlabBinaryArray(tmpFRF.Imaginary(), "imag", folder + "\\Output Channel Equalization - " + now.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + eqFRF.Name + " - Equalization FRF.mat", true);
                             if (!verify) OutputChannels[ouchanidx - 1].EQFile = "Output Channel Equalization - " + now.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + eqFRF.Name + " - Equalization FRF.mat";
                             break;
                     }
@@ -1216,7 +1217,8 @@ namespace PriraTo
                             }
 
                             Export.MatlabBinaryArray(eqFRF.Frequencies, "frequency", folder + "\\Output Channel Equalization - " + now.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + eqFRF.Name + " - Equalization FRF.mat",false);
-                            Export.MatlabBinaryArray(tmpFRF, "data_" + eqFRF.Name.Replace(" ", "_"), folder + "\\Output Channel Equalization - " + now.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + eqFRF.Name + " - Equalization FRF.mat", true);
+                            Export.MatlabBinaryArray(tmpFRF.Real(), "real", folder + "\\Output Channel Equalization - " + now.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + eqFRF.Name + " - Equalization FRF.mat", true);
+                            Export.MatlabBinaryArray(tmpFRF.Imaginary(), "imag", folder + "\\Output Channel Equalization - " + now.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + eqFRF.Name + " - Equalization FRF.mat", true);
                             if (!verify) OutputChannels[ouchanidx - 1].EQFile = "Output Channel Equalization - " + now.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + eqFRF.Name + " - Equalization FRF.mat";
                             break;
                     }
