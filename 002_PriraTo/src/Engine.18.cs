@@ -226,7 +226,7 @@ namespace PriraTo
             for (int i = 0; i < crossCorrelation.Count; i++)
             {
 
-                if (Math.Abs(Math.Abs(crossCorrelation[i]) - max) <= 1e-7)
+                if (Math.Abs(crossCorrelation[i]) == max)
                 {
                     latency = i;
                     break;

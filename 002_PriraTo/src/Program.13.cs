@@ -177,7 +177,7 @@ namespace PriraTo
 
             for (int temp = 0; temp < ir.Count; temp++)
             {
-                if (Math.Abs(Math.Abs(ir[temp]) - maxvalue) <= 0.0000001)
+                if (Math.Abs(ir[temp]) == maxvalue)
                 {
                     polarity = temp;
                     break;
