@@ -427,9 +427,7 @@ namespace PriraTo
                             inputsMatlab[i, j] = samples[j];
                     }
                     FileInfo fileInfo = new FileInfo(path2);
-                    // The MATLAB variable is named after the temporary file's name. Only ".mat" is
-                    // removed from that name, and it does not end in ".mat".
-                    Export.MatlabBinaryMatrix(inputsMatlab, fileInfo.Name.Replace(".mat", ""), path2.Replace("_temp.wav", ".mat"), false);
+                    Export.MatlabBinaryMatrix(inputsMatlab, fileInfo.Name.Replace("_temp.wav", ""), path2.Replace("_temp.wav", ".mat"), false);
 
                     wartemp1.Close();
                     wartemp1.Dispose();
@@ -509,9 +507,7 @@ namespace PriraTo
                     if (crossChannels != null && crossChannels.Find(a => a.RespId == activeChannel.Id) != null)
                     {
                         string response = crossChannels.Find(a => a.RespId == activeChannel.Id).RespChannelName;
-                        // The reference is looked up by RefId equal to this channel's Id, while
-                        // the response name comes from the pair whose RespId matches.
-                        string reference = crossChannels.Find(a => a.RefId == activeChannel.Id).RefChannelName;
+                        string reference = crossChannels.Find(a => a.RespId == activeChannel.Id).RefChannelName;
                         ActiveChannel respChannel = activeChannels.Find(a => a.ChannelName == response);
                         ActiveChannel refChannel = activeChannels.Find(a => a.ChannelName == reference);
                         // A reference that is an output is aligned directly against the file
