@@ -69,6 +69,24 @@ namespace PriraTo.Tests
         }
 
         [Fact]
+        public void FrfWithOutput1OffAndAnInputReferencedToAnInput()
+        {
+            // Output 1 off; input 1 references input 2, which references generator 2; input 3 none.
+            Home h = Setup("FRF", "CSV", null, null, Wav("tone.wav", F2, 96000, 96000));
+            Edit(h, "Input Channels.xml", (c, i) =>
+            {
+                c.Element("IsActive").Value = i < 3 ? "true" : "false";
+                c.Element("ReferenceChannelName").Value = new[] { "Input Channel 2", "Generator 2", "None" }[Math.Min(i, 2)];
+            });
+            string output = Run(h);
+            Assert.Contains("Latency for Input Channel 1 / Generator 2", output);
+            Assert.Contains("Latency for Input Channel 3 / Generator 2", output);
+            string frf = Result(h, "FRFs.csv");
+            Assert.StartsWith("Frequency [Hz],Real [V/V]", File.ReadLines(frf).ElementAt(4)); // input 1 / input 2
+            Near(1, CsvRow(frf, F2)[6]); // input 2 / generator 2
+        }
+
+        [Fact]
         public void CpbXml()
         {
             Home h = Setup("CPB", "XML", null, Wav("tone.wav", F1, 96000, 96000));
@@ -124,17 +142,17 @@ namespace PriraTo.Tests
         {
             var h = new Home();
             h.SelectDevice();
-            Configure(h, mode, format, recording, wavs.Select(w => w(h)).ToArray());
+            Configure(h, mode, format, recording, wavs.Select(w => w?.Invoke(h)).ToArray());
             return h;
         }
 
-        /// <summary>Output n streams wavs[n-1], input n (VMax 3.5) references it; all else off.</summary>
+        /// <summary>Output n streams wavs[n-1] (null: off), input n (VMax 3.5) references it; all else off.</summary>
         private static void Configure(Home h, string mode, string format, string recording, params string[] wavs)
         {
             Edit(h, "Output Channels.xml", (c, i) =>
             {
-                c.Element("IsActive").Value = i < wavs.Length ? "true" : "false";
-                if (i >= wavs.Length) return;
+                c.Element("IsActive").Value = i < wavs.Length && wavs[i] != null ? "true" : "false";
+                if (i >= wavs.Length || wavs[i] == null) return;
                 c.Element("SignalType").Value = "WaveformStreaming";
                 c.Element("WaveformStreaming").Element("Filename").Value = wavs[i];
                 c.Element("WaveformStreaming").Element("Level").Value = (0.1 / (i + 1)).ToString(CultureInfo.InvariantCulture);

@@ -112,7 +112,7 @@ namespace PriraTo
                     afr.Dispose();
                     afr = null;
                 }
-            int indexGen = OutputChannels.FindIndex(a => a.SignalType == GeneratorSignalType.WaveformStreaming);
+            int indexGen = OutputChannels.FindIndex(a => a.IsActive && a.SignalType == GeneratorSignalType.WaveformStreaming);
             // The 4 extra buffers plus both device latencies keep the run going until the last
             // generated sample has gone through the device and come back. For example, with
             // 512-sample buffers at 48000 Hz, 4 × 512 / 48000 ≈ 0.043 s, and input and output
@@ -598,9 +598,7 @@ namespace PriraTo
                             // that file is correlated against.
                             refChannel = RecursiveSearch(activeChannels, crossChannels, reference);
                             reference = refChannel.ChannelName;
-                            // This branch indexes generatorResults by refChannel.Id, whereas the
-                            // output branch above uses ChannelNumber - 1.
-                            var fileReader2 = new WaveFileReader(generatorResults[refChannel.Id].result);
+                            var fileReader2 = new WaveFileReader(generatorResults[refChannel.ChannelNumber - 1].result);
                             var sampleProvider3 = fileReader2.ToSampleProvider();
                             nsamples2 = Math.Min(wartemp.SampleCount, fileReader2.SampleCount);
                             if (nsamples2 / deviceCapabilities.SampleRate > seconds)
@@ -1732,8 +1730,7 @@ namespace PriraTo
                             respName = crossChannels[i].RespChannelName;
                             refName = crossChannels[i].RefChannelName;
                             // The reference may be an input here, so an input unit is looked up
-                            // for the reference too. The FRF block below looks up only output
-                            // units for it.
+                            // for the reference too.
                             if (OutputChannels.Find(c => c.Name == respName) != null)
                                 respScaling = OutputChannels.Find(c => c.Name == respName).SensitivityUnit.Replace("/V", "");
                             if (InputChannels.Find(c => c.Name == respName) != null)
@@ -2014,6 +2011,8 @@ namespace PriraTo
                             respScaling = InputChannels.Find(c => c.Name == respName).SensitivityUnit.Replace("mV/", "");
                         if (OutputChannels.Find(c => c.Name == refName) != null)
                             refScaling = OutputChannels.Find(c => c.Name == refName).SensitivityUnit.Replace("/V", "");
+                        if (InputChannels.Find(c => c.Name == refName) != null)
+                            refScaling = InputChannels.Find(c => c.Name == refName).SensitivityUnit.Replace("mV/", "");
                         frfDatas[i] = new FRFData(respName + " - " + refName, frequencies.Count);
                         frfDatas[i].Comment1 = "Waveform Streaming Test";
                         respScaling = respScaling.Replace("²", "^2");
