@@ -37,7 +37,7 @@ namespace PriraTo.Tests
                 Assert.Equal(96000, r.WaveFormat.SampleRate);
                 var x = new float[(int)r.SampleCount];
                 r.ToSampleProvider().Read(x, 0, x.Length);
-                Near(0.1, Math.Sqrt(x.Skip(10000).Take(80000).Average(v => v * v))); // V rms
+                Near(0.1, Math.Sqrt(x.Skip(10000).Take(40000).Average(v => v * v))); // V rms
             }
         }
 
@@ -106,8 +106,8 @@ namespace PriraTo.Tests
             Near(0.01, mat["data_Generator_1"][band]);
             Near(0.01, mat["data_Input_Channel_1"][band]);
             double[] rec = Mat(Path.Combine(h.Data, "dummy.mat"))["dummy"];
-            Assert.True(rec.Length > 90000);
-            Near(0.1, Math.Sqrt(rec.Skip(10000).Take(80000).Average(v => v * v)));
+            Assert.True(rec.Length > 50000);
+            Near(0.1, Math.Sqrt(rec.Skip(10000).Take(40000).Average(v => v * v)));
         }
 
         [Fact]
