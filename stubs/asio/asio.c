@@ -8,7 +8,8 @@
  * CoCreateInstance accepts any CLSID/IID and returns an IASIO object in NAudio 1.10's vtable
  * order. While started, a driver thread calls bufferSwitch(index, 1) once per buffer period
  * (BUFFER_SIZE / sample rate, paced by CLOCK_MONOTONIC). Each output channel comes back on
- * the input of the same number one buffer later; the other inputs carry zeros.
+ * the input of the same number two buffers later (the reported input + output latency, as on a
+ * real card); the other inputs carry zeros.
  *
  * A sound calibrator held to a microphone is imitated by a steady sine added to one input:
  *   ASIO_LOOPBACK_SINE_INPUT      input channel number, 1-based (unset, empty or 0: no sine)
@@ -106,14 +107,15 @@ static void read_sine_settings(Driver *d)
         d->sine_ch = atoi(ch) - 1;
 }
 
-/* Before bufferSwitch(cur): input half cur = output half written in the previous switch, plus the sine. */
+/* Before bufferSwitch(cur): input half cur = output half cur as written two switches ago (the app has not
+ * yet refilled it), plus the sine: a round trip of two buffers, the reported input + output latency. */
 static void fill_inputs(Driver *d, int cur, int64_t k, double *phase)
 {
-    int n = d->bufsize, prev = cur ^ 1;
+    int n = d->bufsize;
     for (int c = 0; c < NUM_IN; c++) {
         float *in = d->in[c] ? d->in[c] + (size_t)cur * n : NULL;
         if (!in) continue;
-        if (c < NUM_OUT && d->out[c] && k > 0) memcpy(in, d->out[c] + (size_t)prev * n, n * sizeof(float));
+        if (c < NUM_OUT && d->out[c] && k > 1) memcpy(in, d->out[c] + (size_t)cur * n, n * sizeof(float));
         else memset(in, 0, n * sizeof(float));
         if (c != d->sine_ch) continue;
         double step = d->sine_freq / d->rate;
