@@ -2824,9 +2824,11 @@ namespace PriraTo
                                 {
                                     var tuples = Partitioner.Create(0, crossChannels.Count);
 
+                                    // H2 = Gyy / Gyx over every column of each range (Gyx = conj(Gxy)).
                                     Parallel.ForEach(tuples, (tuple, loopState) =>
                                     {
-                                        respFrf.SetColumn(tuple.Item1, FRF.Calculate_H1(Hxy.Column(tuple.Item1), autoSpectrum.Column(crossChannels[tuple.Item1].RefId)));
+                                        for (int i = tuple.Item1; i < tuple.Item2; i++)
+                                            respFrf.SetColumn(i, FRF.Calculate_H2(autoSpectrum.Column(crossChannels[i].RespId), refCrossSpectrum.Column(i)));
                                     });
                                 }
                                 break;
