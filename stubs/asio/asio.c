@@ -8,8 +8,8 @@
  * CoCreateInstance accepts any CLSID/IID and returns an IASIO object in NAudio 1.10's vtable
  * order. While started, a driver thread calls bufferSwitch(index, 1) once per buffer period
  * (BUFFER_SIZE / sample rate, paced by CLOCK_MONOTONIC). Each output channel comes back on
- * the input of the same number two buffers later (the reported input + output latency, as on a
- * real card); the other inputs carry zeros.
+ * the input of the same number two buffers later (input + output latency, as on a real device's
+ * loopback); the other inputs carry zeros.
  *
  * A sound calibrator held to a microphone is imitated by a steady sine added to one input:
  *   ASIO_LOOPBACK_SINE_INPUT      input channel number, 1-based (unset, empty or 0: no sine)
@@ -107,8 +107,8 @@ static void read_sine_settings(Driver *d)
         d->sine_ch = atoi(ch) - 1;
 }
 
-/* Before bufferSwitch(cur): input half cur = output half cur as written two switches ago (the app has not
- * yet refilled it), plus the sine: a round trip of two buffers, the reported input + output latency. */
+/* Before bufferSwitch(cur): input half cur = output half cur, written two switches ago (the
+ * reported input + output latency), plus the sine. */
 static void fill_inputs(Driver *d, int cur, int64_t k, double *phase)
 {
     int n = d->bufsize;
