@@ -54,11 +54,11 @@ namespace PriraTo
                 return false;
             }
 
-            // Analysis settings are forced to linear weighting and linear averaging with no
+            // Analysis settings are forced to flat-top weighting and linear averaging with no
             // overlap, spread over the whole test duration. They are written over whatever the
             // caller passed in before being saved.
             outputCalibrationSettings.AnalysisFFTSettings.SamplingFrequency = (int)deviceCapabilities.SampleRate;
-            outputCalibrationSettings.AnalysisFFTSettings.ResponseWeightingType = WeightingTypes.Uniform;
+            outputCalibrationSettings.AnalysisFFTSettings.ResponseWeightingType = WeightingTypes.Flattop;
             outputCalibrationSettings.AnalysisFFTSettings.AveragingType = AveragingTypes.Linear;
             outputCalibrationSettings.AnalysisFFTSettings.Overlap = 0;
             outputCalibrationSettings.AnalysisFFTSettings.AveragingTime = outputCalibrationSettings.Duration;
