@@ -341,7 +341,7 @@ namespace PriraTo
                 }
                 // The result is in samples. It is stored on the input channel, so a later run
                 // without measuring reuses it in the else branch.
-                int latency = CalculateInputChannelLatency(signalGen, signalRec);
+                int latency = CalculateInputChannelLatency(signalRec, signalGen);
                 GC.Collect();
                 OnFeedback("RESULT", "Latency (samples): " + latency.ToString());
                 // Assign result to input channel latency
