@@ -515,10 +515,10 @@ namespace PriraTo
                                 // Both signs count.
                                 if (Math.Abs(mysample) >= triggerlevel)
                                 {
-                                    // limitChecker is the interleaved index of the sample that
-                                    // crossed the level, and indexOfTotalGlobalChannel is its
-                                    // frame. Scanning stops at the first crossing.
-                                    limitChecker = k;
+                                    // limitChecker is the interleaved index of the start of the
+                                    // frame that crossed the level, and indexOfTotalGlobalChannel
+                                    // is that frame. Scanning stops at the first crossing.
+                                    limitChecker = mycol * InputChannels.Count;
                                     indexOfTotalGlobalChannel = mycol;
                                     triggered = true;
                                     break;
@@ -538,8 +538,8 @@ namespace PriraTo
 
                             for (int ind = limitChecker; ind < InputChannels.Count * deviceCapabilities.BufferSize; ind++)
                             {
-                                // Row and column are counted from the trigger sample, not from the
-                                // start of the buffer.
+                                // Row and column are counted from the start of the trigger frame,
+                                // not from the start of the buffer.
                                 int myrow = (ind - limitChecker) % InputChannels.Count;
                                 int mycol = (ind - limitChecker) / InputChannels.Count;
                                 h[mycol, myrow] = dataIn[ind] * InputChannels[myrow].VMax / ((double)InputChannels[myrow].Sensitivity / 1000);
