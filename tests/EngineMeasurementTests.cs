@@ -1,0 +1,264 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using System.Xml.Serialization;
+using NAudio.Wave;
+using Xunit;
+
+namespace PriraTo.Tests
+{
+    /// <summary>
+    /// The Engine's measurement commands through Execute on the loopback stand-in. The Engine reads
+    /// its paths with '\' (MONO_IOMAP, set only at a runtime's start), so each run is a child mono
+    /// process: a small driver, compiled once with mcs, creates Engine(bin), passes its arguments to
+    /// Execute one by one and prints the Feedback events ("TYPE: message") and event counts.
+    /// </summary>
+    public class EngineMeasurementTests
+    {
+        const double Fs = 96000, VIn = 5.32, Peak = 0.1 * VIn; // stand-in sine, 0.1 full scale, in V
+
+        const string DriverSource = @"class EngineDriver { static void Main(string[] a) {
+    var e = new PriraTo.Engine(a[0]); int cal = 0, rec = 0;
+    e.Feedback += (s, x) => System.Console.WriteLine(x.MessageType + "": "" + x.Message);
+    e.CalibrationResultsUpdated += (s, x) => cal++;
+    e.TimeDataRecorded += (s, x) => rec++;
+    for (int i = 1; i < a.Length; i++) e.Execute(a[i]);
+    System.Console.WriteLine(""CalibrationResultsUpdated "" + cal + "", TimeDataRecorded "" + rec);
+} }";
+
+        static readonly Lazy<string> Driver = new Lazy<string>(() =>
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "prirato-tests", "engine-driver-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "EngineDriver.cs"), DriverSource);
+            var psi = new ProcessStartInfo("mcs", "-out:EngineDriver.exe \"-r:" + Path.Combine(Home.Bin, "PriraTo.exe") + "\" EngineDriver.cs")
+            { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true };
+            using (var p = Process.Start(psi)) { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); Assert.True(p.ExitCode == 0, o); }
+            return Path.Combine(dir, "EngineDriver.exe");
+        });
+
+        static string Run(Home home, params string[] commands) { return home.Mono(Driver.Value, new[] { Home.Bin }.Concat(commands).ToArray()); }
+
+        /// <summary>A home with the "BKSV Loopback" driver selected (its index differs between machines) and 1 s durations.</summary>
+        static Home Setup()
+        {
+            var home = new Home();
+            home.Env["MONO_PATH"] = Home.Bin;
+            Directory.CreateDirectory(home.Settings); // Execute writes Engine Settings.xml there but does not create it
+            Run(home, "Detect_Devices");
+            string index = XDocument.Load(Path.Combine(home.Settings, "Detected Devices.xml")).Root.Elements("Device")
+                .First(d => d.Element("ASIODriverName").Value == "BKSV Loopback").Element("Index").Value;
+            Assert.Contains("END: Execution Finished.", Run(home, "Select_Device " + index + " true"));
+            Edit(home, "Calibration Settings.xml", r => r.Element("Duration").Value = "1");
+            Edit(home, "Output Calibration Settings.xml", r => r.Element("Duration").Value = "1");
+            return home;
+        }
+
+        static XDocument Edit(Home home, string file, Action<XElement> edit)
+        {
+            string path = Path.Combine(home.Settings, file);
+            var d = XDocument.Load(path);
+            edit(d.Root);
+            d.Save(path);
+            return d;
+        }
+
+        static XElement Output1(Home home) { return XDocument.Load(Path.Combine(home.Settings, "Output Channels.xml")).Root.Element("OutputChannel"); }
+        static XElement Input1(Home home) { return XDocument.Load(Path.Combine(home.Settings, "Input Channels.xml")).Root.Element("InputChannel"); }
+        static double Number(XElement e, string name) { return double.Parse(e.Element(name).Value); }
+
+        static void SetOutput1(Home home, string signalType, string wav = null)
+        {
+            Edit(home, "Output Channels.xml", r =>
+            {
+                var o = r.Element("OutputChannel");
+                o.Element("SignalType").Value = signalType;
+                o.Element("VMax").Value = VIn.ToString(); // the loopback copies samples: equal VMax makes it 0 dB
+                o.Element("Random").Element("Duration").Value = "1";
+                o.Element("SweepSine").Element("SweepTime").Value = "1";
+                o.Element("StepSine").Element("StepIncrement").Value = "2000";
+                if (wav != null) o.Element("WaveformStreaming").Element("Filename").Value = wav;
+            });
+        }
+
+        [Fact]
+        public void CalibrateInputChannelScalesTheSensitivityToTheCalibratorLevel()
+        {
+            var home = Setup();
+            home.Env["ASIO_LOOPBACK_SINE_INPUT"] = "1";
+            // Execute reads the capabilities before ForceSampleRate; the 001 tool rewrites the file without this comment.
+            File.AppendAllText(Path.Combine(home.Settings, "Selected Device Capabilities.xml"), "<!-- stale -->");
+            string output = Run(home, "Calibrate_Input_Channel 1");
+
+            // 1000 mV/V · measured rms (Peak/√2 V) / reference 1 V
+            double expected = 1000 * Peak / Math.Sqrt(2), sensitivity = Number(Input1(home), "Sensitivity");
+            Assert.InRange(sensitivity, 0.99 * expected, 1.01 * expected);
+            Assert.Contains("RESULT: Input channel 1 calibrated. New sensitivity = " + sensitivity.ToString("0.000") + " mV/V", output);
+            Assert.NotEqual("1990-01-01T00:00:00", Input1(home).Element("CalibrationDate").Value);
+            Assert.Single(Directory.GetFiles(home.Data, "Input Channel Calibration - * - Input Channel 1 - Calibration Results.xml"));
+            Assert.DoesNotContain("CalibrationResultsUpdated 0,", output);
+            Assert.DoesNotContain("stale", File.ReadAllText(Path.Combine(home.Settings, "Selected Device Capabilities.xml")));
+        }
+
+        [Fact]
+        public void CalibrateInputChannelWithoutCalibratorIsTooLow()
+        {
+            var home = Setup();
+            string output = Run(home, "Calibrate_Input_Channel 1");
+            Assert.Contains("ERROR: Calculated sensitivity is too low. Please check the calibrator.", output);
+            Assert.Equal(1000, Number(Input1(home), "Sensitivity"));
+            Assert.False(Directory.Exists(home.Data) && Directory.EnumerateFiles(home.Data).Any());
+        }
+
+        [Fact]
+        public void CalibrateOutputChannelMeasuresTheSineThroughTheLoopback()
+        {
+            var home = Setup();
+            string output = Run(home, "Calibrate_Output_Channel 1 1");
+            // 0.01 V rms at 1 V/V and VMax 3.5 is played as 0.01/3.5 of full scale, read back as ·5.32 V
+            double expected = VIn / 3.5, sensitivity = Number(Output1(home), "Sensitivity");
+            Assert.InRange(sensitivity, 0.99 * expected, 1.01 * expected);
+            Assert.Contains("RESULT: Output channel 1 calibrated. New sensitivty = " + sensitivity.ToString("0.000") + " V/V", output);
+        }
+
+        [Fact]
+        public void CalibrateOutputChannelRefusesOtherSignalTypes()
+        {
+            var home = Setup();
+            SetOutput1(home, "White");
+            string output = Run(home, "Calibrate_Output_Channel 1 1", "Equalize_Input_Channel 1 1");
+            Assert.Contains("SETUP: Signal Type = White not supported for calibration.", output);
+            Assert.DoesNotContain("calibrated", output);
+            Assert.Equal(1, Number(Output1(home), "Sensitivity"));
+            Assert.Contains("INFO: FUTURE DEVELOPMENT.", output);
+        }
+
+        static double[][] ReadFrf(string file)
+        {
+            if (file.EndsWith(".csv"))
+            {
+                var rows = File.ReadAllLines(file).Skip(5).Select(l => l.Split(',').Take(3).Select(double.Parse).ToArray()).ToArray();
+                return new[] { rows.Select(r => r[0]).ToArray(), rows.Select(r => r[1]).ToArray(), rows.Select(r => r[2]).ToArray() };
+            }
+            using (var reader = File.OpenRead(file))
+            {
+                var frf = (FRFData)new XmlSerializer(typeof(FRFData)).Deserialize(reader);
+                return new[] { frf.Frequencies, frf.Real, frf.Imaginary };
+            }
+        }
+
+        static void AssertFlat(string file)
+        {
+            var frf = ReadFrf(file);
+            var db = frf[0].Select((f, i) => new { f, db = 10 * Math.Log10(frf[1][i] * frf[1][i] + frf[2][i] * frf[2][i]) }).Where(p => p.f >= 100 && p.f <= 15000).ToArray();
+            Assert.NotEmpty(db);
+            Assert.All(db, p => Assert.InRange(p.db, -0.1, 0.1));
+        }
+
+        [Theory]
+        [InlineData("White", "CSV", true)]
+        [InlineData("Pink", "XML", false)]
+        [InlineData("Sweep", "XML", true)]
+        [InlineData("Step", "XML", false)]
+        [InlineData("WaveformStreaming", "XML", false)]
+        [InlineData("White", "MATLAB", false)] // reading a .mat back (v) needs the real/imag writer of branch eq
+        public void EqualizeOutputChannelGivesAFlatFrfThroughTheLoopback(string signal, string format, bool verify)
+        {
+            var home = Setup();
+            string wav = Path.Combine(home.Dir, "noise.wav");
+            using (var w = new WaveFileWriter(wav, WaveFormat.CreateIeeeFloatWaveFormat(96000, 1)))
+            {
+                var rnd = new Random(1);
+                w.WriteSamples(Enumerable.Range(0, 96000).Select(_ => (float)(rnd.NextDouble() - 0.5)).ToArray(), 0, 96000);
+            }
+            SetOutput1(home, signal, wav);
+            Edit(home, "Equalization Settings.xml", r => r.Element("ResultFileFormatType").Value = format);
+            // With input latency 0 (read before the 001 tool rewrites the file) nothing is cut from
+            // the recording, and the loopback's one-buffer delay is measured as the extra latency.
+            Edit(home, "Selected Device Capabilities.xml", r => r.Element("InputLatency").Value = "0");
+            string output = Run(home, "Equalize_Output_Channel 1 1");
+
+            // (a step sine's correlation peak may sit a few samples off; the mirrored lag would be N - 1024)
+            int latency = int.Parse(System.Text.RegularExpressions.Regex.Match(output, @"RESULT: Latency \(samples\): (\d+)").Groups[1].Value);
+            Assert.InRange(latency, 1016, 1032);
+            Assert.Equal(latency.ToString(), Input1(home).Element("Latency").Value);
+            string eqFile = Output1(home).Element("EQFile").Value, ext = format == "MATLAB" ? ".mat" : "." + format.ToLower();
+            Assert.Equal(Path.GetFileName(Directory.GetFiles(home.Data, "* - Generator 1 - Input Channel 1 - Equalization FRF" + ext).Single()), eqFile);
+            Assert.Contains("Output channel 1 equalized. Equalization file is " + eqFile, output);
+            if (format == "MATLAB") return;
+            AssertFlat(Path.Combine(home.Data, eqFile));
+            if (!verify) return;
+
+            // v: the generator applies the EQ file, the new FRF is written but EQFile stays
+            output = Run(home, "Equalize_Output_Channel 1 1 v");
+            Assert.Contains("Output channel 1 equalized. Equalization file is " + eqFile, output);
+            Assert.Equal(eqFile, Output1(home).Element("EQFile").Value);
+            string second = Directory.GetFiles(home.Data, "* - Equalization FRF" + ext).Single(f => Path.GetFileName(f) != eqFile);
+            AssertFlat(second);
+        }
+
+        static float[][] ReadRecording(Home home, string format)
+        {
+            string file = Path.Combine(home.Data, "rec." + (format == "WAV" ? "wav" : format == "MATLAB" ? "mat" : "h5"));
+            Assert.True(File.Exists(file + " - Input Channels Setup.xml"));
+            if (format == "WAV")
+                using (var reader = new WaveFileReader(file))
+                {
+                    var all = new float[reader.SampleCount * 8];
+                    reader.ToSampleProvider().Read(all, 0, all.Length);
+                    return Enumerable.Range(0, 8).Select(c => all.Where((v, i) => i % 8 == c).ToArray()).ToArray();
+                }
+            if (format == "MATLAB") // v4 record: type, rows, columns, imaginary, name length, name, doubles by column
+                using (var reader = new BinaryReader(File.OpenRead(file)))
+                {
+                    reader.ReadInt32(); int rows = reader.ReadInt32(), columns = reader.ReadInt32(); reader.ReadInt32();
+                    Assert.Equal("rec", new string(reader.ReadChars(reader.ReadInt32())));
+                    return Enumerable.Range(0, columns).Select(c => Enumerable.Range(0, rows).Select(r => (float)reader.ReadDouble()).ToArray()).ToArray();
+                }
+            return Enumerable.Range(1, 8).Select(k =>
+            {
+                string bin = Path.Combine(home.Dir, "input_" + k + ".bin");
+                using (var p = Process.Start(new ProcessStartInfo("h5dump", "-d /time_data/input_" + k + " -b LE -o \"" + bin + "\" \"" + file + "\"") { UseShellExecute = false, RedirectStandardOutput = true }))
+                { p.StandardOutput.ReadToEnd(); p.WaitForExit(); }
+                byte[] bytes = File.ReadAllBytes(bin);
+                return Enumerable.Range(0, bytes.Length / 4).Select(i => BitConverter.ToSingle(bytes, 4 * i)).ToArray();
+            }).ToArray();
+        }
+
+        [Theory]
+        [InlineData("WAV", false)]
+        [InlineData("MATLAB", false)]
+        [InlineData("HDF5", false)]
+        [InlineData("WAV", true)]
+        public void TimeDataRecordingHoldsTheSineOnItsInput(string format, bool trigger)
+        {
+            const double level = 0.3;
+            var home = Setup();
+            home.Env["ASIO_LOOPBACK_SINE_INPUT"] = "3";
+            Edit(home, "Time Data Recording Settings.xml", r =>
+            {
+                r.Element("Filename").Value = "rec";
+                r.Element("RecordingFileFormatType").Value = format;
+                r.Element("RecordingTime").Value = "0.5";
+                r.Element("TriggerType").Value = trigger ? "InputChannel" : "FreeRun";
+                r.Element("TriggerChannel").Value = "3";
+                r.Element("TriggerLevel").Value = level.ToString();
+            });
+            // Input latency 0 (read before the 001 tool rewrites the file) keeps the trigger
+            // buffer, which a one-buffer latency cut would drop.
+            if (trigger) Edit(home, "Selected Device Capabilities.xml", r => r.Element("InputLatency").Value = "0");
+            string output = Run(home, "Time_Data_Recording");
+            Assert.Contains("INFO: Time data recording finished.", output);
+            Assert.DoesNotContain("TimeDataRecorded 0", output);
+
+            var channels = ReadRecording(home, format);
+            Assert.Equal(8, channels.Length);
+            Assert.True(channels[2].Length >= 0.2 * Fs, "frames: " + channels[2].Length); // 0.5 s, fewer buffers on a loaded machine
+            int offset = trigger ? Enumerable.Range(0, 96).First(k => Math.Abs(Peak * Math.Sin(2 * Math.PI * 1000 * k / Fs)) >= level) : 1024;
+            Assert.True(channels[2].Select((v, k) => Math.Abs(v - Peak * Math.Sin(2 * Math.PI * 1000 * (k + offset) / Fs))).Max() < 1e-4);
+            Assert.All(channels.Where((c, i) => i != 2), c => Assert.All(c, v => Assert.Equal(0f, v)));
+        }
+    }
+}
