@@ -9,12 +9,9 @@ using Xunit;
 
 namespace PriraTo.Tests
 {
-    /// <summary>
-    /// The Engine's measurement commands through Execute on the loopback stand-in. The Engine reads
-    /// its paths with '\' (MONO_IOMAP, set only at a runtime's start), so each run is a child mono
-    /// process: a small driver, compiled once with mcs, creates Engine(bin), passes its arguments to
-    /// Execute one by one and prints the Feedback events ("TYPE: message") and event counts.
-    /// </summary>
+    // The Engine's measurement commands through Execute on the loopback stand-in, in a child mono
+    // (its '\' paths need MONO_IOMAP from the start): a driver compiled once with mcs passes its
+    // arguments to Execute and prints the Feedback events ("TYPE: message") and event counts.
     public class EngineMeasurementTests
     {
         const double Fs = 96000, VIn = 5.32, Peak = 0.1 * VIn; // stand-in sine, 0.1 full scale, in V
@@ -30,18 +27,22 @@ namespace PriraTo.Tests
 
         static readonly Lazy<string> Driver = new Lazy<string>(() =>
         {
-            string dir = Path.Combine(Path.GetTempPath(), "prirato-tests", "engine-driver-" + Guid.NewGuid().ToString("N"));
+            string dir = Path.Combine(Path.GetTempPath(), "prirato-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "EngineDriver.cs"), DriverSource);
-            var psi = new ProcessStartInfo("mcs", "-out:EngineDriver.exe \"-r:" + Path.Combine(Home.Bin, "PriraTo.exe") + "\" EngineDriver.cs")
-            { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true };
-            using (var p = Process.Start(psi)) { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); Assert.True(p.ExitCode == 0, o); }
+            Assert.Equal("", Tool("mcs", "-out:" + dir + "/EngineDriver.exe \"-r:" + Home.Bin + "/PriraTo.exe\" " + dir + "/EngineDriver.cs"));
             return Path.Combine(dir, "EngineDriver.exe");
         });
 
+        static string Tool(string exe, string args)
+        {
+            using (var p = Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true }))
+            { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o; }
+        }
+
         static string Run(Home home, params string[] commands) { return home.Mono(Driver.Value, new[] { Home.Bin }.Concat(commands).ToArray()); }
 
-        /// <summary>A home with the "BKSV Loopback" driver selected (its index differs between machines) and 1 s durations.</summary>
+        // A home with "BKSV Loopback" selected (its index differs between machines), 1 s calibrations.
         static Home Setup()
         {
             var home = new Home();
@@ -56,18 +57,16 @@ namespace PriraTo.Tests
             return home;
         }
 
-        static XDocument Edit(Home home, string file, Action<XElement> edit)
+        static void Edit(Home home, string file, Action<XElement> edit)
         {
-            string path = Path.Combine(home.Settings, file);
-            var d = XDocument.Load(path);
+            var d = XDocument.Load(Path.Combine(home.Settings, file));
             edit(d.Root);
-            d.Save(path);
-            return d;
+            d.Save(Path.Combine(home.Settings, file));
         }
 
-        static XElement Output1(Home home) { return XDocument.Load(Path.Combine(home.Settings, "Output Channels.xml")).Root.Element("OutputChannel"); }
-        static XElement Input1(Home home) { return XDocument.Load(Path.Combine(home.Settings, "Input Channels.xml")).Root.Element("InputChannel"); }
-        static double Number(XElement e, string name) { return double.Parse(e.Element(name).Value); }
+        // Channel 1's element of Input/Output Channels.xml
+        static XElement First(Home home, string kind) { return XDocument.Load(Path.Combine(home.Settings, kind + " Channels.xml")).Root.Element(kind + "Channel"); }
+        static double Sensitivity(Home home, string kind) { return double.Parse(First(home, kind).Element("Sensitivity").Value); }
 
         static void SetOutput1(Home home, string signalType, string wav = null)
         {
@@ -88,15 +87,15 @@ namespace PriraTo.Tests
         {
             var home = Setup();
             home.Env["ASIO_LOOPBACK_SINE_INPUT"] = "1";
-            // Execute reads the capabilities before ForceSampleRate; the 001 tool rewrites the file without this comment.
+            // the 001 tool (ForceSampleRate) rewrites the capabilities without this comment
             File.AppendAllText(Path.Combine(home.Settings, "Selected Device Capabilities.xml"), "<!-- stale -->");
             string output = Run(home, "Calibrate_Input_Channel 1");
 
             // 1000 mV/V · measured rms (Peak/√2 V) / reference 1 V
-            double expected = 1000 * Peak / Math.Sqrt(2), sensitivity = Number(Input1(home), "Sensitivity");
+            double expected = 1000 * Peak / Math.Sqrt(2), sensitivity = Sensitivity(home, "Input");
             Assert.InRange(sensitivity, 0.99 * expected, 1.01 * expected);
             Assert.Contains("RESULT: Input channel 1 calibrated. New sensitivity = " + sensitivity.ToString("0.000") + " mV/V", output);
-            Assert.NotEqual("1990-01-01T00:00:00", Input1(home).Element("CalibrationDate").Value);
+            Assert.NotEqual("1990-01-01T00:00:00", First(home, "Input").Element("CalibrationDate").Value);
             Assert.Single(Directory.GetFiles(home.Data, "Input Channel Calibration - * - Input Channel 1 - Calibration Results.xml"));
             Assert.DoesNotContain("CalibrationResultsUpdated 0,", output);
             Assert.DoesNotContain("stale", File.ReadAllText(Path.Combine(home.Settings, "Selected Device Capabilities.xml")));
@@ -108,7 +107,7 @@ namespace PriraTo.Tests
             var home = Setup();
             string output = Run(home, "Calibrate_Input_Channel 1");
             Assert.Contains("ERROR: Calculated sensitivity is too low. Please check the calibrator.", output);
-            Assert.Equal(1000, Number(Input1(home), "Sensitivity"));
+            Assert.Equal(1000, Sensitivity(home, "Input"));
             Assert.False(Directory.Exists(home.Data) && Directory.EnumerateFiles(home.Data).Any());
         }
 
@@ -118,7 +117,7 @@ namespace PriraTo.Tests
             var home = Setup();
             string output = Run(home, "Calibrate_Output_Channel 1 1");
             // 0.01 V rms at 1 V/V and VMax 3.5 is played as 0.01/3.5 of full scale, read back as ·5.32 V
-            double expected = VIn / 3.5, sensitivity = Number(Output1(home), "Sensitivity");
+            double expected = VIn / 3.5, sensitivity = Sensitivity(home, "Output");
             Assert.InRange(sensitivity, 0.99 * expected, 1.01 * expected);
             Assert.Contains("RESULT: Output channel 1 calibrated. New sensitivty = " + sensitivity.ToString("0.000") + " V/V", output);
         }
@@ -131,30 +130,27 @@ namespace PriraTo.Tests
             string output = Run(home, "Calibrate_Output_Channel 1 1", "Equalize_Input_Channel 1 1");
             Assert.Contains("SETUP: Signal Type = White not supported for calibration.", output);
             Assert.DoesNotContain("calibrated", output);
-            Assert.Equal(1, Number(Output1(home), "Sensitivity"));
+            Assert.Equal(1, Sensitivity(home, "Output"));
             Assert.Contains("INFO: FUTURE DEVELOPMENT.", output);
         }
 
-        static double[][] ReadFrf(string file)
-        {
-            if (file.EndsWith(".csv"))
-            {
-                var rows = File.ReadAllLines(file).Skip(5).Select(l => l.Split(',').Take(3).Select(double.Parse).ToArray()).ToArray();
-                return new[] { rows.Select(r => r[0]).ToArray(), rows.Select(r => r[1]).ToArray(), rows.Select(r => r[2]).ToArray() };
-            }
-            using (var reader = File.OpenRead(file))
-            {
-                var frf = (FRFData)new XmlSerializer(typeof(FRFData)).Deserialize(reader);
-                return new[] { frf.Frequencies, frf.Real, frf.Imaginary };
-            }
-        }
-
+        // |FRF| within 0.1 dB of 0 dB from 100 Hz to 15 kHz; XML (FRFData) or CSV (5 header lines, then frequency, real, imaginary, ...)
         static void AssertFlat(string file)
         {
-            var frf = ReadFrf(file);
-            var db = frf[0].Select((f, i) => new { f, db = 10 * Math.Log10(frf[1][i] * frf[1][i] + frf[2][i] * frf[2][i]) }).Where(p => p.f >= 100 && p.f <= 15000).ToArray();
-            Assert.NotEmpty(db);
-            Assert.All(db, p => Assert.InRange(p.db, -0.1, 0.1));
+            double[][] c;
+            if (file.EndsWith(".csv"))
+            {
+                var rows = File.ReadAllLines(file).Skip(5).Select(l => l.Split(',').Select(double.Parse).ToArray()).ToArray();
+                c = Enumerable.Range(0, 3).Select(j => rows.Select(r => r[j]).ToArray()).ToArray();
+            }
+            else using (var reader = File.OpenRead(file))
+            {
+                var frf = (FRFData)new XmlSerializer(typeof(FRFData)).Deserialize(reader);
+                c = new[] { frf.Frequencies, frf.Real, frf.Imaginary };
+            }
+            var band = Enumerable.Range(0, c[0].Length).Where(i => c[0][i] >= 100 && c[0][i] <= 15000).ToArray();
+            Assert.NotEmpty(band);
+            Assert.All(band, i => Assert.InRange(10 * Math.Log10(c[1][i] * c[1][i] + c[2][i] * c[2][i]), -0.1, 0.1));
         }
 
         [Theory]
@@ -168,23 +164,21 @@ namespace PriraTo.Tests
         {
             var home = Setup();
             string wav = Path.Combine(home.Dir, "noise.wav");
+            var rnd = new Random(1);
             using (var w = new WaveFileWriter(wav, WaveFormat.CreateIeeeFloatWaveFormat(96000, 1)))
-            {
-                var rnd = new Random(1);
                 w.WriteSamples(Enumerable.Range(0, 96000).Select(_ => (float)(rnd.NextDouble() - 0.5)).ToArray(), 0, 96000);
-            }
             SetOutput1(home, signal, wav);
             Edit(home, "Equalization Settings.xml", r => r.Element("ResultFileFormatType").Value = format);
-            // With input latency 0 (read before the 001 tool rewrites the file) nothing is cut from
-            // the recording, and the loopback's one-buffer delay is measured as the extra latency.
+            // Execute reads the capabilities before the 001 tool rewrites them: with input latency 0
+            // nothing is cut, and the loopback's one-buffer delay is measured as extra latency.
             Edit(home, "Selected Device Capabilities.xml", r => r.Element("InputLatency").Value = "0");
             string output = Run(home, "Equalize_Output_Channel 1 1");
 
-            // (a step sine's correlation peak may sit a few samples off; the mirrored lag would be N - 1024)
+            // a step sine's correlation peak may sit a few samples off; the mirrored lag is N - 1024
             int latency = int.Parse(System.Text.RegularExpressions.Regex.Match(output, @"RESULT: Latency \(samples\): (\d+)").Groups[1].Value);
             Assert.InRange(latency, 1016, 1032);
-            Assert.Equal(latency.ToString(), Input1(home).Element("Latency").Value);
-            string eqFile = Output1(home).Element("EQFile").Value, ext = format == "MATLAB" ? ".mat" : "." + format.ToLower();
+            Assert.Equal(latency.ToString(), First(home, "Input").Element("Latency").Value);
+            string eqFile = First(home, "Output").Element("EQFile").Value, ext = format == "MATLAB" ? ".mat" : "." + format.ToLower();
             Assert.Equal(Path.GetFileName(Directory.GetFiles(home.Data, "* - Generator 1 - Input Channel 1 - Equalization FRF" + ext).Single()), eqFile);
             Assert.Contains("Output channel 1 equalized. Equalization file is " + eqFile, output);
             if (format == "MATLAB") return;
@@ -194,7 +188,7 @@ namespace PriraTo.Tests
             // v: the generator applies the EQ file, the new FRF is written but EQFile stays
             output = Run(home, "Equalize_Output_Channel 1 1 v");
             Assert.Contains("Output channel 1 equalized. Equalization file is " + eqFile, output);
-            Assert.Equal(eqFile, Output1(home).Element("EQFile").Value);
+            Assert.Equal(eqFile, First(home, "Output").Element("EQFile").Value);
             string second = Directory.GetFiles(home.Data, "* - Equalization FRF" + ext).Single(f => Path.GetFileName(f) != eqFile);
             AssertFlat(second);
         }
@@ -220,8 +214,7 @@ namespace PriraTo.Tests
             return Enumerable.Range(1, 8).Select(k =>
             {
                 string bin = Path.Combine(home.Dir, "input_" + k + ".bin");
-                using (var p = Process.Start(new ProcessStartInfo("h5dump", "-d /time_data/input_" + k + " -b LE -o \"" + bin + "\" \"" + file + "\"") { UseShellExecute = false, RedirectStandardOutput = true }))
-                { p.StandardOutput.ReadToEnd(); p.WaitForExit(); }
+                Tool("h5dump", "-d /time_data/input_" + k + " -b LE -o \"" + bin + "\" \"" + file + "\"");
                 byte[] bytes = File.ReadAllBytes(bin);
                 return Enumerable.Range(0, bytes.Length / 4).Select(i => BitConverter.ToSingle(bytes, 4 * i)).ToArray();
             }).ToArray();
@@ -237,25 +230,16 @@ namespace PriraTo.Tests
             const double level = 0.3;
             var home = Setup();
             home.Env["ASIO_LOOPBACK_SINE_INPUT"] = "3";
-            Edit(home, "Time Data Recording Settings.xml", r =>
-            {
-                r.Element("Filename").Value = "rec";
-                r.Element("RecordingFileFormatType").Value = format;
-                r.Element("RecordingTime").Value = "0.5";
-                r.Element("TriggerType").Value = trigger ? "InputChannel" : "FreeRun";
-                r.Element("TriggerChannel").Value = "3";
-                r.Element("TriggerLevel").Value = level.ToString();
-            });
-            // Input latency 0 (read before the 001 tool rewrites the file) keeps the trigger
-            // buffer, which a one-buffer latency cut would drop.
+            string[] values = { "rec", format, "0.5", trigger ? "InputChannel" : "FreeRun", "3", level.ToString() }, names = { "Filename", "RecordingFileFormatType", "RecordingTime", "TriggerType", "TriggerChannel", "TriggerLevel" };
+            Edit(home, "Time Data Recording Settings.xml", r => { for (int k = 0; k < 6; k++) r.Element(names[k]).Value = values[k]; });
+            // Input latency 0 keeps the trigger buffer, which a one-buffer cut would drop.
             if (trigger) Edit(home, "Selected Device Capabilities.xml", r => r.Element("InputLatency").Value = "0");
             string output = Run(home, "Time_Data_Recording");
             Assert.Contains("INFO: Time data recording finished.", output);
             Assert.DoesNotContain("TimeDataRecorded 0", output);
 
             var channels = ReadRecording(home, format);
-            Assert.Equal(8, channels.Length);
-            Assert.True(channels[2].Length >= 0.2 * Fs, "frames: " + channels[2].Length); // 0.5 s, fewer buffers on a loaded machine
+            Assert.True(channels[2].Length >= 0.2 * Fs); // of 0.5 s: fewer buffers on a loaded machine
             int offset = trigger ? Enumerable.Range(0, 96).First(k => Math.Abs(Peak * Math.Sin(2 * Math.PI * 1000 * k / Fs)) >= level) : 1024;
             Assert.True(channels[2].Select((v, k) => Math.Abs(v - Peak * Math.Sin(2 * Math.PI * 1000 * (k + offset) / Fs))).Max() < 1e-4);
             Assert.All(channels.Where((c, i) => i != 2), c => Assert.All(c, v => Assert.Equal(0f, v)));
