@@ -75,10 +75,12 @@ namespace PriraTo.Tests
             // A registry with two accepted driver names (and their lower-case twins) for the one stand-in.
             var home = new Home();
             string asio = Path.Combine(home.Dir, "registry", "LocalMachine", "software", "asio");
-            foreach (string name in new[] { "OBLAVEL Loopback", "oblavel loopback", "OBLAVEL Second", "oblavel second" })
+            foreach (string name in new[] { "Loopback", "Second" })
             {
-                Directory.CreateDirectory(Path.Combine(asio, name));
-                File.WriteAllText(Path.Combine(asio, name, "values.xml"), "<values><value name=\"CLSID\" type=\"string\">{5A0C3D1E-7B42-4F6A-9C1D-3E8B2F4A6D70}</value></values>");
+                // Made by ln: the test host maps file names case-insensitively (MONO_IOMAP).
+                Directory.CreateDirectory(Path.Combine(asio, "oblavel " + name.ToLower()));
+                File.WriteAllText(Path.Combine(asio, "oblavel " + name.ToLower(), "values.xml"), "<values><value name=\"CLSID\" type=\"string\">{5A0C3D1E-7B42-4F6A-9C1D-3E8B2F4A6D70}</value></values>");
+                System.Diagnostics.Process.Start("ln", "-s \"oblavel " + name.ToLower() + "\" \"" + Path.Combine(asio, "OBLAVEL " + name) + "\"").WaitForExit();
             }
             home.Env["MONO_REGISTRY_PATH"] = Path.Combine(home.Dir, "registry");
             var found = Regex.Matches(home.Console("Detect_Devices"), @"Index (\d+): 3670-A-082").Cast<Match>().Select(m => m.Groups[1].Value).ToArray();

@@ -2,8 +2,7 @@
  * Stand-in for the ASIO sound card driver (a Windows COM object that NAudio 1.10 creates
  * through ole32's CoCreateInstance): a loopback "device" with 8 inputs and 2 outputs,
  * Float32LSB samples, 96000 Hz at power-on (44.1 to 192 kHz accepted), and a fixed buffer of
- * BUFFER_SIZE frames; getLatencies reports the loopback's one-buffer delay as the input latency
- * and 0 as the output latency (the programs remove input + output latency from recordings).
+ * BUFFER_SIZE frames; getLatencies reports the buffer size for input and output.
  *
  * Built as libole32.Dll.so next to NAudio.dll, where Mono finds it for DllImport("ole32.Dll").
  * CoCreateInstance accepts any CLSID/IID and returns an IASIO object in NAudio 1.10's vtable
@@ -259,7 +258,7 @@ static int32_t stop(Driver *d)
 }
 
 static int32_t get_channels(Driver *d, int32_t *in, int32_t *out) { (void)d; *in = NUM_IN; *out = NUM_OUT; return ASE_OK; }
-static int32_t get_latencies(Driver *d, int32_t *in, int32_t *out) { *in = d->bufsize; *out = 0; return ASE_OK; }
+static int32_t get_latencies(Driver *d, int32_t *in, int32_t *out) { *in = *out = d->bufsize; return ASE_OK; }
 
 static int32_t get_buffer_size(Driver *d, int32_t *min, int32_t *max, int32_t *pref, int32_t *gran)
 {
