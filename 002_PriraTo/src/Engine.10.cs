@@ -341,7 +341,7 @@ namespace PriraTo
                 }
                 // The result is in samples. It is stored on the input channel, so a later run
                 // without measuring reuses it in the else branch.
-                int latency = CalculateInputChannelLatency(signalGen, signalRec);
+                int latency = CalculateInputChannelLatency(signalRec, signalGen);
                 GC.Collect();
                 OnFeedback("RESULT", "Latency (samples): " + latency.ToString());
                 // Assign result to input channel latency
@@ -862,7 +862,8 @@ namespace PriraTo
                             complex[i] = new Complex(fRFData.Real[i], fRFData.Imaginary[i]);
                         }
                         Export.MatlabBinaryArray(fRFData.Frequencies, "frequency", applicationSettings.DataFolder + "\\Output Channel Equalization - " + result.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + fRFData.Name + " - Equalization FRF.mat", false);
-                        Export.MatlabBinaryArray(complex, "data_" + fRFData.Name.Replace(" ", "_"), applicationSettings.DataFolder + "\\Output Channel Equalization - " + result.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + fRFData.Name + " - Equalization FRF.mat", true);
+                        Export.MatlabBinaryArray(complex.Real(), "real", applicationSettings.DataFolder + "\\Output Channel Equalization - " + result.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + fRFData.Name + " - Equalization FRF.mat", true);
+                        Export.MatlabBinaryArray(complex.Imaginary(), "imag", applicationSettings.DataFolder + "\\Output Channel Equalization - " + result.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + fRFData.Name + " - Equalization FRF.mat", true);
                         if (!verify) this.OutputChannels[ouchanidx - 1].EQFile = "Output Channel Equalization - " + result.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + fRFData.Name + " - Equalization FRF.mat";
                         break;
                 }
@@ -1232,7 +1233,8 @@ namespace PriraTo
                             complex[i] = new Complex(fRFData.Real[i], fRFData.Imaginary[i]);
                         }
                         Export.MatlabBinaryArray(fRFData.Frequencies, "frequency", applicationSettings.DataFolder + "\\Output Channel Equalization - " + result.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + fRFData.Name + " - Equalization FRF.mat", false);
-                        Export.MatlabBinaryArray(complex, "data_" + fRFData.Name.Replace(" ", "_"), applicationSettings.DataFolder + "\\Output Channel Equalization - " + result.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + fRFData.Name + " - Equalization FRF.mat", true);
+                        Export.MatlabBinaryArray(complex.Real(), "real", applicationSettings.DataFolder + "\\Output Channel Equalization - " + result.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + fRFData.Name + " - Equalization FRF.mat", true);
+                        Export.MatlabBinaryArray(complex.Imaginary(), "imag", applicationSettings.DataFolder + "\\Output Channel Equalization - " + result.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + fRFData.Name + " - Equalization FRF.mat", true);
                         if (!verify) this.OutputChannels[ouchanidx - 1].EQFile = "Output Channel Equalization - " + result.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + fRFData.Name + " - Equalization FRF.mat";
                         break;
                 }
