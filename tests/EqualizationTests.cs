@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using NAudio.Wave;
 using Xunit;
+using static PriraTo.Tests.SettingsXml;
 
 namespace PriraTo.Tests
 {
@@ -194,13 +195,5 @@ namespace PriraTo.Tests
         }
 
         static XElement Channel(Home home, string file, int index) { return XDocument.Load(Path.Combine(home.Settings, file)).Root.Elements().ElementAt(index); }
-
-        static void Edit(Home home, string file, Action<XDocument> edit)
-        {
-            string path = Path.Combine(home.Settings, file);
-            XDocument doc = XDocument.Load(path);
-            edit(doc);
-            doc.Save(path);
-        }
     }
 }

@@ -7,6 +7,7 @@ using System.Text;
 using System.Xml.Linq;
 using NAudio.Wave;
 using Xunit;
+using static PriraTo.Tests.SettingsXml;
 
 namespace PriraTo.Tests
 {
@@ -52,25 +53,6 @@ namespace PriraTo.Tests
                 for (int i = 0; i < settings.Length; i += 2) Set(d.Root, settings[i], settings[i + 1]);
             });
             return home;
-        }
-
-        static void Edit(Home home, string file, Action<XDocument> edit)
-        {
-            string path = Path.Combine(home.Settings, file);
-            XDocument doc = XDocument.Load(path);
-            edit(doc);
-            doc.Save(path);
-        }
-
-        static void Each(XDocument doc, Action<int, XElement> edit)
-        {
-            int n = 0;
-            foreach (XElement c in doc.Root.Elements()) edit(++n, c);
-        }
-
-        static void Set(XElement e, string name, string value)
-        {
-            foreach (XElement x in e.DescendantsAndSelf(name).ToList()) x.Value = value;
         }
 
         static string Run(Home home)

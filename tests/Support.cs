@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Xml.Linq;
 using Xunit;
 
 // The programs share process-wide state (console, environment, the one stand-in device).
@@ -64,5 +66,31 @@ namespace PriraTo.Tests
         }
 
         private static string Quote(string s) { return "\"" + s.Replace("\"", "\\\"") + "\""; }
+    }
+
+    /// <summary>Edits of the settings files of a test's home.</summary>
+    internal static class SettingsXml
+    {
+        /// <summary>Loads a settings file of the home, edits it and saves it.</summary>
+        public static void Edit(Home home, string file, Action<XDocument> edit)
+        {
+            string path = Path.Combine(home.Settings, file);
+            XDocument doc = XDocument.Load(path);
+            edit(doc);
+            doc.Save(path);
+        }
+
+        /// <summary>Calls edit with each channel of a channel list, numbered from 1.</summary>
+        public static void Each(XDocument doc, Action<int, XElement> edit)
+        {
+            int n = 0;
+            foreach (XElement c in doc.Root.Elements()) edit(++n, c);
+        }
+
+        /// <summary>Sets every element of that name below e (e.g. both AcousticWeightingType).</summary>
+        public static void Set(XElement e, string name, string value)
+        {
+            foreach (XElement x in e.DescendantsAndSelf(name).ToList()) x.Value = value;
+        }
     }
 }

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Xml.Linq;
 using Xunit;
+using static PriraTo.Tests.SettingsXml;
 
 namespace PriraTo.Tests
 {
@@ -38,26 +39,6 @@ namespace PriraTo.Tests
                 for (int i = 0; i < settings.Length; i += 2) Set(d.Root, settings[i], settings[i + 1]);
             });
             return home;
-        }
-
-        static void Edit(Home home, string file, Action<XDocument> edit)
-        {
-            string path = Path.Combine(home.Settings, file);
-            XDocument doc = XDocument.Load(path);
-            edit(doc);
-            doc.Save(path);
-        }
-
-        static void Each(XDocument doc, Action<int, XElement> edit)
-        {
-            int n = 0;
-            foreach (XElement c in doc.Root.Elements()) edit(++n, c);
-        }
-
-        /// <summary>Sets every element of that name below e (e.g. both AcousticWeightingType).</summary>
-        static void Set(XElement e, string name, string value)
-        {
-            foreach (XElement x in e.DescendantsAndSelf(name).ToList()) x.Value = value;
         }
 
         static void SetInput(Home home, int number, string name, string value)

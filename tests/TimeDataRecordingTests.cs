@@ -5,6 +5,7 @@ using System.Linq;
 using System.Xml.Linq;
 using NAudio.Wave;
 using Xunit;
+using static PriraTo.Tests.SettingsXml;
 
 namespace PriraTo.Tests
 {
@@ -47,14 +48,6 @@ namespace PriraTo.Tests
                 }
             });
             return home;
-        }
-
-        static void Edit(Home home, string file, Action<XDocument> edit)
-        {
-            string path = Path.Combine(home.Settings, file);
-            var d = XDocument.Load(path);
-            edit(d);
-            d.Save(path);
         }
 
         /// <summary>Largest deviation of x from the stand-in's sine, scaled, starting offset frames into the stream.</summary>
