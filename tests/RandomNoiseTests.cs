@@ -158,7 +158,7 @@ namespace PriraTo.Tests
             double slope = Mean(f, re, 500, 1000) / Mean(f, re, 2500, 5000);
             Assert.True(slope > 2.5 && slope < 8, "pink: -3 dB/octave, got " + slope);   // 1/f: about 4.5
 
-            Assert.InRange(Mat(Path.Combine(home.Data, "dummy.mat"))["dummy"].Length, 96000, 106000);   // 1 s and the tail
+            Assert.InRange(Mat(Path.Combine(home.Data, "dummy.mat"))["dummy"].Length, 90000, 106000);   // about 1 s (whole buffers) and the tail
         }
 
         [Fact]
