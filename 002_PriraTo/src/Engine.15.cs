@@ -37,11 +37,11 @@ namespace PriraTo
         /// </summary>
         void WaveformStreamingTest(WaveformStreamingTestSettings waveformStreamingTestSettings)
         {
-            // Streaming outputs have their active flag cleared before PrepareGenerators runs. The
-            // checks below only look at channels whose flag is set once that call returns.
+            // Only streaming outputs take part: every other output has its active flag cleared
+            // before PrepareGenerators runs.
             for (int i = 0; i < OutputChannels.Count; i++)
             {
-                if (OutputChannels[i].SignalType == GeneratorSignalType.WaveformStreaming) OutputChannels[i].IsActive = false;
+                if (OutputChannels[i].SignalType != GeneratorSignalType.WaveformStreaming) OutputChannels[i].IsActive = false;
             }
             GenResult[] results = PrepareGenerators(waveformStreamingTestSettings.ApplyEqualization);
             
@@ -474,7 +474,7 @@ namespace PriraTo
                         }
                     }
                     FileInfo fileInfo = new FileInfo(filename_temp);
-                    Export.MatlabBinaryMatrix(recordingIn, fileInfo.Name.Replace(".mat", ""), filename_temp.Replace("_temp.wav", ".mat"), false);
+                    Export.MatlabBinaryMatrix(recordingIn, fileInfo.Name.Replace("_temp.wav", ""), filename_temp.Replace("_temp.wav", ".mat"), false);
 
                     waveFileReader.Close();
                     waveFileReader.Dispose();
@@ -2975,7 +2975,7 @@ namespace PriraTo
                             inputBlock[l, m] = input[j];
                         }
                         waveformstreamingCPBSynthesisProcessing.OnlineProcessing(inputBlock);
-                        OnCPBSynthesisProcessingResultsUpdated(i, waveformStreamingTestSettings.AnalysisCPBSynthesisSettings.Averages, offset / deviceCapabilities.SampleRate, 0, waveformstreamingCPBSynthesisProcessing.TimeAxis.ToArray(), waveformstreamingCPBSynthesisProcessing.CPBFrequencyAxis.ToArray(), waveformstreamingCPBSynthesisProcessing.TimeBlock.ToArray(), waveformstreamingCPBSynthesisProcessing.ResAutoSpectrum.ToArray(), waveformstreamingCPBSynthesisProcessing.ResWeightedAutoSpectrum.ToArray(), waveformstreamingCPBSynthesisProcessing.ResCPBAutoSpectrum.ToArray(), waveformstreamingCPBSynthesisProcessing.ResWeightedCPBAutoSpectrum.ToArray());
+                        OnCPBSynthesisProcessingResultsUpdated(i, waveformStreamingTestSettings.AnalysisCPBSynthesisSettings.Averages, offset / deviceCapabilities.SampleRate, 0, waveformstreamingCPBSynthesisProcessing.TimeAxis.ToArray(), waveformstreamingCPBSynthesisProcessing.CPBFrequencyAxis.ToArray(), waveformstreamingCPBSynthesisProcessing.TimeBlock.ToArray(), waveformstreamingCPBSynthesisProcessing.ResAutoSpectrum.ToArray(), waveformstreamingCPBSynthesisProcessing.ResWeightedAutoSpectrum.ToArray(), waveformstreamingCPBSynthesisProcessing.ResCPBAutoSpectrum.ToArray(), waveformstreamingCPBSynthesisProcessing.ResWeightedCPBAutoSpectrum?.ToArray());
                     }
 
                     waveformstreamingCPBSynthesisProcessing.ResultsUpdated -= WaveformstreamingCPBSynthesisProcessing_ResultsUpdated;
