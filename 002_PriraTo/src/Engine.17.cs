@@ -2878,40 +2878,13 @@ namespace PriraTo
                             }
                             break;
                         case FRFEstimatorTypes.H2:
-                            // H2
+                            // H2 = Gyy / Gyx (Gyx = conj(Gxy)) on every column.
                             var rangePartitioner = Partitioner.Create(0, crossChannels.Count);
                             Parallel.ForEach(rangePartitioner, (range, loopState) =>
                             {
                                 for (int i = range.Item1; i < range.Item2; i++)
                                 {
-                                    int posRef = 0;
-
-                                    for (int j = 0; j < freqProfile.FrequencySteps.Count; j++)
-                                    {
-                                        respFrf[j, i] = csdMatrix_[j, i] * refCrossSpectrum[j, i];
-                                    }
-
-                                    // The last number found in RefMatrixIndex is taken as the
-                                    // 1-based autospectrum column. For example, "[2, 3]" gives 3,
-                                    // which becomes column 2.
-                                    foreach (Match match in Regex.Matches(crossChannels[i].RefMatrixIndex.Replace(" ", ""), @"(-?[0-9]\d*(\.\d+)?)"))
-                                    {
-                                        posRef = int.Parse(match.Groups[0].Value) - 1;
-                                    }
-
-                                    for (int j = 0; j < freqProfile.FrequencySteps.Count; j++)
-                                    {
-                                        // Frequencies where the autospectrum is zero give an FRF
-                                        // of zero instead of a division by zero.
-                                        if (autoSpectrum.Column(posRef)[j] != 0)
-                                        {
-                                            respFrf[j, i] = respFrf[j, i] / autoSpectrum.Column(posRef)[j];
-                                        }
-                                        else
-                                        {
-                                            respFrf[j, i] = new Complex(0.0f, 0.0f);
-                                        }
-                                    }
+                                    respFrf.SetColumn(i, FRF.Calculate_H2(autoSpectrum.Column(crossChannels[i].RespId), refCrossSpectrum.Column(i)));
                                 }
                             });
                             break;
