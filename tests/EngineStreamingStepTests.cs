@@ -1,0 +1,259 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using NAudio.Wave;
+using Xunit;
+
+namespace PriraTo.Tests
+{
+    /// <summary>
+    /// Waveform_Streaming_Test and Step_Sine_Test through Engine.Execute on the loopback stand-in,
+    /// in a child mono (as EngineMeasurementTests): the driver prints the Feedback events and how
+    /// often each data event fired. Output 1 plays 0.1 V rms (a 1 s 1500 Hz WAV, or steps at 1, 3,
+    /// 5 kHz) to input 1, which references Generator 1; input 2 records silence. Input VMax 3.5 V
+    /// equals the output's, so the loopback is 1 V/V (5.32/3.5 with the default input VMax).
+    /// </summary>
+    public class EngineStreamingStepTests
+    {
+        const string DriverSource = @"class EngineDriver { static void Main(string[] a) {
+    var e = new PriraTo.Engine(a[0]); var n = new System.Collections.Generic.SortedDictionary<string, int>();
+    System.Action<string> c = k => { lock (n) n[k] = (n.ContainsKey(k) ? n[k] : 0) + 1; };
+    e.Feedback += (s, x) => System.Console.WriteLine(x.MessageType + "": "" + x.Message);
+    e.FrequencyUpdated += (s, x) => c(""Frequency""); e.AverageUpdated += (s, x) => c(""Average"");
+    e.TestResultsAvailable += (s, x) => c(""TestResults""); e.TimeDataRecorded += (s, x) => c(""TimeData"");
+    e.MultiSIMOFFTProcessingResultsUpdated += (s, x) => c(""MultiSIMOFFT""); e.HarmonicEstimatorProcessingResultsUpdated += (s, x) => c(""Harmonic"");
+    e.CPBProcessingResultsUpdated += (s, x) => c(""CPB""); e.CPBSynthesisProcessingResultsUpdated += (s, x) => c(""CPBSynthesis"");
+    for (int i = 1; i < a.Length; i++) e.Execute(a[i]);
+    foreach (var k in n) System.Console.WriteLine(""EVENT "" + k.Key + "" "" + k.Value);
+} }";
+
+        static readonly Lazy<string> Driver = new Lazy<string>(() =>
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "prirato-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "EngineDriver.cs"), DriverSource);
+            using (var p = Process.Start(new ProcessStartInfo("mcs", "-out:" + dir + "/EngineDriver.exe \"-r:" + Home.Bin + "/PriraTo.exe\" " + dir + "/EngineDriver.cs") { UseShellExecute = false }))
+            { p.WaitForExit(); Assert.Equal(0, p.ExitCode); }
+            return Path.Combine(dir, "EngineDriver.exe");
+        });
+
+        static string Run(Home h, string command) { return h.Mono(Driver.Value, Home.Bin, command); }
+
+        static int Events(string output, string name)
+        {
+            var line = output.Split('\n').FirstOrDefault(l => l.StartsWith("EVENT " + name + " "));
+            return line == null ? 0 : int.Parse(line.Split(' ')[2]);
+        }
+
+        /// <summary>"BKSV Loopback" selected, then output 1 and inputs 1-2 set up for the test.</summary>
+        static Home Setup(bool wave, string mode, string format, string recording = null, string estimator = "H1", string inVMax = "3.5")
+        {
+            var h = new Home();
+            h.Env["MONO_PATH"] = Home.Bin;
+            Directory.CreateDirectory(h.Settings);
+            Run(h, "Detect_Devices");
+            string index = XDocument.Load(Path.Combine(h.Settings, "Detected Devices.xml")).Root.Elements("Device")
+                .First(d => d.Element("ASIODriverName").Value == "BKSV Loopback").Element("Index").Value;
+            Assert.Contains("END: Execution Finished.", Run(h, "Select_Device " + index + " true"));
+            string wav = Path.Combine(h.Dir, "tone.wav");
+            using (var w = new WaveFileWriter(wav, WaveFormat.CreateIeeeFloatWaveFormat(96000, 1)))
+                for (int i = 0; i < 96000; i++) w.WriteSample((float)(0.5 * Math.Sin(2 * Math.PI * 1500 * i / 96000)));
+            Edit(h, "Output Channels.xml", (c, i) =>
+            {
+                // output 2 plays a sine: the waveform test must leave it out
+                c.Element("SignalType").Value = i == 0 ? (wave ? "WaveformStreaming" : "Step") : "Sine";
+                c.Element("IsActive").Value = i == 0 || wave ? "true" : "false";
+                c.Element("WaveformStreaming").Element("Filename").Value = wav;
+                c.Element("WaveformStreaming").Element("Level").Value = "0.1";
+                var s = c.Element("StepSine");
+                s.Element("Level").Value = "0.1"; s.Element("StartFrequency").Value = "1000"; s.Element("EndFrequency").Value = "5000"; s.Element("StepIncrement").Value = "2000";
+            });
+            Edit(h, "Input Channels.xml", (c, i) =>
+            {
+                c.Element("IsActive").Value = i < 2 ? "true" : "false";
+                c.Element("VMax").Value = inVMax;
+                c.Element("ReferenceChannelName").Value = i == 0 ? "Generator 1" : "None";
+            });
+            Edit(h, (wave ? "Waveform Streaming" : "Step Sine") + " Test Settings.xml", (c, i) => { }, r =>
+            {
+                r.Element("MeasurementModeType").Value = mode;
+                r.Element("ResultFileFormatType").Value = format;
+                if (wave)
+                {
+                    r.Element("Recording").Value = recording != null ? "true" : "false";
+                    r.Element("TimeDataRecordingSettings").Element("RecordingFileFormatType").Value = recording ?? "WAV";
+                }
+                else
+                {
+                    r.Element("FRFEstimator").Value = estimator;
+                    r.Element("CalcCrossSpectrum").Value = r.Element("CalcOrdinaryCoherence").Value = "true";
+                }
+            });
+            return h;
+        }
+
+        static void Edit(Home h, string file, Action<XElement, int> item, Action<XElement> root = null)
+        {
+            string p = Path.Combine(h.Settings, file);
+            var d = XDocument.Load(p);
+            int i = 0;
+            foreach (var c in d.Root.Elements().ToList()) item(c, i++);
+            root?.Invoke(d.Root);
+            d.Save(p);
+        }
+
+        static string RunTest(Home h, bool wave)
+        {
+            string output = Run(h, wave ? "Waveform_Streaming_Test" : "Step_Sine_Test");
+            Assert.Contains(wave ? "with output channels 1:" : "with output channel 1:", output);
+            Assert.Contains(wave ? "INFO: Waveform streaming test finished.\nEND: Execution Finished." : "INFO: Step sine test finished.\nEND: Execution Finished.", output);
+            Assert.Equal(1, Events(output, "TestResults"));
+            Assert.True(Events(output, "TimeData") > 0);
+            return output;
+        }
+
+        static string Result(Home h, string suffix) { return Directory.GetFiles(h.Data, "* Test - * - dummy - " + suffix).Single(); }
+
+        static void Near(double expected, double actual, double tolerance = 0.02) { Assert.InRange(actual, expected * (1 - tolerance), expected * (1 + tolerance)); }
+
+        static double D(string s) { return double.Parse(s, CultureInfo.InvariantCulture); }
+
+        /// <summary>The values of the CSV row at frequency f (5 header lines, then f,v1,v2,...).</summary>
+        static double[] CsvRow(string file, double f) { return File.ReadLines(file).Skip(5).Select(l => l.Split(',')).First(c => D(c[0]) == f).Skip(1).Select(D).ToArray(); }
+
+        static double At(string file, string name, string values, double f)
+        {
+            XElement data = XDocument.Load(file).Descendants("Name").First(n => n.Value == name).Parent;
+            int i = data.Element("Frequencies").Elements().Select(x => D(x.Value)).ToList().IndexOf(f);
+            return D(data.Element(values).Elements().ElementAt(i).Value);
+        }
+
+        /// <summary>MAT level 4 records: type, rows, cols, imag, name length, name, doubles.</summary>
+        static Dictionary<string, double[]> Mat(string file)
+        {
+            var vars = new Dictionary<string, double[]>();
+            using (var b = new BinaryReader(File.OpenRead(file)))
+                while (b.BaseStream.Position < b.BaseStream.Length)
+                {
+                    b.ReadInt32();
+                    int n = b.ReadInt32() * b.ReadInt32() * (b.ReadInt32() + 1), len = b.ReadInt32();
+                    vars[new string(b.ReadChars(len))] = Enumerable.Range(0, n).Select(_ => b.ReadDouble()).ToArray();
+                }
+            return vars;
+        }
+
+        static double Rms(IEnumerable<double> x) { return Math.Sqrt(x.Skip(10000).Take(40000).Average(v => v * v)); }
+
+        [Fact]
+        public void WaveformSpectraCsvWithWavRecording()
+        {
+            Home h = Setup(true, "Spectra", "CSV", "WAV");
+            string output = RunTest(h, true);
+            Assert.Equal(113, Events(output, "MultiSIMOFFT")); // 1 s of 4096-sample blocks, 80 % overlap
+            double[] row = CsvRow(Result(h, "Spectra.csv"), 1500);
+            Near(0.01, row[0]); Near(0.01, row[1]); Assert.Equal(0, row[2]); // Generator 1, inputs 1 and 2: V²
+            using (var r = new WaveFileReader(Path.Combine(h.Data, "dummy.wav")))
+            {
+                var x = new float[(int)r.SampleCount * 2];
+                r.ToSampleProvider().Read(x, 0, x.Length);
+                Near(0.1, Rms(x.Where((v, i) => i % 2 == 0).Select(v => (double)v)));
+            }
+        }
+
+        [Fact]
+        public void WaveformPhaseAssignedSpectraXml()
+        {
+            Home h = Setup(true, "PhaseAssignedSpectra", "XML");
+            RunTest(h, true);
+            string file = Result(h, "Results.xml");
+            double gen = At(file, "Generator 1", "Real", 1500), re = At(file, "Input Channel 1 - Generator 1", "Real", 1500);
+            Assert.True(gen > 0);
+            Near(gen, re);
+            Assert.True(Math.Abs(At(file, "Input Channel 1 - Generator 1", "Imaginary", 1500)) < 0.01 * re);
+        }
+
+        [Fact]
+        public void WaveformFrfCsvFollowsTheVMaxRatio()
+        {
+            Home h = Setup(true, "FRF", "CSV", inVMax: "5.32");
+            RunTest(h, true);
+            double[] at = CsvRow(Result(h, "FRFs.csv"), 1500); // re, im, |H|, phase
+            Near(5.32 / 3.5, at[2]); Assert.InRange(at[3], -1, 1);
+            Near(0.01 * 5.32 * 5.32 / 3.5 / 3.5, CsvRow(Result(h, "Spectra.csv"), 1500)[1]);
+        }
+
+        [Fact]
+        public void WaveformCpbXml()
+        {
+            Home h = Setup(true, "CPB", "XML");
+            Assert.True(Events(RunTest(h, true), "CPB") > 0);
+            string file = Result(h, "Results.xml");
+            Near(0.01, At(file, "Generator 1", "Amplitude", 1600), 0.05); // 1/3 octave around 1600 Hz
+            Near(0.01, At(file, "Input Channel 1", "Amplitude", 1600), 0.05);
+        }
+
+        [Fact]
+        public void WaveformCpbSynthesisMatlabWithMatlabRecording()
+        {
+            Home h = Setup(true, "CPBSynthesis", "MATLAB", "MATLAB");
+            Assert.Equal(113, Events(RunTest(h, true), "CPBSynthesis"));
+            var mat = Mat(Result(h, "CPB Synthesis Spectra.mat"));
+            int band = Array.IndexOf(mat["frequency"], 1600.0);
+            Near(0.01, mat["data_Generator_1"][band]);
+            Near(0.01, mat["data_Input_Channel_1"][band]);
+            Near(0.1, Rms(Mat(Path.Combine(h.Data, "dummy.mat"))["dummy"])); // column 1: input 1
+        }
+
+        [Fact]
+        public void StepSpectraCsv()
+        {
+            Home h = Setup(false, "Spectra", "CSV");
+            string output = RunTest(h, false);
+            Assert.Equal(3, Events(output, "Frequency"));
+            Assert.Equal(3, Events(output, "Harmonic"));
+            string file = Result(h, "Spectra.csv");
+            foreach (double f in new[] { 1000, 3000, 5000 })
+            {
+                double[] row = CsvRow(file, f);
+                Near(0.01, row[0]); Near(0.01, row[1]); Assert.Equal(0, row[2]);
+            }
+            Assert.Equal(3, File.ReadLines(file).Count() - 5);
+        }
+
+        [Fact]
+        public void StepPhaseAssignedSpectraXml()
+        {
+            Home h = Setup(false, "PhaseAssignedSpectra", "XML");
+            RunTest(h, false);
+            string file = Result(h, "Results.xml");
+            Near(At(file, "Generator 1", "Real", 3000), At(file, "Input Channel 1 - Generator 1", "Real", 3000));
+        }
+
+        [Theory]
+        [InlineData("H1", "CSV")]
+        [InlineData("H2", "MATLAB")]
+        public void StepFrfIsFlatWithCoherenceOne(string estimator, string format)
+        {
+            Home h = Setup(false, "FRF", format, estimator: estimator);
+            RunTest(h, false);
+            if (format == "CSV")
+                foreach (double f in new[] { 1000, 3000, 5000 })
+                {
+                    double[] frf = CsvRow(Result(h, "FRFs.csv"), f);
+                    Near(1, frf[2]); Assert.InRange(frf[3], -1, 1);
+                    Near(1, CsvRow(Result(h, "Coherences.csv"), f)[0]);
+                }
+            else
+            {
+                double[] frf = Mat(Result(h, "FRFs.mat"))["data_Input_Channel_1__Generator_1"]; // 3 real, then 3 imaginary
+                Assert.All(frf.Take(3), v => Near(1, v));
+                Assert.All(frf.Skip(3), v => Assert.InRange(v, -0.01, 0.01));
+                Assert.All(Mat(Result(h, "Coherences.mat"))["data_Input_Channel_1__Generator_1"], v => Near(1, v));
+            }
+        }
+    }
+}
