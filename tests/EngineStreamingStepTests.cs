@@ -255,5 +255,18 @@ namespace PriraTo.Tests
                 Assert.All(Mat(Result(h, "Coherences.mat"))["data_Input_Channel_1__Generator_1"], v => Near(1, v));
             }
         }
+
+        [Fact]
+        public void RefusesA48kHzWavAndAStepFrfWithoutReference()
+        {
+            Home h = Setup(true, "Spectra", "CSV");
+            string wav = Path.Combine(h.Dir, "tone.wav");
+            using (var w = new WaveFileWriter(wav, WaveFormat.CreateIeeeFloatWaveFormat(48000, 1))) w.WriteSamples(new float[48000], 0, 48000);
+            Assert.Contains("ERROR: " + wav + ", associated with Generator 1, must be sampled at 96 kHz.", Run(h, "Waveform_Streaming_Test"));
+            h = Setup(false, "FRF", "CSV");
+            Edit(h, "Input Channels.xml", (c, i) => c.Element("ReferenceChannelName").Value = "None");
+            Assert.Contains("ERROR: At least one reference channel name must be defined.", Run(h, "Step_Sine_Test"));
+            Assert.False(Directory.Exists(h.Data) && Directory.GetFiles(h.Data).Length > 0);
+        }
     }
 }
