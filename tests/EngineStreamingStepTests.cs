@@ -109,7 +109,6 @@ namespace PriraTo.Tests
         static string RunTest(Home h, bool wave)
         {
             string output = Run(h, wave ? "Waveform_Streaming_Test" : "Step_Sine_Test");
-            Assert.Contains(wave ? "with output channels 1:" : "with output channel 1:", output);
             Assert.Contains(wave ? "INFO: Waveform streaming test finished.\nEND: Execution Finished." : "INFO: Step sine test finished.\nEND: Execution Finished.", output);
             Assert.Equal(1, Events(output, "TestResults"));
             Assert.True(Events(output, "TimeData") > 0);
@@ -153,6 +152,7 @@ namespace PriraTo.Tests
         {
             Home h = Setup(true, "Spectra", "CSV", "WAV");
             string output = RunTest(h, true);
+            Assert.Contains("running on input channels 1, 2, with output channels 1:", output); // not the sine on output 2
             Assert.Equal(113, Events(output, "MultiSIMOFFT")); // 1 s of 4096-sample blocks, 80 % overlap
             double[] row = CsvRow(Result(h, "Spectra.csv"), 1500);
             Near(0.01, row[0]); Near(0.01, row[1]); Assert.Equal(0, row[2]); // Generator 1, inputs 1 and 2: V²
@@ -184,6 +184,19 @@ namespace PriraTo.Tests
             double[] at = CsvRow(Result(h, "FRFs.csv"), 1500); // re, im, |H|, phase
             Near(5.32 / 3.5, at[2]); Assert.InRange(at[3], -1, 1);
             Near(0.01 * 5.32 * 5.32 / 3.5 / 3.5, CsvRow(Result(h, "Spectra.csv"), 1500)[1]);
+        }
+
+        [Fact]
+        public void WaveformFrfWithOutput1OffAndAnInputReferencedToAnInput()
+        {
+            // output 2 streams; input 1 references input 2, which references generator 2
+            Home h = Setup(true, "FRF", "CSV");
+            Edit(h, "Output Channels.xml", (c, i) => { c.Element("IsActive").Value = (i == 1).ToString().ToLower(); c.Element("SignalType").Value = "WaveformStreaming"; });
+            Edit(h, "Input Channels.xml", (c, i) => c.Element("ReferenceChannelName").Value = i == 0 ? "Input Channel 2" : "Generator 2");
+            Assert.Contains("RESULT: Latency for Input Channel 1 / Generator 2", RunTest(h, true));
+            string frf = Result(h, "FRFs.csv");
+            Assert.StartsWith("Frequency [Hz],Real [V/V]", File.ReadLines(frf).ElementAt(4)); // input 1 / input 2
+            Near(1, CsvRow(frf, 1500)[6]); // input 2 / generator 2
         }
 
         [Fact]

@@ -624,9 +624,7 @@ namespace PriraTo
                                 // outside the original couple.
                                 refChannel = RecursiveSearch(activeChannels, crossChannels, refChannelName);
                                 refChannelName = refChannel.ChannelName; // the refChannel can be outside the original couple resp / ref
-                                // Here the results array is indexed by the Id of the found
-                                // reference, not by a channel number.
-                                WaveFileReader waveFileReaderRef = new WaveFileReader(results[refChannel.Id].result);
+                                WaveFileReader waveFileReaderRef = new WaveFileReader(results[refChannel.ChannelNumber - 1].result);
                                 var sampleProviderRef = waveFileReaderRef.ToSampleProvider();
                                 sampleCount = Math.Min(waveFileReader.SampleCount, waveFileReaderRef.SampleCount);
                                 float[] interleavedIn, interleavedOutRef;
@@ -2215,6 +2213,10 @@ namespace PriraTo
                         if (OutputChannels.Find(x => x.Name == refName) != null)
                         {
                             reference = OutputChannels.Find(x => x.Name == refName).SensitivityUnit.Replace("/V", "");
+                        }
+                        if (InputChannels.Find(x => x.Name == refName) != null)
+                        {
+                            reference = InputChannels.Find(x => x.Name == refName).SensitivityUnit.Replace("mV/", "");
                         }
 
                         frf[i] = new FRFData(respName + " - " + refName, frequencies.Count);
