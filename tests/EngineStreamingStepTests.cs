@@ -11,11 +11,10 @@ using Xunit;
 namespace PriraTo.Tests
 {
     /// <summary>
-    /// Waveform_Streaming_Test and Step_Sine_Test through Engine.Execute on the loopback stand-in,
-    /// in a child mono (as EngineMeasurementTests): the driver prints the Feedback events and how
-    /// often each data event fired. Output 1 plays 0.1 V rms (a 1 s 1500 Hz WAV, or steps at 1, 3,
-    /// 5 kHz) to input 1, which references Generator 1; input 2 records silence. Input VMax 3.5 V
-    /// equals the output's, so the loopback is 1 V/V (5.32/3.5 with the default input VMax).
+    /// Waveform_Streaming_Test and Step_Sine_Test through Engine.Execute (a driver in a child mono,
+    /// as EngineMeasurementTests, printing Feedback and event counts). Output 1 plays 0.1 V rms (1 s
+    /// of 1500 Hz, or 1, 3, 5 kHz steps) to input 1 (reference Generator 1); input 2 is silent.
+    /// Input VMax 3.5 V = output VMax: the loopback is 1 V/V (5.32/3.5 at the default VMax).
     /// </summary>
     public class EngineStreamingStepTests
     {
@@ -23,7 +22,7 @@ namespace PriraTo.Tests
     var e = new PriraTo.Engine(a[0]); var n = new System.Collections.Generic.SortedDictionary<string, int>();
     System.Action<string> c = k => { lock (n) n[k] = (n.ContainsKey(k) ? n[k] : 0) + 1; };
     e.Feedback += (s, x) => System.Console.WriteLine(x.MessageType + "": "" + x.Message);
-    e.FrequencyUpdated += (s, x) => c(""Frequency""); e.AverageUpdated += (s, x) => c(""Average"");
+    e.FrequencyUpdated += (s, x) => c(""Frequency"");
     e.TestResultsAvailable += (s, x) => c(""TestResults""); e.TimeDataRecorded += (s, x) => c(""TimeData"");
     e.MultiSIMOFFTProcessingResultsUpdated += (s, x) => c(""MultiSIMOFFT""); e.HarmonicEstimatorProcessingResultsUpdated += (s, x) => c(""Harmonic"");
     e.CPBProcessingResultsUpdated += (s, x) => c(""CPB""); e.CPBSynthesisProcessingResultsUpdated += (s, x) => c(""CPBSynthesis"");
@@ -45,8 +44,8 @@ namespace PriraTo.Tests
 
         static int Events(string output, string name)
         {
-            var line = output.Split('\n').FirstOrDefault(l => l.StartsWith("EVENT " + name + " "));
-            return line == null ? 0 : int.Parse(line.Split(' ')[2]);
+            var m = System.Text.RegularExpressions.Regex.Match(output, "EVENT " + name + @" (\d+)");
+            return m.Success ? int.Parse(m.Groups[1].Value) : 0;
         }
 
         /// <summary>"BKSV Loopback" selected, then output 1 and inputs 1-2 set up for the test.</summary>
@@ -58,43 +57,29 @@ namespace PriraTo.Tests
             Run(h, "Detect_Devices");
             string index = XDocument.Load(Path.Combine(h.Settings, "Detected Devices.xml")).Root.Elements("Device")
                 .First(d => d.Element("ASIODriverName").Value == "BKSV Loopback").Element("Index").Value;
-            Assert.Contains("END: Execution Finished.", Run(h, "Select_Device " + index + " true"));
+            string selected = Run(h, "Select_Device " + index + " true");
+            Assert.True(selected.Contains("END: Execution Finished."), selected);
             string wav = Path.Combine(h.Dir, "tone.wav");
             using (var w = new WaveFileWriter(wav, WaveFormat.CreateIeeeFloatWaveFormat(96000, 1)))
                 for (int i = 0; i < 96000; i++) w.WriteSample((float)(0.5 * Math.Sin(2 * Math.PI * 1500 * i / 96000)));
-            Edit(h, "Output Channels.xml", (c, i) =>
+            Edit(h, "Output Channels.xml", (c, i) => // output 2 plays a sine: the waveform test must leave it out
             {
-                // output 2 plays a sine: the waveform test must leave it out
-                c.Element("SignalType").Value = i == 0 ? (wave ? "WaveformStreaming" : "Step") : "Sine";
-                c.Element("IsActive").Value = i == 0 || wave ? "true" : "false";
-                c.Element("WaveformStreaming").Element("Filename").Value = wav;
-                c.Element("WaveformStreaming").Element("Level").Value = "0.1";
-                var s = c.Element("StepSine");
-                s.Element("Level").Value = "0.1"; s.Element("StartFrequency").Value = "1000"; s.Element("EndFrequency").Value = "5000"; s.Element("StepIncrement").Value = "2000";
+                Set(c, "SignalType", i == 0 ? (wave ? "WaveformStreaming" : "Step") : "Sine", "IsActive", i == 0 || wave ? "true" : "false");
+                Set(c.Element("WaveformStreaming"), "Filename", wav, "Level", "0.1");
+                Set(c.Element("StepSine"), "Level", "0.1", "StartFrequency", "1000", "EndFrequency", "5000", "StepIncrement", "2000");
             });
-            Edit(h, "Input Channels.xml", (c, i) =>
-            {
-                c.Element("IsActive").Value = i < 2 ? "true" : "false";
-                c.Element("VMax").Value = inVMax;
-                c.Element("ReferenceChannelName").Value = i == 0 ? "Generator 1" : "None";
-            });
+            Edit(h, "Input Channels.xml", (c, i) => Set(c, "IsActive", i < 2 ? "true" : "false", "VMax", inVMax, "ReferenceChannelName", i == 0 ? "Generator 1" : "None"));
             Edit(h, (wave ? "Waveform Streaming" : "Step Sine") + " Test Settings.xml", (c, i) => { }, r =>
             {
-                r.Element("MeasurementModeType").Value = mode;
-                r.Element("ResultFileFormatType").Value = format;
-                if (wave)
-                {
-                    r.Element("Recording").Value = recording != null ? "true" : "false";
-                    r.Element("TimeDataRecordingSettings").Element("RecordingFileFormatType").Value = recording ?? "WAV";
-                }
-                else
-                {
-                    r.Element("FRFEstimator").Value = estimator;
-                    r.Element("CalcCrossSpectrum").Value = r.Element("CalcOrdinaryCoherence").Value = "true";
-                }
+                Set(r, "MeasurementModeType", mode, "ResultFileFormatType", format);
+                if (!wave) Set(r, "FRFEstimator", estimator, "CalcCrossSpectrum", "true", "CalcOrdinaryCoherence", "true");
+                else Set(r, "Recording", recording != null ? "true" : "false");
+                if (recording != null) Set(r.Element("TimeDataRecordingSettings"), "RecordingFileFormatType", recording);
             });
             return h;
         }
+
+        static void Set(XElement e, params string[] nameValues) { for (int k = 0; k < nameValues.Length; k += 2) e.Element(nameValues[k]).Value = nameValues[k + 1]; }
 
         static void Edit(Home h, string file, Action<XElement, int> item, Action<XElement> root = null)
         {
@@ -109,7 +94,7 @@ namespace PriraTo.Tests
         static string RunTest(Home h, bool wave)
         {
             string output = Run(h, wave ? "Waveform_Streaming_Test" : "Step_Sine_Test");
-            Assert.Contains(wave ? "INFO: Waveform streaming test finished.\nEND: Execution Finished." : "INFO: Step sine test finished.\nEND: Execution Finished.", output);
+            Assert.True(output.Contains((wave ? "INFO: Waveform streaming" : "INFO: Step sine") + " test finished.\nEND: Execution Finished."), output);
             Assert.Equal(1, Events(output, "TestResults"));
             Assert.True(Events(output, "TimeData") > 0);
             return output;
