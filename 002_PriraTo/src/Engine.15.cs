@@ -37,11 +37,11 @@ namespace PriraTo
         /// </summary>
         void WaveformStreamingTest(WaveformStreamingTestSettings waveformStreamingTestSettings)
         {
-            // Streaming outputs have their active flag cleared before PrepareGenerators runs. The
-            // checks below only look at channels whose flag is set once that call returns.
+            // Only streaming outputs take part: every other output has its active flag cleared
+            // before PrepareGenerators runs.
             for (int i = 0; i < OutputChannels.Count; i++)
             {
-                if (OutputChannels[i].SignalType == GeneratorSignalType.WaveformStreaming) OutputChannels[i].IsActive = false;
+                if (OutputChannels[i].SignalType != GeneratorSignalType.WaveformStreaming) OutputChannels[i].IsActive = false;
             }
             GenResult[] results = PrepareGenerators(waveformStreamingTestSettings.ApplyEqualization);
             
@@ -474,7 +474,7 @@ namespace PriraTo
                         }
                     }
                     FileInfo fileInfo = new FileInfo(filename_temp);
-                    Export.MatlabBinaryMatrix(recordingIn, fileInfo.Name.Replace(".mat", ""), filename_temp.Replace("_temp.wav", ".mat"), false);
+                    Export.MatlabBinaryMatrix(recordingIn, fileInfo.Name.Replace("_temp.wav", ""), filename_temp.Replace("_temp.wav", ".mat"), false);
 
                     waveFileReader.Close();
                     waveFileReader.Dispose();
@@ -624,9 +624,7 @@ namespace PriraTo
                                 // outside the original couple.
                                 refChannel = RecursiveSearch(activeChannels, crossChannels, refChannelName);
                                 refChannelName = refChannel.ChannelName; // the refChannel can be outside the original couple resp / ref
-                                // Here the results array is indexed by the Id of the found
-                                // reference, not by a channel number.
-                                WaveFileReader waveFileReaderRef = new WaveFileReader(results[refChannel.Id].result);
+                                WaveFileReader waveFileReaderRef = new WaveFileReader(results[refChannel.ChannelNumber - 1].result);
                                 var sampleProviderRef = waveFileReaderRef.ToSampleProvider();
                                 sampleCount = Math.Min(waveFileReader.SampleCount, waveFileReaderRef.SampleCount);
                                 float[] interleavedIn, interleavedOutRef;
@@ -2216,6 +2214,10 @@ namespace PriraTo
                         {
                             reference = OutputChannels.Find(x => x.Name == refName).SensitivityUnit.Replace("/V", "");
                         }
+                        if (InputChannels.Find(x => x.Name == refName) != null)
+                        {
+                            reference = InputChannels.Find(x => x.Name == refName).SensitivityUnit.Replace("mV/", "");
+                        }
 
                         frf[i] = new FRFData(respName + " - " + refName, frequencies.Count);
                         frf[i].Comment1 = "Waveform Streaming Test";
@@ -2975,7 +2977,7 @@ namespace PriraTo
                             inputBlock[l, m] = input[j];
                         }
                         waveformstreamingCPBSynthesisProcessing.OnlineProcessing(inputBlock);
-                        OnCPBSynthesisProcessingResultsUpdated(i, waveformStreamingTestSettings.AnalysisCPBSynthesisSettings.Averages, offset / deviceCapabilities.SampleRate, 0, waveformstreamingCPBSynthesisProcessing.TimeAxis.ToArray(), waveformstreamingCPBSynthesisProcessing.CPBFrequencyAxis.ToArray(), waveformstreamingCPBSynthesisProcessing.TimeBlock.ToArray(), waveformstreamingCPBSynthesisProcessing.ResAutoSpectrum.ToArray(), waveformstreamingCPBSynthesisProcessing.ResWeightedAutoSpectrum.ToArray(), waveformstreamingCPBSynthesisProcessing.ResCPBAutoSpectrum.ToArray(), waveformstreamingCPBSynthesisProcessing.ResWeightedCPBAutoSpectrum.ToArray());
+                        OnCPBSynthesisProcessingResultsUpdated(i, waveformStreamingTestSettings.AnalysisCPBSynthesisSettings.Averages, offset / deviceCapabilities.SampleRate, 0, waveformstreamingCPBSynthesisProcessing.TimeAxis.ToArray(), waveformstreamingCPBSynthesisProcessing.CPBFrequencyAxis.ToArray(), waveformstreamingCPBSynthesisProcessing.TimeBlock.ToArray(), waveformstreamingCPBSynthesisProcessing.ResAutoSpectrum.ToArray(), waveformstreamingCPBSynthesisProcessing.ResWeightedAutoSpectrum.ToArray(), waveformstreamingCPBSynthesisProcessing.ResCPBAutoSpectrum.ToArray(), waveformstreamingCPBSynthesisProcessing.ResWeightedCPBAutoSpectrum?.ToArray());
                     }
 
                     waveformstreamingCPBSynthesisProcessing.ResultsUpdated -= WaveformstreamingCPBSynthesisProcessing_ResultsUpdated;
