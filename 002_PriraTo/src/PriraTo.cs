@@ -84,11 +84,6 @@ namespace PriraTo
         /// </summary>
         public int Number { get { return RespId; } }
 
-        /// <summary>
-        /// 1-based [response, reference] autospectrum columns, e.g. "[2, 3]".
-        /// </summary>
-        public string RefMatrixIndex { get { return "[" + (RespId + 1) + ", " + (RefId + 1) + "]"; } }
-
     }
     public class InputChannel
     {
