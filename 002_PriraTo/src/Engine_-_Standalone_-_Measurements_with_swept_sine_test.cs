@@ -730,10 +730,10 @@ namespace PriraTo
                     {
                         // Inputs that are the response in a cross-channel pair are measured
                         // against their pair's reference.
-                        if (crossChannels.Find(f => f.RespId == activeChannels[i].ChannelNumber) != null)
+                        if (crossChannels.Find(f => f.RespId == activeChannels[i].Id) != null)
                         {
-                            string response = crossChannels.Find(f => f.RespId == activeChannels[i].ChannelNumber).RespChannelName;
-                            string reference = crossChannels.Find(f => f.RespId == activeChannels[i].ChannelNumber).RefChannelName;
+                            string response = crossChannels.Find(f => f.RespId == activeChannels[i].Id).RespChannelName;
+                            string reference = crossChannels.Find(f => f.RespId == activeChannels[i].Id).RefChannelName;
 
                             ActiveChannel responseActiveChannel = activeChannels.Find(f => f.ChannelName == response);
                             ActiveChannel referenceActiveChannel = activeChannels.Find(f => f.ChannelName == reference);
@@ -3831,7 +3831,7 @@ namespace PriraTo
                         }
                         // OnlineProcessing is fed one overlapped block per average, in order.
                         sweptsineCPBSynthesisProcessing.OnlineProcessing(signalWeightedMat);
-                        OnCPBSynthesisProcessingResultsUpdated(i, sweptSineTestSettings.AnalysisCPBSynthesisSettings.Averages, (double)startSample / deviceCapabilities.SampleRate, 0, sweptsineCPBSynthesisProcessing.TimeAxis.ToArray(), sweptsineCPBSynthesisProcessing.CPBFrequencyAxis.ToArray(), sweptsineCPBSynthesisProcessing.TimeBlock.ToArray(), sweptsineCPBSynthesisProcessing.ResAutoSpectrum.ToArray(), sweptsineCPBSynthesisProcessing.ResWeightedAutoSpectrum.ToArray(), sweptsineCPBSynthesisProcessing.ResCPBAutoSpectrum.ToArray(), sweptsineCPBSynthesisProcessing.ResWeightedCPBAutoSpectrum.ToArray());
+                        OnCPBSynthesisProcessingResultsUpdated(i, sweptSineTestSettings.AnalysisCPBSynthesisSettings.Averages, (double)startSample / deviceCapabilities.SampleRate, 0, sweptsineCPBSynthesisProcessing.TimeAxis.ToArray(), sweptsineCPBSynthesisProcessing.CPBFrequencyAxis.ToArray(), sweptsineCPBSynthesisProcessing.TimeBlock.ToArray(), sweptsineCPBSynthesisProcessing.ResAutoSpectrum.ToArray(), sweptsineCPBSynthesisProcessing.ResWeightedAutoSpectrum.ToArray(), sweptsineCPBSynthesisProcessing.ResCPBAutoSpectrum.ToArray(), sweptsineCPBSynthesisProcessing.ResWeightedCPBAutoSpectrum?.ToArray());
                     }
                     sweptsineCPBSynthesisProcessing.ResultsUpdated -= new CPBSynthesisProcessing.ResultsUpdatedEventHandler(SweptsineCPBSynthesisProcessing_ResultsUpdated);
 
