@@ -1022,7 +1022,7 @@ namespace PriraTo
 
                                 reference = refChannel.ChannelName;
 
-                                WaveFileReader waveFileReaderInputsReference = new WaveFileReader(genResults[refChannel.Id].result);
+                                WaveFileReader waveFileReaderInputsReference = new WaveFileReader(genResults[refChannel.ChannelNumber - 1].result);
 
                                 ISampleProvider sampleProviderInputsReference = waveFileReaderInputsReference.ToSampleProvider();
 

@@ -642,8 +642,8 @@ namespace PriraTo
                     }
 
                     FileInfo fileInfo = new FileInfo(dataFile);
-                    // The MATLAB variable name is taken from the temporary file's name.
-                    Export.MatlabBinaryMatrix(timeData, fileInfo.Name.Replace(".mat", ""), dataFile.Replace("_temp.wav", ".mat"), false);
+                    // The MATLAB variable name is the file name without "_temp.wav".
+                    Export.MatlabBinaryMatrix(timeData, fileInfo.Name.Replace("_temp.wav", ""), dataFile.Replace("_temp.wav", ".mat"), false);
 
                     wav1.Close();
                     wav1.Dispose();
@@ -854,9 +854,7 @@ namespace PriraTo
                                 referenceActiveChannel = RecursiveSearch(activeChannels, crossChannels, reference);
                                 reference = referenceActiveChannel.ChannelName;
 
-                                // Here the generator is picked by the resolved channel's Id,
-                                // whereas the output-reference branch uses ChannelNumber - 1.
-                                WaveFileReader wav1 = new WaveFileReader(generators[referenceActiveChannel.Id].result);
+                                WaveFileReader wav1 = new WaveFileReader(generators[referenceActiveChannel.ChannelNumber - 1].result);
                                 ISampleProvider sample1 = wav1.ToSampleProvider();
 
                                 samples = Math.Min(wav.SampleCount, wav1.SampleCount);
