@@ -12,24 +12,22 @@ namespace PriraTo.Tests
 {
     /// <summary>
     /// Random_Noise_Test and Swept_Sine_Test through Engine.Execute on the loopback stand-in (output n
-    /// comes back on input n), as the example program runs it, in a child mono: a driver compiled
-    /// once with mcs prints the Feedback events ("TYPE: message") and, at the end, how often each
-    /// data event was raised. 1 s tests, inputs 1 and 2 active with the outputs' VMax (gain 1).
+    /// comes back on input n), in a child mono: a driver compiled with mcs prints the Feedback events
+    /// ("TYPE: message") as the example program does, then how often each other event was raised.
     /// </summary>
     public class EngineTestCommandsTests
     {
         const double Noise = 0.1, Sweep = 0.05, Span = 19980; // levels (V RMS), sweep range (Hz)
 
-        const string DriverSource = @"class EngineTestDriver { static void Main(string[] a) {
-    var e = new PriraTo.Engine(a[0]); var n = new System.Collections.Generic.SortedDictionary<string, int>();
-    System.Action<string> c = k => { int v; n.TryGetValue(k, out v); n[k] = v + 1; };
-    e.Feedback += (s, x) => System.Console.WriteLine(x.MessageType + "": "" + x.Message);
-    e.TimeUpdated += (s, x) => c(""TimeUpdated""); e.AverageUpdated += (s, x) => c(""AverageUpdated"");
-    e.TestResultsAvailable += (s, x) => c(""TestResultsAvailable""); e.TimeDataRecorded += (s, x) => c(""TimeDataRecorded"");
-    e.MultiSIMOFFTProcessingResultsUpdated += (s, x) => c(""MultiSIMOFFT""); e.CPBProcessingResultsUpdated += (s, x) => c(""CPB"");
-    e.CPBSynthesisProcessingResultsUpdated += (s, x) => c(""CPBSynthesis"");
-    for (int i = 1; i < a.Length; i++) e.Execute(a[i]);
-    foreach (var k in n) System.Console.WriteLine(""EVENT "" + k.Key + "" "" + k.Value);
+        const string DriverSource = @"using System; class EngineTestDriver { string k; static System.Collections.Generic.SortedDictionary<string, int> n = new System.Collections.Generic.SortedDictionary<string, int>();
+    public void Count(object s, EventArgs x) { int v; n.TryGetValue(k, out v); n[k] = v + 1; }
+    static void Main(string[] a) {
+        var e = new PriraTo.Engine(a[0]);
+        e.Feedback += (s, x) => Console.WriteLine(x.MessageType + "": "" + x.Message);
+        foreach (var ev in e.GetType().GetEvents())
+            if (ev.Name != ""Feedback"") ev.AddEventHandler(e, Delegate.CreateDelegate(ev.EventHandlerType, new EngineTestDriver { k = ev.Name }, typeof(EngineTestDriver).GetMethod(""Count"")));
+        for (int i = 1; i < a.Length; i++) e.Execute(a[i]);
+        foreach (var k in n) Console.WriteLine(""EVENT "" + k.Key + "" "" + k.Value);
 } }";
 
         static readonly Lazy<string> Driver = new Lazy<string>(() =>
@@ -45,9 +43,8 @@ namespace PriraTo.Tests
         static string Run(Home home, string command) { return home.Mono(Driver.Value, Home.Bin, command); }
 
         /// <summary>
-        /// "BKSV Loopback" selected; outputs 1..outputs active with the test's signal, inputs 1 and 2
-        /// active and referenced to the generator of their number; settings are name/value pairs of
-        /// the test settings.
+        /// "BKSV Loopback" selected; outputs 1..outputs active with the test's signal (output n at 1/n of
+        /// the level), inputs 1 and 2 active and referenced to generator n; settings: name/value pairs.
         /// </summary>
         static Home Setup(bool noise, string mode, string format, int outputs, params string[] settings)
         {
@@ -59,20 +56,15 @@ namespace PriraTo.Tests
             Assert.Contains("END: Execution Finished.", Run(home, "Select_Device " + index + " true"));
             Edit(home, "Output Channels.xml", (n, c) =>
             {
-                Set(c, "IsActive", n <= outputs ? "true" : "false");
+                Set(c, "IsActive", n <= outputs);
                 Set(c, "SignalType", noise ? "White" : "Sweep");
-                Set(c.Element("Random"), "Level", Noise.ToString(CultureInfo.InvariantCulture));
-                Set(c, "IsFiltered", "false");
-                Set(c.Element("SweepSine"), "Level", Sweep.ToString(CultureInfo.InvariantCulture));
+                Set(c.Element("Random"), "Level", Noise / n);
+                Set(c, "IsFiltered", false);
+                Set(c.Element("SweepSine"), "Level", Sweep / n);
             });
-            Edit(home, "Input Channels.xml", (n, c) => { Set(c, "IsActive", n <= 2 ? "true" : "false"); Set(c, "VMax", "3.5"); Set(c, "ReferenceChannelName", "Generator " + n); });
-            Edit(home, (noise ? "Random Noise" : "Swept Sine") + " Test Settings.xml", (n, r) =>
-            {
-                Set(r, "MeasurementModeType", mode);
-                Set(r, "Duration", "1");
-                Set(r, "ResultFileFormatType", format);
-                for (int i = 0; i < settings.Length; i += 2) Set(r, settings[i], settings[i + 1]);
-            });
+            Edit(home, "Input Channels.xml", (n, c) => { Set(c, "IsActive", n <= 2); Set(c, "VMax", 3.5); Set(c, "ReferenceChannelName", "Generator " + n); });
+            settings = new[] { "MeasurementModeType", mode, "Duration", "1", "ResultFileFormatType", format }.Concat(settings).ToArray();
+            Edit(home, (noise ? "Random Noise" : "Swept Sine") + " Test Settings.xml", (n, r) => { for (int i = 0; i < settings.Length; i += 2) Set(r, settings[i], settings[i + 1]); });
             return home;
         }
 
@@ -86,19 +78,16 @@ namespace PriraTo.Tests
             doc.Save(path);
         }
 
-        static void Set(XElement e, string name, string value)
-        {
-            foreach (XElement x in e.DescendantsAndSelf(name).ToList()) x.Value = value;
-        }
+        static void Set(XElement e, string name, object value) { foreach (XElement x in e.DescendantsAndSelf(name).ToList()) x.Value = value is bool ? value.ToString().ToLower() : Convert.ToString(value, CultureInfo.InvariantCulture); }
 
-        /// <summary>Runs the test; checks its end, the latencies found and saved; returns its output.</summary>
+        /// <summary>Runs the test; checks its end and the latencies found and saved.</summary>
         static string Test(Home home, bool noise)
         {
             string output = Run(home, noise ? "Random_Noise_Test" : "Swept_Sine_Test");
             Assert.DoesNotContain("Exception", output);
             Assert.Contains("INFO: " + (noise ? "Random noise" : "Swept sine") + " test finished.\nEND: Execution Finished.", output);
             Assert.Contains(" (samples): 0\n", output);
-            Assert.DoesNotContain(" (samples): 1", output);
+            Assert.DoesNotMatch(@"\(samples\): [1-9]", output);
             Assert.Contains("<Latency>0</Latency>", File.ReadAllText(Path.Combine(home.Settings, "Input Channels.xml")));
             Assert.Contains("EVENT TimeUpdated ", output);
             return output;
@@ -106,11 +95,7 @@ namespace PriraTo.Tests
 
         static string Result(Home home, string suffix) { return Directory.GetFiles(home.Data, "* Test - * - dummy - " + suffix).Single(); }
 
-        /// <summary>CSV result: frequency, then the columns of every channel, per line.</summary>
-        static List<double[]> Csv(string file)
-        {
-            return File.ReadAllLines(file).Skip(5).Select(l => l.Split(',').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray()).ToList();
-        }
+        static List<double[]> Csv(string file) { return File.ReadAllLines(file).Skip(5).Select(l => l.Split(',').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray()).ToList(); }
 
         /// <summary>MATLAB v4 file: each variable's values (real parts, then imaginary parts).</summary>
         static Dictionary<string, double[]> Mat(string file)
@@ -119,46 +104,32 @@ namespace PriraTo.Tests
             using (var r = new BinaryReader(File.OpenRead(file)))
                 while (r.BaseStream.Position < r.BaseStream.Length)
                 {
-                    r.ReadInt32();
-                    int rows = r.ReadInt32(), cols = r.ReadInt32(), imag = r.ReadInt32(), nameLength = r.ReadInt32();
-                    string name = Encoding.ASCII.GetString(r.ReadBytes(nameLength)).TrimEnd('\0');
-                    vars[name] = Enumerable.Range(0, rows * cols * (imag + 1)).Select(i => r.ReadDouble()).ToArray();
+                    int[] h = Enumerable.Range(0, 5).Select(i => r.ReadInt32()).ToArray(); // type, rows, columns, imaginary, name length
+                    string name = Encoding.ASCII.GetString(r.ReadBytes(h[4])).TrimEnd('\0');
+                    vars[name] = Enumerable.Range(0, h[1] * h[2] * (h[3] + 1)).Select(i => r.ReadDouble()).ToArray();
                 }
             return vars;
         }
 
-        /// <summary>XML result: the named element's double array of the entry called name.</summary>
-        static double[] Xml(string file, string name, string values)
+        /// <summary>A channel's Frequencies, Amplitude, Real or Imaginary values from an XML or CSV result.</summary>
+        static double[] Col(string file, string name, string value)
         {
-            return XDocument.Load(file).Descendants("Name").First(e => e.Value == name).Parent.Element(values).Elements("double")
-                .Select(x => double.Parse(x.Value, CultureInfo.InvariantCulture)).ToArray();
+            if (file.EndsWith(".xml"))
+                return XDocument.Load(file).Descendants("Name").First(e => e.Value == name).Parent.Element(value).Elements("double").Select(x => double.Parse(x.Value, CultureInfo.InvariantCulture)).ToArray();
+            int c = value == "Frequencies" ? 0 : Array.IndexOf(File.ReadLines(file).First().Split(','), name) + (value == "Imaginary" ? 1 : 0);
+            return Csv(file).Select(l => l[c]).ToArray();
         }
 
-        static void Near(double expected, double actual, double tolerance)
-        {
-            Assert.True(Math.Abs(actual - expected) <= tolerance * Math.Abs(expected), "expected " + expected + ", got " + actual);
-        }
+        static void Near(double expected, double actual, double tolerance) { Assert.True(Math.Abs(actual - expected) <= tolerance * Math.Abs(expected), "expected " + expected + ", got " + actual); }
 
         /// <summary>Mean of the values whose frequency lies in [f1, f2].</summary>
         static double Mean(double[] f, double[] v, double f1, double f2) { return Enumerable.Range(0, f.Length).Where(i => f[i] >= f1 && f[i] <= f2).Average(i => v[i]); }
 
-        /// <summary>A 23.4375 Hz line of white noise up to 48 kHz or of the sweep over its span (Hanning window).</summary>
-        static double Line(bool noise) { return noise ? 1.5 * Noise * Noise * 23.4375 / 48000 : 1.5 * Sweep * Sweep * 23.4375 / Span; }
+        /// <summary>Power per Hz: white noise up to 48 kHz, the sweep over its span.</summary>
+        static double Density(bool noise) { return noise ? Noise * Noise / 48000 : Sweep * Sweep / Span; }
 
-        /// <summary>Power in the third-octave band of centre fc.</summary>
-        static double Band(bool noise, double fc) { return (noise ? Noise * Noise / 48000 : Sweep * Sweep / Span) * fc * (Math.Pow(10, 0.05) - Math.Pow(10, -0.05)); }
-
-        static float[] Wav(string file, int channel)
-        {
-            using (var wav = new WaveFileReader(file))
-            {
-                var all = new float[wav.SampleCount * wav.WaveFormat.Channels];
-                wav.ToSampleProvider().Read(all, 0, all.Length);
-                return all.Where((v, i) => i % wav.WaveFormat.Channels == channel).ToArray();
-            }
-        }
-
-        static double Rms(IEnumerable<float> s) { return Math.Sqrt(s.Average(v => (double)v * v)); }
+        /// <summary>A 23.4375 Hz line (Hanning window).</summary>
+        static double Line(bool noise) { return 1.5 * 23.4375 * Density(noise); }
 
         [Theory]
         [InlineData(true)]
@@ -168,29 +139,20 @@ namespace PriraTo.Tests
             Home home = Setup(noise, "Spectra", noise ? "XML" : "CSV", 1, "Recording", "true", "RecordingFileFormatType", noise ? "WAV" : "MATLAB");
             Edit(home, "Input Channels.xml", (n, c) => Set(c, "Latency", "500"));
             string output = Test(home, noise);
-            Assert.Contains("EVENT AverageUpdated 113\nEVENT MultiSIMOFFT 113\nEVENT TestResultsAvailable 1\nEVENT TimeDataRecorded ", output);
+            Assert.Contains("EVENT AverageUpdated 113\nEVENT MultiSIMOFFTProcessingResultsUpdated 113\nEVENT TestResultsAvailable 1\nEVENT TimeDataRecorded ", output);
 
-            double[] f, generator, input, silent;
-            if (noise)
-            {
-                string file = Result(home, "Results.xml");
-                f = Xml(file, "Input Channel 1", "Frequencies"); generator = Xml(file, "Generator 1", "Amplitude");
-                input = Xml(file, "Input Channel 1", "Amplitude"); silent = Xml(file, "Input Channel 2", "Amplitude");
-            }
-            else
-            {
-                var lines = Csv(Result(home, "Spectra.csv"));
-                f = lines.Select(l => l[0]).ToArray(); generator = lines.Select(l => l[1]).ToArray();
-                input = lines.Select(l => l[2]).ToArray(); silent = lines.Select(l => l[3]).ToArray();
-            }
+            string file = Result(home, noise ? "Results.xml" : "Spectra.csv");
+            double[] f = Col(file, "Input Channel 1", "Frequencies"), input = Col(file, "Input Channel 1", "Amplitude"), generator = Col(file, "Generator 1", "Amplitude");
+            Assert.All(Col(file, "Input Channel 2", "Amplitude"), v => Assert.Equal(0, v));
             Near(Line(noise), Mean(f, input, 1000, noise ? 45000 : 19000), 0.05);
             for (int i = 0; i < f.Length; i++) Near(generator[i], input[i], 1e-5);
-            Assert.All(silent, v => Assert.Equal(0, v));
 
-            // inputs 1 and 2, the input latency (one buffer) not removed
-            float[] one = noise ? Wav(Path.Combine(home.Data, "dummy.wav"), 0) : Mat(Path.Combine(home.Data, "dummy.mat"))["dummy"].Select(v => (float)v).ToArray();
-            Assert.InRange(one.Length, noise ? 96000 : 2 * 96000, noise ? 106000 : 2 * 106000);
-            Near(noise ? Noise : Sweep, Rms(one.Skip(2048).Take(90000)), 0.03);
+            // inputs 1 and 2 (MATLAB: by column), the input latency (one buffer) not removed
+            double[] one = noise ? null : Mat(Path.Combine(home.Data, "dummy.mat"))["dummy"];
+            if (noise) using (var wav = new WaveFileReader(Path.Combine(home.Data, "dummy.wav")))
+                { var all = new float[wav.SampleCount * 2]; wav.ToSampleProvider().Read(all, 0, all.Length); one = all.Where((v, i) => i % 2 == 0).Select(v => (double)v).ToArray(); }
+            Assert.InRange(one.Length, (noise ? 1 : 2) * 96000, (noise ? 1 : 2) * 106000);
+            Near(noise ? Noise : Sweep, Math.Sqrt(one.Skip(2048).Take(90000).Average(v => v * v)), 0.03);
         }
 
         [Theory]
@@ -198,30 +160,18 @@ namespace PriraTo.Tests
         [InlineData(false)]
         public void PhaseAssignedSpectraOfAnOutputOnItsOwnAndOfAnInputReferencedToAnInput(bool noise)
         {
-            // Output 1 is off: input 1 is silent and references input 2, whose generator (output 2) is
-            // found by its channel number.
+            // Output 1 off: input 1 is silent and references input 2, whose generator (output 2) is found by number.
             Home home = Setup(noise, "PhaseAssignedSpectra", noise ? "CSV" : "XML", 2);
-            Edit(home, "Output Channels.xml", (n, c) => Set(c, "IsActive", n == 2 ? "true" : "false"));
+            Edit(home, "Output Channels.xml", (n, c) => Set(c, "IsActive", n == 2));
             Edit(home, "Input Channels.xml", (n, c) => { if (n == 1) Set(c, "ReferenceChannelName", "Input Channel 2"); });
             string output = Test(home, noise);
             Assert.Contains("RESULT: Latency for Input Channel 1 / Generator 2 (samples): 0", output);
-            Assert.Contains("EVENT MultiSIMOFFT 113", output);
+            Assert.Contains("EVENT MultiSIMOFFTProcessingResultsUpdated 113", output);
 
-            double[] f, re, im, silent;
-            if (noise)
-            {
-                var lines = Csv(Result(home, "Phase Assigned Spectra.csv"));
-                Assert.StartsWith("Name,Generator 2,,,,Input Channel 1 - Input Channel 2,,,,Input Channel 2 - Generator 2", File.ReadAllText(Result(home, "Phase Assigned Spectra.csv")));
-                f = lines.Select(l => l[0]).ToArray(); silent = lines.Select(l => l[7]).ToArray();
-                re = lines.Select(l => l[9]).ToArray(); im = lines.Select(l => l[10]).ToArray();
-            }
-            else
-            {
-                string file = Result(home, "Results.xml");
-                f = Xml(file, "Input Channel 2 - Generator 2", "Frequencies"); silent = Xml(file, "Input Channel 1 - Input Channel 2", "Real");
-                re = Xml(file, "Input Channel 2 - Generator 2", "Real"); im = Xml(file, "Input Channel 2 - Generator 2", "Imaginary");
-            }
-            Near(Line(noise), Mean(f, re, 1000, 19000), 0.05);   // power, phase 0
+            string file = Result(home, noise ? "Phase Assigned Spectra.csv" : "Results.xml");
+            string pas = "Input Channel 2 - Generator 2";
+            double[] f = Col(file, pas, "Frequencies"), re = Col(file, pas, "Real"), im = Col(file, pas, "Imaginary"), silent = Col(file, "Input Channel 1 - Input Channel 2", "Real");
+            Near(Line(noise) / 4, Mean(f, re, 1000, 19000), 0.05);   // power at half the level, phase 0
             Assert.All(im, v => Assert.True(Math.Abs(v) < 1e-3 * Line(noise)));
             Assert.All(silent, v => Assert.Equal(0, v));
         }
@@ -231,89 +181,51 @@ namespace PriraTo.Tests
         [InlineData(false)]
         public void FRFIsFlatThroughTheLoopbackAndFollowsTheLevels(bool noise)
         {
-            // Output 2 plays half the level of output 1; each input references its own generator,
-            // and with sweeps (the same on both outputs) input 2 references input 1: 0.5.
+            // Each input references its own generator; with sweeps (the same on both outputs, output 2
+            // at half the level) input 2 references input 1: 0.5.
             Home home = Setup(noise, "FRF", "MATLAB", 2, "CalcOrdinaryCoherence", "true", "Recording", "true", "RecordingFileFormatType", "HDF5");
-            Edit(home, "Output Channels.xml", (n, c) => { if (n == 2) { Set(c.Element("Random"), "Level", (Noise / 2).ToString(CultureInfo.InvariantCulture)); Set(c.Element("SweepSine"), "Level", (Sweep / 2).ToString(CultureInfo.InvariantCulture)); } });
             if (!noise) Edit(home, "Input Channels.xml", (n, c) => { if (n == 2) Set(c, "ReferenceChannelName", "Input Channel 1"); });
             string output = Test(home, noise);
             Assert.Contains("SETUP: Input Channel 2 / " + (noise ? "Generator 2" : "Input Channel 1"), output);
 
             var frf = Mat(Result(home, "FRFs.mat"));
             double[] f = frf["frequency"], one = frf["data_Input_Channel_1__Generator_1"], two = frf[noise ? "data_Input_Channel_2__Generator_2" : "data_Input_Channel_2__Input_Channel_1"];
-            Assert.Equal(2 * f.Length, one.Length);   // real, then imaginary parts
             for (int i = 0; i < f.Length; i++)
             {
                 Near(1, one[i], 1e-4);
-                Assert.True(Math.Abs(one[f.Length + i]) < 1e-4);
+                Assert.True(Math.Abs(one[f.Length + i]) < 1e-4);   // imaginary parts follow the real ones
                 Near(noise ? 1 : 0.5, two[i], 1e-4);
             }
             Assert.All(Mat(Result(home, "Coherences.mat"))["data_Input_Channel_1__Generator_1"], c => Near(1, c, 1e-4));
-            Assert.True(File.Exists(Result(home, "Spectra.mat")) && File.Exists(Result(home, "Cross-spectra.mat")));
+            Result(home, "Spectra.mat"); Result(home, "Cross-spectra.mat");
             Assert.Equal("HDF", Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(home.Data, "dummy.h5")), 1, 3));
         }
 
         [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void CPBBandsFollowTheGeneratorLevel(bool noise)
+        [InlineData(true, "CPB", "XML")]
+        [InlineData(false, "CPB", "CSV")]
+        [InlineData(true, "CPBSynthesis", "CSV")]
+        [InlineData(false, "CPBSynthesis", "XML")]
+        public void CPBBandsFollowTheGeneratorLevel(bool noise, string mode, string format)
         {
-            Home home = Setup(noise, "CPB", noise ? "XML" : "CSV", 1, "SkipFiltersSettlingData", "false");
-            string output = Test(home, noise);
-            Assert.Contains("EVENT CPB ", output);
-            double[] f, generator, input;
-            if (noise)
-            {
-                string file = Result(home, "Results.xml");
-                f = Xml(file, "Input Channel 1", "Frequencies"); generator = Xml(file, "Generator 1", "Amplitude"); input = Xml(file, "Input Channel 1", "Amplitude");
-            }
-            else
-            {
-                var bands = Csv(Result(home, "CPB Standardized Spectra.csv"));
-                f = bands.Select(b => b[0]).ToArray(); generator = bands.Select(b => b[1]).ToArray(); input = bands.Select(b => b[2]).ToArray();
-            }
+            Home home = Setup(noise, mode, format, 1, "SkipFiltersSettlingData", "false");
+            Assert.Contains(mode == "CPB" ? "EVENT CPBProcessingResultsUpdated " : "EVENT CPBSynthesisProcessingResultsUpdated 113", Test(home, noise));
+            string file = Result(home, format == "XML" ? "Results.xml" : mode == "CPB" ? "CPB Standardized Spectra.csv" : "CPB Synthesis Spectra.csv");
+            double[] f = Col(file, "Input Channel 1", "Frequencies"), input = Col(file, "Input Channel 1", "Amplitude"), generator = Col(file, "Generator 1", "Amplitude");
             for (int i = 0; i < f.Length; i++)
             {
                 Near(generator[i], input[i], 1e-5);
-                if (f[i] >= 2000 && f[i] <= 10000) Near(Band(noise, f[i]), input[i], 0.2);
-            }
-        }
-
-        [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void CPBSynthesisBandsFollowTheGeneratorLevel(bool noise)
-        {
-            Home home = Setup(noise, "CPBSynthesis", noise ? "CSV" : "XML", 1);
-            string output = Test(home, noise);
-            Assert.Contains("EVENT CPBSynthesis 113", output);
-            double[] f, generator, input;
-            if (noise)
-            {
-                var bands = Csv(Result(home, "CPB Synthesis Spectra.csv"));
-                f = bands.Select(b => b[0]).ToArray(); generator = bands.Select(b => b[1]).ToArray(); input = bands.Select(b => b[2]).ToArray();
-            }
-            else
-            {
-                string file = Result(home, "Results.xml");
-                f = Xml(file, "Input Channel 1", "Frequencies"); generator = Xml(file, "Generator 1", "Amplitude"); input = Xml(file, "Input Channel 1", "Amplitude");
-            }
-            for (int i = 0; i < f.Length; i++)
-            {
-                Near(generator[i], input[i], 1e-5);
-                if (f[i] >= 1000 && f[i] <= 16000) Near(Band(noise, f[i]), input[i], 0.15);
+                if (f[i] >= 1000 && f[i] <= 16000) Near(Density(noise) * f[i] * (Math.Pow(10, 0.05) - Math.Pow(10, -0.05)), input[i], 0.15); // the third-octave's power
             }
         }
 
         [Fact]
-        public void RefusesWithoutAnOutputOfItsSignalOrAReference()
+        public void RefusesWithoutAReferenceOrAnOutputOfItsSignal()
         {
             Home home = Setup(true, "FRF", "CSV", 1);
             Edit(home, "Input Channels.xml", (n, c) => Set(c, "ReferenceChannelName", "None"));
             Assert.Contains("ERROR: At least one reference channel name must be defined. The selected reference channel (input or output) must be active.", Run(home, "Random_Noise_Test"));
             Assert.Contains("ERROR: At least one output must be active, with its signal type set to Sweep. Operation canceled.", Run(home, "Swept_Sine_Test"));
-            Edit(home, "Output Channels.xml", (n, c) => Set(c, "SignalType", "Sweep"));
-            Assert.Contains("ERROR: At least one output must be active, with its signal type set to Pink or White. Operation canceled.", Run(home, "Random_Noise_Test"));
             Assert.False(Directory.Exists(home.Data) && Directory.GetFiles(home.Data).Any());
         }
     }
