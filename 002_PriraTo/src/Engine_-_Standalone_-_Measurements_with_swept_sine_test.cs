@@ -642,8 +642,8 @@ namespace PriraTo
                     }
 
                     FileInfo fileInfo = new FileInfo(dataFile);
-                    // The MATLAB variable name is taken from the temporary file's name.
-                    Export.MatlabBinaryMatrix(timeData, fileInfo.Name.Replace(".mat", ""), dataFile.Replace("_temp.wav", ".mat"), false);
+                    // The MATLAB variable name is the file name without "_temp.wav".
+                    Export.MatlabBinaryMatrix(timeData, fileInfo.Name.Replace("_temp.wav", ""), dataFile.Replace("_temp.wav", ".mat"), false);
 
                     wav1.Close();
                     wav1.Dispose();
@@ -730,10 +730,10 @@ namespace PriraTo
                     {
                         // Inputs that are the response in a cross-channel pair are measured
                         // against their pair's reference.
-                        if (crossChannels.Find(f => f.RespId == activeChannels[i].ChannelNumber) != null)
+                        if (crossChannels.Find(f => f.RespId == activeChannels[i].Id) != null)
                         {
-                            string response = crossChannels.Find(f => f.RespId == activeChannels[i].ChannelNumber).RespChannelName;
-                            string reference = crossChannels.Find(f => f.RespId == activeChannels[i].ChannelNumber).RefChannelName;
+                            string response = crossChannels.Find(f => f.RespId == activeChannels[i].Id).RespChannelName;
+                            string reference = crossChannels.Find(f => f.RespId == activeChannels[i].Id).RefChannelName;
 
                             ActiveChannel responseActiveChannel = activeChannels.Find(f => f.ChannelName == response);
                             ActiveChannel referenceActiveChannel = activeChannels.Find(f => f.ChannelName == reference);
@@ -854,9 +854,7 @@ namespace PriraTo
                                 referenceActiveChannel = RecursiveSearch(activeChannels, crossChannels, reference);
                                 reference = referenceActiveChannel.ChannelName;
 
-                                // Here the generator is picked by the resolved channel's Id,
-                                // whereas the output-reference branch uses ChannelNumber - 1.
-                                WaveFileReader wav1 = new WaveFileReader(generators[referenceActiveChannel.Id].result);
+                                WaveFileReader wav1 = new WaveFileReader(generators[referenceActiveChannel.ChannelNumber - 1].result);
                                 ISampleProvider sample1 = wav1.ToSampleProvider();
 
                                 samples = Math.Min(wav.SampleCount, wav1.SampleCount);
@@ -3831,7 +3829,7 @@ namespace PriraTo
                         }
                         // OnlineProcessing is fed one overlapped block per average, in order.
                         sweptsineCPBSynthesisProcessing.OnlineProcessing(signalWeightedMat);
-                        OnCPBSynthesisProcessingResultsUpdated(i, sweptSineTestSettings.AnalysisCPBSynthesisSettings.Averages, (double)startSample / deviceCapabilities.SampleRate, 0, sweptsineCPBSynthesisProcessing.TimeAxis.ToArray(), sweptsineCPBSynthesisProcessing.CPBFrequencyAxis.ToArray(), sweptsineCPBSynthesisProcessing.TimeBlock.ToArray(), sweptsineCPBSynthesisProcessing.ResAutoSpectrum.ToArray(), sweptsineCPBSynthesisProcessing.ResWeightedAutoSpectrum.ToArray(), sweptsineCPBSynthesisProcessing.ResCPBAutoSpectrum.ToArray(), sweptsineCPBSynthesisProcessing.ResWeightedCPBAutoSpectrum.ToArray());
+                        OnCPBSynthesisProcessingResultsUpdated(i, sweptSineTestSettings.AnalysisCPBSynthesisSettings.Averages, (double)startSample / deviceCapabilities.SampleRate, 0, sweptsineCPBSynthesisProcessing.TimeAxis.ToArray(), sweptsineCPBSynthesisProcessing.CPBFrequencyAxis.ToArray(), sweptsineCPBSynthesisProcessing.TimeBlock.ToArray(), sweptsineCPBSynthesisProcessing.ResAutoSpectrum.ToArray(), sweptsineCPBSynthesisProcessing.ResWeightedAutoSpectrum.ToArray(), sweptsineCPBSynthesisProcessing.ResCPBAutoSpectrum.ToArray(), sweptsineCPBSynthesisProcessing.ResWeightedCPBAutoSpectrum?.ToArray());
                     }
                     sweptsineCPBSynthesisProcessing.ResultsUpdated -= new CPBSynthesisProcessing.ResultsUpdatedEventHandler(SweptsineCPBSynthesisProcessing_ResultsUpdated);
 
