@@ -10,29 +10,10 @@ using Xunit;
 namespace PriraTo.Tests
 {
     // The Engine's measurement commands through Execute on the loopback stand-in, in a child mono
-    // (its '\' paths need MONO_IOMAP from the start): a driver compiled once with mcs passes its
-    // arguments to Execute and prints the Feedback events ("TYPE: message") and event counts.
+    // through Home.Engine.
     public class EngineMeasurementTests
     {
         const double Fs = 96000, VIn = 5.32, Peak = 0.1 * VIn; // stand-in sine, 0.1 full scale, in V
-
-        const string DriverSource = @"class EngineDriver { static void Main(string[] a) {
-    var e = new PriraTo.Engine(a[0]); int cal = 0, rec = 0;
-    e.Feedback += (s, x) => System.Console.WriteLine(x.MessageType + "": "" + x.Message);
-    e.CalibrationResultsUpdated += (s, x) => cal++;
-    e.TimeDataRecorded += (s, x) => rec++;
-    for (int i = 1; i < a.Length; i++) e.Execute(a[i]);
-    System.Console.WriteLine(""CalibrationResultsUpdated "" + cal + "", TimeDataRecorded "" + rec);
-} }";
-
-        static readonly Lazy<string> Driver = new Lazy<string>(() =>
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "prirato-tests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "EngineDriver.cs"), DriverSource);
-            Assert.Equal("", Tool("mcs", "-out:" + dir + "/EngineDriver.exe \"-r:" + Home.Bin + "/PriraTo.exe\" " + dir + "/EngineDriver.cs"));
-            return Path.Combine(dir, "EngineDriver.exe");
-        });
 
         static string Tool(string exe, string args)
         {
@@ -40,18 +21,14 @@ namespace PriraTo.Tests
             { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o; }
         }
 
-        static string Run(Home home, params string[] commands) { return home.Mono(Driver.Value, new[] { Home.Bin }.Concat(commands).ToArray()); }
+        static string Run(Home home, params string[] commands) { return home.Engine(commands); }
 
         // A home with "BKSV Loopback" selected (its index differs between machines), 1 s calibrations.
         static Home Setup()
         {
             var home = new Home();
-            home.Env["MONO_PATH"] = Home.Bin;
             Directory.CreateDirectory(home.Settings); // Execute writes Engine Settings.xml there but does not create it
-            Run(home, "Detect_Devices");
-            string index = XDocument.Load(Path.Combine(home.Settings, "Detected Devices.xml")).Root.Elements("Device")
-                .First(d => d.Element("ASIODriverName").Value == "BKSV Loopback").Element("Index").Value;
-            Assert.Contains("END: Execution Finished.", Run(home, "Select_Device " + index + " true"));
+            home.SelectEngineDevice();
             Edit(home, "Calibration Settings.xml", r => r.Element("Duration").Value = "1");
             Edit(home, "Output Calibration Settings.xml", r => r.Element("Duration").Value = "1");
             return home;
@@ -97,7 +74,7 @@ namespace PriraTo.Tests
             Assert.Contains("RESULT: Input channel 1 calibrated. New sensitivity = " + sensitivity.ToString("0.000") + " mV/V", output);
             Assert.NotEqual("1990-01-01T00:00:00", First(home, "Input").Element("CalibrationDate").Value);
             Assert.Single(Directory.GetFiles(home.Data, "Input Channel Calibration - * - Input Channel 1 - Calibration Results.xml"));
-            Assert.DoesNotContain("CalibrationResultsUpdated 0,", output);
+            Assert.True(Home.Events(output, "CalibrationResultsUpdated") > 0);
             Assert.DoesNotContain("stale", File.ReadAllText(Path.Combine(home.Settings, "Selected Device Capabilities.xml")));
         }
 
@@ -237,7 +214,7 @@ namespace PriraTo.Tests
             if (trigger) Edit(home, "Selected Device Capabilities.xml", r => r.Element("InputLatency").Value = "0");
             string output = Run(home, "Time_Data_Recording");
             Assert.Contains("INFO: Time data recording finished.", output);
-            Assert.DoesNotContain("TimeDataRecorded 0", output);
+            Assert.True(Home.Events(output, "TimeDataRecorded") > 0);
 
             var channels = ReadRecording(home, format);
             Assert.True(channels[2].Length >= 0.2 * Fs); // of 0.5 s: fewer buffers on a loaded machine

@@ -18,47 +18,15 @@ namespace PriraTo.Tests
     /// </summary>
     public class EngineStreamingStepTests
     {
-        const string DriverSource = @"class EngineDriver { static void Main(string[] a) {
-    var e = new PriraTo.Engine(a[0]); var n = new System.Collections.Generic.SortedDictionary<string, int>();
-    System.Action<string> c = k => { lock (n) n[k] = (n.ContainsKey(k) ? n[k] : 0) + 1; };
-    e.Feedback += (s, x) => System.Console.WriteLine(x.MessageType + "": "" + x.Message);
-    e.FrequencyUpdated += (s, x) => c(""Frequency"");
-    e.TestResultsAvailable += (s, x) => c(""TestResults""); e.TimeDataRecorded += (s, x) => c(""TimeData"");
-    e.MultiSIMOFFTProcessingResultsUpdated += (s, x) => c(""MultiSIMOFFT""); e.HarmonicEstimatorProcessingResultsUpdated += (s, x) => c(""Harmonic"");
-    e.CPBProcessingResultsUpdated += (s, x) => c(""CPB""); e.CPBSynthesisProcessingResultsUpdated += (s, x) => c(""CPBSynthesis"");
-    for (int i = 1; i < a.Length; i++) e.Execute(a[i]);
-    foreach (var k in n) System.Console.WriteLine(""EVENT "" + k.Key + "" "" + k.Value);
-} }";
+        static string Run(Home h, string command) { return h.Engine(command); }
 
-        static readonly Lazy<string> Driver = new Lazy<string>(() =>
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "prirato-tests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "EngineDriver.cs"), DriverSource);
-            using (var p = Process.Start(new ProcessStartInfo("mcs", "-out:" + dir + "/EngineDriver.exe \"-r:" + Home.Bin + "/PriraTo.exe\" " + dir + "/EngineDriver.cs") { UseShellExecute = false }))
-            { p.WaitForExit(); Assert.Equal(0, p.ExitCode); }
-            return Path.Combine(dir, "EngineDriver.exe");
-        });
-
-        static string Run(Home h, string command) { return h.Mono(Driver.Value, Home.Bin, command); }
-
-        static int Events(string output, string name)
-        {
-            var m = System.Text.RegularExpressions.Regex.Match(output, "EVENT " + name + @" (\d+)");
-            return m.Success ? int.Parse(m.Groups[1].Value) : 0;
-        }
 
         /// <summary>"BKSV Loopback" selected, then output 1 and inputs 1-2 set up for the test.</summary>
         static Home Setup(bool wave, string mode, string format, string recording = null, string estimator = "H1", string inVMax = "3.5")
         {
             var h = new Home();
-            h.Env["MONO_PATH"] = Home.Bin;
             Directory.CreateDirectory(h.Settings);
-            Run(h, "Detect_Devices");
-            string index = XDocument.Load(Path.Combine(h.Settings, "Detected Devices.xml")).Root.Elements("Device")
-                .First(d => d.Element("ASIODriverName").Value == "BKSV Loopback").Element("Index").Value;
-            string selected = Run(h, "Select_Device " + index + " true");
-            Assert.True(selected.Contains("END: Execution Finished."), selected);
+            h.SelectEngineDevice();
             string wav = Path.Combine(h.Dir, "tone.wav");
             using (var w = new WaveFileWriter(wav, WaveFormat.CreateIeeeFloatWaveFormat(96000, 1)))
                 for (int i = 0; i < 96000; i++) w.WriteSample((float)(0.5 * Math.Sin(2 * Math.PI * 1500 * i / 96000)));
@@ -95,8 +63,8 @@ namespace PriraTo.Tests
         {
             string output = Run(h, wave ? "Waveform_Streaming_Test" : "Step_Sine_Test");
             Assert.True(output.Contains((wave ? "INFO: Waveform streaming" : "INFO: Step sine") + " test finished.\nEND: Execution Finished."), output);
-            Assert.Equal(1, Events(output, "TestResults"));
-            Assert.True(Events(output, "TimeData") > 0);
+            Assert.Equal(1, Home.Events(output, "TestResultsAvailable"));
+            Assert.True(Home.Events(output, "TimeDataRecorded") > 0);
             return output;
         }
 
@@ -138,7 +106,7 @@ namespace PriraTo.Tests
             Home h = Setup(true, "Spectra", "CSV", "WAV");
             string output = RunTest(h, true);
             Assert.Contains("running on input channels 1, 2, with output channels 1:", output); // not the sine on output 2
-            Assert.Equal(113, Events(output, "MultiSIMOFFT")); // 1 s of 4096-sample blocks, 80 % overlap
+            Assert.Equal(113, Home.Events(output, "MultiSIMOFFTProcessingResultsUpdated")); // 1 s of 4096-sample blocks, 80 % overlap
             double[] row = CsvRow(Result(h, "Spectra.csv"), 1500);
             Near(0.01, row[0]); Near(0.01, row[1]); Assert.Equal(0, row[2]); // Generator 1, inputs 1 and 2: V²
             using (var r = new WaveFileReader(Path.Combine(h.Data, "dummy.wav")))
@@ -188,7 +156,7 @@ namespace PriraTo.Tests
         public void WaveformCpbXml()
         {
             Home h = Setup(true, "CPB", "XML");
-            Assert.True(Events(RunTest(h, true), "CPB") > 0);
+            Assert.True(Home.Events(RunTest(h, true), "CPBProcessingResultsUpdated") > 0);
             string file = Result(h, "Results.xml");
             Near(0.01, At(file, "Generator 1", "Amplitude", 1600), 0.05); // 1/3 octave around 1600 Hz
             Near(0.01, At(file, "Input Channel 1", "Amplitude", 1600), 0.05);
@@ -198,7 +166,7 @@ namespace PriraTo.Tests
         public void WaveformCpbSynthesisMatlabWithMatlabRecording()
         {
             Home h = Setup(true, "CPBSynthesis", "MATLAB", "MATLAB");
-            Assert.Equal(113, Events(RunTest(h, true), "CPBSynthesis"));
+            Assert.Equal(113, Home.Events(RunTest(h, true), "CPBSynthesisProcessingResultsUpdated"));
             var mat = Mat(Result(h, "CPB Synthesis Spectra.mat"));
             int band = Array.IndexOf(mat["frequency"], 1600.0);
             Near(0.01, mat["data_Generator_1"][band]);
@@ -211,8 +179,8 @@ namespace PriraTo.Tests
         {
             Home h = Setup(false, "Spectra", "CSV");
             string output = RunTest(h, false);
-            Assert.Equal(3, Events(output, "Frequency"));
-            Assert.Equal(3, Events(output, "Harmonic"));
+            Assert.Equal(3, Home.Events(output, "FrequencyUpdated"));
+            Assert.Equal(3, Home.Events(output, "HarmonicEstimatorProcessingResultsUpdated"));
             string file = Result(h, "Spectra.csv");
             foreach (double f in new[] { 1000, 3000, 5000 })
             {

@@ -12,35 +12,14 @@ namespace PriraTo.Tests
 {
     /// <summary>
     /// Random_Noise_Test and Swept_Sine_Test through Engine.Execute on the loopback stand-in (output n
-    /// comes back on input n), in a child mono: a driver compiled with mcs prints the Feedback events
-    /// ("TYPE: message") as the example program does, then how often each other event was raised.
+    /// comes back on input n), in a child mono: Home.Engine prints the Feedback events and how
+    /// often each other event was raised.
     /// </summary>
     public class EngineTestCommandsTests
     {
         const double Noise = 0.1, Sweep = 0.05, Span = 19980; // levels (V RMS), sweep range (Hz)
 
-        const string DriverSource = @"using System; class EngineTestDriver { string k; static System.Collections.Generic.SortedDictionary<string, int> n = new System.Collections.Generic.SortedDictionary<string, int>();
-    public void Count(object s, EventArgs x) { int v; n.TryGetValue(k, out v); n[k] = v + 1; }
-    static void Main(string[] a) {
-        var e = new PriraTo.Engine(a[0]);
-        e.Feedback += (s, x) => Console.WriteLine(x.MessageType + "": "" + x.Message);
-        foreach (var ev in e.GetType().GetEvents())
-            if (ev.Name != ""Feedback"") ev.AddEventHandler(e, Delegate.CreateDelegate(ev.EventHandlerType, new EngineTestDriver { k = ev.Name }, typeof(EngineTestDriver).GetMethod(""Count"")));
-        for (int i = 1; i < a.Length; i++) e.Execute(a[i]);
-        foreach (var k in n) Console.WriteLine(""EVENT "" + k.Key + "" "" + k.Value);
-} }";
-
-        static readonly Lazy<string> Driver = new Lazy<string>(() =>
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "prirato-tests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "EngineTestDriver.cs"), DriverSource);
-            using (var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mcs", "-out:" + dir + "/EngineTestDriver.exe \"-r:" + Home.Bin + "/PriraTo.exe\" " + dir + "/EngineTestDriver.cs") { UseShellExecute = false }))
-            { p.WaitForExit(); Assert.Equal(0, p.ExitCode); }
-            return Path.Combine(dir, "EngineTestDriver.exe");
-        });
-
-        static string Run(Home home, string command) { return home.Mono(Driver.Value, Home.Bin, command); }
+        static string Run(Home home, string command) { return home.Engine(command); }
 
         /// <summary>
         /// "BKSV Loopback" selected; outputs 1..outputs active with the test's signal (output n at 1/n of
@@ -49,11 +28,7 @@ namespace PriraTo.Tests
         static Home Setup(bool noise, string mode, string format, int outputs, params string[] settings)
         {
             var home = new Home();
-            home.Env["MONO_PATH"] = Home.Bin;
-            Run(home, "Detect_Devices");
-            string index = XDocument.Load(Path.Combine(home.Settings, "Detected Devices.xml")).Root.Elements("Device")
-                .First(d => d.Element("ASIODriverName").Value == "BKSV Loopback").Element("Index").Value;
-            Assert.Contains("END: Execution Finished.", Run(home, "Select_Device " + index + " true"));
+            home.SelectEngineDevice();
             Edit(home, "Output Channels.xml", (n, c) =>
             {
                 Set(c, "IsActive", n <= outputs);

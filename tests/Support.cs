@@ -44,6 +44,56 @@ namespace PriraTo.Tests
             return int.Parse(match.Groups[1].Value);
         }
 
+        /// <summary>
+        /// Engine.Execute of each command in turn, in a child mono (the Engine's '\' paths need
+        /// MONO_IOMAP from the start), through a driver compiled once with mcs: it prints the Feedback
+        /// events ("TYPE: message") as the example program does, then "EVENT name count" for each
+        /// other event raised.
+        /// </summary>
+        public string Engine(params string[] commands)
+        {
+            Env["MONO_PATH"] = Bin;
+            return Mono(EngineDriver.Value, new[] { Bin }.Concat(commands).ToArray());
+        }
+
+        /// <summary>Execute's Detect_Devices, then Select_Device of "BKSV Loopback", the name it accepts.</summary>
+        public void SelectEngineDevice()
+        {
+            Engine("Detect_Devices");
+            string index = XDocument.Load(Path.Combine(Settings, "Detected Devices.xml")).Root.Elements("Device")
+                .First(d => d.Element("ASIODriverName").Value == "BKSV Loopback").Element("Index").Value;
+            string selected = Engine("Select_Device " + index + " true");
+            Assert.True(selected.Contains("END: Execution Finished."), selected);
+        }
+
+        /// <summary>How often a run of Engine(…) raised that event.</summary>
+        public static int Events(string output, string name)
+        {
+            var m = System.Text.RegularExpressions.Regex.Match(output, "EVENT " + name + @" (\d+)");
+            return m.Success ? int.Parse(m.Groups[1].Value) : 0;
+        }
+
+        const string EngineDriverSource = @"using System; class EngineTestDriver { string k; static System.Collections.Generic.SortedDictionary<string, int> n = new System.Collections.Generic.SortedDictionary<string, int>();
+    public void Count(object s, EventArgs x) { lock (n) { int v; n.TryGetValue(k, out v); n[k] = v + 1; } }
+    static void Main(string[] a) {
+        var e = new PriraTo.Engine(a[0]);
+        e.Feedback += (s, x) => Console.WriteLine(x.MessageType + "": "" + x.Message);
+        foreach (var ev in e.GetType().GetEvents())
+            if (ev.Name != ""Feedback"") ev.AddEventHandler(e, Delegate.CreateDelegate(ev.EventHandlerType, new EngineTestDriver { k = ev.Name }, typeof(EngineTestDriver).GetMethod(""Count"")));
+        for (int i = 1; i < a.Length; i++) e.Execute(a[i]);
+        foreach (var k in n) Console.WriteLine(""EVENT "" + k.Key + "" "" + k.Value);
+} }";
+
+        static readonly Lazy<string> EngineDriver = new Lazy<string>(() =>
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "prirato-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "EngineTestDriver.cs"), EngineDriverSource);
+            using (var p = Process.Start(new ProcessStartInfo("mcs", "-out:" + dir + "/EngineTestDriver.exe \"-r:" + Path.Combine(Bin, "PriraTo.exe") + "\" " + dir + "/EngineTestDriver.cs") { UseShellExecute = false }))
+            { p.WaitForExit(); Assert.Equal(0, p.ExitCode); }
+            return Path.Combine(dir, "EngineTestDriver.exe");
+        });
+
         public string Mono(string exe, params string[] args)
         {
             var psi = new ProcessStartInfo("mono") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
