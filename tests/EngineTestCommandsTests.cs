@@ -190,7 +190,7 @@ namespace PriraTo.Tests
             for (int i = 0; i < f.Length; i++)
             {
                 Near(generator[i], input[i], 1e-5);
-                if (f[i] >= 1000 && f[i] <= 16000) Near(Density(noise) * f[i] * (Math.Pow(10, 0.05) - Math.Pow(10, -0.05)), input[i], 0.15); // the third-octave's power
+                if (f[i] >= (noise ? 4000 : 1000) && f[i] <= 16000) Near(Density(noise) * f[i] * (Math.Pow(10, 0.05) - Math.Pow(10, -0.05)), input[i], 0.15); // the third-octave's power (noise: bands wide enough for 1 s to hold it within a few %)
             }
         }
 
