@@ -318,113 +318,123 @@ namespace PriraTo
                 }
 
                 // Save the results
-                string foldPath = applicationSettings.DataFolder;
-                if (!Directory.Exists(foldPath)) Directory.CreateDirectory(foldPath);
+                SaveInputChannelCalibrationResults(applicationSettings.DataFolder, calibrationSettings, mixedData, asds, frequencies);
+                #endregion
 
-                DateTime now = DateTime.Now;
-                switch (calibrationSettings.ResultFileFormatType)
-                {
-                    // XML
-                    case ResultFileFormatTypes.XML:
-                        writer = new XmlSerializer(typeof(MixedData));
-                        using (StreamWriter file = new StreamWriter(foldPath + @"\Input Channel Calibration - " + now.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + asds[0].Name + " - Calibration Results.xml", false))
-                            writer.Serialize(file, mixedData);
-                        break;
-                    // CSV
-                    case ResultFileFormatTypes.CSV:
-                        string line = "";
-                        StreamWriter csvFile = new StreamWriter(foldPath + @"\Input Channel Calibration - " + now.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + asds[0].Name + " - Calibration Spectra.csv");
+                return true;
+            }
+        }
+
+        /// <summary>
+        /// Writes the input calibration results (spectrum and, with CalculateTHD, the THD data) to
+        /// the data folder in the calibration settings' result file format. Shared by the console
+        /// and the Engine.
+        /// </summary>
+        internal static void SaveInputChannelCalibrationResults(string foldPath, CalibrationSettings calibrationSettings, MixedData mixedData, AutoSpectrumData[] asds, List<double> frequencies)
+        {
+            XmlSerializer writer;
+            if (!Directory.Exists(foldPath)) Directory.CreateDirectory(foldPath);
+
+            DateTime now = DateTime.Now;
+            switch (calibrationSettings.ResultFileFormatType)
+            {
+                // XML
+                case ResultFileFormatTypes.XML:
+                    writer = new XmlSerializer(typeof(MixedData));
+                    using (StreamWriter file = new StreamWriter(foldPath + @"\Input Channel Calibration - " + now.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + asds[0].Name + " - Calibration Results.xml", false))
+                        writer.Serialize(file, mixedData);
+                    break;
+                // CSV
+                case ResultFileFormatTypes.CSV:
+                    string line = "";
+                    StreamWriter csvFile = new StreamWriter(foldPath + @"\Input Channel Calibration - " + now.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + asds[0].Name + " - Calibration Spectra.csv");
+                    line = "Name";
+                    for (int i = 0; i < asds.Length; i++)
+                        line += "," + asds[i].Name;
+                    csvFile.WriteLine(line);
+                    line = "Comment1";
+                    for (int i = 0; i < asds.Length; i++)
+                        line += "," + asds[i].Comment1;
+                    csvFile.WriteLine(line);
+                    line = "Comment2";
+                    for (int i = 0; i < asds.Length; i++)
+                        line += "," + asds[i].Comment2;
+                    csvFile.WriteLine(line);
+                    csvFile.WriteLine();
+                    line = "Frequency [Hz]";
+                    for (int i = 0; i < asds.Length; i++)
+                    {
+                        // Strips the label around the unit so that only the bracketed unit
+                        // text goes into the amplitude header.
+                        string measuredUnit = asds[i].Comment2.Replace("Autospectrum - Power [", "").Replace("Autospectrum - Power [", "").Replace("]", "");
+                        line += ",Amplitude [" + measuredUnit + "]";
+                    }
+                    csvFile.WriteLine(line);
+                    for (int i = 0; i < frequencies.Count; i++)
+                    {
+                        line = frequencies[i].ToString();
+                        for (int j = 0; j < asds.Length; j++)
+                            line += "," + asds[j].Amplitude[i].ToString();
+                        csvFile.WriteLine(line);
+                    }
+                    csvFile.Flush();
+                    csvFile.Close();
+                    csvFile = null;
+
+                    if (calibrationSettings.CalculateTHD)
+                    {
+                        csvFile = new StreamWriter(foldPath + @"\Input Channel Calibration - " + now.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + asds[0].Name + " - THD Calculation.csv");
+
                         line = "Name";
-                        for (int i = 0; i < asds.Length; i++)
-                            line += "," + asds[i].Name;
+                        for (int i = 0; i < mixedData.THDDatas.Length; i++)
+                            line += "," + mixedData.THDDatas[i].Name;
                         csvFile.WriteLine(line);
                         line = "Comment1";
-                        for (int i = 0; i < asds.Length; i++)
-                            line += "," + asds[i].Comment1;
+                        for (int i = 0; i < mixedData.THDDatas.Length; i++)
+                            line += "," + mixedData.THDDatas[i].Comment1;
                         csvFile.WriteLine(line);
                         line = "Comment2";
-                        for (int i = 0; i < asds.Length; i++)
-                            line += "," + asds[i].Comment2;
+                        for (int i = 0; i < mixedData.THDDatas.Length; i++)
+                            line += "," + mixedData.THDDatas[i].Comment2;
                         csvFile.WriteLine(line);
                         csvFile.WriteLine();
                         line = "Frequency [Hz]";
-                        for (int i = 0; i < asds.Length; i++)
+                        for (int i = 0; i < mixedData.THDDatas.Length; i++)
                         {
-                            // Strips the label around the unit so that only the bracketed unit
-                            // text goes into the amplitude header.
-                            string measuredUnit = asds[i].Comment2.Replace("Autospectrum - Power [", "").Replace("Autospectrum - Power [", "").Replace("]", "");
+                            // The unit is the text between the first '[' and ']' of Comment2.
+                            // Every THD entry sets a bracketed unit, so this split always
+                            // finds one.
+                            string measuredUnit = mixedData.THDDatas[i].Comment2.Split('[')[1].Split(']')[0];
                             line += ",Amplitude [" + measuredUnit + "]";
                         }
                         csvFile.WriteLine(line);
-                        for (int i = 0; i < frequencies.Count; i++)
+                        for (int i = 0; i < mixedData.THDDatas[0].Frequencies.Length; i++)
                         {
-                            line = frequencies[i].ToString();
-                            for (int j = 0; j < asds.Length; j++)
-                                line += "," + asds[j].Amplitude[i].ToString();
+                            line = mixedData.THDDatas[0].Frequencies[i].ToString();
+                            for (int j = 0; j < mixedData.THDDatas.Length; j++)
+                                line += "," + mixedData.THDDatas[j].Amplitude[i].ToString();
                             csvFile.WriteLine(line);
                         }
                         csvFile.Flush();
                         csvFile.Close();
                         csvFile = null;
+                    }
+                    break;
+                // MATLAB
+                case ResultFileFormatTypes.MATLAB:
+                    // The first call creates the .mat file (append = false). The calls after
+                    // it append one variable per spectrum.
+                    Export.MatlabBinaryArray(frequencies.ToArray(), "frequency", foldPath + @"\Input Channel Calibration - " + now.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + asds[0].Name + " - Calibration Spectra.mat", false);
+                    for (int i = 0; i < asds.Length; i++)
+                        Export.MatlabBinaryArray(asds[i].Amplitude, "data_" + asds[i].Name.Replace(" ", "_"), foldPath + @"\Input Channel Calibration - " + now.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + asds[0].Name + " - Calibration Spectra.mat", true);
 
-                        if (calibrationSettings.CalculateTHD)
-                        {
-                            csvFile = new StreamWriter(foldPath + @"\Input Channel Calibration - " + now.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + asds[0].Name + " - THD Calculation.csv");
-
-                            line = "Name";
-                            for (int i = 0; i < mixedData.THDDatas.Length; i++)
-                                line += "," + mixedData.THDDatas[i].Name;
-                            csvFile.WriteLine(line);
-                            line = "Comment1";
-                            for (int i = 0; i < mixedData.THDDatas.Length; i++)
-                                line += "," + mixedData.THDDatas[i].Comment1;
-                            csvFile.WriteLine(line);
-                            line = "Comment2";
-                            for (int i = 0; i < mixedData.THDDatas.Length; i++)
-                                line += "," + mixedData.THDDatas[i].Comment2;
-                            csvFile.WriteLine(line);
-                            csvFile.WriteLine();
-                            line = "Frequency [Hz]";
-                            for (int i = 0; i < mixedData.THDDatas.Length; i++)
-                            {
-                                // The unit is the text between the first '[' and ']' of Comment2.
-                                // Every THD entry sets a bracketed unit, so this split always
-                                // finds one.
-                                string measuredUnit = mixedData.THDDatas[i].Comment2.Split('[')[1].Split(']')[0];
-                                line += ",Amplitude [" + measuredUnit + "]";
-                            }
-                            csvFile.WriteLine(line);
-                            for (int i = 0; i < mixedData.THDDatas[0].Frequencies.Length; i++)
-                            {
-                                line = mixedData.THDDatas[0].Frequencies[i].ToString();
-                                for (int j = 0; j < mixedData.THDDatas.Length; j++)
-                                    line += "," + mixedData.THDDatas[j].Amplitude[i].ToString();
-                                csvFile.WriteLine(line);
-                            }
-                            csvFile.Flush();
-                            csvFile.Close();
-                            csvFile = null;
-                        }
-                        break;
-                    // MATLAB
-                    case ResultFileFormatTypes.MATLAB:
-                        // The first call creates the .mat file (append = false). The calls after
-                        // it append one variable per spectrum.
-                        Export.MatlabBinaryArray(frequencies.ToArray(), "frequency", foldPath + @"\Input Channel Calibration - " + now.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + asds[0].Name + " - Calibration Spectra.mat", false);
-                        for (int i = 0; i < asds.Length; i++)
-                            Export.MatlabBinaryArray(asds[i].Amplitude, "data_" + asds[i].Name.Replace(" ", "_"), foldPath + @"\Input Channel Calibration - " + now.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + asds[0].Name + " - Calibration Spectra.mat", true);
-
-                        if (calibrationSettings.CalculateTHD)
-                        {
-                            Export.MatlabBinaryArray(mixedData.THDDatas[0].Frequencies, "frequency", foldPath + @"\Input Channel Calibration - " + now.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + asds[0].Name + " - THD Calculation.mat", false);
-                            for (int i = 0; i < mixedData.THDDatas.Length; i++)
-                                Export.MatlabBinaryArray(mixedData.THDDatas[i].Amplitude, "data_" + mixedData.THDDatas[i].Name.Replace(" ", "_"), foldPath + @"\Input Channel Calibration - " + now.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + asds[0].Name + " - THD Calculation.mat", true);
-                        }
-                        break;
-                }
-                #endregion
-
-                return true;
+                    if (calibrationSettings.CalculateTHD)
+                    {
+                        Export.MatlabBinaryArray(mixedData.THDDatas[0].Frequencies, "frequency", foldPath + @"\Input Channel Calibration - " + now.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + asds[0].Name + " - THD Calculation.mat", false);
+                        for (int i = 0; i < mixedData.THDDatas.Length; i++)
+                            Export.MatlabBinaryArray(mixedData.THDDatas[i].Amplitude, "data_" + mixedData.THDDatas[i].Name.Replace(" ", "_"), foldPath + @"\Input Channel Calibration - " + now.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + asds[0].Name + " - THD Calculation.mat", true);
+                    }
+                    break;
             }
         }
 
