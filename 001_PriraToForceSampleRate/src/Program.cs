@@ -80,19 +80,29 @@ namespace PriraTo_Force_Sample_Rate
                         pasiodrv = null;
                         return;
                     }
-                    // The rate is changed through the raw driver, so a new wrapper is built to
-                    // read capabilities at the new rate.
-                    pasiodrv.SetSampleRate(96000);
-                    pasioext = new AsioDriverExt(pasiodrv);
                     DeviceCapabilities deviceCapabilities = new DeviceCapabilities();
-                    deviceCapabilities.SampleRate = pasioext.Capabilities.SampleRate;
-                    deviceCapabilities.BufferSize = pasioext.Capabilities.BufferPreferredSize;
-                    deviceCapabilities.InputLatency = pasioext.Capabilities.InputLatency;
-                    // Samples to milliseconds, e.g. 480 samples * 1000 / 96000 Hz = 5 ms; a sample
-                    // rate of 0 would give infinity or NaN.
-                    deviceCapabilities.InputLatencyTime = deviceCapabilities.InputLatency * 1000.0 / deviceCapabilities.SampleRate;
-                    deviceCapabilities.OutputLatency = pasioext.Capabilities.OutputLatency;
-                    deviceCapabilities.OutputLatencyTime = deviceCapabilities.OutputLatency * 1000.0 / deviceCapabilities.SampleRate;
+                    try
+                    {
+                        // The rate is changed through the raw driver, so a new wrapper is built to
+                        // read capabilities at the new rate.
+                        pasiodrv.SetSampleRate(96000);
+                        pasioext = new AsioDriverExt(pasiodrv);
+                        deviceCapabilities.SampleRate = pasioext.Capabilities.SampleRate;
+                        deviceCapabilities.BufferSize = pasioext.Capabilities.BufferPreferredSize;
+                        deviceCapabilities.InputLatency = pasioext.Capabilities.InputLatency;
+                        // Samples to milliseconds, e.g. 480 samples * 1000 / 96000 Hz = 5 ms; a sample
+                        // rate of 0 would give infinity or NaN.
+                        deviceCapabilities.InputLatencyTime = deviceCapabilities.InputLatency * 1000.0 / deviceCapabilities.SampleRate;
+                        deviceCapabilities.OutputLatency = pasioext.Capabilities.OutputLatency;
+                        deviceCapabilities.OutputLatencyTime = deviceCapabilities.OutputLatency * 1000.0 / deviceCapabilities.SampleRate;
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine("Error: " + e.Message);
+                        pasiodrv.ReleaseComAsioDriver();
+                        pasiodrv = null;
+                        return;
+                    }
                     // The wrapper is released before the COM driver it wraps.
                     pasioext.ReleaseDriver();
                     pasioext = null;
