@@ -667,9 +667,9 @@ namespace PriraTo
                                 secondChannel = RecursiveSearch(activeChannels, crossChannels, reference);
                                 reference = secondChannel.ChannelName;
 
-                                // Here the generator index is taken from the Id of the channel
-                                // found by the search.
-                                WaveFileReader waveFileReaderOut = new WaveFileReader(genResult[secondChannel.Id].result);
+                                // Here the generator index is taken from the channel number of
+                                // the output found by the search. ChannelNumber is 1-based.
+                                WaveFileReader waveFileReaderOut = new WaveFileReader(genResult[secondChannel.ChannelNumber - 1].result);
                                 ISampleProvider sampleProviderOut = waveFileReaderOut.ToSampleProvider();
 
                                 long minSampleCount = Math.Min(waveFileReaderIn_2.SampleCount, waveFileReaderOut.SampleCount);
@@ -2295,13 +2295,13 @@ namespace PriraTo
 
                     for (int i = 0; i < activeChannels.Count; i++)
                     {
-                        // A channel that is the reference of a pair gets a phase from that pair's
+                        // A channel that is the response of a pair gets a phase from that pair's
                         // cross-spectrum. Any other channel gets a spectrum from its autospectrum
                         // alone.
-                        if (crossChannels.Find(l => l.RefId == i) != null)
+                        if (crossChannels.Find(l => l.RespId == i) != null)
                         {
-                            int position = crossChannels.FindIndex(l => l.RefId == i);
-                            int respId = crossChannels.Find(l => l.RefId == i).RespId;
+                            int position = crossChannels.FindIndex(l => l.RespId == i);
+                            int respId = crossChannels.Find(l => l.RespId == i).RespId;
                             phaseSpectrumMatrix.SetColumn(i, Utility.CalculatePhaseAssignedSpectrum(autoSpectrum.Column(respId), csdMatrix.Column(position)));
                         }
                         else
