@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
+using System.Globalization;
 
 namespace PriraTo
 {
@@ -176,8 +177,9 @@ namespace PriraTo
                     // Any failure while writing, including a null array passed to ToList, is
                     // reported with the same format message.
                     var xmlinInst = new System.Xml.Serialization.XmlSerializer(typeof(List<InputChannel>));
+                    var inputChannelList = inputchannels.ToList();
                     using (var wr = new StreamWriter(userAppDataPath + "\\" + "Input Channels.xml", false))
-                    { xmlinInst.Serialize(wr, inputchannels.ToList()); }
+                    { xmlinInst.Serialize(wr, inputChannelList); }
                 }
                 catch {
                     ErrorMessage = "Error: The input channels array argument is not in the expected format.";                   
@@ -384,8 +386,9 @@ namespace PriraTo
                 try
                 {
                     var xmlinInst = new System.Xml.Serialization.XmlSerializer(typeof(List<OutputChannel>));
+                    var outputChannelList = outputchannels.ToList();
                     using (var wr = new StreamWriter(userAppDataPath + "\\" + "Output Channels.xml", false))
-                    { xmlinInst.Serialize(wr, outputchannels.ToList()); }
+                    { xmlinInst.Serialize(wr, outputChannelList); }
                 }
                 catch
                 {
@@ -514,8 +517,13 @@ namespace PriraTo
                 if (File.Exists(applicationSettings.DataFolder+"\\"+ filename) == true)
                 {
                     var EQFRF = new FRFData();
+                    if (!(filename.EndsWith(".xml") || filename.EndsWith(".XML") || filename.EndsWith(".csv") || filename.EndsWith(".CSV") || filename.EndsWith(".mat") || filename.EndsWith(".MAT")))
+                    {
+                        ErrorMessage = "Error: " + filename + " in " + applicationSettings.DataFolder + " must be an XML, CSV or MAT file.";
+                        return;
+                    }
                     // The extension test only matches all-lower or all-upper case. A name such as
-                    // ".Xml" matches none of the three branches.
+                    // ".Xml" is rejected above.
                     if (filename.EndsWith(".xml") || filename.EndsWith(".XML"))
                     {
                         try
@@ -561,11 +569,11 @@ namespace PriraTo
                                     string[] data = line.Split(',');
                                     // TryParse leaves 0 in a cell it cannot read instead of
                                     // failing. A row with fewer than three columns throws and
-                                    // rejects the whole file. Parsing uses the current culture's
+                                    // rejects the whole file. Parsing uses the invariant culture's
                                     // number format.
-                                    double.TryParse(data[0], out EQFRF.Frequencies[j]);
-                                    double.TryParse(data[1], out EQFRF.Real[j]);
-                                    double.TryParse(data[2], out EQFRF.Imaginary[j]);
+                                    double.TryParse(data[0], NumberStyles.Float, CultureInfo.InvariantCulture, out EQFRF.Frequencies[j]);
+                                    double.TryParse(data[1], NumberStyles.Float, CultureInfo.InvariantCulture, out EQFRF.Real[j]);
+                                    double.TryParse(data[2], NumberStyles.Float, CultureInfo.InvariantCulture, out EQFRF.Imaginary[j]);
                                     j++;
                                 }
                                 reader.Close(); reader = null;
@@ -775,9 +783,9 @@ namespace PriraTo
                                     while ((line = reader.ReadLine()) != null)
                                     {
                                         string[] data = line.Split(',');
-                                        double.TryParse(data[0], out EQFRF.Frequencies[j]);
-                                        double.TryParse(data[1], out EQFRF.Real[j]);
-                                        double.TryParse(data[2], out EQFRF.Imaginary[j]);
+                                        double.TryParse(data[0], NumberStyles.Float, CultureInfo.InvariantCulture, out EQFRF.Frequencies[j]);
+                                        double.TryParse(data[1], NumberStyles.Float, CultureInfo.InvariantCulture, out EQFRF.Real[j]);
+                                        double.TryParse(data[2], NumberStyles.Float, CultureInfo.InvariantCulture, out EQFRF.Imaginary[j]);
                                         j++;
                                     }
                                     reader.Close(); reader = null;
