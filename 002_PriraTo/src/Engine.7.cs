@@ -352,7 +352,7 @@ namespace PriraTo
                 if (temp.Contains("/") && !temp.StartsWith("(") && !temp.EndsWith(")"))
                 {
                     temp = "(" + temp + ")";
-                    OutputChannels[i].SensitivityUnit = temp + "V";
+                    OutputChannels[i].SensitivityUnit = temp + "/V";
                 }
             }
 
@@ -916,6 +916,12 @@ namespace PriraTo
 
 
                     {
+                        if (args.Length < 3)
+                        {
+                            OnFeedback("ERROR", "Not enough arguments.");
+                            return;
+                        }
+
                         int channelIndex = 0;
                         if (int.TryParse(args[1], out channelIndex))
                         {
@@ -974,6 +980,12 @@ namespace PriraTo
 
 
                     {
+                        if (args.Length < 3)
+                        {
+                            OnFeedback("ERROR", "Not enough arguments.");
+                            return;
+                        }
+
                         int channelIndex = 0;
                         if (int.TryParse(args[1], out channelIndex))
                         {
@@ -1043,6 +1055,12 @@ namespace PriraTo
 
                     {
                         List<double> calibrationHarmonicsTHD = new List<double>();
+
+                        if (args.Length < 2)
+                        {
+                            OnFeedback("ERROR", "Not enough arguments.");
+                            return;
+                        }
 
                         int index = 0;
                         if (int.TryParse(args[1], out index))
@@ -1138,6 +1156,12 @@ namespace PriraTo
 
                     {
                         int indexI = 0, indexO = 0;
+
+                        if (args.Length < 3)
+                        {
+                            OnFeedback("ERROR", "Not enough arguments.");
+                            return;
+                        }
 
                         if (int.TryParse(args[1], out indexI))
                         {
@@ -1260,6 +1284,12 @@ namespace PriraTo
 
                     {
                         int indexI = 0, indexO = 0;
+
+                        if (args.Length < 3)
+                        {
+                            OnFeedback("ERROR", "Not enough arguments.");
+                            return;
+                        }
 
                         if (int.TryParse(args[1], out indexI))
                         {
@@ -1446,6 +1476,7 @@ namespace PriraTo
                                                                 if (waveFileReader.WaveFormat.SampleRate != 96000)
                                                                 {
                                                                     OnFeedback("ERROR", filename + ", associated with " + OutputChannels[indexO - 1].Name + ", must be sampled at 96 kHz.");
+                                                                    waveFileReader.Dispose();
                                                                     return;
                                                                 }
 
@@ -2508,6 +2539,7 @@ namespace PriraTo
                                     if (waveFileReader.WaveFormat.SampleRate != 96000)
                                     {
                                         OnFeedback("ERROR", filename + ", associated with " + activeOutputs.ElementAt(i).Value + ", must be sampled at 96 kHz.");
+                                        waveFileReader.Dispose();
                                         return;
                                     }
 
