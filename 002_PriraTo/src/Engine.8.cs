@@ -157,6 +157,8 @@ namespace PriraTo
                 deviceCapabilities = new DeviceCapabilities();
                 driver = AsioDriver.GetAsioDriverByName(Devices.Find(x => x.Selected == true).ASIODriverName);
                 driverExt = new AsioDriverExt(driver);
+                try
+                {
                 // The driver is asked for 96000 Hz, then wrapped again so the capabilities read
                 // back reflect the rate it actually accepted. That may not be 96000, and the
                 // reported rate is what gets stored.
@@ -170,6 +172,9 @@ namespace PriraTo
                 deviceCapabilities.InputLatencyTime = deviceCapabilities.InputLatency * 1000d / deviceCapabilities.SampleRate;
                 deviceCapabilities.OutputLatency = driverExt.Capabilities.OutputLatency;
                 deviceCapabilities.OutputLatencyTime = deviceCapabilities.OutputLatency * 1000d / deviceCapabilities.SampleRate;
+                }
+                finally
+                {
 
 
                 // Both the wrapper and the COM driver are released here, so later code can open
@@ -178,6 +183,7 @@ namespace PriraTo
                 driverExt = null;
                 driver.ReleaseComAsioDriver();
                 driver = null;
+                }
                 return true;
             }
             else
@@ -222,11 +228,14 @@ namespace PriraTo
 
                             // Set back the sensitivity 
                             OutputChannels[i].Random.Level = OutputChannels[i].Random.Level * OutputChannels[i].Sensitivity;
-                            // The reader opens the file named here, whether or not the generator
+                            // The reader opens the file named here only when the generator
                             // reported success. The generated file must therefore exist at this
                             // exact path.
+                            if (results[i].succeed)
+                            {
                             waveFileReaderGen = new WaveFileReader(userAppDataPath + "\\Working Data\\White noise - Output channel " + (i + 1).ToString() + ".wav");
                             waveProviderGen[i] = waveFileReaderGen;
+                            }
                             if (results[i].succeed) results[i].result = userAppDataPath + "\\Working Data\\White noise - Output channel " + (i + 1).ToString() + ".wav";
                             break;
                         case GeneratorSignalType.Pink:
@@ -242,14 +251,16 @@ namespace PriraTo
 
                             // Set back the sensitivity 
                             OutputChannels[i].Random.Level = OutputChannels[i].Random.Level * OutputChannels[i].Sensitivity;
+                            if (results[i].succeed)
+                            {
                             waveFileReaderGen = new WaveFileReader(userAppDataPath + "\\Working Data\\Pink Noise - Output channel " + (i + 1).ToString() + ".wav");
                             waveProviderGen[i] = waveFileReaderGen;
+                            }
                             if (results[i].succeed) results[i].result = userAppDataPath + "\\Working Data\\Pink Noise - Output channel " + (i + 1).ToString() + ".wav";
                             break;
                         case GeneratorSignalType.Sine:
-                            // The settling time is added to the stored duration itself and is not
-                            // taken off again, so each call lengthens this channel's fixed sine by
-                            // another settling time.
+                            // The settling time is added to the stored duration for generation and
+                            // taken off again afterwards, so the stored duration stays the same.
                             OutputChannels[i].FixedSine.Duration = OutputChannels[i].FixedSine.Duration + applicationSettings.SettlingTime;
                             // Apply the sensitivity
                             OutputChannels[i].FixedSine.Level = OutputChannels[i].FixedSine.Level / OutputChannels[i].Sensitivity;
@@ -261,8 +272,12 @@ namespace PriraTo
 
                             // Set back the sensitivity 
                             OutputChannels[i].FixedSine.Level = OutputChannels[i].FixedSine.Level * OutputChannels[i].Sensitivity;
+                            OutputChannels[i].FixedSine.Duration = OutputChannels[i].FixedSine.Duration - applicationSettings.SettlingTime;
+                            if (results[i].succeed)
+                            {
                             waveFileReaderGen = new WaveFileReader(userAppDataPath + "\\Working Data\\Fixed Sine - Output channel " + (i + 1).ToString() + ".wav");
                             waveProviderGen[i] = waveFileReaderGen;
+                            }
                             if (results[i].succeed) results[i].result = userAppDataPath + "\\Working Data\\Fixed Sine - Output channel " + (i + 1).ToString() + ".wav";
                             break;
                         case GeneratorSignalType.Sweep:
@@ -276,8 +291,11 @@ namespace PriraTo
 
                             // Set back the sensitivity 
                             OutputChannels[i].SweepSine.Level = OutputChannels[i].SweepSine.Level * OutputChannels[i].Sensitivity;
+                            if (results[i].succeed)
+                            {
                             waveFileReaderGen = new WaveFileReader(userAppDataPath + "\\Working Data\\Sweep Sine - Output channel " + (i + 1).ToString() + ".wav");
                             waveProviderGen[i] = waveFileReaderGen;
+                            }
                             if (results[i].succeed) results[i].result = userAppDataPath + "\\Working Data\\Sweep Sine - Output channel " + (i + 1).ToString() + ".wav";
                             break;
                         case GeneratorSignalType.Step:
@@ -292,8 +310,11 @@ namespace PriraTo
                             // Set back the sensitivity 
                             OutputChannels[i].StepSine.Level = OutputChannels[i].StepSine.Level * OutputChannels[i].Sensitivity;
 
+                            if (results[i].succeed)
+                            {
                             waveFileReaderGen = new WaveFileReader(userAppDataPath + "\\Working Data\\Step Sine - Output channel " + (i + 1).ToString() + ".wav");
                             waveProviderGen[i] = waveFileReaderGen;
+                            }
                             if (results[i].succeed) results[i].result = userAppDataPath + "\\Working Data\\Step Sine - Output channel " + (i + 1).ToString() + ".wav";
                             break;
                         case GeneratorSignalType.WaveformStreaming:
@@ -329,6 +350,15 @@ namespace PriraTo
                             }
                         
                             break;
+                    }
+                    // A channel whose signal was not generated gets a silent sine in its slot.
+                    if (waveProviderGen[i] == null)
+                    {
+                        CustomSignalGenerator Generator = new CustomSignalGenerator((int)deviceCapabilities.SampleRate, 1);
+                        Generator.GenSignalType = GeneratorSignalType.Sine;
+                        Generator.Frequency = OutputChannels[i].FixedSine.Frequency;
+                        Generator.Gain = 0;
+                        waveProviderGen[i] = Generator.ToWaveProvider();
                     }
 
 
