@@ -216,13 +216,14 @@ namespace PriraTo
             }
             // The sensitivity is scaled by the ratio of measured to requested level. For example,
             // a sensitivity of 2 with 1.1 measured at a level of 1 becomes 2.2.
-            OutputChannels[ouchanidx - 1].Sensitivity = OutputChannels[ouchanidx - 1].Sensitivity * resultamp / outputCalibrationSettings.Level;
-            if (OutputChannels[ouchanidx - 1].Sensitivity < applicationSettings.CalibrationThreshold)
+            double newSensitivity = OutputChannels[ouchanidx - 1].Sensitivity * resultamp / outputCalibrationSettings.Level;
+            if (newSensitivity < applicationSettings.CalibrationThreshold)
             {
                 OnFeedback("ERROR", "Calculated sensitivity is too low. Please check the source.");
                 OnFeedback("ERROR", "Operation canceled.");
                 return false;
             }
+            OutputChannels[ouchanidx - 1].Sensitivity = newSensitivity;
             // The unit comes from the input channel's unit. For example, "mV/Pa" becomes "Pa/V".
             OutputChannels[ouchanidx - 1].SensitivityUnit = InputChannels[inchanidx - 1].SensitivityUnit.Replace("mV/", "") + "/V";
             OutputChannels[ouchanidx - 1].CalibrationDate = DateTime.Now;
@@ -269,8 +270,9 @@ namespace PriraTo
                         if (calibIdx == calibRatio)
                         {
                             outputCalibrationProcessing.OnlineProcessing(calibSignal);
-                            calibIdx = 0;
                             calibSignal.Clear();
+                            calibSignal.SetSubVector(0, deviceCapabilities.BufferSize, timedata);
+                            calibIdx = 1;
                         }
                         else
                         {
