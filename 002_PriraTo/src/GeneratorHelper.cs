@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
@@ -244,6 +245,8 @@ namespace PriraTo
                         }
                         catch (IOException exc)
                         {
+                            writer.Close();
+                            writer.Dispose();
                             return new GenResult(exc.Message, peakLevel, false, true);
                         }
                         int count = 0;
@@ -271,9 +274,9 @@ namespace PriraTo
                             string[] sText = str.Split(',');
                             // TryParse leaves a value of 0 on text it cannot parse, so a bad cell
                             // becomes 0 instead of stopping the read.
-                            Double.TryParse(sText[0], out data.Frequencies[j]);
-                            Double.TryParse(sText[1], out data.Real[j]);
-                            Double.TryParse(sText[2], out data.Imaginary[j]);
+                            Double.TryParse(sText[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out data.Frequencies[j]);
+                            Double.TryParse(sText[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out data.Real[j]);
+                            Double.TryParse(sText[2], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out data.Imaginary[j]);
                             j++;
                         }
                         reader.Close();
@@ -548,6 +551,8 @@ namespace PriraTo
                         }
                         catch (IOException exc)
                         {
+                            writer.Close();
+                            writer.Dispose();
                             return new GenResult(exc.Message, peakLevel, false, true);
                         }
                         int count = 0;
@@ -749,6 +754,8 @@ namespace PriraTo
                         }
                         catch (IOException exc)
                         {
+                            writer.Close();
+                            writer.Dispose();
                             return new GenResult(exc.Message, peakLevel, false, true);
                         }
                         int count = 0;
@@ -1556,8 +1563,12 @@ namespace PriraTo
                         }
                         catch (IOException exc)
                         {
-                            // On this early return, the writer and the source reader are left
-                            // open.
+                            // On this early return, the writer and the source reader are
+                            // closed.
+                            writer.Close();
+                            writer.Dispose();
+                            reader.Close();
+                            reader.Dispose();
                             return new GenResult(exc.Message, peakLevel, false, true);
                         }
                         int count = 0;
@@ -1633,6 +1644,8 @@ namespace PriraTo
                 {
                     writer.Close();
                     writer.Dispose();
+                    reader.Close();
+                    reader.Dispose();
                     return new GenResult("", peakLevel, true, false);
                 }
             }
