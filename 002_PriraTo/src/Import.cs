@@ -16,6 +16,8 @@ namespace PriraTo
             Vector<double> result = null;
             FileStream fs = new FileStream(fileName, FileMode.Open);
             BinaryReader reader = new BinaryReader(fs);
+            try
+            {
 
             bool scanning = true;
             // The loop ends only on a match; if no record has the name, BinaryReader throws
@@ -58,12 +60,15 @@ namespace PriraTo
                     }
                 }
             }
+            }
+            finally
+            {
+                reader.Close();
+                reader = null;
 
-            reader.Close();
-            reader = null;
-
-            fs.Close();
-            fs = null;
+                fs.Close();
+                fs = null;
+            }
 
             return result;
         }
