@@ -438,8 +438,8 @@ namespace PriraTo
                 fInMeanfilt[n] = fInMeanfilt[n] / index;
             }
 
-            Export.MatlabBinaryArray(fOut, "fOut", "C:\\Users\\jdoe\\Documents\\MATLAB\\TAPC\\fOut.mat", false);
-            Export.MatlabBinaryArray(fInMeanfilt, "fInMean", "C:\\Users\\jdoe\\Documents\\MATLAB\\TAPC\\fInMean.mat", false);
+            Export.MatlabBinaryArray(fOut, "fOut", Path.Combine(userAppDataPath, "fOut.mat"), false);
+            Export.MatlabBinaryArray(fInMeanfilt, "fInMean", Path.Combine(userAppDataPath, "fInMean.mat"), false);
 
             int delay = CalculateDelay(fOut, fInMeanfilt);
 
