@@ -11,7 +11,7 @@ namespace PriraTo
     {
         private static void processWaveformStreaminTestData()
         {
-            crossChannels = masterCrossChannels.Where(x => (activeOutChannels.Exists(y => y.IsActive && y.SignalType == GeneratorSignalType.Random) || activeOutChannels.Exists(y => (y.IsActive && y.SignalType == GeneratorSignalType.RandomPeaks) || y.SignalType == GeneratorSignalType.Swell))
+            crossChannels = masterCrossChannels.Where(x => (activeOutChannels.Exists(y => y.IsActive && y.SignalType == GeneratorSignalType.Random) || activeOutChannels.Exists(y => y.IsActive && (y.SignalType == GeneratorSignalType.RandomPeaks || y.SignalType == GeneratorSignalType.Swell)))
                     && (activeChannels.Exists(y => y.ChannelName == x.RespChannelName && (y.AnalysisUsage == 1 || y.AnalysisUsage == 2) && masterInChannels.Exists(z => z.Name == y.ChannelName))
                     || activeChannels.Exists(y => y.ChannelName == x.RefChannelName && (y.AnalysisUsage == 1 || y.AnalysisUsage == 2) && masterInChannels.Exists(z => z.Name == y.ChannelName)))).ToList();
 
