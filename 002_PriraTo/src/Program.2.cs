@@ -385,15 +385,14 @@ namespace PriraTo
             }
 
             // This does the same for output units, whose suffix is "/V". For example, "m/s²/V"
-            // becomes "(m/s²)V". The "/" is not put back before "V", so the stored unit ends in
-            // ")V".
+            // becomes "(m/s²)/V".
             for (int i = 0; i < OutputChannels.Count; i++)
             {
                 string oUnit = OutputChannels[i].SensitivityUnit.Replace("/V", "");
                 if ((oUnit.Contains("/") == true) && (oUnit.StartsWith("(") == false) && (oUnit.EndsWith(")") == false))
                 {
                     oUnit = "(" + oUnit + ")";
-                    OutputChannels[i].SensitivityUnit = oUnit + "V";
+                    OutputChannels[i].SensitivityUnit = oUnit + "/V";
                 }
             }
 
@@ -965,14 +964,14 @@ namespace PriraTo
                         int channel = 0;
                         // Channel numbers are 1-based, from 1 to Count. An empty channel list
                         // makes every number out of range.
-                        if (int.TryParse(args[1], out channel) == true)
+                        if ((args.Length > 1) && (int.TryParse(args[1], out channel) == true))
                         {
                             if ((channel > 0) && (channel <= InputChannels.Count))
                             {
                                 bool isActive = false;
                                 // An unparsable third argument is not rejected. TryParse leaves
                                 // false, so the channel is switched off.
-                                bool.TryParse(args[2], out isActive);
+                                bool.TryParse(args.Length > 2 ? args[2] : null, out isActive);
                                 InputChannels[channel - 1].IsActive = isActive;
                                 Console.WriteLine("Input channel " + channel + " set to " + isActive);
                                 Console.WriteLine();
@@ -1009,14 +1008,14 @@ namespace PriraTo
                 case "Set_Output_Channel":
                     {
                         int channel = 0;
-                        if (int.TryParse(args[1], out channel) == true)
+                        if ((args.Length > 1) && (int.TryParse(args[1], out channel) == true))
                         {
                             if ((channel > 0) && (channel <= OutputChannels.Count))
                             {
                                 bool isActive = false;
                                 // As with inputs, anything other than "true" or "false"
                                 // deactivates the output.
-                                bool.TryParse(args[2], out isActive);
+                                bool.TryParse(args.Length > 2 ? args[2] : null, out isActive);
                                 OutputChannels[channel - 1].IsActive = isActive;
                                 Console.WriteLine("Output channel " + channel + " set to " + isActive);
                                 Console.WriteLine();
@@ -1072,7 +1071,7 @@ namespace PriraTo
 
                         List<double> harmonics = new List<double>();
                         int channel = 0;
-                        if (int.TryParse(args[1], out channel) == true)
+                        if ((args.Length > 1) && (int.TryParse(args[1], out channel) == true))
                         {
                             if ((channel > 0) && (channel <= InputChannels.Count))
                             {
@@ -1158,9 +1157,9 @@ namespace PriraTo
 
                         int channelIn = 0;
                         int channelOut = 0;
-                        if (int.TryParse(args[1], out channelIn) == true)
+                        if ((args.Length > 1) && (int.TryParse(args[1], out channelIn) == true))
                         {
-                            if (int.TryParse(args[2], out channelOut) == true)
+                            if ((args.Length > 2) && (int.TryParse(args[2], out channelOut) == true))
                             {
                                 if ((channelIn > 0) && (channelIn <= InputChannels.Count))
                                 {
@@ -1273,9 +1272,9 @@ namespace PriraTo
 
                         int channelIn = 0;
                         int channelOut = 0;
-                        if (int.TryParse(args[1], out channelIn) == true)
+                        if ((args.Length > 1) && (int.TryParse(args[1], out channelIn) == true))
                         {
-                            if (int.TryParse(args[2], out channelOut) == true)
+                            if ((args.Length > 2) && (int.TryParse(args[2], out channelOut) == true))
                             {
                                 if ((channelIn > 0) && (channelIn <= InputChannels.Count))
                                 {
@@ -1649,11 +1648,11 @@ namespace PriraTo
                         Console.WriteLine("Recording File Format = " + timeDataRecordingSettings.RecordingFileFormatType);
                         Console.WriteLine("Auto Increment Filename = " + timeDataRecordingSettings.AutoIncrementFilename);
                         Console.WriteLine("Trigger = " + timeDataRecordingSettings.TriggerType);
-                        // TriggerChannel is taken as 1-based with no range check. It must be
-                        // between 1 and the number of input channels.
+                        // TriggerChannel is taken as 1-based. It must be between 1 and the number
+                        // of input channels, otherwise the operation is canceled.
                         if (timeDataRecordingSettings.TriggerType == TriggerTypes.InputChannel)
                         {
-                            if (InputChannels[timeDataRecordingSettings.TriggerChannel - 1].IsActive == false)
+                            if ((timeDataRecordingSettings.TriggerChannel < 1) || (timeDataRecordingSettings.TriggerChannel > InputChannels.Count) || (InputChannels[timeDataRecordingSettings.TriggerChannel - 1].IsActive == false))
                             {
                                 Console.WriteLine("The trigger channel is inactive. Operation canceled.");
                                 Console.WriteLine();
