@@ -794,10 +794,10 @@ namespace PriraTo
                             // in the same order as the Name row.
                             for (int n = 0; n < frequenciesList.Count; n++)
                             {
-                                strCSV = frequenciesList[n].ToString();
+                                strCSV = frequenciesList[n].ToString(System.Globalization.CultureInfo.InvariantCulture);
                                 for (int i = 0; i < autoSpectrumData.Length; i++)
                                 {
-                                    strCSV = strCSV + "," + autoSpectrumData[i].Amplitude[n].ToString();
+                                    strCSV = strCSV + "," + autoSpectrumData[i].Amplitude[n].ToString(System.Globalization.CultureInfo.InvariantCulture);
                                 }                                                              
 
                                 tw.WriteLine(strCSV);
