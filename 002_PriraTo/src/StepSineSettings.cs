@@ -286,11 +286,8 @@ namespace PriraTo
             }
             set
             {
-                // Setting the end frequency equal to the current start frequency is ignored. The
-                // old end frequency and the old step list both stay in place.
-                if (value == _startfrequency)
-                    return;
-
+                // Setting the end frequency equal to the current start frequency gives a single
+                // point plan, as in StartFrequency.
                 _endfrequency = value;
                 _stepfrequencies = new List<double>();
 
@@ -1081,7 +1078,7 @@ namespace PriraTo
         /// <summary>
         /// This C# constructor is the one chosen for a call with no arguments, ahead of the
         /// overload whose parameters all have defaults. It builds a linear sweep from 20 Hz to
-        /// 20000 Hz in 1 Hz steps, which is 19981 points. The transition frequency is not computed
+        /// 20000 Hz in 1 Hz steps, which is 19981 points. The transition frequency is computed
         /// here.
         /// </summary>
         public StepSineSettings()
@@ -1092,6 +1089,7 @@ namespace PriraTo
             _resolutiontype = StepSineResolutionType.UserDefined;
             _mincycles = 6;
             _minduration = 0.003;
+            _transitionfreq = 1 / ( _minduration / _mincycles );
             _stepmode = ScanningModeType.Linear;
             _stepincrement = 1;
             SettlingPeriods = 5;
@@ -1274,7 +1272,7 @@ namespace PriraTo
         /// <summary>
         /// This overload always uses the UserDefined resolution, 6 minimum cycles and a minimum
         /// duration of 0.003 s. Only the parameters listed can be set through it, and the
-        /// transition frequency is not computed here.
+        /// transition frequency is computed from those defaults.
         /// </summary>
         public StepSineSettings(double level = 0.01, double startfrequency = 20, double endfrequency = 20000, ScanningModeType stepmode = ScanningModeType.Linear, double stepincrement = 1, int settlingperiods = 5,  int transitionpoints = 100)
         {
@@ -1284,6 +1282,7 @@ namespace PriraTo
             _resolutiontype = StepSineResolutionType.UserDefined;
             _mincycles = 6;
             _minduration = 0.003;
+            _transitionfreq = 1 / ( _minduration / _mincycles );
             _stepmode = stepmode;
             _stepincrement = stepincrement;
             SettlingPeriods = settlingperiods;
@@ -1473,8 +1472,8 @@ namespace PriraTo
             return _stepfrequencies;
         }
         /// <summary>
-        /// This returns the value last computed by the MinCycles or MinDuration setter. The
-        /// constructors assign the backing fields directly and never run that formula.
+        /// This returns the value last computed by the MinCycles or MinDuration setter or by a
+        /// constructor, which all use the same formula.
         /// </summary>
         internal double GetTransitionFrequency()
         {
