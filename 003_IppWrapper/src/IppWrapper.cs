@@ -2146,7 +2146,7 @@ namespace Ipp.Wrapper
 
         /// <summary>
         /// Double samples are copied into temporary float arrays sized to the segments, resampled
-        /// as float, and then len values are converted back into dst, so precision drops to single
+        /// as float, and then outlen values are converted back into dst, so precision drops to single
         /// along the way.
         /// </summary>
         public static unsafe void ResamplePolyphaseFixed(ArraySegment<Double> src, Int32 len, ArraySegment<Double> dst, Single norm, ref Double time, ref Int32 outlen, ResamplingPolyphaseFixed_32f state)
@@ -2156,13 +2156,13 @@ namespace Ipp.Wrapper
             Convert(src, fsrc, len);
 
             ArraySegment<Single> fdst = new ArraySegment<Single>(new Single[dst.Count]);
-            Convert(dst, fdst, len);
+            Convert(dst, fdst, dst.Count);
 
             fixed (Single* fsrc_ = fsrc.Array, fdst_ = fdst.Array)
             {
                 ResamplePolyphaseFixed(fsrc_, len, fdst_, norm, ref time, ref outlen, state);
             }
-            Convert(fdst, dst, len);
+            Convert(fdst, dst, outlen);
         }
 
         #endregion
