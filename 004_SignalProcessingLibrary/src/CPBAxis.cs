@@ -279,11 +279,11 @@ namespace SignalProcessing.Library
             // The first guess is corrected by at most one band: the band below wins if its width
             // already reaches the request, and the band above wins if this one falls short. For
             // 200 Hz, band -1 is about 183.3 Hz wide and band 0 about 230.8 Hz, so 0 is returned.
-            if (Bandwidth(index - 1, bandwidthDesignator) >= (double)bandwidth)
+            if (Bandwidth(index - 1, bandwidthDesignator, isBaseTwo) >= (double)bandwidth)
             {
                 return index - 1;
             }
-            else if (Bandwidth(index, bandwidthDesignator) < (double)bandwidth)
+            else if (Bandwidth(index, bandwidthDesignator, isBaseTwo) < (double)bandwidth)
             {
                 return index + 1;
             }
@@ -306,18 +306,18 @@ namespace SignalProcessing.Library
         /// </summary>
         public static int UpperBandEdgeToIndex(Double frequency, int bandwidthDesignator, bool isBaseTwo)
         {
-            // The fractional index is shifted down by one and then rounded with halves going away
-            // from zero; 2000 Hz at 1/3 octave base ten gives 3.01, then 2.01, then 2.
+            // The fractional index is shifted down by one and then rounded with halves going up;
+            // 2000 Hz at 1/3 octave base ten gives 3.01, then 2.01, then 2.
             double index = FrequencyToIndex(frequency, bandwidthDesignator, isBaseTwo);
 
             //Subtract 1 from the frequency index to get the band number
             index--;
 
-            // The casts truncate toward zero, so adding or subtracting 0.5 by sign rounds halves
-            // away from zero: -1.5 becomes -2 and 1.5 becomes 2.
+            // Adding 0.5 then flooring negative values or truncating non-negative ones rounds
+            // halves up: -1.5 becomes -1 and 1.5 becomes 2.
             if (index < 0)
             {
-                index = (int)(index - 0.5);
+                index = Math.Floor(index + 0.5);
             }
             else
             {
