@@ -35,10 +35,9 @@ namespace SignalProcessing.Library
         /// </summary>
         private static readonly double G10 = Math.Pow(10, 0.3);      // Base-ten octave frequency ratio
         /// <summary>
-        /// Static, so it is shared by every instance: each constructor overwrites it, and
-        /// NominalCenterFrequency on an older bank then reads the latest bank's list.
+        /// Held per instance, so each bank keeps the list its own constructor computed.
         /// </summary>
-        private static List<double> CF;
+        private List<double> CF;
 
         /// <summary>
         /// MaskMin and MaskMax each hold 19 entries, one per point returned by GetMaskFreqVector.
@@ -233,7 +232,7 @@ namespace SignalProcessing.Library
             if (bandwidthDesignator % 2 == 0)
             {
                 // Ceiling picks the first k whose centre is at or above fd.
-                k = (int)Math.Ceiling(((10.0 / 3) * B) * Math.Log10(fd / 1000.0) + 29.0);
+                k = (int)Math.Ceiling(((10.0 / 3) * B) * Math.Log10(fd / 1000.0) + 29.5);
                 centerFreqs.Add((Math.Pow(G10, (2 * k - 59) / (2.0 * B)) * 1000));
             }
             else
@@ -420,10 +419,14 @@ namespace SignalProcessing.Library
             {
                 case BandwidthTypes.One:
                     // The index can run past the table when Fs/2 allows more bands than the table
-                    // holds.
-                    return OctaveNominalCenterFrequencies[index + LowFrequencyIndex];
+                    // holds; such bands return the computed centre.
+                    if (index + LowFrequencyIndex < OctaveNominalCenterFrequencies.Length)
+                        return OctaveNominalCenterFrequencies[index + LowFrequencyIndex];
+                    break;
                 case BandwidthTypes.Third:
-                    return ThirdOctaveNominalCenterFrequencies[index + LowFrequencyIndex];
+                    if (index + LowFrequencyIndex < ThirdOctaveNominalCenterFrequencies.Length)
+                        return ThirdOctaveNominalCenterFrequencies[index + LowFrequencyIndex];
+                    break;
                 default:
                     break;
             }
