@@ -239,6 +239,7 @@ namespace SignalProcessing.Library
 
                     // Each channel uses its own bank, its own SquaredFilterOutput array and its
                     // own spectrum column.
+                    int processedSamplesAtBlockEnd = _processedSamples + TimeData.RowCount;
                     Parallel.ForEach(rangePartitioner, (range, loopState) => // use of the parallel ForEach to increase computational efficiency
                     {
                         for (int ChannelIndex = range.Item1; ChannelIndex < range.Item2; ChannelIndex++)
@@ -256,7 +257,7 @@ namespace SignalProcessing.Library
 
                                 if (_cpbFilterBank[ChannelIndex].SkipFiltersSettlingData == true)
                                 {
-                                    if ((double)_processedSamples / _settings.SamplingFrequency >= _filtersSettlingTime[0])
+                                    if ((double)processedSamplesAtBlockEnd / _settings.SamplingFrequency >= _filtersSettlingTime[0])
                                     {
                                         _Increment = true;
                                         for (int SampleIndex = 0; SampleIndex < FilterOutput.Length; SampleIndex++)
@@ -264,10 +265,10 @@ namespace SignalProcessing.Library
                                             SquaredFilterOutput[FilterIndex] = Averaging.Linear(SampleIndex + 1, SquaredFilterOutput[FilterIndex], Math.Pow(FilterOutput[SampleIndex], 2.0));
                                         }
 
-                                        // Takes the block's mean square, a time step of one sample
-                                        // period and the configured AveragingTime, and is applied
+                                        // Takes the block's mean square, a time step of one block
+                                        // duration and the configured AveragingTime, and is applied
                                         // once per block.
-                                        ResponseCPBSpectrum[FilterIndex, ChannelIndex] = Averaging.Exponential((1.0 / _settings.SamplingFrequency), _settings.AveragingTime, ResponseCPBSpectrum[FilterIndex, ChannelIndex], SquaredFilterOutput[FilterIndex]);
+                                        ResponseCPBSpectrum[FilterIndex, ChannelIndex] = Averaging.Exponential(((double)TimeData.RowCount / _settings.SamplingFrequency), _settings.AveragingTime, ResponseCPBSpectrum[FilterIndex, ChannelIndex], SquaredFilterOutput[FilterIndex]);
                                     }
                                 }
                                 else
@@ -277,7 +278,7 @@ namespace SignalProcessing.Library
                                         SquaredFilterOutput[FilterIndex] = Averaging.Linear(SampleIndex + 1, SquaredFilterOutput[FilterIndex], Math.Pow(FilterOutput[SampleIndex], 2.0));
                                     }
 
-                                    ResponseCPBSpectrum[FilterIndex, ChannelIndex] = Averaging.Exponential((1.0 / _settings.SamplingFrequency), _settings.AveragingTime, ResponseCPBSpectrum[FilterIndex, ChannelIndex], SquaredFilterOutput[FilterIndex]);
+                                    ResponseCPBSpectrum[FilterIndex, ChannelIndex] = Averaging.Exponential(((double)TimeData.RowCount / _settings.SamplingFrequency), _settings.AveragingTime, ResponseCPBSpectrum[FilterIndex, ChannelIndex], SquaredFilterOutput[FilterIndex]);
                                 }
                             }
                         }
