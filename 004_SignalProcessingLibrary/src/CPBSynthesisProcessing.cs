@@ -703,11 +703,11 @@ namespace SignalProcessing.Library
                 //	Calculate how many TimeData packets is needed to create one block.
                 int packetCount = (int)_settings.BlockSize / TimeData.RowCount;
 
-                //	If more than one packet is needed to create a block...
-                if (packetCount > 1)
+                //	If the packet is shorter than a block...
+                if (TimeData.RowCount < (int)_settings.BlockSize)
                 {
                     //	Copy packet into TimeBlock starting at a position dependent on a current idx.
-                    TimeBlock.SetSubMatrix(_idx * TimeData.RowCount, TimeData.RowCount, 0, TimeData.ColumnCount, TimeData);
+                    TimeBlock.SetSubMatrix(_idx * TimeData.RowCount, TimeData.RowCount, 0, _nbChannels, TimeData.SubMatrix(0, TimeData.RowCount, 0, _nbChannels));
 
                     //	Increment and check idx counter, if idx==PacketNumber (all data packets are gathered) then start analyzing.
                     _idx++;
@@ -1044,9 +1044,9 @@ namespace SignalProcessing.Library
                             // Each iteration handles one whole block cut at row packetIndex ×
                             // BlockSize, with no overlap between blocks. Rows after the last whole
                             // block are dropped: 2500 rows with BlockSize = 1024 give two blocks
-                            // and 452 leftover rows. A packet longer than half a block but shorter
-                            // than one gives packetCount = 1, lands here and makes zero
-                            // iterations. This path does not change _idx.
+                            // and 452 leftover rows. Packets shorter than one block are collected
+                            // in TimeBlock instead and never reach this path. This path does not
+                            // change _idx.
                             case AveragingTypes.Linear:
                                 {
                                     //	Call calculations methods for Time_Analyser.
