@@ -21,9 +21,9 @@ namespace SignalProcessing.Library
             Vector<double> m_result = Vector<double>.Build.Dense(time.Count + filter.Count - 1);
 
             Vector<Complex> m_signalSpectrum;
-            // The filter is zero-padded to the result length before its transform, so both spectra
-            // come from inputs of equal length.
-            Vector<double> m_filterHints = Vector<double>.Build.Dense(m_result.Count);
+            // The filter is zero-padded to the result length, rounded up to an even count, before its
+            // transform, so both spectra come from inputs of equal length.
+            Vector<double> m_filterHints = Vector<double>.Build.Dense(m_result.Count + m_result.Count % 2);
             for (int i = 0; i < filter.Count; i++)
             {
                 m_filterHints[i] = filter[i];
@@ -32,15 +32,15 @@ namespace SignalProcessing.Library
 
             // The signal is zero-padded to the same length as the filter, so that the bins of the
             // two spectra line up.
-            Vector<double> m_signalHints = Vector<double>.Build.Dense(m_result.Count);
+            Vector<double> m_signalHints = Vector<double>.Build.Dense(m_filterHints.Count);
             for (int i = 0; i < time.Count; i++)
             {
                 m_signalHints[i] = time[i];
             }
             m_signalSpectrum = DFT_Transform.Calculate(m_signalHints);
 
-            Vector<Complex> m_spectrumConvolution = Vector<Complex>.Build.Dense(m_result.Count);
-            for (int i = 0; i < m_result.Count; i++)
+            Vector<Complex> m_spectrumConvolution = Vector<Complex>.Build.Dense(m_signalSpectrum.Count);
+            for (int i = 0; i < m_spectrumConvolution.Count; i++)
             {
                 // This is the complex product written out by parts: (a + bi)(c + di) = (ac - bd) +
                 // (ad + bc)i.
@@ -55,9 +55,8 @@ namespace SignalProcessing.Library
             Vector<double> m_convolution = IDFT_Transform.Calculate(m_spectrumConvolution);
             for (int i = 0; i < m_result.Count; i++)
             {
-                // Only every second sample of the inverse output is kept, which fills exactly
-                // m_result.Count values.
-                m_result[i] = m_convolution[2 * i];
+                // The first m_result.Count samples of the inverse output are kept.
+                m_result[i] = m_convolution[i];
             }
 
             return m_result;
