@@ -264,9 +264,15 @@ namespace SignalProcessing.Library
         /// <returns>Hash code of <see cref="Taps"/> collection</returns>
         public override int GetHashCode()
         {
-            // Hash is by array reference, so equal sections under Equals usually give different
-            // hash codes.
-            return m_taps.GetHashCode();
+            // Hash is built from the tap values, so sections equal under Equals give equal hash
+            // codes.
+            unchecked
+            {
+                int hash = 17;
+                for (int cnt = 0; cnt < m_taps.Length; cnt++)
+                    hash = hash * 31 + m_taps[cnt].GetHashCode();
+                return hash;
+            }
         }
 
         /// <summary>
@@ -454,9 +460,15 @@ namespace SignalProcessing.Library
         /// <returns>Hash code of <see cref="Taps"/> collection</returns>
         public override int GetHashCode()
         {
-            // Hash is by array reference, not contents, so it does not agree with Equals for
-            // separate instances with equal taps.
-            return m_taps.GetHashCode();
+            // Hash is built from the tap values, so it agrees with Equals for separate instances
+            // with equal taps.
+            unchecked
+            {
+                int hash = 17;
+                for (int cnt = 0; cnt < m_taps.Length; cnt++)
+                    hash = hash * 31 + m_taps[cnt].GetHashCode();
+                return hash;
+            }
         }
         #endregion
     }
