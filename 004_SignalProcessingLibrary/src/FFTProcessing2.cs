@@ -123,10 +123,11 @@ namespace SignalProcessing.Library
             // averaged _Gxx; refindex is one-based, so reference 1 reads row and column 0.
             Vector<double> refAutoSpectrum = Vector<double>.Build.Dense(_settings.BlockSize / 2 + 1);
             refAutoSpectrum[0] = _Gxx[0][refindex - 1, refindex - 1].Magnitude; //factor 1
-            // The partitioned range starts at 1 and its upper bound BlockSize/2 is exclusive; bins
-            // in it are halved, so a stored magnitude of 4 becomes 2 there while bin 0 keeps 4.
+            // The partitioned range starts at 1 and its exclusive upper bound BlockSize/2 + 1 takes
+            // in the last bin; bins in it are halved, so a stored magnitude of 4 becomes 2 there
+            // while bin 0 keeps 4.
             // Each bin is written by exactly one partition, so the parallel writes never overlap.
-            var rangePartitioner = Partitioner.Create(1, _settings.BlockSize / 2);
+            var rangePartitioner = Partitioner.Create(1, _settings.BlockSize / 2 + 1);
             Parallel.ForEach(rangePartitioner, (range, loopState) =>
             {
                 for (int i = range.Item1; i < range.Item2; i++)
@@ -143,7 +144,7 @@ namespace SignalProcessing.Library
             // response matrix _Gyy, which is allocated whether or not references are configured.
             Vector<double> respAutoSpectrum = Vector<double>.Build.Dense(_settings.BlockSize / 2 + 1);
             respAutoSpectrum[0] = _Gyy[0][respindex - 1, respindex - 1].Magnitude; //factor 1
-            var rangePartitioner = Partitioner.Create(1, _settings.BlockSize / 2);
+            var rangePartitioner = Partitioner.Create(1, _settings.BlockSize / 2 + 1);
             Parallel.ForEach(rangePartitioner, (range, loopState) =>
             {
                 for (int i = range.Item1; i < range.Item2; i++)
@@ -164,7 +165,7 @@ namespace SignalProcessing.Library
                 // Keeps the complex off-diagonal value, so the relative phase between the two
                 // references is preserved; the later bins are halved like the autospectra.
                 refCrossSpectrum[0] = _Gxx[0][refindex1 - 1, refindex2 - 1];
-                var rangePartitioner = Partitioner.Create(1, _settings.BlockSize / 2);
+                var rangePartitioner = Partitioner.Create(1, _settings.BlockSize / 2 + 1);
                 Parallel.ForEach(rangePartitioner, (range, loopState) =>
                 {
                     for (int i = range.Item1; i < range.Item2; i++)
@@ -180,12 +181,12 @@ namespace SignalProcessing.Library
         public Vector<Complex> ResponseCrossSpectrum(int respindex, int refindex)
         {
             Vector<Complex> respCrossSpectrum = Vector<Complex>.Build.Dense(_settings.BlockSize / 2 + 1);
-            respCrossSpectrum[0] = _Gxx[0][respindex - 1, refindex - 1];
-            var rangePartitioner = Partitioner.Create(1, _settings.BlockSize / 2);
+            respCrossSpectrum[0] = _Gxy[0][respindex - 1, refindex - 1];
+            var rangePartitioner = Partitioner.Create(1, _settings.BlockSize / 2 + 1);
             Parallel.ForEach(rangePartitioner, (range, loopState) =>
             {
                 for (int i = range.Item1; i < range.Item2; i++)
-                    respCrossSpectrum[i] = _Gxx[i][respindex - 1, refindex - 1] * 0.5;
+                    respCrossSpectrum[i] = _Gxy[i][respindex - 1, refindex - 1] * 0.5;
             });
             return respCrossSpectrum;
         }
@@ -203,7 +204,7 @@ namespace SignalProcessing.Library
                 // Rebuilds a complex number from polar form: a magnitude of 2 with a phase of π/2
                 // gives (0, 2).
                 refPhaseAssignedSpectrum[0] = new Complex(Mag11 * Math.Cos(Phase12), Mag11 * Math.Sin(Phase12));
-                var rangePartitioner = Partitioner.Create(1, _settings.BlockSize / 2);
+                var rangePartitioner = Partitioner.Create(1, _settings.BlockSize / 2 + 1);
                 Parallel.ForEach(rangePartitioner, (range, loopState) =>
                 {
                     for (int i = range.Item1; i < range.Item2; i++)
@@ -232,7 +233,7 @@ namespace SignalProcessing.Library
             double Mag22 = _Gyy[0][respindex - 1, respindex - 1].Magnitude;
             double Phase12 = _Gxy[0][respindex - 1, refindex - 1].Phase;
             respPhaseAssignedSpectrum[0] = new Complex(Mag22 * Math.Cos(Phase12), Mag22 * Math.Sin(Phase12));
-            var rangePartitioner = Partitioner.Create(1, _settings.BlockSize / 2);
+            var rangePartitioner = Partitioner.Create(1, _settings.BlockSize / 2 + 1);
             Parallel.ForEach(rangePartitioner, (range, loopState) =>
             {
                 for (int i = range.Item1; i < range.Item2; i++)
