@@ -236,6 +236,8 @@ namespace SignalProcessing.Library {
                 _calcFRF = value;
                 if (_calcFRF) {
                     CalcCrossSpectrum = true;
+                } else {
+                    CalcOrdinaryCoherence = false;
                 }
             }
         }
