@@ -64,6 +64,12 @@ namespace SignalProcessing.Library
                     }
                 }
             }
+            if (ret != Status.NoError)
+            {
+                m_isDisposed = true;
+                GC.SuppressFinalize(this);
+                throw new InvalidOperationException("FIR filter initialization failed: " + ret.ToString());
+            }
         }
 
         /// <summary>
@@ -109,6 +115,12 @@ namespace SignalProcessing.Library
                     }
                 }
             }
+            if (ret != Status.NoError)
+            {
+                m_isDisposed = true;
+                GC.SuppressFinalize(this);
+                throw new InvalidOperationException("FIR filter initialization failed: " + ret.ToString());
+            }
         }
 
         /// <summary>
@@ -118,6 +130,7 @@ namespace SignalProcessing.Library
         /// </summary>
         public static FIRFilter CreateLowpassFilter(double cutOffFrequency, Int32 tapsLength, WinType weightingWindow, bool normalize)
         {
+            CheckCreateParameters(cutOffFrequency, tapsLength, weightingWindow);
             Double[] taps = new Double[tapsLength];
             // The managed bool is mapped to the wrapper's Bool type expected by the generator.
             Bool doNormalize = normalize ? Bool.True : Bool.False;
@@ -261,6 +274,7 @@ namespace SignalProcessing.Library
         /// </summary>
         public unsafe Double Filter(Double input)
         {
+            if (m_isDisposed) throw new ObjectDisposedException("The FIRFilter has been disposed");
             if (m_up != 1 || m_down != 1) throw new InvalidOperationException("This method can only be used on a single-rate filter");
             double output;
             Ipp.Wrapper.IppWrapper.FIROne(input, &output, m_state);
