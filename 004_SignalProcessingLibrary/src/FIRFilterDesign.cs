@@ -76,7 +76,7 @@ namespace SignalProcessing.Library
                 }
 
                 //normalized gain
-                if ((0 < idx) && (idx < frequencyVector.Length))
+                if ((0 <= idx) && (idx < frequencyVector.Length))
                 {
                     Complex[] result = new Complex[1];
                     FrequencyResponse(filter, new double[] { frequencyVector[idx] }, result, nyquistFrequency, 1);
