@@ -30,13 +30,13 @@ namespace SignalProcessing.Library {
 		}
 
 		/// <summary>
-		/// One filter object is built and reused for every column, and each column is filtered over
+		/// A new filter object is built for every column, and each column is filtered over
 		/// its full length.
 		/// </summary>
 		public static Matrix<double> IIRLowPassFilterButterworth(Matrix<double> time, double relcutofffreq, int filterorder) {
 			Matrix<double> timeFiltered = Matrix<double>.Build.Dense(time.RowCount, time.ColumnCount);
-			IIRFilter iirFilter = IIRFilter.CreateLowPassFilter(relcutofffreq, 0, filterorder, IIRFilterType.Butterworth);
 			for (Int32 i = 0; i < time.ColumnCount; i++) {
+				IIRFilter iirFilter = IIRFilter.CreateLowPassFilter(relcutofffreq, 0, filterorder, IIRFilterType.Butterworth);
 				Int32 samples = time.RowCount;
 				double[] timeFilteredPerColumn = new double[samples];
 				iirFilter.Filter(time.Column(i).ToArray(), timeFilteredPerColumn, samples);
@@ -55,8 +55,8 @@ namespace SignalProcessing.Library {
 
 		public static Matrix<double> IIRHighPassFilterButterworth(Matrix<double> time, double relcutofffreq, int filterorder) {
 			Matrix<double> timeFiltered = Matrix<double>.Build.Dense(time.RowCount, time.ColumnCount);
-			IIRFilter iirFilter = IIRFilter.CreateHighPassFilter(relcutofffreq, 0, filterorder, IIRFilterType.Butterworth);
 			for (Int32 i = 0; i < time.ColumnCount; i++) {
+				IIRFilter iirFilter = IIRFilter.CreateHighPassFilter(relcutofffreq, 0, filterorder, IIRFilterType.Butterworth);
 				Int32 samples = time.RowCount;
 				double[] timeFilteredPerColumn = new double[samples];
 				iirFilter.Filter(time.Column(i).ToArray(), timeFilteredPerColumn, samples);
@@ -83,9 +83,9 @@ namespace SignalProcessing.Library {
 
 		public static Matrix<double> IIRBandPassFilterButterworth(Matrix<double> time, double rellowcutofffreq, double relhighcutofffreq, int filterorder) {
 			Matrix<double> timeFiltered = Matrix<double>.Build.Dense(time.RowCount, time.ColumnCount);
-			IIRFilter iirFilterLow = IIRFilter.CreateLowPassFilter(relhighcutofffreq, 0, filterorder, IIRFilterType.Butterworth);
-			IIRFilter iirFilterHigh = IIRFilter.CreateHighPassFilter(rellowcutofffreq, 0, filterorder, IIRFilterType.Butterworth);
 			for (Int32 i = 0; i < time.ColumnCount; i++) {
+				IIRFilter iirFilterLow = IIRFilter.CreateLowPassFilter(relhighcutofffreq, 0, filterorder, IIRFilterType.Butterworth);
+				IIRFilter iirFilterHigh = IIRFilter.CreateHighPassFilter(rellowcutofffreq, 0, filterorder, IIRFilterType.Butterworth);
 				Int32 samples = time.RowCount;
 				double[] tempFiltered = new double[samples];
 				double[] timeFilteredPerColumn = new double[samples];
@@ -157,8 +157,8 @@ namespace SignalProcessing.Library {
 
 		public static Matrix<double> IIRLowPassFilterChebyshev(Matrix<double> time, double relcutofffreq, double ripple, int filterorder) {
 			Matrix<double> timeFiltered = Matrix<double>.Build.Dense(time.RowCount, time.ColumnCount);
-			IIRFilter iirFilter = IIRFilter.CreateLowPassFilter(relcutofffreq, ripple, filterorder, IIRFilterType.Chebyshev);
 			for (Int32 i = 0; i < time.ColumnCount; i++) {
+				IIRFilter iirFilter = IIRFilter.CreateLowPassFilter(relcutofffreq, ripple, filterorder, IIRFilterType.Chebyshev);
 				Int32 samples = time.RowCount;
 				double[] timeFilteredPerColumn = new double[samples];
 				iirFilter.Filter(time.Column(i).ToArray(), timeFilteredPerColumn, samples);
@@ -177,8 +177,8 @@ namespace SignalProcessing.Library {
 
 		public static Matrix<double> IIRHighPassFilterChebyshev(Matrix<double> time, double relcutofffreq, double ripple, int filterorder) {
 			Matrix<double> timeFiltered = Matrix<double>.Build.Dense(time.RowCount, time.ColumnCount);
-			IIRFilter iirFilter = IIRFilter.CreateHighPassFilter(relcutofffreq, ripple, filterorder, IIRFilterType.Chebyshev);
 			for (Int32 i = 0; i < time.ColumnCount; i++) {
+				IIRFilter iirFilter = IIRFilter.CreateHighPassFilter(relcutofffreq, ripple, filterorder, IIRFilterType.Chebyshev);
 				Int32 samples = time.RowCount;
 				double[] timeFilteredPerColumn = new double[samples];
 				iirFilter.Filter(time.Column(i).ToArray(), timeFilteredPerColumn, samples);
@@ -204,9 +204,9 @@ namespace SignalProcessing.Library {
 
 		public static Matrix<double> IIRBandPassFilterChebyshev(Matrix<double> time, double rellowcutofffreq, double relhighcutofffreq, double ripple, int filterorder) {
 			Matrix<double> timeFiltered = Matrix<double>.Build.Dense(time.RowCount, time.ColumnCount);
-			IIRFilter iirFilterLow = IIRFilter.CreateLowPassFilter(relhighcutofffreq, ripple, filterorder, IIRFilterType.Chebyshev);
-			IIRFilter iirFilterHigh = IIRFilter.CreateHighPassFilter(rellowcutofffreq, ripple, filterorder, IIRFilterType.Chebyshev);
 			for (Int32 i = 0; i < time.ColumnCount; i++) {
+				IIRFilter iirFilterLow = IIRFilter.CreateLowPassFilter(relhighcutofffreq, ripple, filterorder, IIRFilterType.Chebyshev);
+				IIRFilter iirFilterHigh = IIRFilter.CreateHighPassFilter(rellowcutofffreq, ripple, filterorder, IIRFilterType.Chebyshev);
 				Int32 samples = time.RowCount;
 				double[] tempFiltered = new double[samples];
 				double[] timeFilteredPerColumn = new double[samples];
@@ -264,6 +264,7 @@ namespace SignalProcessing.Library {
 			// A filter of order N has N + 1 taps. The windowed design is symmetric, so its output
 			// lags the input by N / 2 samples. For example, order 100 gives 101 taps and a delay
 			// of 50 samples.
+			DisposeFIRLowPassFilter();
 			firLowPassFilter = FIRFilter.CreateLowpassFilter(relcutofffreq, (filterorder + 1), WinType.Hamming, true);
 			firLowPassFilter.Filter(time.ToArray(), timeFiltered, samples);
 			// Dropping the first filterorder / 2 outputs lines the result up in time with the
@@ -299,15 +300,16 @@ namespace SignalProcessing.Library {
 		}
 
 		/// <summary>
-		/// Each column is filtered on its own with the same filter object. The result has
+		/// Each column is filtered on its own with a new filter object. The result has
 		/// filterorder / 2 fewer rows than the input, and a negative row count makes the matrix
 		/// builder throw.
 		/// </summary>
 		public static Matrix<double> FIRLowPassFilter(Matrix<double> time, double relcutofffreq, Int32 filterorder) {
 			// The row count must match the trimmed column length set below, or SetColumn throws.
 			Matrix<double> timeFiltered = Matrix<double>.Build.Dense(time.RowCount - (Int32)(filterorder / 2), time.ColumnCount);
-			firLowPassFilter = FIRFilter.CreateLowpassFilter(relcutofffreq, (filterorder + 1), WinType.Hamming, true);
 			for (Int32 i = 0; i < time.ColumnCount; i++) {
+				DisposeFIRLowPassFilter();
+				firLowPassFilter = FIRFilter.CreateLowpassFilter(relcutofffreq, (filterorder + 1), WinType.Hamming, true);
 				Int32 samples = time.RowCount;
 				double[] timeFilteredPerColumn = new double[samples];
 				firLowPassFilter.Filter(time.Column(i).ToArray(), timeFilteredPerColumn, samples);
@@ -326,8 +328,9 @@ namespace SignalProcessing.Library {
 
 		public static Matrix<double> FIRHighPassFilter(Matrix<double> time, double relcutofffreq, Int32 filterorder) {
 			Matrix<double> timeFiltered = Matrix<double>.Build.Dense(time.RowCount - (Int32)(filterorder / 2), time.ColumnCount);
-			firHighPassFilter = FIRFilter.CreateHighpassFilter(relcutofffreq, (filterorder + 1), WinType.Hamming, true);
 			for (Int32 i = 0; i < time.ColumnCount; i++) {
+				DisposeFIRHighPassFilter();
+				firHighPassFilter = FIRFilter.CreateHighpassFilter(relcutofffreq, (filterorder + 1), WinType.Hamming, true);
 				Int32 samples = time.RowCount;
 				double[] timeFilteredPerColumn = new double[samples];
 				firHighPassFilter.Filter(time.Column(i).ToArray(), timeFilteredPerColumn, samples);
@@ -366,8 +369,9 @@ namespace SignalProcessing.Library {
 
 		public static Matrix<double> FIRBandPassFilter(Matrix<double> time, double rellowcutofffreq, double relhighcutofffreq, Int32 filterorder) {
 			Matrix<double> timeFiltered = Matrix<double>.Build.Dense(time.RowCount - (Int32)(filterorder / 2), time.ColumnCount);
-			firBandPassFilter = FIRFilter.CreateBandPassFilter(rellowcutofffreq, relhighcutofffreq, (filterorder + 1), WinType.Hamming, true);
 			for (Int32 i = 0; i < time.ColumnCount; i++) {
+				DisposeFIRBandPassFilter();
+				firBandPassFilter = FIRFilter.CreateBandPassFilter(rellowcutofffreq, relhighcutofffreq, (filterorder + 1), WinType.Hamming, true);
 				Int32 samples = time.RowCount;
 				double[] timeFilteredPerColumn = new double[samples];
 				firBandPassFilter.Filter(time.Column(i).ToArray(), timeFilteredPerColumn, samples);
@@ -386,8 +390,9 @@ namespace SignalProcessing.Library {
 
 		public static Matrix<double> FIRBandStopFilter(Matrix<double> time, double rellowcutofffreq, double relhighcutofffreq, Int32 filterorder) {
 			Matrix<double> timeFiltered = Matrix<double>.Build.Dense(time.RowCount - (Int32)(filterorder / 2), time.ColumnCount);
-			firBandStopFilter = FIRFilter.CreateBandStopFilter(rellowcutofffreq, relhighcutofffreq, (filterorder + 1), WinType.Hamming, true);
 			for (Int32 i = 0; i < time.ColumnCount; i++) {
+				DisposeFIRBandStopFilter();
+				firBandStopFilter = FIRFilter.CreateBandStopFilter(rellowcutofffreq, relhighcutofffreq, (filterorder + 1), WinType.Hamming, true);
 				Int32 samples = time.RowCount;
 				double[] timeFilteredPerColumn = new double[samples];
 				firBandStopFilter.Filter(time.Column(i).ToArray(), timeFilteredPerColumn, samples);
@@ -523,8 +528,9 @@ namespace SignalProcessing.Library {
 				imgparts[j] = frf[j].Imaginary;
 			}
 			FIRDirect<double> firArbKernel = FIRFilterDesign.CreateFIRSymmetricArbitraryRealImaginaryWithReferenceFrequency(filterorder, fs / 2.0, frequencies, realparts, imgparts, WinType.Hamming, gainfrequency);
-			firCustomFilter = FIRFilter.CreateFilter(firArbKernel);
 			for (Int32 i = 0; i < time.ColumnCount; i++) {
+				DisposeFIRCustomFilter();
+				firCustomFilter = FIRFilter.CreateFilter(firArbKernel);
 				Int32 samples = time.RowCount;
 				double[] timeFilteredPerColumn = new double[samples];
 				firCustomFilter.Filter(time.Column(i).ToArray(), timeFilteredPerColumn, samples);
@@ -574,8 +580,9 @@ namespace SignalProcessing.Library {
 				imgparts[j] = frf[j].Imaginary;
 			}
 			FIRDirect<double> firArbKernel = FIRFilterDesign.CreateFIRSymmetricArbitraryRealImaginaryWithReferenceFrequency(filterorder, fs / 2.0, frequencies, realparts, imgparts, WinType.Hamming, gainfrequency);
-			firCustomFilter = FIRFilter.CreateFilter(firArbKernel);
 			for (Int32 i = 0; i < time.ColumnCount; i++) {
+				DisposeFIRCustomFilter();
+				firCustomFilter = FIRFilter.CreateFilter(firArbKernel);
 				Int32 samples = time.RowCount;
 				double[] timeFilteredPerColumn = new double[samples];
 				firCustomFilter.Filter(time.Column(i).ToArray(), timeFilteredPerColumn, samples);
