@@ -66,8 +66,8 @@ namespace SignalProcessing.Library
         /// <returns>String presentation of the filter taps as given from the array inside</returns>
         public override string ToString()
         {
-            // Array.ToString returns the array type name rather than the tap values.
-            return m_taps.ToString();
+            // Each tap is converted to text and the values are joined in array order.
+            return string.Join(", ", m_taps);
         }
         #endregion
     }
