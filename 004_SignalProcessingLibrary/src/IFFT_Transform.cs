@@ -3,7 +3,7 @@ using System;
 using System.Collections.Concurrent;
 using Ipp.Wrapper;
 using System.Threading.Tasks;
-using System.Numerics;
+using Complex = System.Numerics.Complex;
 
 namespace SignalProcessing.Library
 {
@@ -35,18 +35,20 @@ namespace SignalProcessing.Library
                 }
             });
             // This pass must follow the one above because it reads x[N − i]. The upper bound N/2
-            // leaves the Nyquist bin single. Partitioner.Create(1, N / 2) throws unless there are
-            // at least 3 bins.
-            rangePartitioner = Partitioner.Create(1, N / 2);
-            Parallel.ForEach(rangePartitioner, (range, loopState) =>
+            // leaves the Nyquist bin single. With fewer than 3 bins there is nothing to mirror.
+            if (N / 2 > 1)
             {
-                for (int i = range.Item1; i < range.Item2; i++)
+                rangePartitioner = Partitioner.Create(1, N / 2);
+                Parallel.ForEach(rangePartitioner, (range, loopState) =>
                 {
-                    x[i].re = x[N - i].re;
-                    // Conjugating rebuilds the Hermitian symmetry that a real signal needs.
-                    x[i].im = -x[N - i].im;
-                }
-            });
+                    for (int i = range.Item1; i < range.Item2; i++)
+                    {
+                        x[i].re = x[N - i].re;
+                        // Conjugating rebuilds the Hermitian symmetry that a real signal needs.
+                        x[i].im = -x[N - i].im;
+                    }
+                });
+            }
             ifft.Inverse(x, y);
             ifft.Dispose();
 
@@ -155,22 +157,21 @@ namespace SignalProcessing.Library
 
         public static ArraySegment<double> Calculate(ArraySegment<Complex> spectrum)
         {
-            // Length, and every read below, use the whole underlying Array; the segment's Offset
-            // and Count are not used.
-            int N = 2 * (spectrum.Array.Length - 1);
+            // Length, and every read below, follow the segment's Offset and Count.
+            int N = 2 * (spectrum.Count - 1);
 
             FFT ifft = new FFT(N, FourierNormalizationMode.Positive, HintAlgorithm.Default);
             Ipp64fc[] y = new Ipp64fc[N];
             Ipp64fc[] x = new Ipp64fc[N];
-            x[0].re = spectrum.Array[0].Real;   // DC Component
-            x[0].im = spectrum.Array[0].Imaginary;
+            x[0].re = spectrum.Array[spectrum.Offset].Real;   // DC Component
+            x[0].im = spectrum.Array[spectrum.Offset].Imaginary;
             var rangePartitioner = Partitioner.Create(1, N / 2 + 1); // from 1 to midpoint
             Parallel.ForEach(rangePartitioner, (range, loopState) =>
             {
                 for (int i = range.Item1; i < range.Item2; i++)
                 {
-                    x[N - i].re = spectrum.Array[i].Real / 2;
-                    x[N - i].im = spectrum.Array[i].Imaginary / 2;
+                    x[N - i].re = spectrum.Array[spectrum.Offset + i].Real / 2;
+                    x[N - i].im = spectrum.Array[spectrum.Offset + i].Imaginary / 2;
                 }
             });
 
