@@ -82,6 +82,11 @@ namespace SignalProcessing.Library
                             status = IppWrapper.ippsIIRInitAlloc_BiQuad_64f(ref m_state, pTp, TapsLength / 6, pDL);
                         }
                     }
+                    if (status < Status.NoErr)
+                    {
+                        m_isDisposed = true;
+                        throw new ArgumentException("Biquad IIR initialization failed: " + status.ToString(), nameof(taps));
+                    }
                 }
             }
 
@@ -112,6 +117,11 @@ namespace SignalProcessing.Library
                             // 1) tap count, so 6 taps give order 2.
                             status = IppWrapper.ippsIIRInitAlloc_64f(ref m_state, pTp, TapsLength / 2 - 1, pDL);
                         }
+                    }
+                    if (status < Status.NoErr)
+                    {
+                        m_isDisposed = true;
+                        throw new ArgumentException("IIR initialization failed: " + status.ToString(), nameof(taps));
                     }
                 }
             }
@@ -372,6 +382,9 @@ namespace SignalProcessing.Library
         /// <returns>Output autput filter sample</returns>
         public double Filter(double input)
         {
+            if (m_isDisposed)
+                throw new ObjectDisposedException("The IIRFilter has been disposed");
+
             double output;
             unsafe
             {
