@@ -161,7 +161,7 @@ namespace SignalProcessing.Library
                 switch (_settings.AveragingType)
                 {
                     // Each averaging case runs the same window, FFT and auto spectrum steps. The
-                    // cases differ only in the averaging call and the elapsed-time formula.
+                    // cases differ only in the averaging call.
                     case AveragingTypes.Linear:
 
                         // Apply window function
@@ -272,11 +272,9 @@ namespace SignalProcessing.Library
                         // Averaging form
                         ResponseAutoSpectrum = Averaging.Exponential(_settings.ExpAverages, ResponseAutoSpectrum, xAutoSpectrum);
 
-                        // Here elapsed time is n·(1 − Overlap)·BlockLength. With BlockLength 0.04
-                        // s and Overlap 0.5, block 3 reports 3·0.5·0.04 = 0.06 s, whereas the
-                        // linear and max-hold cases report 0.08 s for the same block.
+                        // Elapsed time uses the same formula as the linear and max-hold cases.
                         OnResultsUpdated(_currentAverageNumber,
-                        _currentAverageNumber * (1 - _settings.Overlap) * _settings.BlockLength, 0);
+                        (1 + (_currentAverageNumber - 1) * (1 - _settings.Overlap)) * _settings.BlockLength, 0);
 
                         // Increase Counter
                         _currentAverageNumber++;
@@ -347,27 +345,29 @@ namespace SignalProcessing.Library
             {
                 // Integer division gives the number of whole chunks that fit in one block.
                 // BlockSize 2048 with 512-sample chunks gives 4. A chunk longer than the block
-                // gives 0, and one between half and a full block gives 1; both go to the else
-                // branch below. An empty chunk makes this division throw DivideByZeroException.
+                // gives 0 and goes to the else branch below. An empty chunk makes this division
+                // throw DivideByZeroException.
                 int interval = _settings.BlockSize / TimeData.Count;
 
-                // accumulate when it is greater than one
-                if (interval > 1)
+                // accumulate when at least one chunk fits in a block
+                if (interval >= 1)
                 {
-                    // Writes the chunk at offset _idx·Count. With 512-sample chunks, four calls
-                    // fill 0–511, 512–1023, 1024–1535 and 1536–2047 in that order, so the offsets
-                    // line up only when chunks arrive in time order and with a constant size.
-                    TimeBlock.SetSubVector(_idx * TimeData.Count, TimeData.Count, TimeData);
+                    // Writes the chunk at offset _idx, the number of samples already in the block.
+                    // With 512-sample chunks, four calls fill 0–511, 512–1023, 1024–1535 and
+                    // 1536–2047 in that order, so the offsets line up only when chunks arrive in
+                    // time order.
+                    int count = Math.Min(TimeData.Count, _settings.BlockSize - _idx);
+                    TimeBlock.SetSubVector(_idx, count, TimeData);
                     // _idx persists between calls and is the only record of how far the current
                     // block has been filled.
-                    _idx++;
+                    _idx += count;
 
-                    // The block is processed only on the call that writes its last chunk. Earlier
+                    // The block is processed only on the call that writes its last sample. Earlier
                     // calls return without averaging or raising the event.
-                    if (_idx == interval)
+                    if (_idx == _settings.BlockSize)
                     {
-                        // Reset before processing so that the next call starts a fresh block at
-                        // offset 0.
+                        // Reset before processing; samples beyond the block are carried into the
+                        // next block afterwards.
                         _idx = 0;
 
                         // From here the steps match the full-block path, working on the assembled
@@ -476,9 +476,9 @@ namespace SignalProcessing.Library
                                 // Averaging form
                                 ResponseAutoSpectrum = Averaging.Exponential(_settings.ExpAverages, ResponseAutoSpectrum, xAutoSpectrum);
 
-                                // Exponential time formula, as in the full-block path.
+                                // Same elapsed-time formula as the full-block path.
                                 OnResultsUpdated(_currentAverageNumber,
-                                _currentAverageNumber * (1 - _settings.Overlap) * _settings.BlockLength, 0);
+                                (1 + (_currentAverageNumber - 1) * (1 - _settings.Overlap)) * _settings.BlockLength, 0);
 
                                 // Increase Counter
                                 _currentAverageNumber++;
@@ -539,14 +539,17 @@ namespace SignalProcessing.Library
 
                                 break;
                         }
+
+                        // Samples beyond the end of the block start the next one.
+                        _idx = TimeData.Count - count;
+                        if (_idx > 0)
+                            TimeBlock.SetSubVector(0, _idx, TimeData.SubVector(count, _idx));
                     }
                 }
                 else
                 {
-                    // Reached with a chunk longer than BlockSize (interval 0) or one between half
-                    // and a full block (interval 1). Integer division gives the number of whole
-                    // blocks: 5000 samples with BlockSize 2048 give 2, and a chunk shorter than
-                    // the block gives 0, so nothing is processed.
+                    // Reached with a chunk longer than BlockSize (interval 0). Integer division
+                    // gives the number of whole blocks: 5000 samples with BlockSize 2048 give 2.
                     int iterations = TimeData.Count / _settings.BlockSize;
 
                     // Blocks are taken back to back without overlap. With 5000 samples they start
@@ -663,10 +666,10 @@ namespace SignalProcessing.Library
                                 // Averaging form
                                 ResponseAutoSpectrum = Averaging.Exponential(_settings.ExpAverages, ResponseAutoSpectrum, xAutoSpectrum);
 
-                                // The exponential time formula is driven by the shared running
+                                // The elapsed-time formula is driven by the shared running
                                 // count.
                                 OnResultsUpdated(_currentAverageNumber,
-                                _currentAverageNumber * (1 - _settings.Overlap) * _settings.BlockLength, 0);
+                                (1 + (_currentAverageNumber - 1) * (1 - _settings.Overlap)) * _settings.BlockLength, 0);
 
                                 // Increase Counter
                                 _currentAverageNumber++;
@@ -825,8 +828,8 @@ namespace SignalProcessing.Library
 
                     break;
 
-                // The offsets and slicing match the linear case; only the averaging call and the
-                // time formula differ.
+                // The offsets and slicing match the linear case; only the averaging call
+                // differs.
                 case AveragingTypes.Exponential:
 
                     for (int currentAverage = 1; currentAverage <= _settings.Averages; currentAverage++)
@@ -883,9 +886,9 @@ namespace SignalProcessing.Library
                         ResponseAutoSpectrum = Averaging.Exponential(_settings.ExpAverages, ResponseAutoSpectrum, xAutoSpectrum);
 
                         // With Averages 10, Overlap 0.5 and BlockLength 0.04 s, the last event
-                        // reports 10·0.5·0.04 = 0.2 s, against 0.22 s from the linear formula.
+                        // reports (1 + 9·0.5)·0.04 = 0.22 s, as in the linear case.
                         OnResultsUpdated(currentAverage,
-                        currentAverage * (1 - _settings.Overlap) * _settings.BlockLength, 0);
+                        (1 + (currentAverage - 1) * (1 - _settings.Overlap)) * _settings.BlockLength, 0);
                     }
 
                     break;
