@@ -151,6 +151,8 @@ namespace SignalProcessing.Library
                         {
                             for (int chCpt = range.Item1; chCpt < range.Item2; chCpt++)
                             {
+                                ResOverall[chCpt] = ResOverall[chCpt] * ResOverall[chCpt];
+                                if (_settings.AcousticWeightingType != AcousticWeightingTypes.Linear) { ResWeightedOverall[chCpt] = ResWeightedOverall[chCpt] * ResWeightedOverall[chCpt]; }
                                 for (int rowCpt = 0; rowCpt < TimeData.RowCount; rowCpt++)
                                 {
                                     // Each squared sample is folded in turn into the running
@@ -166,7 +168,7 @@ namespace SignalProcessing.Library
                                 }
 
                                 // After the last row the value is replaced by its square root, and
-                                // that rooted value is what the next block starts from.
+                                // the next block squares it again before folding in its samples.
                                 ResOverall[chCpt] = Math.Sqrt(ResOverall[chCpt]);
                                 if (_settings.AcousticWeightingType != AcousticWeightingTypes.Linear) { ResWeightedOverall[chCpt] = Math.Sqrt(ResWeightedOverall[chCpt]); }
                             }
@@ -214,14 +216,15 @@ namespace SignalProcessing.Library
                             // Reports the configured interval as the elapsed time, not the length
                             // actually buffered.
                             OnResultsUpdated(-1, _settings.AveragingInterval, 0);
+                            TimeDataBuffer = null;
+                            WeightedTimeDataBuffer = null;
                         }
                     }
                     else
                     {
                         // While the buffer is shorter than the interval, each incoming block is
-                        // appended whole and no result is produced. Averaging happens on the first
-                        // call after the buffer reaches maxidx rows, and that call's own block is
-                        // not appended.
+                        // appended whole. Once the buffer reaches maxidx rows it is averaged and
+                        // cleared, so the next block starts a new interval.
                         if (TimeDataBuffer.RowCount < maxidx)
                         {
                             // The loop walks the rows of the incoming block, not channels, copying
@@ -237,10 +240,10 @@ namespace SignalProcessing.Library
                                 }
                             }
                         }
-                        else
+                        if (TimeDataBuffer.RowCount >= maxidx)
                         {
-                            // Once the buffer is full, each call recomputes from the first maxidx
-                            // buffered rows and leaves the new block out.
+                            // Once the buffer is full, the first maxidx buffered rows are
+                            // averaged.
                             partitioner = Partitioner.Create(0, _nbChannels);
                             Parallel.ForEach(partitioner,
                                 (range, loopState) =>
@@ -262,6 +265,8 @@ namespace SignalProcessing.Library
                                 }
                             );
                             OnResultsUpdated(-1, _settings.AveragingInterval, 0);
+                            TimeDataBuffer = null;
+                            WeightedTimeDataBuffer = null;
                         }
                     }
                     break;
@@ -278,6 +283,8 @@ namespace SignalProcessing.Library
                         {
                             for (int chCpt = range.Item1; chCpt < range.Item2; chCpt++)
                             {
+                                ResOverall[chCpt] = ResOverall[chCpt] * ResOverall[chCpt];
+                                if (_settings.AcousticWeightingType != AcousticWeightingTypes.Linear) { ResWeightedOverall[chCpt] = ResWeightedOverall[chCpt] * ResWeightedOverall[chCpt]; }
                                 for (int rowCpt = 0; rowCpt < TimeData.RowCount; rowCpt++)
                                 {
                                     // The count continues from _totalAverages, so sample numbering
