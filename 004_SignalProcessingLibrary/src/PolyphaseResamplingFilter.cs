@@ -45,7 +45,7 @@ namespace SignalProcessing.Library
         }
 
         /// <summary>
-        /// The scale is chosen only from outRate's fractional part. For example, 8000 and 11025.5
+        /// The scale is chosen from the fractional parts of both rates. For example, 8000 and 11025.5
         /// give a fraction of 0.5, so the scale is 10 and the rates become 80000 and 110255, which
         /// keeps their ratio.
         /// </summary>
@@ -62,10 +62,11 @@ namespace SignalProcessing.Library
             // rates. In that case we need to kind of scale the rate upwards, because we need ints. We multiply by
             // 10 or 100, so that we have 5 or 6 significant digits for our factor.
             double outRateDiff = outRate - (int)outRate;
-            if (outRateDiff != 0)
+            double inRateDiff = inRate - (int)inRate;
+            if (outRateDiff != 0 || inRateDiff != 0)
             {
                 int scale;
-                if (outRateDiff < 0.1)
+                if ((outRateDiff != 0 && outRateDiff < 0.1) || (inRateDiff != 0 && inRateDiff < 0.1))
                     // We need more significant digits than 5 that's why we take 0.1 rather than 0.01.
                     scale = 100;
                 else
