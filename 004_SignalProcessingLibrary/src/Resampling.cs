@@ -13,6 +13,8 @@ namespace SignalProcessing.Library
     {
         static PolyphaseResamplingFilter polyphaseResamplingFilter;
 
+        static PolyphaseResamplingFilter[] columnFilters;
+
         static int _fsi;
         static int _fso;
         static int iterations;
@@ -45,6 +47,7 @@ namespace SignalProcessing.Library
                 _fso = fso;
 
                 polyphaseResamplingFilter = PolyphaseResamplingFilter.CreatePolyphaseResamplingFilter(_fsi, _fso);
+                columnFilters = null;
             }
             else
             {
@@ -174,25 +177,42 @@ namespace SignalProcessing.Library
         }
 
         /// <summary>
-        /// Every column goes through the same shared filter, so the column after the first sees the
-        /// filter state the previous one left behind.
+        /// Every column goes through its own filter, kept across calls until CreateFilter is called
+        /// again, so each column streams with its own state.
         /// </summary>
         public static Matrix<double> Calculate(Matrix<double> time, int blocksize, int offset)
         {
             Matrix<double> results = null;
 
-            for (int i = 0; i < time.ColumnCount; i++)
+            if (columnFilters == null || columnFilters.Length != time.ColumnCount)
             {
-                Vector<double> temp = Vector<double>.Build.Dense(Enumerable.Range(0, time.RowCount).Select(x => time[x, i]).ToArray());
+                columnFilters = new PolyphaseResamplingFilter[time.ColumnCount];
+                for (int k = 0; k < columnFilters.Length; k++) columnFilters[k] = PolyphaseResamplingFilter.CreatePolyphaseResamplingFilter(_fsi, _fso);
+            }
 
-                Vector<double> r = Calculate(temp, blocksize, offset);
+            PolyphaseResamplingFilter shared = polyphaseResamplingFilter;
 
-                if (i == 0) results = Matrix<double>.Build.Dense(r.Count, time.ColumnCount);
-
-                for (int j = 0; j < r.Count; j++)
+            try
+            {
+                for (int i = 0; i < time.ColumnCount; i++)
                 {
-                    results[j, i] = r[j];
+                    Vector<double> temp = Vector<double>.Build.Dense(Enumerable.Range(0, time.RowCount).Select(x => time[x, i]).ToArray());
+
+                    polyphaseResamplingFilter = columnFilters[i];
+
+                    Vector<double> r = Calculate(temp, blocksize, offset);
+
+                    if (i == 0) results = Matrix<double>.Build.Dense(r.Count, time.ColumnCount);
+
+                    for (int j = 0; j < r.Count; j++)
+                    {
+                        results[j, i] = r[j];
+                    }
                 }
+            }
+            finally
+            {
+                polyphaseResamplingFilter = shared;
             }
 
             return results;
