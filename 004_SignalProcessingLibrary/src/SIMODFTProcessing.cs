@@ -88,7 +88,8 @@ namespace SignalProcessing.Library
 
 		/// <summary>
 		/// Builds both axes and allocates result buffers of (BlockSize / 2 + 1) bins by NbChannels
-		/// - 1 responses; for example, BlockSize 1024 with 4 channels gives 513 by 3.
+		/// - 1 responses (NbChannels when there is no reference); for example, BlockSize 1024 with
+		/// 4 channels and a reference gives 513 by 3.
 		/// </summary>
 		public SIMODFTProcessing(DFTSettings Settings, int NbChannels)
 		{
@@ -145,6 +146,7 @@ namespace SignalProcessing.Library
 				// The conjugate cross spectrum is kept only for the H2 estimator; under any other
 				// estimator it stays null.
 				if (_settings.FRFEstimator == FRFEstimatorTypes.H2) ReferenceCrossSpectrum = Matrix<Complex>.Build.Dense(_settings.BlockSize / 2 + 1, _nbChannels - 1);
+				if (_settings.FRFEstimator == FRFEstimatorTypes.H2 && ResponseAutoSpectrum == null) ResponseAutoSpectrum = Matrix<double>.Build.Dense(_settings.BlockSize / 2 + 1, _nbChannels - 1);
 				Frf = Matrix<Complex>.Build.Dense(_settings.BlockSize / 2 + 1, _nbChannels - 1);
 			}
 			// Auto spectra alone need no reference, which is why this flag is absent from the
@@ -152,7 +154,7 @@ namespace SignalProcessing.Library
 			if (_settings.CalcAutoSpectrum)
 			{
 				if(ReferenceAutoSpectrum == null) ReferenceAutoSpectrum = Vector<double>.Build.Dense(_settings.BlockSize / 2 + 1);
-				if(ResponseAutoSpectrum == null) ResponseAutoSpectrum = Matrix<double>.Build.Dense(_settings.BlockSize / 2 + 1, _nbChannels - 1);
+				if(ResponseAutoSpectrum == null) ResponseAutoSpectrum = Matrix<double>.Build.Dense(_settings.BlockSize / 2 + 1, _settings.UniqueReferenceSignalIndex >= 1 ? _nbChannels - 1 : _nbChannels);
 			}
 			if (_settings.CalcCrossSpectrum)
 			{
@@ -167,7 +169,7 @@ namespace SignalProcessing.Library
 			// Each averaging type has two branches. With a reference (index at least 1), it
 			// computes spectra, FRF and coherence. Without one, it averages only the response auto
 			// spectra, over all NbChannels columns. The three types share the per-block steps and
-			// differ only in the averaging call and in the elapsed time they report.
+			// differ only in the averaging call.
 			switch (_settings.AveragingType)
 			{
 				case AveragingTypes.Linear:
@@ -284,6 +286,7 @@ namespace SignalProcessing.Library
 										// Only this path accumulates ReferenceCrossSpectrum, so
 										// under H1 it is never updated.
 										ReferenceCrossSpectrum = Averaging.Linear(avgStep, ReferenceCrossSpectrum, referencesCrossSpectrum);
+										if (!_settings.CalcCoherence && !_settings.CalcAutoSpectrum) ResponseAutoSpectrum = Averaging.Linear(avgStep, ResponseAutoSpectrum, responsesAutoSpectrum);
 										// Splits response columns 0 through NbChannels - 2 into
 										// ranges whose Item2 is exclusive. Each worker writes only
 										// the Frf columns in its own range, so the concurrent
@@ -381,7 +384,7 @@ namespace SignalProcessing.Library
 				
 					case AveragingTypes.Exponential:
 					// Follows the same per-block steps as the linear branch; only the averaging
-					// call and the reported time change.
+					// call changes.
 					if (this._settings.UniqueReferenceSignalIndex >= 1)
 					{
                         //Reference signal exists
@@ -474,6 +477,7 @@ namespace SignalProcessing.Library
 										// path, with the same ExpAverages weighting as the other
 										// accumulators.
 										ReferenceCrossSpectrum = Averaging.Exponential(_settings.ExpAverages, ReferenceCrossSpectrum, referencesCrossSpectrum);
+										if (!_settings.CalcCoherence && !_settings.CalcAutoSpectrum) ResponseAutoSpectrum = Averaging.Exponential(_settings.ExpAverages, ResponseAutoSpectrum, responsesAutoSpectrum);
 										OrderablePartitioner<Tuple<int, int>> rangePartitioner = Partitioner.Create(0, _nbChannels - 1);
 										Parallel.ForEach(rangePartitioner, (range, loopState) =>
 										{
@@ -499,10 +503,9 @@ namespace SignalProcessing.Library
 								if (!_settings.CalcCoherence && !_settings.CalcFRF) ResponseCrossSpectrum = Averaging.Exponential(_settings.ExpAverages, ResponseCrossSpectrum, responsesCrossSpectrum);
 							}
 
-							// Elapsed time here is avgStep × (1 - Overlap) × BlockLength, with no
-							// full first block added. With Overlap 0.5 and BlockLength 0.5, block
-							// 3 reports 0.75, whereas the linear and max-hold branches report 1.0.
-							OnResultsUpdated(avgStep, avgStep * (1 - _settings.Overlap) * _settings.BlockLength, 0.0);
+							// Uses the same elapsed-time formula as the linear and max-hold
+							// branches: with Overlap 0.5 and BlockLength 0.5, block 3 reports 1.0.
+							OnResultsUpdated(avgStep, (1 + (avgStep - 1) * (1 - _settings.Overlap)) * _settings.BlockLength, 0.0);
 							avgStep++;
 						}
 
@@ -549,9 +552,9 @@ namespace SignalProcessing.Library
 							// spectra are accumulated.
 							ResponseAutoSpectrum = Averaging.Exponential(_settings.ExpAverages, ResponseAutoSpectrum, responsesAutoSpectrum);
 							
-							// Uses the exponential elapsed-time formula, so block 1 with Overlap
-							// 0.5 reports half a BlockLength.
-							OnResultsUpdated(avgStep, avgStep * (1 - _settings.Overlap) * _settings.BlockLength, 0.0);
+							// Uses the same elapsed-time formula as the reference branch, so block
+							// 1 reports a full BlockLength.
+							OnResultsUpdated(avgStep, (1 + (avgStep - 1) * (1 - _settings.Overlap)) * _settings.BlockLength, 0.0);
 							avgStep++;
 						}
 
@@ -649,6 +652,7 @@ namespace SignalProcessing.Library
 										// The held conjugate cross spectrum feeds the same
 										// column-parallel H2 computation as in the other branches.
 										ReferenceCrossSpectrum = Averaging.MaxHold(avgStep, ReferenceCrossSpectrum, referencesCrossSpectrum);
+										if (!_settings.CalcCoherence && !_settings.CalcAutoSpectrum) ResponseAutoSpectrum = Averaging.MaxHold(avgStep, ResponseAutoSpectrum, responsesAutoSpectrum);
 										OrderablePartitioner<Tuple<int, int>> rangePartitioner = Partitioner.Create(0, _nbChannels - 1);
 										Parallel.ForEach(rangePartitioner, (range, loopState) =>
 										{
