@@ -19,6 +19,7 @@ namespace SignalProcessing.Library
         {
             var Length = time.Count;
             Vector<double> m_time = Vector<double>.Build.Dense(Length);
+            if (Length == 0) return m_time;
             // The window has Length + 1 entries, but only the first Length entries are multiplied.
             // Because the phase uses i/Length, entry Length repeats entry 0.
             Vector<double> w = Vector<double>.Build.Dense(Length + 1);
@@ -55,6 +56,7 @@ namespace SignalProcessing.Library
         {
             int ncol = time.ColumnCount;
             Matrix<double> m_time = Matrix<double>.Build.Dense(time.RowCount, ncol);
+            if (time.RowCount == 0) return m_time;
 
             // Columns are processed one after another; only the rows within each column run in
             // parallel.
@@ -95,6 +97,7 @@ namespace SignalProcessing.Library
         {
             var Length = time.Count;
             Vector<double> m_time = Vector<double>.Build.Dense(Length);
+            if (Length == 0) return m_time;
             Vector<double> w = Vector<double>.Build.Dense(Length + 1);
 
             var rangePartitioner = Partitioner.Create(0, w.Count);
@@ -102,9 +105,8 @@ namespace SignalProcessing.Library
             {
                 for (int i = range.Item1; i < range.Item2; i++)
                 {
-                    // When Length is 0, this computes 0/0 and stores NaN in the single entry w[0].
-                    // That entry is never read, because the multiply loop is empty and the result
-                    // is an empty vector.
+                    // Length is never 0 here, because an empty input returns the empty result
+                    // before the window is built.
                     w[i] = 1.0 - 1 * Math.Cos(2 * Math.PI * i / Length);
                 }
             });
@@ -128,6 +130,7 @@ namespace SignalProcessing.Library
         {
             int ncol = time.ColumnCount;
             Matrix<double> m_time = Matrix<double>.Build.Dense(time.RowCount, ncol);
+            if (time.RowCount == 0) return m_time;
 
             for (int n = 0; n < ncol; n++)
             {
@@ -164,6 +167,7 @@ namespace SignalProcessing.Library
         {
             var Length = time.Count;
             Vector<double> m_time = Vector<double>.Build.Dense(Length);
+            if (Length == 0) return m_time;
             Vector<double> w = Vector<double>.Build.Dense(Length + 1);
 
             var rangePartitioner = Partitioner.Create(0, w.Count);
@@ -197,6 +201,7 @@ namespace SignalProcessing.Library
         {
             int ncol = time.ColumnCount;
             Matrix<double> m_time = Matrix<double>.Build.Dense(time.RowCount, ncol);
+            if (time.RowCount == 0) return m_time;
 
             for (int n = 0; n < ncol; n++)
             {
@@ -234,6 +239,7 @@ namespace SignalProcessing.Library
         {
             var Length = time.Count;
             Vector<double> m_time = Vector<double>.Build.Dense(Length);
+            if (Length == 0) return m_time;
             Vector<double> w = Vector<double>.Build.Dense(Length + 1);
 
             var rangePartitioner = Partitioner.Create(0, w.Count);
@@ -268,6 +274,7 @@ namespace SignalProcessing.Library
         {
             int ncol = time.ColumnCount;
             Matrix<double> m_time = Matrix<double>.Build.Dense(time.RowCount, ncol);
+            if (time.RowCount == 0) return m_time;
 
             for (int n = 0; n < ncol; n++)
             {
@@ -305,6 +312,7 @@ namespace SignalProcessing.Library
         {
             int Length = time.Length;
             double[] m_time = new double[Length];
+            if (Length == 0) return m_time;
             // The result is a plain array, but the window is still a library vector of Length + 1
             // entries. Only indices below time.Length are read from it.
             Vector<double> w = Vector<double>.Build.Dense(Length + 1);
@@ -351,6 +359,7 @@ namespace SignalProcessing.Library
         {
             int Length = time.Length;
             double[] m_time = new double[Length];
+            if (Length == 0) return m_time;
             Vector<double> w = Vector<double>.Build.Dense(Length + 1);
 
             var rangePartitioner = Partitioner.Create(0, w.Count);
@@ -391,6 +400,7 @@ namespace SignalProcessing.Library
         {
             int Length = time.Length;
             double[] m_time = new double[Length];
+            if (Length == 0) return m_time;
             Vector<double> w = Vector<double>.Build.Dense(Length + 1);
 
             var rangePartitioner = Partitioner.Create(0, w.Count);
@@ -432,6 +442,7 @@ namespace SignalProcessing.Library
         {
             int Length = time.Length;
             double[] m_time = new double[Length];
+            if (Length == 0) return m_time;
             Vector<double> w = Vector<double>.Build.Dense(Length + 1);
 
             var rangePartitioner = Partitioner.Create(0, w.Count);
