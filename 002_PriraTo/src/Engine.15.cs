@@ -3235,11 +3235,11 @@ namespace PriraTo
                                 break;
                             case AcousticWeightingTypes.A:
                                 // Columns hold the outputs first, so input column j maps to
-                                // InputChannels[j - activeOutputs.Count]. This assumes the active
-                                // inputs are the first input channels.
+                                // active input j - activeOutputs.Count, whose key is its 1-based
+                                // channel number.
                                 for (int j = activeOutputs.Count; j < activeChannels.Count; ++j) // apply weighting only to inputs
                                 {
-                                    if (InputChannels[j - activeOutputs.Count].SensitivityUnit.Contains("Pa"))
+                                    if (InputChannels[activeInputs.ElementAt(j - activeOutputs.Count).Key - 1].SensitivityUnit.Contains("Pa"))
                                     {
                                         // i == 0 on the first block tells the weighting filter to
                                         // start a new state. Later blocks carry the filter state
@@ -3252,7 +3252,7 @@ namespace PriraTo
                             case AcousticWeightingTypes.B:
                                 for (int j = activeOutputs.Count; j < activeChannels.Count; ++j) // apply weighting only to inputs
                                 {
-                                    if (InputChannels[j - activeOutputs.Count].SensitivityUnit.Contains("Pa"))
+                                    if (InputChannels[activeInputs.ElementAt(j - activeOutputs.Count).Key - 1].SensitivityUnit.Contains("Pa"))
                                     {
                                         Vector<double> temp = SignalProcessing.Library.AcousticWeigthing.BWeighting(weightedBlock.Column(j), i == 0, waveformStreamingTestSettings.AnalysisCPBSettings.SamplingFrequency);
                                         weightedBlock.SetColumn(j, temp);
@@ -3262,7 +3262,7 @@ namespace PriraTo
                             case AcousticWeightingTypes.C:
                                 for (int j = activeOutputs.Count; j < activeChannels.Count; ++j) // apply weighting only to inputs
                                 {
-                                    if (InputChannels[j - activeOutputs.Count].SensitivityUnit.Contains("Pa"))
+                                    if (InputChannels[activeInputs.ElementAt(j - activeOutputs.Count).Key - 1].SensitivityUnit.Contains("Pa"))
                                     {
                                         Vector<double> temp = SignalProcessing.Library.AcousticWeigthing.CWeighting(weightedBlock.Column(j), i == 0, waveformStreamingTestSettings.AnalysisCPBSettings.SamplingFrequency);
                                         weightedBlock.SetColumn(j, temp);
@@ -3272,7 +3272,7 @@ namespace PriraTo
                             case AcousticWeightingTypes.D:
                                 for (int j = activeOutputs.Count; j < activeChannels.Count; ++j) // apply weighting only to inputs
                                 {
-                                    if (InputChannels[j - activeOutputs.Count].SensitivityUnit.Contains("Pa"))
+                                    if (InputChannels[activeInputs.ElementAt(j - activeOutputs.Count).Key - 1].SensitivityUnit.Contains("Pa"))
                                     {
                                         Vector<double> temp = SignalProcessing.Library.AcousticWeigthing.DWeighting(weightedBlock.Column(j), i == 0, waveformStreamingTestSettings.AnalysisCPBSettings.SamplingFrequency);
                                         weightedBlock.SetColumn(j, temp);

@@ -4086,12 +4086,12 @@ namespace PriraTo
                                 //
                                 break;
                             case AcousticWeightingTypes.A:
-                                // Weighting starts after the output columns. InputChannels[j -
-                                // outputs] assumes the active inputs are the first entries of
-                                // InputChannels.
+                                // Weighting starts after the output columns. Input column j maps
+                                // to active input j - outputs, whose key is its 1-based channel
+                                // number.
                                 for (j = activeOutputs.Count; j < activeChannels.Count; j++)
                                 {
-                                    if (InputChannels[j - activeOutputs.Count].SensitivityUnit.Contains("Pa"))
+                                    if (InputChannels[activeInputs.ElementAt(j - activeOutputs.Count).Key - 1].SensitivityUnit.Contains("Pa"))
                                     {
                                         // The flag i == 0 starts the weighting filter fresh on the
                                         // first block. Later blocks carry the filter state
@@ -4104,7 +4104,7 @@ namespace PriraTo
                             case AcousticWeightingTypes.B:
                                 for (j = activeOutputs.Count; j < activeChannels.Count; j++)
                                 {
-                                    if (InputChannels[j - activeOutputs.Count].SensitivityUnit.Contains("Pa"))
+                                    if (InputChannels[activeInputs.ElementAt(j - activeOutputs.Count).Key - 1].SensitivityUnit.Contains("Pa"))
                                     {
                                         Vector<double> b = AcousticWeigthing.BWeighting(signalWeightedMatReduced.Column(j), i == 0, sweptSineTestSettings.AnalysisCPBSettings.SamplingFrequency);
                                         signalWeightedMatReduced.SetColumn(j, b);
@@ -4114,7 +4114,7 @@ namespace PriraTo
                             case AcousticWeightingTypes.C:
                                 for (j = activeOutputs.Count; j < activeChannels.Count; j++)
                                 {
-                                    if (InputChannels[j - activeOutputs.Count].SensitivityUnit.Contains("Pa"))
+                                    if (InputChannels[activeInputs.ElementAt(j - activeOutputs.Count).Key - 1].SensitivityUnit.Contains("Pa"))
                                     {
                                         Vector<double> c = AcousticWeigthing.CWeighting(signalWeightedMatReduced.Column(j), i == 0, sweptSineTestSettings.AnalysisCPBSettings.SamplingFrequency);
                                         signalWeightedMatReduced.SetColumn(j, c);
@@ -4124,7 +4124,7 @@ namespace PriraTo
                             case AcousticWeightingTypes.D:
                                 for (j = activeOutputs.Count; j < activeChannels.Count; j++)
                                 {
-                                    if (InputChannels[j - activeOutputs.Count].SensitivityUnit.Contains("Pa"))
+                                    if (InputChannels[activeInputs.ElementAt(j - activeOutputs.Count).Key - 1].SensitivityUnit.Contains("Pa"))
                                     {
                                         Vector<double> d = AcousticWeigthing.DWeighting(signalWeightedMatReduced.Column(j), i == 0, sweptSineTestSettings.AnalysisCPBSettings.SamplingFrequency);
                                         signalWeightedMatReduced.SetColumn(j, d);

@@ -2807,10 +2807,10 @@ namespace PriraTo
                             case AcousticWeightingTypes.A:
                                 // Weighting starts after the output columns, because outputs come
                                 // first in each frame. a - activeOutputs.Count is used as the
-                                // index into InputChannels.
+                                // index into activeInputs.
                                 for (int a = activeOutputs.Count; a < activeChannels.Count; ++a)
                                 {
-                                    if (InputChannels[a - activeOutputs.Count].SensitivityUnit.Contains("Pa"))
+                                    if (InputChannels[activeInputs.ElementAt(a - activeOutputs.Count).Key - 1].SensitivityUnit.Contains("Pa"))
                                     {
                                         // Passing i == 0 tells the weighting filter that this is
                                         // the first block. Every later block continues from the
@@ -2823,7 +2823,7 @@ namespace PriraTo
                             case AcousticWeightingTypes.B:
                                 for (int a = activeOutputs.Count; a < activeChannels.Count; ++a)
                                 {
-                                    if (InputChannels[a - activeOutputs.Count].SensitivityUnit.Contains("Pa"))
+                                    if (InputChannels[activeInputs.ElementAt(a - activeOutputs.Count).Key - 1].SensitivityUnit.Contains("Pa"))
                                     {
                                         Vector<double> vecA = AcousticWeigthing.BWeighting(A.Column(a), i == 0, waveformStreamingTestSettings.AnalysisCPBSettings.SamplingFrequency);
                                         A.SetColumn(a, vecA);
@@ -2833,7 +2833,7 @@ namespace PriraTo
                             case AcousticWeightingTypes.C:
                                 for (int a = activeOutputs.Count; a < activeChannels.Count; ++a)
                                 {
-                                    if (InputChannels[a - activeOutputs.Count].SensitivityUnit.Contains("Pa"))
+                                    if (InputChannels[activeInputs.ElementAt(a - activeOutputs.Count).Key - 1].SensitivityUnit.Contains("Pa"))
                                     {
                                         Vector<double> vecA = AcousticWeigthing.CWeighting(A.Column(a), i == 0, waveformStreamingTestSettings.AnalysisCPBSettings.SamplingFrequency);
                                         A.SetColumn(a, vecA);
@@ -2843,7 +2843,7 @@ namespace PriraTo
                             case AcousticWeightingTypes.D:
                                 for (int a = activeOutputs.Count; a < activeChannels.Count; ++a)
                                 {
-                                    if (InputChannels[a - activeOutputs.Count].SensitivityUnit.Contains("Pa"))
+                                    if (InputChannels[activeInputs.ElementAt(a - activeOutputs.Count).Key - 1].SensitivityUnit.Contains("Pa"))
                                     {
                                         Vector<double> vecA = AcousticWeigthing.DWeighting(A.Column(a), i == 0, waveformStreamingTestSettings.AnalysisCPBSettings.SamplingFrequency);
                                         A.SetColumn(a, vecA);

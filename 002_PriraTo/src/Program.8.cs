@@ -4265,12 +4265,11 @@ namespace PriraTo
                                 break;
                             case AcousticWeightingTypes.A:
                                 // Weighting skips the output columns, which come first. Column j
-                                // maps to input j minus the number of active outputs, which
-                                // assumes every input is active and in order. Units containing
-                                // "Pa" are weighted.
+                                // maps to active input j minus the number of active outputs.
+                                // Units containing "Pa" are weighted.
                                 for (int j = activeOutputs.Count; j < activeChannels.Count; j++)
                                 {
-                                    if (InputChannels[j - activeOutputs.Count].SensitivityUnit.Contains("Pa"))
+                                    if (InputChannels[activeInputs.ElementAt(j - activeOutputs.Count).Key - 1].SensitivityUnit.Contains("Pa"))
                                     {
                                         // i == 0 marks the first block, so the weighting filter
                                         // starts fresh only there and keeps its state across later
@@ -4283,7 +4282,7 @@ namespace PriraTo
                             case AcousticWeightingTypes.B:
                                 for (int j = activeOutputs.Count; j < activeChannels.Count; j++)
                                 {
-                                    if (InputChannels[j - activeOutputs.Count].SensitivityUnit.Contains("Pa"))
+                                    if (InputChannels[activeInputs.ElementAt(j - activeOutputs.Count).Key - 1].SensitivityUnit.Contains("Pa"))
                                     {
                                         Vector<double> tempVal2 = AcousticWeigthing.BWeighting(weightedGen.Column(j), i == 0, sweptSineTestSettings.AnalysisCPBSettings.SamplingFrequency);
                                         weightedGen.SetColumn(j, tempVal2);
@@ -4293,7 +4292,7 @@ namespace PriraTo
                             case AcousticWeightingTypes.C:
                                 for (int j = activeOutputs.Count; j < activeChannels.Count; j++)
                                 {
-                                    if (InputChannels[j - activeOutputs.Count].SensitivityUnit.Contains("Pa"))
+                                    if (InputChannels[activeInputs.ElementAt(j - activeOutputs.Count).Key - 1].SensitivityUnit.Contains("Pa"))
                                     {
                                         Vector<double> tempVal3 = AcousticWeigthing.CWeighting(weightedGen.Column(j), i == 0, sweptSineTestSettings.AnalysisCPBSettings.SamplingFrequency);
                                         weightedGen.SetColumn(j, tempVal3);
@@ -4303,7 +4302,7 @@ namespace PriraTo
                             case AcousticWeightingTypes.D:
                                 for (int j = activeOutputs.Count; j < activeChannels.Count; j++)
                                 {
-                                    if (InputChannels[j - activeOutputs.Count].SensitivityUnit.Contains("Pa"))
+                                    if (InputChannels[activeInputs.ElementAt(j - activeOutputs.Count).Key - 1].SensitivityUnit.Contains("Pa"))
                                     {
                                         Vector<double> tempVal4 = AcousticWeigthing.DWeighting(weightedGen.Column(j), i == 0, sweptSineTestSettings.AnalysisCPBSettings.SamplingFrequency);
                                         weightedGen.SetColumn(j, tempVal4);
