@@ -182,11 +182,13 @@ namespace PriraTo
                             // sensitivity 0.5 give 2.0 for the generator, then 1.0 again. Dropping
                             // either step makes the level drift on every call.
                             OutputChannels[i].Random.Level = OutputChannels[i].Random.Level * (double)(OutputChannels[i].Sensitivity);
-                            // The file is opened whether or not generation succeeded. If the file
-                            // was not written, the constructor throws, and nothing in this method
-                            // catches it.
-                            waveFileReaderGen = new WaveFileReader(userAppDataPath + "\\Working Data\\" + "White noise - Output channel " + (i + 1).ToString() + ".wav");
-                            waveProviderGen[i] = waveFileReaderGen;
+                            // The file is opened only when generation succeeded; a failed channel
+                            // gets a silent sine below.
+                            if (generatorResult[i].succeed)
+                            {
+                                waveFileReaderGen = new WaveFileReader(userAppDataPath + "\\Working Data\\" + "White noise - Output channel " + (i + 1).ToString() + ".wav");
+                                waveProviderGen[i] = waveFileReaderGen;
+                            }
 
                             if (generatorResult[i].succeed)
                                 generatorResult[i].result = userAppDataPath + "\\Working Data\\" + "White noise - Output channel " + (i + 1).ToString() + ".wav";
@@ -206,8 +208,11 @@ namespace PriraTo
                                 generatorResult[i] = GeneratorHelper.CreateRandomSignal(OutputChannels[i].VMax, applicationSettings.SettlingTime, OutputChannels[i].Random, equalizationSettings, dataFolder, "", userAppDataPath + "\\Working Data\\" + "Pink Noise - Output channel " + (i + 1).ToString() + ".wav", OutputChannels[i].Random.IsFiltered, 8192, (int)deviceCapabilities.SampleRate);
                             }
                             OutputChannels[i].Random.Level = OutputChannels[i].Random.Level * (double)(OutputChannels[i].Sensitivity);
-                            waveFileReaderGen = new WaveFileReader(userAppDataPath + "\\Working Data\\" + "Pink Noise - Output channel " + (i + 1).ToString() + ".wav");
-                            waveProviderGen[i] = waveFileReaderGen;
+                            if (generatorResult[i].succeed)
+                            {
+                                waveFileReaderGen = new WaveFileReader(userAppDataPath + "\\Working Data\\" + "Pink Noise - Output channel " + (i + 1).ToString() + ".wav");
+                                waveProviderGen[i] = waveFileReaderGen;
+                            }
 
                             if (generatorResult[i].succeed)
                                 generatorResult[i].result = userAppDataPath + "\\Working Data\\" + "Pink Noise - Output channel " + (i+1).ToString() + ".wav";
@@ -227,8 +232,11 @@ namespace PriraTo
                             }
                             OutputChannels[i].FixedSine.Level = OutputChannels[i].FixedSine.Level * (double)OutputChannels[i].Sensitivity;
                             OutputChannels[i].FixedSine.Duration = OutputChannels[i].FixedSine.Duration - applicationSettings.SettlingTime;
-                            waveFileReaderGen = new WaveFileReader(userAppDataPath + "\\Working Data\\" + "Fixed Sine - Output channel " + (i + 1).ToString() + ".wav");
-                            waveProviderGen[i] = waveFileReaderGen;
+                            if (generatorResult[i].succeed)
+                            {
+                                waveFileReaderGen = new WaveFileReader(userAppDataPath + "\\Working Data\\" + "Fixed Sine - Output channel " + (i + 1).ToString() + ".wav");
+                                waveProviderGen[i] = waveFileReaderGen;
+                            }
 
                             if (generatorResult[i].succeed)
                                 generatorResult[i].result = userAppDataPath + "\\Working Data\\" + "Fixed Sine - Output channel " + (i + 1).ToString() + ".wav";
@@ -244,8 +252,11 @@ namespace PriraTo
                                 generatorResult[i] = GeneratorHelper.CreateSweepSineSignal(OutputChannels[i].VMax, applicationSettings.SettlingTime, OutputChannels[i].SweepSine, equalizationSettings, dataFolder, "", userAppDataPath + "\\Working Data\\" + "Sweep Sine - Output channel " + (i + 1).ToString() + ".wav", ((int)deviceCapabilities.SampleRate));
                             }
                             OutputChannels[i].SweepSine.Level = OutputChannels[i].SweepSine.Level * (double)OutputChannels[i].Sensitivity;
-                            waveFileReaderGen = new WaveFileReader(userAppDataPath + "\\Working Data\\" + "Sweep Sine - Output channel " + (i + 1).ToString() + ".wav");
-                            waveProviderGen[i] = waveFileReaderGen;
+                            if (generatorResult[i].succeed)
+                            {
+                                waveFileReaderGen = new WaveFileReader(userAppDataPath + "\\Working Data\\" + "Sweep Sine - Output channel " + (i + 1).ToString() + ".wav");
+                                waveProviderGen[i] = waveFileReaderGen;
+                            }
 
                             if (generatorResult[i].succeed)
                                 generatorResult[i].result = userAppDataPath + "\\Working Data\\" + "Sweep Sine - Output channel " + (i + 1).ToString() + ".wav";
@@ -261,8 +272,11 @@ namespace PriraTo
                                 generatorResult[i] = GeneratorHelper.CreateStepSineSignal(OutputChannels[i].VMax, applicationSettings.SettlingTime, OutputChannels[i].StepSine, equalizationSettings, dataFolder, "", userAppDataPath + "\\Working Data\\" + "Step Sine - Output channel " + (i + 1).ToString() + ".wav", ((int)deviceCapabilities.SampleRate));
                             }
                             OutputChannels[i].StepSine.Level = OutputChannels[i].StepSine.Level * (double)OutputChannels[i].Sensitivity;
-                            waveFileReaderGen = new WaveFileReader(userAppDataPath + "\\Working Data\\" + "Step Sine - Output channel " + (i + 1).ToString() + ".wav");
-                            waveProviderGen[i] = waveFileReaderGen;
+                            if (generatorResult[i].succeed)
+                            {
+                                waveFileReaderGen = new WaveFileReader(userAppDataPath + "\\Working Data\\" + "Step Sine - Output channel " + (i + 1).ToString() + ".wav");
+                                waveProviderGen[i] = waveFileReaderGen;
+                            }
 
                             if (generatorResult[i].succeed)
                                 generatorResult[i].result = userAppDataPath + "\\Working Data\\" + "Step Sine - Output channel " + (i + 1).ToString() + ".wav";
@@ -278,9 +292,8 @@ namespace PriraTo
                                 generatorResult[i] = GeneratorHelper.CreateWaveformStreaming(OutputChannels[i].VMax, OutputChannels[i].WaveformStreaming, equalizationSettings, dataFolder, "", userAppDataPath + "\\Working Data\\" + "Waveform Streaming - Output channel " + (i + 1).ToString() + ".wav", ((int)deviceCapabilities.SampleRate));
                             }
                             OutputChannels[i].WaveformStreaming.Level = OutputChannels[i].WaveformStreaming.Level * (double)OutputChannels[i].Sensitivity;
-                            // Only streaming checks for success before opening the file. If it
-                            // failed, a silent sine is used so the multiplexer still gets an input
-                            // for this channel.
+                            // If streaming failed, a silent sine is used so the multiplexer still
+                            // gets an input for this channel.
                             if (generatorResult[i].succeed)
                             {
                                 waveFileReaderGen = new WaveFileReader(userAppDataPath + "\\Working Data\\" + "Waveform Streaming - Output channel " + (i + 1).ToString() + ".wav");
@@ -303,6 +316,15 @@ namespace PriraTo
                             break;
                         default:
                             break;
+                    }
+                    // A channel whose signal was not generated gets a silent sine in its slot.
+                    if (waveProviderGen[i] == null && !generatorResult[i].succeed)
+                    {
+                        CustomSignalGenerator customSignalGenerator = new CustomSignalGenerator(((int)deviceCapabilities.SampleRate), 1);
+                        customSignalGenerator.GenSignalType = GeneratorSignalType.Sine;
+                        customSignalGenerator.Frequency = OutputChannels[i].FixedSine.Frequency;
+                        customSignalGenerator.Gain = 0;
+                        waveProviderGen[i] = customSignalGenerator.ToWaveProvider();
                     }
                 }
                 else
