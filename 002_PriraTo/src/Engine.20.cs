@@ -171,10 +171,11 @@ namespace PriraTo
             else
                 InputChannels[inchanidx - 1].Sensitivity = InputChannels[inchanidx - 1].Sensitivity * refRMSLevel / calibrationSettings.ReferenceLevel;
 
-            // A result below the configured threshold is rejected. The channel keeps the lowered
-            // sensitivity value, but no calibration date is set and no results are saved.
+            // A result below the configured threshold is rejected. The channel gets its previous
+            // sensitivity back, no calibration date is set and no results are saved.
             if (InputChannels[inchanidx - 1].Sensitivity < applicationSettings.CalibrationThreshold)
             {
+                InputChannels[inchanidx - 1].Sensitivity = oldSensitivity;
                 return false;
             }
             else
@@ -375,14 +376,14 @@ namespace PriraTo
 
                     if (calibRatio > 1)
                     {
-                        // The block is processed only on the buffer after it has been filled. The
-                        // buffer that arrives when calibIdx equals calibRatio is not stored, so
-                        // one buffer per block is skipped.
+                        // The block is processed on the buffer after it has been filled, and
+                        // that buffer then starts the next block.
                         if (calibIdx == calibRatio)
                         {
                             calibrationProcessing.OnlineProcessing(calibSignal);
-                            calibIdx = 0;
                             calibSignal.Clear();
+                            calibSignal.SetSubVector(0, deviceCapabilities.BufferSize, timedata);
+                            calibIdx = 1;
                         }
                         else
                         {

@@ -155,10 +155,11 @@ namespace PriraTo
             else
                 InputChannels[inchanidx - 1].Sensitivity = InputChannels[inchanidx - 1].Sensitivity * refRMSLevel / calibrationSettings.ReferenceLevel;
 
-            // A result below the configured threshold is rejected. The channel keeps the lowered
-            // sensitivity value, but no calibration date is set and no results are saved.
+            // A result below the configured threshold is rejected. The channel gets its previous
+            // sensitivity back, no calibration date is set and no results are saved.
             if (InputChannels[inchanidx - 1].Sensitivity < applicationSettings.CalibrationThreshold)
             {
+                InputChannels[inchanidx - 1].Sensitivity = oldSensitivity;
                 return false;
             }
             else
@@ -472,14 +473,14 @@ namespace PriraTo
 
                     if (calibRatio > 1)
                     {
-                        // The block is processed only on the buffer after it has been filled. The
-                        // buffer that arrives when calibIdx equals calibRatio is not stored, so
-                        // one buffer per block is skipped.
+                        // The block is processed on the buffer after it has been filled, and
+                        // that buffer then starts the next block.
                         if (calibIdx == calibRatio)
                         {
                             calibrationProcessing.OnlineProcessing(calibSignal);
-                            calibIdx = 0;
                             calibSignal.Clear();
+                            calibSignal.SetSubVector(0, deviceCapabilities.BufferSize, timedata);
+                            calibIdx = 1;
                         }
                         else
                         {
@@ -638,9 +639,9 @@ namespace PriraTo
             }
 
             // Calculate sensitivity
-            OutputChannels[ouchanidx - 1].Sensitivity = OutputChannels[ouchanidx - 1].Sensitivity * refRMSLevel / outputCalibrationSettings.Level;
+            double newSensitivity = OutputChannels[ouchanidx - 1].Sensitivity * refRMSLevel / outputCalibrationSettings.Level;
 
-            if (OutputChannels[ouchanidx - 1].Sensitivity < applicationSettings.CalibrationThreshold)
+            if (newSensitivity < applicationSettings.CalibrationThreshold)
             {
                 Console.WriteLine("Calculated sensitivity is too low. Please check the source.");
                 Console.WriteLine("Operation canceled.");
@@ -649,6 +650,7 @@ namespace PriraTo
             }
             else
             {
+                OutputChannels[ouchanidx - 1].Sensitivity = newSensitivity;
                 // Takes the measured unit from the input channel, strips the mV/ prefix, and
                 // expresses the result per volt of output.
                 OutputChannels[ouchanidx - 1].SensitivityUnit = InputChannels[inchanidx-1].SensitivityUnit.Replace("mV/", "") + "/V";
@@ -685,8 +687,9 @@ namespace PriraTo
                         if (calibIdx == calibRatio)
                         {
                             outputCalibrationProcessing.OnlineProcessing(calibSignal);
-                            calibIdx = 0;
                             calibSignal.Clear();
+                            calibSignal.SetSubVector(0, deviceCapabilities.BufferSize, timedata);
+                            calibIdx = 1;
                         }
                         else
                         {
