@@ -115,6 +115,7 @@ namespace PriraTo.Tests
             Assert.Contains("Input channel 2 set to False", home.Console("Set_Input_Channel", "2", "false"));
             Assert.Contains("Input channels status:\nInput: 1 -  Name: Input Channel 1 - Active: True\nInput: 2 -  Name: Input Channel 2 - Active: False\nInput: 3 -  Name: Input Channel 3 - Active: True", home.Console("Get_Input_Channels_Status"));
             Assert.Contains("Set_Input_Channel: Second argument must be between 1 and 8.", home.Console("Set_Input_Channel", "9", "true"));
+            Assert.Contains("Set_Input_Channel: Second argument not recognized.", home.Console("Set_Input_Channel"));
         }
 
         [Fact]
@@ -122,7 +123,10 @@ namespace PriraTo.Tests
         {
             var home = new Home();
             home.SelectDevice();
+            string outputs = Path.Combine(home.Settings, "Output Channels.xml");
+            SetupXml.Set(outputs, "SensitivityUnit", "m/s2/V");
             Assert.Contains("Output channel 1 set to False", home.Console("Set_Output_Channel", "1", "false"));
+            Assert.Equal("(m/s2)/V", SetupXml.Get(outputs, "SensitivityUnit"));
             Assert.Contains("Output channels status:\nOutput: 1 -  Name: Generator 1 - Active: False\nOutput: 2 -  Name: Generator 2 - Active: True", home.Console("Get_Output_Channels_Status"));
             Assert.Contains("Set_Output_Channel: Second argument must be between 1 and 2.", home.Console("Set_Output_Channel", "0", "true"));
         }

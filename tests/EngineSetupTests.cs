@@ -107,6 +107,7 @@ namespace PriraTo.Tests
             Assert.Contains("INFO: Input: 3 -  Name: Input Channel 3 - Active: False", status);
             Assert.Equal(7, Regex.Matches(status, "Active: True").Count);
             Assert.Contains("ERROR: Set_Input_Channel: Second argument must be between 1 and 8.", Run(h, "Set_Input_Channel", "9", "true"));
+            Assert.Contains("ERROR: Not enough arguments.", Run(h, "Set_Input_Channel", "3"));
         }
 
         [Fact]
@@ -114,7 +115,10 @@ namespace PriraTo.Tests
         {
             var h = new Home();
             h.SelectDevice();
+            string outputs = Path.Combine(h.Settings, "Output Channels.xml");
+            SetupXml.Set(outputs, "SensitivityUnit", "m/s2/V");
             Assert.Contains("INFO: Output channel 2 set to False", Run(h, "Set_Output_Channel", "2", "false"));
+            Assert.Equal("(m/s2)/V", SetupXml.Get(outputs, "SensitivityUnit"));
             Assert.Contains("INFO: Output: 2 -  Name: Generator 2 - Active: False", Run(h, "Get_Output_Channels_Status"));
             Assert.Contains("Output: 2 -  Name: Generator 2 - Active: False", h.Console("Get_Output_Channels_Status"));
             Assert.Contains("ERROR: Set_Output_Channel: Second argument not recognized.", Run(h, "Set_Output_Channel", "x", "true"));

@@ -181,6 +181,14 @@ namespace PriraTo.Tests
             double[] at1k = Csv(file).Single(b => b[0] == 1000), at40 = Csv(file).Single(b => b[0] == 40);
             Near(at1k[1], at1k[3], 0.02);                     // A(1 kHz) = 0 dB
             Near(at40[1] * Math.Pow(10, -3.46), at40[3], 0.2); // A(40 Hz) = -34.6 dB
+
+            // With input 1 off, the first input column is input 2, weighted by its own unit.
+            foreach (string old in Directory.GetFiles(home.Data)) File.Delete(old);
+            SetInput(home, 1, "IsActive", "false");
+            SetInput(home, 1, "SensitivityUnit", "mV/V");
+            Run(home);
+            at40 = Csv(Result(home, "CPB Standardized Spectra.csv")).Single(b => b[0] == 40);
+            Near(at40[2] * Math.Pow(10, -3.46), at40[3], 0.2);
         }
 
         [Fact]
