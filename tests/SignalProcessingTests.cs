@@ -46,7 +46,7 @@ public class SignalProcessingTests
         Vector<double> stimulus = Noise(n, 1);
         Assert.True((IDFT_Transform.Calculate(DFT_Transform.Calculate(stimulus)) - stimulus).AbsoluteMaximum() < 1e-9);
 
-        // As Program.13.cs CalculateInputChannelLatency: the response is the stimulus, later.
+        // As Program.StepSineTestDataAndHandlers.cs CalculateInputChannelLatency: the response is the stimulus, later.
         var response = Vector<double>.Build.Dense(n, i => i >= delay ? 0.5 * stimulus[i - delay] : 0.0);
         Vector<Complex> cross = CrossSpectrum.Calculate(DFT_Transform.Calculate(response), DFT_Transform.Calculate(stimulus));
         Vector<double> ir = IDFT_Transform.Calculate(cross);

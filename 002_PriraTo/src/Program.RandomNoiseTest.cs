@@ -6,7 +6,7 @@ namespace PriraTo
     internal partial class Program
     {
         /// <summary>
-        /// Random noise test: the Engine's test (Engine.12.cs), run on the console's settings and
+        /// Random noise test: the Engine's test (Engine.RandomNoiseTest.cs), run on the console's settings and
         /// channels, with its feedback and progress printed.
         /// </summary>
         private static void RandomNoiseTest(RandomNoiseTestSettings settings)

@@ -16,7 +16,7 @@ namespace PriraTo
 {
     /// <summary>
     /// Input channel calibration of the Engine (Execute's Calibrate_Input_Channel), the twin of the
-    /// console's (Program.4.cs), reporting through the Engine's events.
+    /// console's (Program.Calibration.cs), reporting through the Engine's events.
     /// </summary>
     public partial class Engine
     {
