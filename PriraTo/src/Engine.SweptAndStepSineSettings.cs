@@ -51,19 +51,19 @@ namespace PriraTo
             }
 
             SweptSineTestSettings sweptSineTestSettings = new SweptSineTestSettings();
-            XmlSerializer deserializer;
+            XmlSerializer serializer;
             if (File.Exists(userAppDataPath + "\\" + "Swept Sine Test Settings.xml"))
             {
                 try
                 {
                     //Deserialize sweptSineTestSettings
-                    deserializer = new XmlSerializer(typeof(SweptSineTestSettings));
-                    using (StreamReader deserialized = new StreamReader(userAppDataPath + "\\Swept Sine Test Settings.xml"))
+                    serializer = new XmlSerializer(typeof(SweptSineTestSettings));
+                    using (StreamReader stream = new StreamReader(userAppDataPath + "\\Swept Sine Test Settings.xml"))
                     {
                         // A failed read leaves the default object from above in place. The
                         // caller's value is then applied to those defaults and written back, so a
                         // damaged file is replaced by a default one rather than left as it was.
-                        sweptSineTestSettings = deserializer.Deserialize(deserialized) as SweptSineTestSettings;
+                        sweptSineTestSettings = serializer.Deserialize(stream) as SweptSineTestSettings;
                     }
                 }
                 catch
@@ -87,13 +87,13 @@ namespace PriraTo
             sweptSineTestSettings.AnalysisCPBSettings = cpbsettings.Clone();
 
             //Serialize sweptSineTestSettings
-            deserializer = new XmlSerializer(typeof(SweptSineTestSettings));
+            serializer = new XmlSerializer(typeof(SweptSineTestSettings));
             // The second argument false truncates the file instead of appending. Appending would
             // leave two XML documents in one file, and later reads would fail and be reported as
             // corrupted.
-            using (StreamWriter deserialized = new StreamWriter(userAppDataPath + "\\Swept Sine Test Settings.xml", false))
+            using (StreamWriter stream = new StreamWriter(userAppDataPath + "\\Swept Sine Test Settings.xml", false))
             {
-                deserializer.Serialize(deserialized, sweptSineTestSettings);
+                serializer.Serialize(stream, sweptSineTestSettings);
             }
 
             // The returned object is the one just written, so it matches the file contents.
@@ -121,16 +121,16 @@ namespace PriraTo
             }
 
             SweptSineTestSettings sweptSineTestSettings = new SweptSineTestSettings();
-            XmlSerializer deserializer;
+            XmlSerializer serializer;
             if (File.Exists(userAppDataPath + "\\" + "Swept Sine Test Settings.xml"))
             {
                 try
                 {
                     //Deserialize sweptSineTestSettings
-                    deserializer = new XmlSerializer(typeof(SweptSineTestSettings));
-                    using (StreamReader deserialized = new StreamReader(userAppDataPath + "\\Swept Sine Test Settings.xml"))
+                    serializer = new XmlSerializer(typeof(SweptSineTestSettings));
+                    using (StreamReader stream = new StreamReader(userAppDataPath + "\\Swept Sine Test Settings.xml"))
                     {
-                        sweptSineTestSettings = deserializer.Deserialize(deserialized) as SweptSineTestSettings;
+                        sweptSineTestSettings = serializer.Deserialize(stream) as SweptSineTestSettings;
                     }
                 }
                 catch
@@ -150,11 +150,11 @@ namespace PriraTo
             sweptSineTestSettings.AnalysisCPBSynthesisSettings = cpbsynthesissettings.Clone();
 
             //Serialize sweptSineTestSettings
-            deserializer = new XmlSerializer(typeof(SweptSineTestSettings));
+            serializer = new XmlSerializer(typeof(SweptSineTestSettings));
             // Overwrites the whole file; false means no append.
-            using (StreamWriter deserialized = new StreamWriter(userAppDataPath + "\\Swept Sine Test Settings.xml", false))
+            using (StreamWriter stream = new StreamWriter(userAppDataPath + "\\Swept Sine Test Settings.xml", false))
             {
-                deserializer.Serialize(deserialized, sweptSineTestSettings);
+                serializer.Serialize(stream, sweptSineTestSettings);
             }
 
             return sweptSineTestSettings;
@@ -181,16 +181,16 @@ namespace PriraTo
             }
 
             SweptSineTestSettings sweptSineTestSettings = new SweptSineTestSettings();
-            XmlSerializer deserializer;
+            XmlSerializer serializer;
             if (File.Exists(userAppDataPath + "\\" + "Swept Sine Test Settings.xml"))
             {
                 try
                 {
                     //Deserialize sweptSineTestSettings
-                    deserializer = new XmlSerializer(typeof(SweptSineTestSettings));
-                    using (StreamReader deserialized = new StreamReader(userAppDataPath + "\\Swept Sine Test Settings.xml"))
+                    serializer = new XmlSerializer(typeof(SweptSineTestSettings));
+                    using (StreamReader stream = new StreamReader(userAppDataPath + "\\Swept Sine Test Settings.xml"))
                     {
-                        sweptSineTestSettings = deserializer.Deserialize(deserialized) as SweptSineTestSettings;
+                        sweptSineTestSettings = serializer.Deserialize(stream) as SweptSineTestSettings;
                     }
                 }
                 catch
@@ -216,11 +216,11 @@ namespace PriraTo
             sweptSineTestSettings.TimeDataRecordingSettings.RecordingTime = duration;
 
             //Serialize sweptSineTestSettings
-            deserializer = new XmlSerializer(typeof(SweptSineTestSettings));
+            serializer = new XmlSerializer(typeof(SweptSineTestSettings));
             // Overwrites the file with the updated object.
-            using (StreamWriter deserialized = new StreamWriter(userAppDataPath + "\\Swept Sine Test Settings.xml", false))
+            using (StreamWriter stream = new StreamWriter(userAppDataPath + "\\Swept Sine Test Settings.xml", false))
             {
-                deserializer.Serialize(deserialized, sweptSineTestSettings);
+                serializer.Serialize(stream, sweptSineTestSettings);
             }
 
             return sweptSineTestSettings;
@@ -255,12 +255,12 @@ namespace PriraTo
             {
                 try
                 {
-                    XmlSerializer deserializer;
+                    XmlSerializer serializer;
                     //Deserialize sweptSineTestSettings
-                    deserializer = new XmlSerializer(typeof(SweptSineTestSettings));
-                    using (StreamReader deserialized = new StreamReader(userAppDataPath + "\\Swept Sine Test Settings.xml"))
+                    serializer = new XmlSerializer(typeof(SweptSineTestSettings));
+                    using (StreamReader stream = new StreamReader(userAppDataPath + "\\Swept Sine Test Settings.xml"))
                     {
-                        sweptSineTestSettings = deserializer.Deserialize(deserialized) as SweptSineTestSettings;
+                        sweptSineTestSettings = serializer.Deserialize(stream) as SweptSineTestSettings;
                     }
                     // Returning inside the try means the reader is disposed before the caller gets
                     // the object.
@@ -311,18 +311,18 @@ namespace PriraTo
             }
 
             StepSineTestSettings stepSineTestSettings = new StepSineTestSettings();
-            XmlSerializer deserializer;
+            XmlSerializer serializer;
             if (File.Exists(userAppDataPath + "\\" + "Step Sine Test Settings.xml"))
             {
                 try
                 {
                     //Deserialize stepSineTestSettings
-                    deserializer = new XmlSerializer(typeof(StepSineTestSettings));
-                    using (StreamReader deserialized = new StreamReader(userAppDataPath + "\\Step Sine Test Settings.xml"))
+                    serializer = new XmlSerializer(typeof(StepSineTestSettings));
+                    using (StreamReader stream = new StreamReader(userAppDataPath + "\\Step Sine Test Settings.xml"))
                     {
                         // If this read fails, the default object stays and the assignments below
                         // are applied to defaults.
-                        stepSineTestSettings = deserializer.Deserialize(deserialized) as StepSineTestSettings;
+                        stepSineTestSettings = serializer.Deserialize(stream) as StepSineTestSettings;
                     }
                 }
                 catch
@@ -351,11 +351,11 @@ namespace PriraTo
 
 
             //Serialize stepSineTestSettings
-            deserializer = new XmlSerializer(typeof(StepSineTestSettings));
+            serializer = new XmlSerializer(typeof(StepSineTestSettings));
             // false truncates the existing file so it holds exactly one serialized object.
-            using (StreamWriter deserialized = new StreamWriter(userAppDataPath + "\\Step Sine Test Settings.xml", false))
+            using (StreamWriter stream = new StreamWriter(userAppDataPath + "\\Step Sine Test Settings.xml", false))
             {
-                deserializer.Serialize(deserialized, stepSineTestSettings);
+                serializer.Serialize(stream, stepSineTestSettings);
             }
             return stepSineTestSettings;
         }
@@ -388,11 +388,11 @@ namespace PriraTo
             }
 
             //Serialize stepSineTestSettings
-            XmlSerializer deserializer = new XmlSerializer(typeof(StepSineTestSettings));
+            XmlSerializer serializer = new XmlSerializer(typeof(StepSineTestSettings));
             // Replaces the file outright with the caller's object.
-            using (StreamWriter deserialized = new StreamWriter(userAppDataPath + "\\Step Sine Test Settings.xml", false))
+            using (StreamWriter stream = new StreamWriter(userAppDataPath + "\\Step Sine Test Settings.xml", false))
             {
-                deserializer.Serialize(deserialized, stepSineTestSettings);
+                serializer.Serialize(stream, stepSineTestSettings);
             }
         }
 
@@ -421,16 +421,16 @@ namespace PriraTo
             }
 
             StepSineTestSettings stepSineTestSettings = new StepSineTestSettings();
-            XmlSerializer deserializer;
+            XmlSerializer serializer;
             if (File.Exists(userAppDataPath + "\\" + "Step Sine Test Settings.xml"))
             {
                 try
                 {
                     //Deserialize stepSineTestSettings
-                    deserializer = new XmlSerializer(typeof(StepSineTestSettings));
-                    using (StreamReader deserialized = new StreamReader(userAppDataPath + "\\Step Sine Test Settings.xml"))
+                    serializer = new XmlSerializer(typeof(StepSineTestSettings));
+                    using (StreamReader stream = new StreamReader(userAppDataPath + "\\Step Sine Test Settings.xml"))
                     {
-                        stepSineTestSettings = deserializer.Deserialize(deserialized) as StepSineTestSettings;
+                        stepSineTestSettings = serializer.Deserialize(stream) as StepSineTestSettings;
                     }
                 }
                 catch
@@ -449,10 +449,10 @@ namespace PriraTo
             stepSineTestSettings.DistortionAnalysisSettings = distortionanalysissettings.Clone();
 
             //Serialize stepSineTestSettings
-            deserializer = new XmlSerializer(typeof(StepSineTestSettings));
-            using (StreamWriter deserialized = new StreamWriter(userAppDataPath + "\\Step Sine Test Settings.xml", false))
+            serializer = new XmlSerializer(typeof(StepSineTestSettings));
+            using (StreamWriter stream = new StreamWriter(userAppDataPath + "\\Step Sine Test Settings.xml", false))
             {
-                deserializer.Serialize(deserialized, stepSineTestSettings);
+                serializer.Serialize(stream, stepSineTestSettings);
             }
             return stepSineTestSettings;
         }
@@ -486,12 +486,12 @@ namespace PriraTo
             {
                 try
                 {
-                    XmlSerializer deserializer;
+                    XmlSerializer serializer;
                     //Deserialize stepSineTestSettings
-                    deserializer = new XmlSerializer(typeof(StepSineTestSettings));
-                    using (StreamReader deserialized = new StreamReader(userAppDataPath + "\\Step Sine Test Settings.xml"))
+                    serializer = new XmlSerializer(typeof(StepSineTestSettings));
+                    using (StreamReader stream = new StreamReader(userAppDataPath + "\\Step Sine Test Settings.xml"))
                     {
-                        stepSineTestSettings = deserializer.Deserialize(deserialized) as StepSineTestSettings;
+                        stepSineTestSettings = serializer.Deserialize(stream) as StepSineTestSettings;
                     }
                     // The reader is disposed before this return value reaches the caller.
                     return stepSineTestSettings;
@@ -538,18 +538,18 @@ namespace PriraTo
             }
 
             WaveformStreamingTestSettings waveformStreamingTestSettings = new WaveformStreamingTestSettings();
-            XmlSerializer deserializer;
+            XmlSerializer serializer;
             if (File.Exists(userAppDataPath + "\\" + "Waveform Streaming Test Settings.xml"))
             {
                 try
                 {
                     //Deserialize waveformStreamingTestSettings
-                    deserializer = new XmlSerializer(typeof(WaveformStreamingTestSettings));
-                    using (StreamReader deserialized = new StreamReader(userAppDataPath + "\\Waveform Streaming Test Settings.xml"))
+                    serializer = new XmlSerializer(typeof(WaveformStreamingTestSettings));
+                    using (StreamReader stream = new StreamReader(userAppDataPath + "\\Waveform Streaming Test Settings.xml"))
                     {
                         // A failed read leaves the default object, which then gets the new values
                         // and replaces the file.
-                        waveformStreamingTestSettings = deserializer.Deserialize(deserialized) as WaveformStreamingTestSettings;
+                        waveformStreamingTestSettings = serializer.Deserialize(stream) as WaveformStreamingTestSettings;
                     }
                 }
                 catch
@@ -573,11 +573,11 @@ namespace PriraTo
             waveformStreamingTestSettings.Recording = recording;
 
             //Serialize waveformStreamingTestSettings
-            deserializer = new XmlSerializer(typeof(WaveformStreamingTestSettings));
+            serializer = new XmlSerializer(typeof(WaveformStreamingTestSettings));
             // false truncates so the file holds only the new object.
-            using (StreamWriter deserialized = new StreamWriter(userAppDataPath + "\\Waveform Streaming Test Settings.xml", false))
+            using (StreamWriter stream = new StreamWriter(userAppDataPath + "\\Waveform Streaming Test Settings.xml", false))
             {
-                deserializer.Serialize(deserialized, waveformStreamingTestSettings);
+                serializer.Serialize(stream, waveformStreamingTestSettings);
             }
             return waveformStreamingTestSettings;
         }
@@ -609,10 +609,10 @@ namespace PriraTo
             }
 
             //Serialize waveformStreamingTestSettings
-            XmlSerializer deserializer = new XmlSerializer(typeof(WaveformStreamingTestSettings));
-            using (StreamWriter deserialized = new StreamWriter(userAppDataPath + "\\Waveform Streaming Test Settings.xml", false))
+            XmlSerializer serializer = new XmlSerializer(typeof(WaveformStreamingTestSettings));
+            using (StreamWriter stream = new StreamWriter(userAppDataPath + "\\Waveform Streaming Test Settings.xml", false))
             {
-                deserializer.Serialize(deserialized, waveformStreamingTestSettings);
+                serializer.Serialize(stream, waveformStreamingTestSettings);
             }
         }
 
@@ -641,16 +641,16 @@ namespace PriraTo
             }
 
             WaveformStreamingTestSettings waveformStreamingTestSettings = new WaveformStreamingTestSettings();
-            XmlSerializer deserializer;
+            XmlSerializer serializer;
             if (File.Exists(userAppDataPath + "\\" + "Waveform Streaming Test Settings.xml"))
             {
                 try
                 {
                     //Deserialize waveformStreamingTestSettings
-                    deserializer = new XmlSerializer(typeof(WaveformStreamingTestSettings));
-                    using (StreamReader deserialized = new StreamReader(userAppDataPath + "\\Waveform Streaming Test Settings.xml"))
+                    serializer = new XmlSerializer(typeof(WaveformStreamingTestSettings));
+                    using (StreamReader stream = new StreamReader(userAppDataPath + "\\Waveform Streaming Test Settings.xml"))
                     {
-                        waveformStreamingTestSettings = deserializer.Deserialize(deserialized) as WaveformStreamingTestSettings;
+                        waveformStreamingTestSettings = serializer.Deserialize(stream) as WaveformStreamingTestSettings;
                     }
                 }
                 catch
@@ -669,10 +669,10 @@ namespace PriraTo
             waveformStreamingTestSettings.AnalysisFFTSettings = fftsettings.Clone();
 
             //Serialize waveformStreamingTestSettings
-            deserializer = new XmlSerializer(typeof(WaveformStreamingTestSettings));
-            using (StreamWriter deserialized = new StreamWriter(userAppDataPath + "\\Waveform Streaming Test Settings.xml", false))
+            serializer = new XmlSerializer(typeof(WaveformStreamingTestSettings));
+            using (StreamWriter stream = new StreamWriter(userAppDataPath + "\\Waveform Streaming Test Settings.xml", false))
             {
-                deserializer.Serialize(deserialized, waveformStreamingTestSettings);
+                serializer.Serialize(stream, waveformStreamingTestSettings);
             }
             return waveformStreamingTestSettings;
         }
@@ -702,16 +702,16 @@ namespace PriraTo
             }
 
             WaveformStreamingTestSettings waveformStreamingTestSettings = new WaveformStreamingTestSettings();
-            XmlSerializer deserializer;
+            XmlSerializer serializer;
             if (File.Exists(userAppDataPath + "\\" + "Waveform Streaming Test Settings.xml"))
             {
                 try
                 {
                     //Deserialize waveformStreamingTestSettings
-                    deserializer = new XmlSerializer(typeof(WaveformStreamingTestSettings));
-                    using (StreamReader deserialized = new StreamReader(userAppDataPath + "\\Waveform Streaming Test Settings.xml"))
+                    serializer = new XmlSerializer(typeof(WaveformStreamingTestSettings));
+                    using (StreamReader stream = new StreamReader(userAppDataPath + "\\Waveform Streaming Test Settings.xml"))
                     {
-                        waveformStreamingTestSettings = deserializer.Deserialize(deserialized) as WaveformStreamingTestSettings;
+                        waveformStreamingTestSettings = serializer.Deserialize(stream) as WaveformStreamingTestSettings;
                     }
                 }
                 catch
@@ -730,10 +730,10 @@ namespace PriraTo
             waveformStreamingTestSettings.AnalysisCPBSettings = cpbsettings.Clone();
 
             //Serialize waveformStreamingTestSettings
-            deserializer = new XmlSerializer(typeof(WaveformStreamingTestSettings));
-            using (StreamWriter deserialized = new StreamWriter(userAppDataPath + "\\Waveform Streaming Test Settings.xml", false))
+            serializer = new XmlSerializer(typeof(WaveformStreamingTestSettings));
+            using (StreamWriter stream = new StreamWriter(userAppDataPath + "\\Waveform Streaming Test Settings.xml", false))
             {
-                deserializer.Serialize(deserialized, waveformStreamingTestSettings);
+                serializer.Serialize(stream, waveformStreamingTestSettings);
             }
             return waveformStreamingTestSettings;
         }
@@ -763,16 +763,16 @@ namespace PriraTo
             }
 
             WaveformStreamingTestSettings waveformStreamingTestSettings = new WaveformStreamingTestSettings();
-            XmlSerializer deserializer;
+            XmlSerializer serializer;
             if (File.Exists(userAppDataPath + "\\" + "Waveform Streaming Test Settings.xml"))
             {
                 try
                 {
                     //Deserialize waveformStreamingTestSettings
-                    deserializer = new XmlSerializer(typeof(WaveformStreamingTestSettings));
-                    using (StreamReader deserialized = new StreamReader(userAppDataPath + "\\Waveform Streaming Test Settings.xml"))
+                    serializer = new XmlSerializer(typeof(WaveformStreamingTestSettings));
+                    using (StreamReader stream = new StreamReader(userAppDataPath + "\\Waveform Streaming Test Settings.xml"))
                     {
-                        waveformStreamingTestSettings = deserializer.Deserialize(deserialized) as WaveformStreamingTestSettings;
+                        waveformStreamingTestSettings = serializer.Deserialize(stream) as WaveformStreamingTestSettings;
                     }
                 }
                 catch
@@ -790,11 +790,11 @@ namespace PriraTo
             waveformStreamingTestSettings.AnalysisCPBSynthesisSettings = cpbsynthesissettings.Clone();
 
             //Serialize waveformStreamingTestSettings
-            deserializer = new XmlSerializer(typeof(WaveformStreamingTestSettings));
+            serializer = new XmlSerializer(typeof(WaveformStreamingTestSettings));
             // Overwrites the file, with no append, so it holds one serialized object.
-            using (StreamWriter deserialized = new StreamWriter(userAppDataPath + "\\Waveform Streaming Test Settings.xml", false))
+            using (StreamWriter stream = new StreamWriter(userAppDataPath + "\\Waveform Streaming Test Settings.xml", false))
             {
-                deserializer.Serialize(deserialized, waveformStreamingTestSettings);
+                serializer.Serialize(stream, waveformStreamingTestSettings);
             }
             return waveformStreamingTestSettings;
         }
