@@ -39,7 +39,7 @@ namespace PriraTo
                     {
                         for (int j = range.Item1; j < range.Item2; j++)
                         {
-                            timeSignalIn[j, 0] = dataIn[j] * InputChannels[selectedinchanidx - 1].VMax / ((double)InputChannels[selectedinchanidx - 1].Sensitivity / 1000);
+                            timeSignalIn[j, 0] = dataIn[j] * InputChannels[selectedinchanidx - 1].VMax / (InputChannels[selectedinchanidx - 1].Sensitivity / 1000);
                             recdata[j, 0] = Convert.ToSingle(timeSignalIn[j, 0]);
                              timeSignalInFloat[j] = Convert.ToSingle(timeSignalIn[j, 0]);
                         }
@@ -475,7 +475,7 @@ namespace PriraTo
                             // The raw value is scaled by the channel's VMax and divided by its
                             // sensitivity taken over 1000. With a value of 0.5, VMax 10 and
                             // Sensitivity 50, this gives 0.5 * 10 / 0.05 = 100.
-                            timeSignalIn[mycol, myrow] = dataIn[ind] * InputChannels[myrow].VMax / ((double)InputChannels[myrow].Sensitivity / 1000);
+                            timeSignalIn[mycol, myrow] = dataIn[ind] * InputChannels[myrow].VMax / (InputChannels[myrow].Sensitivity / 1000);
                             if (InputChannels[myrow].IsActive)
                             {
                                 recdata[mycol, i] = Convert.ToSingle(timeSignalIn[mycol, myrow]);
@@ -508,7 +508,7 @@ namespace PriraTo
 
                             if(myrow == triggerchan)
                             {
-                                double mysample = dataIn[k] * InputChannels[myrow].VMax / ((double)InputChannels[myrow].Sensitivity / 1000);
+                                double mysample = dataIn[k] * InputChannels[myrow].VMax / (InputChannels[myrow].Sensitivity / 1000);
   
                                 // Only samples of the trigger channel are compared, after the same
                                 // scaling as the recording, so triggerlevel is in scaled units.
@@ -542,7 +542,7 @@ namespace PriraTo
                                 // not from the start of the buffer.
                                 int myrow = (ind - limitChecker) % InputChannels.Count;
                                 int mycol = (ind - limitChecker) / InputChannels.Count;
-                                h[mycol, myrow] = dataIn[ind] * InputChannels[myrow].VMax / ((double)InputChannels[myrow].Sensitivity / 1000);
+                                h[mycol, myrow] = dataIn[ind] * InputChannels[myrow].VMax / (InputChannels[myrow].Sensitivity / 1000);
                                 if (InputChannels[myrow].IsActive)
                                 {
                                     timeSignalInFloat[i] = Convert.ToSingle(h[mycol, myrow]);

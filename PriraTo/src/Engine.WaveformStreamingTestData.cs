@@ -43,7 +43,7 @@ namespace PriraTo
                         var p = i / InputChannels.Count;
 
                         //Scale input data with full scale voltage and sensitivity
-                        timeSignalIn[p, k] = dataIn[i] * InputChannels[k].VMax / ((double)InputChannels[k].Sensitivity / 1000);
+                        timeSignalIn[p, k] = dataIn[i] * InputChannels[k].VMax / (InputChannels[k].Sensitivity / 1000);
 
                         //Fill data matrix with the active inputs
                         if (InputChannels[k].IsActive)

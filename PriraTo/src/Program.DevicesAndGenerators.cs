@@ -165,7 +165,7 @@ namespace PriraTo
                             // The generator receives the level divided by the channel sensitivity.
                             // A zero sensitivity makes this divide by zero, and the result is then
                             // written back below.
-                            OutputChannels[i].Random.Level = OutputChannels[i].Random.Level / (double)(OutputChannels[i].Sensitivity);
+                            OutputChannels[i].Random.Level = OutputChannels[i].Random.Level / OutputChannels[i].Sensitivity;
                             if (applyEQ)
                             {
                                 // The EQ branch passes the channel's EQ file, and the other branch
@@ -181,7 +181,7 @@ namespace PriraTo
                             // setting stays in user units after generation. Example: level 1.0 and
                             // sensitivity 0.5 give 2.0 for the generator, then 1.0 again. Dropping
                             // either step makes the level drift on every call.
-                            OutputChannels[i].Random.Level = OutputChannels[i].Random.Level * (double)(OutputChannels[i].Sensitivity);
+                            OutputChannels[i].Random.Level = OutputChannels[i].Random.Level * OutputChannels[i].Sensitivity;
                             // The file is opened only when generation succeeded; a failed channel
                             // gets a silent sine below.
                             if (generatorResult[i].succeed)
@@ -198,7 +198,7 @@ namespace PriraTo
                             // makes it produce white noise. Slope is stored on the shared Random
                             // settings, so whichever type ran last is the value that remains.
                             OutputChannels[i].Random.Slope = 6;
-                            OutputChannels[i].Random.Level = OutputChannels[i].Random.Level / (double)(OutputChannels[i].Sensitivity);
+                            OutputChannels[i].Random.Level = OutputChannels[i].Random.Level / OutputChannels[i].Sensitivity;
                             if (applyEQ)
                             {
                                 generatorResult[i] = GeneratorHelper.CreateRandomSignal(OutputChannels[i].VMax, applicationSettings.SettlingTime, OutputChannels[i].Random, equalizationSettings, dataFolder, OutputChannels[i].EQFile, userAppDataPath + "\\Working Data\\" + "Pink Noise - Output channel " + (i + 1).ToString() + ".wav", OutputChannels[i].Random.IsFiltered, 8192, (int)deviceCapabilities.SampleRate);
@@ -207,7 +207,7 @@ namespace PriraTo
                             {
                                 generatorResult[i] = GeneratorHelper.CreateRandomSignal(OutputChannels[i].VMax, applicationSettings.SettlingTime, OutputChannels[i].Random, equalizationSettings, dataFolder, "", userAppDataPath + "\\Working Data\\" + "Pink Noise - Output channel " + (i + 1).ToString() + ".wav", OutputChannels[i].Random.IsFiltered, 8192, (int)deviceCapabilities.SampleRate);
                             }
-                            OutputChannels[i].Random.Level = OutputChannels[i].Random.Level * (double)(OutputChannels[i].Sensitivity);
+                            OutputChannels[i].Random.Level = OutputChannels[i].Random.Level * OutputChannels[i].Sensitivity;
                             if (generatorResult[i].succeed)
                             {
                                 waveFileReaderGen = new WaveFileReader(userAppDataPath + "\\Working Data\\" + "Pink Noise - Output channel " + (i + 1).ToString() + ".wav");
@@ -221,7 +221,7 @@ namespace PriraTo
                             // The settling time is added to the stored duration for the generator
                             // and taken off again below, like the level.
                             OutputChannels[i].FixedSine.Duration = OutputChannels[i].FixedSine.Duration + applicationSettings.SettlingTime;
-                            OutputChannels[i].FixedSine.Level = OutputChannels[i].FixedSine.Level / (double)OutputChannels[i].Sensitivity;
+                            OutputChannels[i].FixedSine.Level = OutputChannels[i].FixedSine.Level / OutputChannels[i].Sensitivity;
                             if (applyEQ)
                             {
                                 generatorResult[i] = GeneratorHelper.CreateFixedSineSignal(OutputChannels[i].VMax, OutputChannels[i].FixedSine, equalizationSettings, dataFolder, OutputChannels[i].EQFile, userAppDataPath + "\\Working Data\\" + "Fixed Sine - Output channel " + (i + 1).ToString() + ".wav", ((int)deviceCapabilities.SampleRate));
@@ -230,7 +230,7 @@ namespace PriraTo
                             {
                                 generatorResult[i] = GeneratorHelper.CreateFixedSineSignal(OutputChannels[i].VMax, OutputChannels[i].FixedSine, equalizationSettings, dataFolder, "", userAppDataPath + "\\Working Data\\" + "Fixed Sine - Output channel " + (i + 1).ToString() + ".wav", ((int)deviceCapabilities.SampleRate));
                             }
-                            OutputChannels[i].FixedSine.Level = OutputChannels[i].FixedSine.Level * (double)OutputChannels[i].Sensitivity;
+                            OutputChannels[i].FixedSine.Level = OutputChannels[i].FixedSine.Level * OutputChannels[i].Sensitivity;
                             OutputChannels[i].FixedSine.Duration = OutputChannels[i].FixedSine.Duration - applicationSettings.SettlingTime;
                             if (generatorResult[i].succeed)
                             {
@@ -242,7 +242,7 @@ namespace PriraTo
                                 generatorResult[i].result = userAppDataPath + "\\Working Data\\" + "Fixed Sine - Output channel " + (i + 1).ToString() + ".wav";
                             break;
                         case GeneratorSignalType.Sweep:
-                            OutputChannels[i].SweepSine.Level = OutputChannels[i].SweepSine.Level / (double)OutputChannels[i].Sensitivity;
+                            OutputChannels[i].SweepSine.Level = OutputChannels[i].SweepSine.Level / OutputChannels[i].Sensitivity;
                             if (applyEQ)
                             {
                                 generatorResult[i] = GeneratorHelper.CreateSweepSineSignal(OutputChannels[i].VMax, applicationSettings.SettlingTime, OutputChannels[i].SweepSine, equalizationSettings, dataFolder, OutputChannels[i].EQFile, userAppDataPath + "\\Working Data\\" + "Sweep Sine - Output channel " + (i + 1).ToString() + ".wav", ((int)deviceCapabilities.SampleRate));
@@ -251,7 +251,7 @@ namespace PriraTo
                             {
                                 generatorResult[i] = GeneratorHelper.CreateSweepSineSignal(OutputChannels[i].VMax, applicationSettings.SettlingTime, OutputChannels[i].SweepSine, equalizationSettings, dataFolder, "", userAppDataPath + "\\Working Data\\" + "Sweep Sine - Output channel " + (i + 1).ToString() + ".wav", ((int)deviceCapabilities.SampleRate));
                             }
-                            OutputChannels[i].SweepSine.Level = OutputChannels[i].SweepSine.Level * (double)OutputChannels[i].Sensitivity;
+                            OutputChannels[i].SweepSine.Level = OutputChannels[i].SweepSine.Level * OutputChannels[i].Sensitivity;
                             if (generatorResult[i].succeed)
                             {
                                 waveFileReaderGen = new WaveFileReader(userAppDataPath + "\\Working Data\\" + "Sweep Sine - Output channel " + (i + 1).ToString() + ".wav");
@@ -262,7 +262,7 @@ namespace PriraTo
                                 generatorResult[i].result = userAppDataPath + "\\Working Data\\" + "Sweep Sine - Output channel " + (i + 1).ToString() + ".wav";
                             break;
                         case GeneratorSignalType.Step:
-                            OutputChannels[i].StepSine.Level = OutputChannels[i].StepSine.Level / (double)OutputChannels[i].Sensitivity;
+                            OutputChannels[i].StepSine.Level = OutputChannels[i].StepSine.Level / OutputChannels[i].Sensitivity;
                             if (applyEQ)
                             {
                                 generatorResult[i] = GeneratorHelper.CreateStepSineSignal(OutputChannels[i].VMax, applicationSettings.SettlingTime, OutputChannels[i].StepSine, equalizationSettings, dataFolder, OutputChannels[i].EQFile, userAppDataPath + "\\Working Data\\" + "Step Sine - Output channel " + (i + 1).ToString() + ".wav", ((int)deviceCapabilities.SampleRate));
@@ -271,7 +271,7 @@ namespace PriraTo
                             {
                                 generatorResult[i] = GeneratorHelper.CreateStepSineSignal(OutputChannels[i].VMax, applicationSettings.SettlingTime, OutputChannels[i].StepSine, equalizationSettings, dataFolder, "", userAppDataPath + "\\Working Data\\" + "Step Sine - Output channel " + (i + 1).ToString() + ".wav", ((int)deviceCapabilities.SampleRate));
                             }
-                            OutputChannels[i].StepSine.Level = OutputChannels[i].StepSine.Level * (double)OutputChannels[i].Sensitivity;
+                            OutputChannels[i].StepSine.Level = OutputChannels[i].StepSine.Level * OutputChannels[i].Sensitivity;
                             if (generatorResult[i].succeed)
                             {
                                 waveFileReaderGen = new WaveFileReader(userAppDataPath + "\\Working Data\\" + "Step Sine - Output channel " + (i + 1).ToString() + ".wav");
@@ -282,7 +282,7 @@ namespace PriraTo
                                 generatorResult[i].result = userAppDataPath + "\\Working Data\\" + "Step Sine - Output channel " + (i + 1).ToString() + ".wav";
                             break;
                         case GeneratorSignalType.WaveformStreaming:
-                            OutputChannels[i].WaveformStreaming.Level = OutputChannels[i].WaveformStreaming.Level / (double)OutputChannels[i].Sensitivity;
+                            OutputChannels[i].WaveformStreaming.Level = OutputChannels[i].WaveformStreaming.Level / OutputChannels[i].Sensitivity;
                             if (applyEQ)
                             {
                                 generatorResult[i] = GeneratorHelper.CreateWaveformStreaming(OutputChannels[i].VMax, OutputChannels[i].WaveformStreaming, equalizationSettings, dataFolder, OutputChannels[i].EQFile, userAppDataPath + "\\Working Data\\" + "Waveform Streaming - Output channel " + (i + 1).ToString() + ".wav", ((int)deviceCapabilities.SampleRate));
@@ -291,7 +291,7 @@ namespace PriraTo
                             {
                                 generatorResult[i] = GeneratorHelper.CreateWaveformStreaming(OutputChannels[i].VMax, OutputChannels[i].WaveformStreaming, equalizationSettings, dataFolder, "", userAppDataPath + "\\Working Data\\" + "Waveform Streaming - Output channel " + (i + 1).ToString() + ".wav", ((int)deviceCapabilities.SampleRate));
                             }
-                            OutputChannels[i].WaveformStreaming.Level = OutputChannels[i].WaveformStreaming.Level * (double)OutputChannels[i].Sensitivity;
+                            OutputChannels[i].WaveformStreaming.Level = OutputChannels[i].WaveformStreaming.Level * OutputChannels[i].Sensitivity;
                             // If streaming failed, a silent sine is used so the multiplexer still
                             // gets an input for this channel.
                             if (generatorResult[i].succeed)
