@@ -142,7 +142,7 @@ namespace PriraTo
             //*******************
             // Launch recording
             //*******************
-            processDataThread = new Thread(this.processWaveformStreaminTestData);
+            processDataThread = new Thread(this.processWaveformStreamingTestData);
             // These buffers hold one device buffer. timeSignalIn has one column per input channel,
             // active or not. timeSignalInFloat holds only the active inputs, interleaved.
             timeSignalIn = new double[deviceCapabilities.BufferSize, InputChannels.Count];

@@ -19,7 +19,7 @@ namespace PriraTo
          * - Fill channel data matrix with the active inputs
          * - Write the active inputs to the wave files while recording
          */
-        private void processWaveformStreaminTestData()
+        private void processWaveformStreamingTestData()
         {
             // Busy-polls the queue without sleeping or blocking, so this thread spins while
             // processDataThreadRunning is true and no buffer is queued.

@@ -9,7 +9,7 @@ namespace PriraTo
 {
     partial class Program
     {
-        private static void processWaveformStreaminTestData()
+        private static void processWaveformStreamingTestData()
         {
             crossChannels = masterCrossChannels.Where(x => (activeOutChannels.Exists(y => y.IsActive && y.SignalType == GeneratorSignalType.Random) || activeOutChannels.Exists(y => y.IsActive && (y.SignalType == GeneratorSignalType.RandomPeaks || y.SignalType == GeneratorSignalType.Swell)))
                     && (activeChannels.Exists(y => y.ChannelName == x.RespChannelName && (y.AnalysisUsage == 1 || y.AnalysisUsage == 2) && masterInChannels.Exists(z => z.Name == y.ChannelName))
@@ -205,7 +205,7 @@ namespace PriraTo
                                     if (eA.memory.DiagonalFrf == null)
                                         eA.memory.DiagonalFrf = Matrix<Complex>.Build.Dense(1, 1);
 
-                                    processWaveformStreaminTestData();
+                                    processWaveformStreamingTestData();
 
                                     Console.WriteLine("Processing ended.");
                                     Console.WriteLine("Analysis time (s):" + eA.memory.AnalysisTime);

@@ -119,7 +119,7 @@ namespace PriraTo
             // latencies of 10 ms and 12 ms add another 0.022 s.
             duration = duration + ((double)4 * deviceCapabilities.BufferSize / (double)deviceCapabilities.SampleRate) + ((double)deviceCapabilities.InputLatencyTime / (double)1000) + ((double)deviceCapabilities.OutputLatencyTime / (double)1000);
 
-            processDataThread = new Thread(processWaveformStreaminTestData);
+            processDataThread = new Thread(processWaveformStreamingTestData);
             timeSignalIn = new double[deviceCapabilities.BufferSize, InputChannels.Count];
             timeSignalInFloat = new float[activeInputs.Count * deviceCapabilities.BufferSize];
             // The input buffer holds up to 1000 blocks for the processing thread to consume while

@@ -13,7 +13,7 @@ namespace PriraTo
         /// Worker loop: scales each interleaved block to physical units and, when recording is on,
         /// writes the active channels to wave files.
         /// </summary>
-        private static void processWaveformStreaminTestData()
+        private static void processWaveformStreamingTestData()
         {
             while (processDataThreadRunning)
             {
