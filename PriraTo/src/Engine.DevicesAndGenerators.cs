@@ -337,21 +337,12 @@ namespace PriraTo
                                 waveProviderGen[i] = waveFileReaderGen;
                                 results[i].result = userAppDataPath + "\\Working Data\\Waveform Streaming - Output channel " + (i + 1).ToString() + ".wav";
                             }
-                            else
-                            {
-                                // A failed stream still needs a provider so the multiplexer has an
-                                // input for this channel; a zero-gain sine fills the slot and
-                                // keeps the channel silent.
-                                CustomSignalGenerator Generator = new CustomSignalGenerator((int)deviceCapabilities.SampleRate,1);
-                                Generator.GenSignalType = GeneratorSignalType.Sine;                                
-                                Generator.Frequency = OutputChannels[i].FixedSine.Frequency;                                
-                                Generator.Gain = 0;
-                                waveProviderGen[i] = Generator.ToWaveProvider();
-                            }
                         
                             break;
                     }
-                    // A channel whose signal was not generated gets a silent sine in its slot.
+                    // A channel whose signal was not generated still needs a provider so the
+                    // multiplexer has an input for it; a zero-gain sine fills the slot and keeps
+                    // the channel silent.
                     if (waveProviderGen[i] == null)
                     {
                         CustomSignalGenerator Generator = new CustomSignalGenerator((int)deviceCapabilities.SampleRate, 1);

@@ -5423,11 +5423,11 @@ namespace PriraTo
                             case AcousticWeightingTypes.A:
 
                                 // Columns from activeOutputs.Count onward are inputs. Subtracting
-                                // the output count gives the position in activeInputsString, which
-                                // holds the 1-based InputChannels number.
+                                // the output count gives the position in activeInputs, whose key is
+                                // the 1-based InputChannels number.
                                 for (int ch = activeOutputs.Count; ch < activeChannels.Count; ch++)
                                 {
-                                    if (InputChannels[int.Parse(activeInputsString.Split(',')[ch - activeOutputs.Count].Trim()) - 1].SensitivityUnit.Contains("Pa"))
+                                    if (InputChannels[activeInputs.ElementAt(ch - activeOutputs.Count).Key - 1].SensitivityUnit.Contains("Pa"))
                                     {
                                         // Weighting is applied to units containing "Pa". The (av
                                         // == 0) flag marks the first block so the filter starts
@@ -5445,7 +5445,7 @@ namespace PriraTo
 
                                 for (int ch = activeOutputs.Count; ch < activeChannels.Count; ch++)
                                 {
-                                    if (InputChannels[int.Parse(activeInputsString.Split(',')[ch - activeOutputs.Count].Trim()) - 1].SensitivityUnit.Contains("Pa"))
+                                    if (InputChannels[activeInputs.ElementAt(ch - activeOutputs.Count).Key - 1].SensitivityUnit.Contains("Pa"))
                                     {
                                         MathNet.Numerics.LinearAlgebra.Vector<double> tempVector = AcousticWeigthing.BWeighting(timeBlock5Modified.Column(ch), (av == 0), randomNoiseTestSettings.AnalysisCPBSettings.SamplingFrequency);
 
@@ -5460,7 +5460,7 @@ namespace PriraTo
 
                                 for (int ch = activeOutputs.Count; ch < activeChannels.Count; ch++)
                                 {
-                                    if (InputChannels[int.Parse(activeInputsString.Split(',')[ch - activeOutputs.Count].Trim()) - 1].SensitivityUnit.Contains("Pa"))
+                                    if (InputChannels[activeInputs.ElementAt(ch - activeOutputs.Count).Key - 1].SensitivityUnit.Contains("Pa"))
                                     {
                                         MathNet.Numerics.LinearAlgebra.Vector<double> tempVector = AcousticWeigthing.CWeighting(timeBlock5Modified.Column(ch), (av == 0), randomNoiseTestSettings.AnalysisCPBSettings.SamplingFrequency);
 
@@ -5475,7 +5475,7 @@ namespace PriraTo
 
                                 for (int ch = activeOutputs.Count; ch < activeChannels.Count; ch++)
                                 {
-                                    if (InputChannels[int.Parse(activeInputsString.Split(',')[ch - activeOutputs.Count].Trim()) - 1].SensitivityUnit.Contains("Pa"))
+                                    if (InputChannels[activeInputs.ElementAt(ch - activeOutputs.Count).Key - 1].SensitivityUnit.Contains("Pa"))
                                     {
                                         MathNet.Numerics.LinearAlgebra.Vector<double> tempVector = AcousticWeigthing.DWeighting(timeBlock5Modified.Column(ch), (av == 0), randomNoiseTestSettings.AnalysisCPBSettings.SamplingFrequency);
 

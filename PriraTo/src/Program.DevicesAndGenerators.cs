@@ -292,8 +292,6 @@ namespace PriraTo
                                 generatorResult[i] = GeneratorHelper.CreateWaveformStreaming(OutputChannels[i].VMax, OutputChannels[i].WaveformStreaming, equalizationSettings, dataFolder, "", userAppDataPath + "\\Working Data\\" + "Waveform Streaming - Output channel " + (i + 1).ToString() + ".wav", ((int)deviceCapabilities.SampleRate));
                             }
                             OutputChannels[i].WaveformStreaming.Level = OutputChannels[i].WaveformStreaming.Level * OutputChannels[i].Sensitivity;
-                            // If streaming failed, a silent sine is used so the multiplexer still
-                            // gets an input for this channel.
                             if (generatorResult[i].succeed)
                             {
                                 waveFileReaderGen = new WaveFileReader(userAppDataPath + "\\Working Data\\" + "Waveform Streaming - Output channel " + (i + 1).ToString() + ".wav");
@@ -301,28 +299,20 @@ namespace PriraTo
 
                                 generatorResult[i].result = userAppDataPath + "\\Working Data\\" + "Waveform Streaming - Output channel " + (i + 1).ToString() + ".wav";
                             }
-                            else
-                            {
-                                CustomSignalGenerator customSignalGenerator = new CustomSignalGenerator(((int)deviceCapabilities.SampleRate), 1);
-                                customSignalGenerator.GenSignalType = GeneratorSignalType.Sine;
-                                customSignalGenerator.Frequency = OutputChannels[i].FixedSine.Frequency;
-                                // A gain of zero makes the sine silent. It only fills the channel
-                                // with the right sample rate and a single channel, and its
-                                // frequency is borrowed from the FixedSine settings with no
-                                // audible effect.
-                                customSignalGenerator.Gain = 0;
-                                waveProviderGen[i] = customSignalGenerator.ToWaveProvider();
-                            }
                             break;
                         default:
                             break;
                     }
-                    // A channel whose signal was not generated gets a silent sine in its slot.
+                    // A channel whose signal was not generated gets a silent sine in its slot, so
+                    // the multiplexer still has an input for it.
                     if (waveProviderGen[i] == null && !generatorResult[i].succeed)
                     {
                         CustomSignalGenerator customSignalGenerator = new CustomSignalGenerator(((int)deviceCapabilities.SampleRate), 1);
                         customSignalGenerator.GenSignalType = GeneratorSignalType.Sine;
                         customSignalGenerator.Frequency = OutputChannels[i].FixedSine.Frequency;
+                        // A gain of zero makes the sine silent. It only fills the channel with the
+                        // right sample rate and a single channel, and its frequency is borrowed
+                        // from the FixedSine settings with no audible effect.
                         customSignalGenerator.Gain = 0;
                         waveProviderGen[i] = customSignalGenerator.ToWaveProvider();
                     }
