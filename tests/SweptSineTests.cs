@@ -142,11 +142,13 @@ namespace PriraTo.Tests
         [Fact]
         public void PhaseAssignedSpectraTakeTheirOwnCouple()
         {
-            // One couple, input 1 / generator 2: the couple's cross-spectrum is column 0.
+            // One couple, input 2 / generator 2: the couple's cross-spectrum is column 0. Output 1
+            // is a sweep too, but off.
             Home home = Setup("PhaseAssignedSpectra", "XML", 2);
-            SetInput(home, 1, "ReferenceChannelName", "Generator 2");
+            Edit(home, "Output Channels.xml", d => Each(d, (n, c) => { if (n == 1) Set(c, "IsActive", "false"); }));
+            SetInput(home, 2, "ReferenceChannelName", "Generator 2");
             Run(home);
-            XElement pas = XDocument.Load(Result(home, "Results.xml")).Root.Elements().Single(e => e.Element("Name").Value == "Input Channel 1 - Generator 2");
+            XElement pas = XDocument.Load(Result(home, "Results.xml")).Root.Elements().Single(e => e.Element("Name").Value == "Input Channel 2 - Generator 2");
             double[] f = Doubles(pas, "Frequencies"), re = Doubles(pas, "Real"), im = Doubles(pas, "Imaginary");
             for (int i = 0; i < f.Length; i++)
                 if (f[i] >= 1000 && f[i] <= 19000)

@@ -168,8 +168,8 @@ namespace PriraTo
             }
 
             //Input and output data processing
-            int auxRef = OutputChannels.FindIndex(x => x.SignalType == GeneratorSignalType.Sweep == true);
-            // The generated file of the first sweep output gives the length of the whole test.
+            int auxRef = OutputChannels.FindIndex(x => x.IsActive && x.SignalType == GeneratorSignalType.Sweep);
+            // The generated file of the first active sweep output gives the length of the whole test.
             WaveFileReader waveFileReaderGenAux = new WaveFileReader(outputSweepSineFilenames[auxRef].result);
 
             //Calculating the length in seconds of the output signal
