@@ -118,4 +118,14 @@ public class SignalProcessingTests
         Vector<double> y = Vector<double>.Build.DenseOfEnumerable(a.Concat(b));
         Assert.True((y - sig(y.Count, 0)).SubVector(order / 2, y.Count - order / 2).AbsoluteMaximum() < 1e-3);
     }
+
+    [Fact]
+    public void OverallLinearAveragesARecordShorterThanTheInterval()
+    {
+        // A 1 s interval at 2 kHz spans 2000 rows; a 500-row record of 0.5 gives its own RMS.
+        var settings = new OverallSettings { FrequencySpan = 1000, AveragingInterval = 1, AveragingType = OverallAveragingTypes.Linear, AcousticWeightingType = AcousticWeightingTypes.Linear };
+        var overall = new OverallProcessing(settings, 1);
+        overall.OfflineProcessing(Matrix<double>.Build.Dense(500, 1, 0.5));
+        Assert.Equal(0.5, overall.ResOverall[0], 9);
+    }
 }

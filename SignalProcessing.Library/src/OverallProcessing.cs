@@ -395,9 +395,9 @@ namespace SignalProcessing.Library
                     OnResultsUpdated(-1, time, 0);
                     break;
                 case OverallAveragingTypes.Linear:
-                    // Only the first maxidx rows are used. The record must hold at least that many
-                    // rows, or the row index runs past the matrix.
-                    int maxidx = (int)Math.Floor(_settings.AveragingInterval / deltat);
+                    // Only the first maxidx rows are used, or the whole record when it is shorter
+                    // than the averaging interval.
+                    int maxidx = Math.Min((int)Math.Floor(_settings.AveragingInterval / deltat), TimeData.RowCount);
 
                     partitioner = Partitioner.Create(0, _nbChannels);
                     Parallel.ForEach(partitioner,
