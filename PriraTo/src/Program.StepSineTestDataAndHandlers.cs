@@ -453,6 +453,11 @@ namespace PriraTo
                     frequencyProfile = fpMemorySerializer.Deserialize(reader2) as FrequencyProfile;
                 }
             }
+            else
+            {
+                Console.WriteLine(frequencyProfilePath + " doesn't exist.");
+                return;
+            }
             double[] rmsOut = new double[frequencyProfile.FrequencySteps.Count];
             Matrix<Complex> fftIn = Matrix<Complex>.Build.Dense(frequencyProfile.FrequencySteps.Count, activeChannels.Count);
         }
