@@ -97,7 +97,8 @@ namespace PriraTo.Tests
             double peak = File.ReadAllLines(Directory.GetFiles(home.Data, "*Spectra.csv")[0]).Skip(5).Max(l => double.Parse(l.Split(',')[1], CultureInfo.InvariantCulture));
             Assert.InRange(peak, 4 * 0.98, 4 * 1.02);
             Assert.Equal(new[] { "frequency 2049", "data_Input_Channel_1 2049" }, MatRecords(Directory.GetFiles(home.Data, "*Spectra.mat")[0]));
-            Assert.Equal("frequency 1", MatRecords(Directory.GetFiles(home.Data, "*THD Calculation.mat")[0])[0]);
+            Assert.Equal(new[] { "frequency 1", "data_Input_Channel_1_Harmonic_1 1", "data_Input_Channel_1_Harmonic_2 1", "data_Input_Channel_1_Harmonic_3 1", "data_Input_Channel_1_Total_Distortion 1", "data_Input_Channel_1_THD 1" },
+                MatRecords(Directory.GetFiles(home.Data, "*THD Calculation.mat")[0]));
         }
 
         [Fact]

@@ -194,9 +194,13 @@ namespace PriraTo.Tests
         public void StepPhaseAssignedSpectraXml()
         {
             Home h = Setup(false, "PhaseAssignedSpectra", "XML");
+            // Input 1 reads 1 m/s² per V and is integrated twice: its power in m² is the generator's over ω⁴.
+            Edit(h, "Input Channels.xml", (c, i) => { if (i == 0) Set(c, "SensitivityUnit", "mV/(m/s²)"); });
+            Edit(h, "Engine Settings.xml", (c, i) => { if (c.Name == "IntegrateDifferentiate") c.Value = "-2"; });
             RunTest(h, false);
             string file = Result(h, "Results.xml");
-            Near(At(file, "Generator 1", "Real", 3000), At(file, "Input Channel 1 - Generator 1", "Real", 3000));
+            Near(At(file, "Generator 1", "Real", 3000), At(file, "Input Channel 1 - Generator 1", "Real", 3000) * Math.Pow(2 * Math.PI * 3000, 4));
+            Assert.Contains("<Comment2>Phase Assigned Spectrum - Power [m^2]</Comment2>", File.ReadAllText(file));
         }
 
         [Theory]
@@ -219,6 +223,7 @@ namespace PriraTo.Tests
                 Assert.All(frf.Take(3), v => Near(1, v));
                 Assert.All(frf.Skip(3), v => Assert.InRange(v, -0.01, 0.01));
                 Assert.All(Mat(Result(h, "Coherences.mat"))["data_Input_Channel_1__Generator_1"], v => Near(1, v));
+                Assert.All(new[] { "Harmonic_1", "Total_Distortion", "THD" }, r => Assert.Contains("data_Input_Channel_1_" + r, Mat(Result(h, "THD Calculation.mat")).Keys));
             }
         }
 

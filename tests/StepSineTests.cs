@@ -121,21 +121,26 @@ namespace PriraTo.Tests
         public void PhaseAssignedSpectraMatlabFollowTheGenerators()
         {
             var h = Setup("PhaseAssignedSpectra", "MATLAB");
+            // Input 2 reads 1 m/s² per V and is integrated twice: its power in m² is the generator's over ω⁴.
+            Edit(h, "Input Channels.xml", "InputChannel", (c, i) => { if (i == 1) Set(c, "SensitivityUnit", "mV/(m/s²)"); });
+            Edit(h, "Engine Settings.xml", null, (e, i) => Set(e, "IntegrateDifferentiate", "-2"));
             Run(h);
             var pas = Mat(Result(h, "Phase Assigned Spectra.mat")).ToDictionary(r => r.Key, r => r.Value);
             Assert.Equal(Steps, pas["frequency"]);
             // The magnitude convention (RMS or power) belongs to 004's Utility; the loopback gives
             // each input its generator's value, with zero phase.
-            foreach (var pair in new[] { new[] { "data_Generator_1", "data_Input_Channel_1__Generator_1" }, new[] { "data_Generator_2", "data_Input_Channel_2__Generator_2" } })
+            for (int k = 1; k <= 2; k++)
             {
-                double[] g = pas[pair[0]], x = pas[pair[1]];
-                for (int i = 0; i < 3; i++) { Assert.True(g[i] > 0.05); Near(g[i], new[] { x[i] }); }
+                double[] g = pas["data_Generator_" + k], x = pas["data_Input_Channel_" + k + "__Generator_" + k];
+                for (int i = 0; i < 3; i++) { Assert.True(g[i] > 0.05); Near(g[i], new[] { x[i] * (k == 2 ? Math.Pow(2 * Math.PI * Steps[i], 4) : 1) }); }
                 Near(0, x.Skip(3));
             }
             Assert.True(pas["data_Generator_1"][0] > pas["data_Generator_2"][0]);
-            var thd = Mat(Result(h, "THD Calculation.mat"));
-            Near(P1, thd.First(r => r.Key == "data_Input_Channel_1").Value); // harmonic 1 power
-            Near(0, thd.Last(r => r.Key == "data_Input_Channel_1").Value, 1e-3); // THD %
+            // Each harmonic result of a channel is a variable of its own.
+            var thd = Mat(Result(h, "THD Calculation.mat")).ToDictionary(r => r.Key, r => r.Value);
+            Near(P1, thd["data_Input_Channel_1_Harmonic_1"]);
+            Near(0, thd["data_Input_Channel_1_THD"], 1e-3);
+            Assert.Contains("data_Input_Channel_1_Rub_and_Buzz", Mat(Result(h, "Rub & Buzz Calculation.mat")).ToDictionary(r => r.Key).Keys);
         }
 
         [Fact]

@@ -1771,10 +1771,9 @@ namespace PriraTo
 
                         for (int i = 0; i < autoSpectrumTHD.Length; i++)
                         {
-                            // The MATLAB variable names come from channel names with spaces
-                            // replaced by underscores. Channels with the same name produce the
-                            // same variable name.
-                            Export.MatlabBinaryArray(autoSpectrumTHD[i].Amplitude, "data_" + autoSpectrumTHD[i].Name.Replace(" ", "_"), lastFolder + "\\Step Sine Test - " + dateTime.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + stepSineTestSettings.Filename + " - THD Calculation.mat", true);
+                            // Each variable is named after its channel and its result (harmonic,
+                            // total distortion or THD), so no result of a channel hides another.
+                            Export.MatlabBinaryArray(autoSpectrumTHD[i].Amplitude, Export.HarmonicVariableName(autoSpectrumTHD[i]), lastFolder + "\\Step Sine Test - " + dateTime.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + stepSineTestSettings.Filename + " - THD Calculation.mat", true);
                         }
                         break;
                 }
@@ -1978,7 +1977,7 @@ namespace PriraTo
 
                         for (int i = 0; i < autoSpectrumRB.Length; i++)
                         {
-                            Export.MatlabBinaryArray(autoSpectrumRB[i].Amplitude, "data_" + autoSpectrumRB[i].Name.Replace(" ", "_"), lastFolder + "\\Step Sine Test - " + dateTime.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + stepSineTestSettings.Filename + " - Rub & Buzz Calculation.mat", true);
+                            Export.MatlabBinaryArray(autoSpectrumRB[i].Amplitude, Export.HarmonicVariableName(autoSpectrumRB[i]), lastFolder + "\\Step Sine Test - " + dateTime.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + stepSineTestSettings.Filename + " - Rub & Buzz Calculation.mat", true);
                         }
                         break;
                 }
@@ -2367,12 +2366,14 @@ namespace PriraTo
                         }
 
                         phaseAssignedSpectrumData[i].Comment1 = "Step Sine Test";
-                        phaseAssignedSpectrumData[i].Comment2 = "Phase Assigned Spectrum - Power [" + s2 + "^2]";
                         phaseAssignedSpectrumData[i].Frequencies = ((double[])xIntervals).ToArray();
 
                         // GET X VALUE ARRAY
+                        // Each pass starts again from the measured unit, so a converted label is
+                        // not converted back on the next pass.
                         for (int j = 0; j < xIntervals.Length; j++)
                         {
+                            phaseAssignedSpectrumData[i].Comment2 = "Phase Assigned Spectrum - Power [" + s2 + "^2]";
                             switch (applicationSettings.IntegrateDifferentiate)
                             {
                                 case -2:

@@ -433,7 +433,7 @@ namespace PriraTo
                     {
                         Export.MatlabBinaryArray(mixedData.THDDatas[0].Frequencies, "frequency", foldPath + @"\Input Channel Calibration - " + now.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + asds[0].Name + " - THD Calculation.mat", false);
                         for (int i = 0; i < mixedData.THDDatas.Length; i++)
-                            Export.MatlabBinaryArray(mixedData.THDDatas[i].Amplitude, "data_" + mixedData.THDDatas[i].Name.Replace(" ", "_"), foldPath + @"\Input Channel Calibration - " + now.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + asds[0].Name + " - THD Calculation.mat", true);
+                            Export.MatlabBinaryArray(mixedData.THDDatas[i].Amplitude, Export.HarmonicVariableName(mixedData.THDDatas[i]), foldPath + @"\Input Channel Calibration - " + now.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + asds[0].Name + " - THD Calculation.mat", true);
                     }
                     break;
             }

@@ -1732,10 +1732,9 @@ namespace PriraTo
 
                         for (int i = 0; i < autoSpectrumDatasTHD.Length; i++)
                         {
-                            // Variable names come from channel names with spaces turned into
-                            // underscores. Channels with the same name produce the same variable
-                            // name.
-                            Export.MatlabBinaryArray(autoSpectrumDatasTHD[i].Amplitude, "data_" + autoSpectrumDatasTHD[i].Name.Replace(" ", "_"), dataFolder + "\\Step Sine Test - " + timeStamp.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + stepSineTestSettings.Filename + " - THD Calculation.mat", true);
+                            // Each variable is named after its channel and its result (harmonic,
+                            // total distortion or THD), so no result of a channel hides another.
+                            Export.MatlabBinaryArray(autoSpectrumDatasTHD[i].Amplitude, Export.HarmonicVariableName(autoSpectrumDatasTHD[i]), dataFolder + "\\Step Sine Test - " + timeStamp.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + stepSineTestSettings.Filename + " - THD Calculation.mat", true);
                         }
 
                         break;
@@ -1921,7 +1920,7 @@ namespace PriraTo
 
                         for (int i = 0; i < autoSpectrumDatasRubAndBuzz.Length; i++)
                         {
-                            Export.MatlabBinaryArray(autoSpectrumDatasRubAndBuzz[i].Amplitude, "data_" + autoSpectrumDatasRubAndBuzz[i].Name.Replace(" ", "_"), dataFolder + "\\Step Sine Test - " + timeStamp.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + stepSineTestSettings.Filename + " - Rub & Buzz Calculation.mat", true);
+                            Export.MatlabBinaryArray(autoSpectrumDatasRubAndBuzz[i].Amplitude, Export.HarmonicVariableName(autoSpectrumDatasRubAndBuzz[i]), dataFolder + "\\Step Sine Test - " + timeStamp.ToString("yyyy.MM.dd - HH.mm.ss") + " - " + stepSineTestSettings.Filename + " - Rub & Buzz Calculation.mat", true);
                         }
                         break;
                 }
@@ -2321,14 +2320,14 @@ namespace PriraTo
                             }
 
                             phaseAssignedSpectrumDatas[i].Comment1 = "Step Sine Test";
-                            phaseAssignedSpectrumDatas[i].Comment2 = "Phase Assigned Spectrum - Power [" + e + "^2]";
                             phaseAssignedSpectrumDatas[i].Frequencies = f.ToArray();
 
                             // The unit conversion sits inside a per-frequency loop. Each pass
-                            // redoes the conversion from PhaseAssignedSpectrum, so the result is
-                            // the same as a single pass.
+                            // starts again from the measured unit and redoes the conversion from
+                            // PhaseAssignedSpectrum, so the result is the same as a single pass.
                             for (int j = 0; j < f.Length; j++)
                             {
+                                phaseAssignedSpectrumDatas[i].Comment2 = "Phase Assigned Spectrum - Power [" + e + "^2]";
                                 switch (applicationSettings.IntegrateDifferentiate)
                                 {
                                     case -2:
