@@ -264,10 +264,6 @@ namespace PriraTo
 
 
         /// <summary>
-        /// Null, empty, or names that are empty after cleaning become "noname", so the header never
-        /// holds a zero name length.
-        /// </summary>
-        /// <summary>
         /// Variable name of one harmonic result (THD or Rub & Buzz): the channel name and the label
         /// before the unit in Comment2, e.g. "data_Input_Channel_1_Harmonic_2" or
         /// "data_Input_Channel_1_THD", so that each result of a channel keeps a name of its own.
@@ -278,6 +274,10 @@ namespace PriraTo
             return "data_" + (data.Name + " " + label).Trim().Replace(" ", "_");
         }
 
+        /// <summary>
+        /// Null, empty, or names that are empty after cleaning become "noname", so the header never
+        /// holds a zero name length.
+        /// </summary>
         private static string CheckName(string name)
         {
             if (String.IsNullOrEmpty(name))
